@@ -1,0 +1,847 @@
+#nullable enable
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using Valsafen;
+using Unity.Jobs;
+using UnityEngine;
+
+namespace App.Materials
+{
+    internal class StreamNode
+    {
+        public readonly string Name;
+        public readonly int Depth;
+        public readonly int GeometryCount;
+        public readonly int GlbParentNode;
+        public readonly int SkinIndex;
+        public readonly double SurfaceArea;
+        public readonly double SurfaceRadius;
+        private bool invalidated;
+        private Action? refreshHandlers;
+        private bool overridden;
+        public readonly ModelImplementation Model;
+        public readonly StreamNode? Parent;
+        public readonly IReadOnlyList<StreamNode> RenderChildren;
+        private List<StreamNode>? boundingBoxOnlyChildren;
+        public readonly MaterialFlags Options;
+        public GameObject? RenderObject;
+        private bool rendererEnabled = true;
+        private Renderer? cachedRenderer;
+        private int priorityFrame = -1;
+        private double distance = double.MaxValue;
+        private double importance;
+        private bool hasSurfaceDistance;
+        private double distanceToCentre = double.MaxValue;
+        private double surfaceDistance = double.MaxValue;
+        private int containsViewerFrame = -1;
+        private bool hiddenTestResult = true;
+        private bool containsViewer;
+        public List<MeshInstance> Geometries;
+        private int hiddenTestFrame = -1;
+        private float hiddenTestPadding = 1f;
+        private bool boundingBoxOnly;
+        private int retainCount;
+        private bool retained;
+        private int invalidatedFrame = -1;
+        private ModelResource? resource;
+        private bool inFrustum = true;
+        private int overrideFrame = -1;
+        private int frustumTestFrame = -1;
+        private List<BoundingBox>? boundingBoxes;
+        private bool boundingBoxesDirty = true;
+        private Valsafen.StreamControllerImplementation.BoundingBoxOnlyConfig boundingBoxOnlyConfig;
+        private BoundingBox localBox;
+        private BoundingBox worldBox;
+        private Valsafen.StreamingOcclusionCullingObject? occlusionCulling;
+        private AnimationData? animationData;
+        private int lod = -1;
+
+        public void AddRefreshHandler(Action handler)
+        {
+            Action? current = refreshHandlers;
+            Action? previous;
+            do
+            {
+                previous = current;
+                var combined = (Action?) Delegate.Combine(previous, handler);
+                current = Interlocked.CompareExchange(ref refreshHandlers, combined, previous);
+            } while (current != previous);
+        }
+
+        public void RemoveRefreshHandler(Action handler)
+        {
+            Action? current = refreshHandlers;
+            Action? previous;
+            do
+            {
+                previous = current;
+                var remaining = (Action?) Delegate.Remove(previous, handler);
+                current = Interlocked.CompareExchange(ref refreshHandlers, remaining, previous);
+            } while (current != previous);
+        }
+
+        public double GetImportance()
+        {
+            int frameCount = Time.frameCount;
+            if (priorityFrame != frameCount)
+                this.UpdateComputedPokePriority();
+            return importance;
+        }
+
+        public double GetDistance()
+        {
+            int frameCount = Time.frameCount;
+            if (priorityFrame != frameCount)
+                UpdateComputedPokePriority();
+            return distance;
+        }
+
+        public double GetDistanceToCentre()
+        {
+            int frameCount = Time.frameCount;
+            if (priorityFrame != frameCount)
+                this.UpdateComputedPokePriority();
+            return distanceToCentre;
+        }
+
+        private void UpdateComputedPokePriority()
+        {
+            if (invalidated)
+            {
+                this.priorityFrame = -1;
+                this.invalidated = false;
+            }
+
+            this.priorityFrame = Time.frameCount;
+            if (this.Model == null)
+            {
+                this.ClearComputedPokePriority();
+            }
+            else
+            {
+                if (Model.ViewerCamera == null)
+                {
+                        this.ClearComputedPokePriority();
+                }   
+                else
+                {
+                    
+                    try
+                    {
+                        var position = Model.GetViewerLocalPosition();
+                        distance = GetLocalBox().Distance(position);
+                        distanceToCentre = GetLocalBox().DistanceToCentre(position);
+                        hasSurfaceDistance = false;
+                        surfaceDistance = double.MaxValue;
+
+                        double partitioningMaxDistance = this.boundingBoxOnlyConfig.useBboxOnlyPartitions ? this.boundingBoxOnlyConfig.leafDistanceThreshold : 10.0;
+                        double dot;
+                        if (GetLocalBox().Contains(position) || distance < partitioningMaxDistance)
+                        {
+                            var eyeDistance = this.GetDistanceTo(position);
+                            if (eyeDistance < double.MaxValue)
+                            {
+                                hasSurfaceDistance = true;
+                                surfaceDistance = Math.Sqrt(eyeDistance);
+                            }
+                            else
+                            {
+                                hasSurfaceDistance = false;
+                            }
+                        }
+
+                        dot = 0.01 + (hasSurfaceDistance ? surfaceDistance : distance);
+                        importance = this.SurfaceRadius / dot;
+                    }
+                    catch (Exception ex)
+                    {
+                        Debug.LogError((ErrorMessages.Messages.ab() + this.Name + ErrorMessages.Messages.Y()) + ex.Message);
+                        ClearComputedPokePriority();
+                    }    
+                }
+            }
+        }
+
+
+        private void ClearComputedPokePriority()
+        {
+            distance = double.MaxValue;
+            distanceToCentre = double.MaxValue;
+            surfaceDistance = double.MaxValue;
+            importance = 0.0;
+            hasSurfaceDistance = false;
+        }
+
+        public Bounds GetWorldBounds()
+        {
+            var worldSpaceMatrix = WorldSpaceMatrix;
+            var worldSpaceCenter = worldSpaceMatrix.MultiplyPoint3x4(GetLocalBox().GetCentre());
+            var dimensions = GetLocalBox().GetDimensions();
+            dimensions.Scale(worldSpaceMatrix.lossyScale);
+
+            var worldSpaceBounds = new Bounds(worldSpaceCenter, dimensions);
+            return worldSpaceBounds;
+        }
+
+        private Matrix4x4 WorldSpaceMatrix =>
+            RenderObject is not null
+                ? RenderObject.transform.localToWorldMatrix
+                : this.Parent != null
+                    ? this.Parent.WorldSpaceMatrix
+                    : this.Model is {GeometryTransform: not null}
+                        ? this.Model.GeometryTransform.localToWorldMatrix
+                        : Matrix4x4.identity;
+
+        public int SelectLod()
+        {
+            float num1 = Mathf.Clamp((float)this.Model.Quality, 0.0f, 7f);
+            double num2 = this.GetImportance();
+            double num3 = 0.5 + (7f - num1) * 0.3;
+            double num4 = num3 / 3.0;
+            for (int index = 0; index < this.GeometryCount - 1; ++index)
+            {
+                double num5 = (double)Geometries[index + 1].TriangleCount / (double)Geometries[index].TriangleCount;
+                if (num2 >= num4)
+                    return index;
+                num4 *= num5;
+            }
+
+            return this.GeometryCount - 1;
+        }
+
+        public int GetMaxLod() => this.GeometryCount - 1;
+
+        public bool IsRenderable() => !overridden && this.inFrustum;
+
+        public bool IsHidden() => overridden || !this.inFrustum;
+
+        public bool IsOverridden() => overridden;
+
+        public bool IsInFrustum() => this.inFrustum;
+
+        public int GetOverrideFrame() => this.overrideFrame;
+
+        public void SetOverridden(bool isOverridden)
+        {
+            this.overridden = isOverridden;
+            this.overrideFrame = Time.frameCount;
+            if (this.RenderChildren != null)
+            {
+                foreach (StreamNode contentPlayerNode in this.RenderChildren)
+                    contentPlayerNode.SetOverridden(isOverridden);
+            }
+        }
+
+        public void CullAgainstFrustum(
+            Plane[] viewFrustumPlanes,
+            Vector3? viewPoint,
+            Vector3? viewDirection,
+            Matrix4x4? projectionMatrix = null)
+        {
+            var frameCount = Time.frameCount;
+            if (this.frustumTestFrame == frameCount)
+                return;
+            this.frustumTestFrame = frameCount;
+            if (viewFrustumPlanes == null || viewFrustumPlanes.Length == 0)
+            {
+                inFrustum = true;
+                return;
+            }
+
+            Bounds boundingBox = GetWorldBounds();
+            if (viewPoint.HasValue && boundingBox.Contains(viewPoint.Value))
+            {
+                this.inFrustum = true;
+                return;
+            }
+
+            if (projectionMatrix.HasValue)
+            {
+                var clipMatrix = projectionMatrix.Value;
+                var viewSpaceCenter = clipMatrix.MultiplyPoint3x4(boundingBox.center);
+                if (viewSpaceCenter.z > 0f)
+                {
+                    var min = boundingBox.min;
+                    var max = boundingBox.max;
+
+                    float minViewDepth = float.MaxValue;
+
+                    for (int i = 0; i < 8; i++)
+                    {
+                        var corner = new Vector3(
+                            (i & 1) == 0 ? min.x : max.x,
+                            (i & 2) == 0 ? min.y : max.y,
+                            (i & 4) == 0 ? min.z : max.z
+                        );
+
+                        var viewSpaceCorner = clipMatrix.MultiplyPoint3x4(corner);
+                        minViewDepth = Mathf.Min(minViewDepth, viewSpaceCorner.z);
+                    }
+
+                    if (minViewDepth > 0f)
+                    {
+                        this.inFrustum = false;
+                        return;
+                    }
+                }
+            }
+            else if (viewPoint.HasValue && viewDirection.HasValue)
+            {
+                float vectorToBoxCenterDotViewDirection =
+                    Vector3.Dot(boundingBox.center - viewPoint.Value, viewDirection.Value);
+                if (vectorToBoxCenterDotViewDirection < 0f)
+                {
+                    float boxDiameter = boundingBox.extents.magnitude;
+                    if (-vectorToBoxCenterDotViewDirection > boxDiameter)
+                    {
+                        this.inFrustum = false;
+                        return;
+                    }
+                }
+            }
+
+            this.inFrustum = GeometryUtility.TestPlanesAABB(viewFrustumPlanes, boundingBox);
+        }
+
+        public double GetVisibility()
+        {
+            if (this.occlusionCulling is not null)
+                return occlusionCulling.VisibilityPoint;
+            return this.Parent != null ? this.Parent.GetVisibility() : 1.0;
+        }
+
+        public bool IsBoundingBoxOnly() => this.boundingBoxOnly;
+
+        public bool HasSkinOrAnimation() => this.SkinIndex >= 0 || this.animationData != null || !(GlbParentNode == -1);
+
+        public IReadOnlyList<StreamNode>? GetBoundingBoxOnlyChildren() => this.boundingBoxOnlyChildren?.AsReadOnly();
+
+        public BoundingBox GetLocalBox() => this.localBox;
+
+        private void SetLocalBox(BoundingBox box) => this.localBox = box;
+
+        public BoundingBox GetWorldBox() => this.worldBox;
+
+        private void SetWorldBox(BoundingBox box) => this.worldBox = box;
+
+        public bool IsRetained() => this.retainCount > 0;
+
+        public void Retain()
+        {
+            if (this.retained)
+            {
+                Debug.LogWarning((ErrorMessages.Messages.aC() + this.Name + ErrorMessages.Messages.ac()));
+            }
+            else
+            {
+                this.retained = true;
+                for (StreamNode? contentPlayerNode = this; contentPlayerNode != null; contentPlayerNode = contentPlayerNode.Parent)
+                    ++contentPlayerNode.retainCount;
+            }
+        }
+
+        public void Release()
+        {
+            if (!this.retained)
+            {
+                Debug.LogWarning((ErrorMessages.Messages.aC() + this.Name + ErrorMessages.Messages.aD()));
+            }
+            else
+            {
+                this.retained = false;
+                for (StreamNode? contentPlayerNode = this; contentPlayerNode != null; contentPlayerNode = contentPlayerNode.Parent)
+                    --contentPlayerNode.retainCount;
+            }
+        }
+
+        public double GetDistanceWithOffset(bool computesRecursively, bool usesMargin = true,
+            double margin = 0.0)
+        {
+            margin = usesMargin ? margin : 0.0;
+            if (this.boundingBoxOnlyConfig.useBboxOnlyPartitions)
+                computesRecursively = false;
+            var frameCount = Time.frameCount;
+            if (priorityFrame != frameCount)
+                this.UpdateComputedPokePriority();
+            if (hasSurfaceDistance)
+                return surfaceDistance + margin;
+            return computesRecursively ? distanceToCentre + margin : distance + margin;
+        }
+
+        public bool ContainsViewer()
+        {
+            var frameCount = Time.frameCount;
+            if (containsViewerFrame != frameCount)
+                this.UpdateContainsViewer();
+            return containsViewer;
+        }
+
+        private void UpdateContainsViewer()
+        {
+            containsViewerFrame = Time.frameCount;
+            if (this.GetLocalBox().Contains(Model.GetViewerLocalPosition()))
+            {
+                containsViewer = true;
+            }
+            else
+            {
+                if (RenderChildren != null)
+                {
+                    foreach (StreamNode contentPlayerNode in this.RenderChildren)
+                    {
+                        if (contentPlayerNode.ContainsViewer())
+                        {
+                            containsViewer = true;
+                            return;
+                        }
+                    }
+                }
+
+                if (boundingBoxOnlyChildren != null)
+                {
+                    foreach (StreamNode boundingBoxOnlyChild in this.boundingBoxOnlyChildren)
+                    {
+                        if (boundingBoxOnlyChild.ContainsViewer())
+                        {
+                            containsViewer = true;
+                            return;
+                        }
+                    }
+                }
+
+                containsViewer = false;
+            }
+        }
+
+        public bool HasRenderObject() => RenderObject is not null;
+
+        internal bool TestHiddenNode(HiddenNodeSettings settings,
+            Plane[]? frustumPlanes = null, Vector3? viewPoint = null)
+        {
+            if (settings is not {IsEnabled: true})
+                return true;
+            if (this.RenderObject is null)
+                return true;
+            if (!this.IsRenderable())
+                return false;
+            var frameCount = Time.frameCount;
+            var removalPadding = settings.removalPadding;
+            if (this.hiddenTestFrame == frameCount && this.hiddenTestPadding == removalPadding)
+                return this.hiddenTestResult;
+            this.hiddenTestFrame = frameCount;
+            this.hiddenTestPadding = removalPadding;
+            this.hiddenTestResult = this.IsInsidePaddedFrustum(removalPadding, frustumPlanes, viewPoint);
+            return this.hiddenTestResult;
+        }
+
+        public void SetRendererEnabled(bool enabled)
+        {
+            if (this.RenderObject is null)
+                return;
+            if (this.cachedRenderer is null)
+            {
+                this.cachedRenderer = this.RenderObject.GetComponent<Renderer>();
+                if (this.cachedRenderer is null)
+                    this.cachedRenderer = this.RenderObject.GetComponentInChildren<Renderer>();
+            }
+
+            if (this.cachedRenderer is null || this.cachedRenderer.enabled == enabled)
+                return;
+            this.cachedRenderer.enabled = enabled;
+            this.rendererEnabled = enabled;
+        }
+
+        public bool GetRendererEnabled() => this.rendererEnabled;
+
+        private bool IsInsidePaddedFrustum(float padding, Plane[]? frustumPlanes = null,
+            Vector3? viewPoint = null)
+        {
+            if (frustumPlanes == null || frustumPlanes.Length == 0)
+            {
+                if (this.Model == null || this.Model.ViewerCamera is null)
+                    return true;
+                frustumPlanes = GeometryUtility.CalculateFrustumPlanes(this.Model.ViewerCamera);
+            }
+
+            Bounds worldSpaceBounds = this.GetWorldBounds();
+            if (padding > 1.0)
+            {
+                Vector3 size = worldSpaceBounds.size * padding;
+                worldSpaceBounds = new Bounds(worldSpaceBounds.center, size);
+            }
+
+            Vector3 zero;
+            if (!viewPoint.HasValue)
+                zero = this.Model != null && this.Model.ViewerCamera is not null
+                    ? Model.ViewerCamera.transform.position
+                    : Vector3.zero;
+            else
+                zero = viewPoint.Value;
+            if (viewPoint.HasValue && worldSpaceBounds.Contains(zero))
+                return true;
+            return GeometryUtility.TestPlanesAABB(frustumPlanes, worldSpaceBounds);
+        }
+
+        public int GetLod() => this.lod;
+
+        private void SetLod(int value) => this.lod = value;
+
+        public string GetCachePrefix() => this.Model == null ? ErrorMessages.Messages.M() : this.Model.CachePrefix;
+
+        public StreamNode(StreamNode? contentPlayerNode, ModelImplementation modelImplementation,
+            string name,
+            XrgJson.ModelNode modelNode, Dictionary<string, CachedTexture> meshBufferDict,
+            Dictionary<string, MeshLoader> meshStructDict, Dictionary<string, TalvifenMaterial> materialstructrefsdict,
+            Dictionary<string, MaterialBuilder> texturebufferdict, AnimationData? skinningbindingssetrefs, MaterialFlags chainFlags)
+        {
+            Model = modelImplementation;
+            this.Parent = contentPlayerNode;
+            this.Depth = this.Parent != null ? this.Parent.Depth + 1 : 0;
+            this.Name = name;
+            SetWorldBox(modelNode.boundingBox);
+            SetLocalBox(new BoundingBox(-modelNode.boundingBox.maxX, modelNode.boundingBox.minY,
+                modelNode.boundingBox.minZ, -modelNode.boundingBox.minX, modelNode.boundingBox.maxY,
+                modelNode.boundingBox.maxZ));
+            this.Options = chainFlags;
+            this.animationData = skinningbindingssetrefs;
+            this.SkinIndex = modelNode.skin;
+            this.GlbParentNode = animationData != null ? modelNode.glbParentNode : -1;
+            this.SurfaceArea = modelNode.surfaceArea;
+            this.SurfaceRadius = Math.Sqrt(SurfaceArea);
+            this.GeometryCount = modelNode.geometry != null ? modelNode.geometry.Length : 0;
+            this.Geometries = new List<MeshInstance>();
+            for (var index = 0; index < GeometryCount; ++index)
+            {
+                Matrix4x4[]? bindPoses = null;
+                if (this.animationData != null && this.SkinIndex >= 0)
+                    bindPoses = this.animationData.bindposes[this.SkinIndex];
+                Geometries.Add(new MeshInstance(this, modelNode, index, meshBufferDict, meshStructDict,
+                    materialstructrefsdict, texturebufferdict, bindPoses));
+            }
+
+            var num = modelNode.children != null ? modelNode.children.Length : 0;
+            this.boundingBoxOnly = modelNode.hasBoundingBoxOnly;
+            if (num > 0)
+            {
+                var objList1 = new List<StreamNode>();
+                var objList2 = new List<StreamNode>();
+                for (var index = 0; index < num; ++index)
+                {
+                    var child = modelNode.children![index];
+                    var name1 = this.BuildChildName(index, this.Name, this.Parent != null);
+                    var node = new StreamNode(this, this.Model, name1, modelNode.children[index],
+                        meshBufferDict, meshStructDict, materialstructrefsdict, texturebufferdict, skinningbindingssetrefs, Options);
+                    if (child.hasBoundingBoxOnly)
+                        objList2.Add(node);
+                    else
+                        objList1.Add(node);
+                }
+
+                RenderChildren = objList1.AsReadOnly();
+                boundingBoxOnlyChildren = objList2.Count > 0 ? objList2 : null;
+            }
+            else
+            {
+                RenderChildren = new List<StreamNode>().AsReadOnly();
+                boundingBoxOnlyChildren = null;
+            }
+        }
+
+        private string BuildChildName(int j, string name,
+            bool forNestedNodes)
+        {
+            if (!forNestedNodes)
+                return j.ToString();
+            Span<char> span = stackalloc char[name.Length + 1 + 10];
+            name.AsSpan().CopyTo(span);
+            span[name.Length] = '_';
+            var destination = span.Slice(name.Length + 1);
+            j.TryFormat(destination, out var charsWritten);
+            return new string(span.Slice(0, name.Length + 1 + charsWritten));
+        }
+
+        public List<BoundingBox> GetBoundingBoxes()
+        {
+            if (boundingBoxesDirty == false && boundingBoxes != null)
+                return boundingBoxes;
+            var collector = BoundingBoxCollector.Create(64);
+            try
+            {
+                BoundingBoxExtensions.CollectBoxes(this, ref collector);
+                boundingBoxes = collector.ToList();
+            }
+            finally
+            {
+                collector.Dispose();
+            }
+
+            boundingBoxesDirty = false;
+            return boundingBoxes;
+        }
+
+        public bool IsVisibleToCamera(Camera camera)
+        {
+            var boxes = GetBoundingBoxes();
+
+            var frustumPlanes = GeometryUtility.CalculateFrustumPlanes(camera);
+            foreach (var boundingBox in boxes)
+            {
+                var bounds = boundingBox.ToUnityBounds();
+                if (GeometryUtility.TestPlanesAABB(frustumPlanes, bounds))
+                    return true;
+            }
+
+            return false;
+        }
+
+        public IEnumerable<StreamNode> EnumerateChildNodes()
+        {
+            if (RenderChildren != null)
+            {
+                foreach (StreamNode node in RenderChildren)
+                    yield return node;
+            }
+
+            if (boundingBoxOnlyChildren == null)
+                yield break;
+            foreach (StreamNode node in boundingBoxOnlyChildren)
+                yield return node;
+        }
+
+        public bool HasChildNodes() => RenderChildren != null && RenderChildren.Count > 0 || boundingBoxOnlyChildren != null && boundingBoxOnlyChildren.Count > 0;
+
+        private void DirtyChildModelConstraintBboxes()
+        {
+            boundingBoxesDirty = true;
+            Parent?.DirtyChildModelConstraintBboxes();
+        }
+
+        public double GetDistanceTo(Vector3 point)
+        {
+            return BoundingBoxExtensions.A(this, point);
+        }
+        
+        public bool IsNearPoint(Vector3 point)
+        {
+            if (GetLocalBox().Contains(point))
+            {
+                return true;
+            }
+            else
+            {
+                return  GetLocalBox().Distance(point) <
+                                        (double)boundingBoxOnlyConfig.leafDistanceThreshold;
+            }
+        }
+        
+        public Mesh BuildBoundsMesh(bool useUvCoordinates = true,
+            float rootExtension = -1f)
+        {
+            return BoundingBoxMeshBuilder.BuildBoundingBoxesMesh(GetBoundingBoxes(),
+                useUvCoordinates, rootExtension);
+        }
+
+        public void Invalidate()
+        {
+            priorityFrame = -1;
+            containsViewerFrame = -1;
+            hiddenTestFrame = -1;
+            invalidatedFrame = Time.frameCount;
+            this.invalidated = true;
+            distance = double.MaxValue;
+            distanceToCentre = double.MaxValue;
+            surfaceDistance = double.MaxValue;
+            importance = 0.0;
+            containsViewer = false;
+            hasSurfaceDistance = false;
+            refreshHandlers?.Invoke();
+        }
+
+        public long GetGeometrySize(int i)
+        {
+            return !this.IsValidGeometryIndex(i)
+                ? 0L
+                : Geometries[i].ByteSize;
+        }
+
+        public int GetGeometryWeight(int i)
+        {
+            return !this.IsValidGeometryIndex(i) ? 0 : Geometries[i].TriangleCount;
+        }
+
+
+        public bool IsValidGeometryIndex(int index)
+        {
+            return index >= 0 && index < this.GeometryCount;
+        }
+
+        public bool Build(ModelResource loadedMesh, Material material,
+            Material overlayMaterial, MaterialFlags flags, bool useOcclusionCulling, int occlusionLayer,
+            Valsafen.StreamControllerImplementation.BoundingBoxOnlyConfig bboxOnlyConfig, DebugSettings debugSettings)
+        {
+            this.DestroyRenderObject();
+            this.boundingBoxOnlyConfig = bboxOnlyConfig;
+            this.SetLod(loadedMesh.refCount);
+            if (!Application.isPlaying)
+            {
+                SetLod(-1);
+                return false;
+            }
+
+            if (loadedMesh == null || loadedMesh.textures == null)
+            {
+                SetLod(-1);
+                return false;
+            }
+
+            if (Model.GeometryTransform is null)
+            {
+                SetLod(-1);
+                return false;
+            }
+
+            resource = loadedMesh;
+            if (flags.normals == NormalsMode.None)
+                loadedMesh.textures.A().bC.normals = null;
+            else if (flags.normals == NormalsMode.GeneratedVertexNormals)
+            {
+                loadedMesh.textures.A().bC.normals = null;
+                loadedMesh.textures.A().bC.RecalculateNormals();
+            }
+
+            RenderObject = new GameObject();
+            this.RenderObject.name = this.Name;
+            Renderer? renderer = null;
+            if (animationData != null && !(SkinIndex == -1))
+            {
+                var componentInChildren = RenderObject.AddComponent<SkinnedMeshRenderer>();
+                componentInChildren.sharedMesh = loadedMesh.textures.A().bC;
+                componentInChildren.bones = animationData.bones[SkinIndex];
+                componentInChildren.rootBone = animationData.rootBones[SkinIndex];
+                componentInChildren.updateWhenOffscreen = true;
+                renderer = componentInChildren;
+            }
+            else
+            {
+                var componentInChildren = RenderObject.AddComponent<MeshRenderer>();
+                var component = RenderObject.AddComponent<MeshFilter>();
+                component.sharedMesh = loadedMesh.textures.A().bC;
+                renderer = componentInChildren;
+            }
+
+            renderer.sharedMaterial = loadedMesh.materials.A();
+            var transform = GlbParentNode == -1 ? this.Model.GeometryTransform : animationData!.allBones[GlbParentNode];
+            RenderObject.transform.SetParent(transform, false);
+            if (!flags.lightProbeUsage)
+                renderer.lightProbeUsage = UnityEngine.Rendering.LightProbeUsage.Off;
+            cachedRenderer = renderer;
+            this.rendererEnabled = true;
+            overridden = false;
+            inFrustum = true;
+            Animation componentInParent = RenderObject.GetComponentInParent<Animation>();
+            if (componentInParent != null)
+                componentInParent.Play();
+
+            var isAnimated = !(GlbParentNode == -1);
+
+            if (useOcclusionCulling && !isAnimated && !UsesAlphaMode(loadedMesh.materialAsset) && occlusionLayer != -1)
+            {
+                RenderObject.layer = occlusionLayer;
+                this.occlusionCulling = RenderObject.AddComponent<Valsafen.StreamingOcclusionCullingObject>();
+                if (Model.GeometryTransform is not null && RenderObject is not null)
+                {
+                    var mesh = loadedMesh.textures.A().bC;
+
+                    var bakeMeshJobHandle =
+                        new PhysicsMeshBakeJob(mesh.GetInstanceID()).Schedule();
+                    var meshColliderData =
+                        new Valsafen.StreamingOcclusionCullingObject.MeshColliderData()
+                        {
+                            MeshColliderMeshRef = mesh,
+                            BakeMeshJobHandle = bakeMeshJobHandle
+                        };
+                    occlusionCulling.Initialize(GetLocalBox(), Model, meshColliderData, bboxOnlyConfig);
+                    occlusionCulling.A(this);
+                }
+            }
+
+            return true;
+        }
+
+        internal static bool UsesAlphaMode(TalvifenMaterial? material)
+        {
+            if (material == null)
+                return false;
+            return material.alphaMode != AlphaMode.OPAQUE;
+        }
+
+        public void DestroyRenderObject()
+        {
+            if (RenderChildren != null)
+            {
+                foreach (StreamNode contentPlayerNode in this.RenderChildren)
+                    contentPlayerNode.DestroyRenderObject();
+            }
+
+            if (boundingBoxOnlyChildren != null)
+            {
+                foreach (StreamNode boundingBoxOnlyChild in this.boundingBoxOnlyChildren)
+                    boundingBoxOnlyChild.DestroyRenderObject();
+            }
+
+            if (RenderObject is null)
+            {
+                SetLod(-1);
+            }
+            else
+            {
+                if (RenderObject is not null)
+                {
+                    if (Application.isPlaying)
+                        UnityEngine.Object.Destroy(RenderObject);
+                    else
+                        UnityEngine.Object.DestroyImmediate(RenderObject);
+                    RenderObject = null;
+                    cachedRenderer = null;
+                    this.rendererEnabled = true;
+                }
+
+                if (this.resource != null)
+                {
+                    this.resource.Dispose();
+                    this.resource = null;
+                }
+
+                this.occlusionCulling = null;
+                SetLod(-1);
+                overridden = false;
+                inFrustum = true;
+                priorityFrame = -1;
+                hasSurfaceDistance = false;
+                overrideFrame = -1;
+            }
+        }
+
+        public void ForceLod(int value)
+        {
+            SetLod(value);
+        }
+
+        public enum SlotKind
+        {
+            Slot0 = 0,
+            Slot1 = 1,
+            Slot2 = 2,
+            Slot3 = 3,
+            Slot4 = 4,
+            Slot5 = 5,
+            Slot6 = 6,
+            Slot7 = 7,
+            Slot8 = 8,
+            Slot9 = 9,
+            Slot10 = 10,
+            Slot11 = 11,
+        }
+    }
+}

@@ -1,0 +1,62 @@
+using System.Runtime.CompilerServices;
+using Valsafen;
+
+namespace App.Materials
+{
+	/// <summary>
+	/// Provides efficient methods to extract all bounding boxes from a <see cref="StreamNode"/> tree hierarchy. The result may include several bounding boxes
+	/// that overlap (the same region of space is in multiple bounding boxes), so you might need to address that depending on your use case.
+	/// <para>Handles all cases:</para>
+	/// <list type="bullet">
+	/// <item>Adds nothing if node is null</item>
+	/// <item>Adds the node's bbox if the node has no child nodes</item>
+	/// <item>If the node has child nodes, recursively descends the render children and the bounding-box-only children
+	/// to accumulate bounding boxes from all child nodes - thereby returning the bboxes of the leaf nodes</item>
+	/// </list>
+	/// </summary>
+	internal static class BoundingBoxExtensions
+	{
+		/// <summary>
+		/// Recursively collects all bounding boxes from a node and its descendants using Collector pattern with zero allocation
+		/// </summary>
+		internal static void CollectBoxes(this StreamNode node, ref BoundingBoxCollector collector)
+		{
+			if (node == null)
+				return;
+
+			AccumulateBoundingBoxes(node, ref collector);
+		}
+
+		/// <summary>
+		/// Internal method that recursively accumulates bounding boxes
+		/// </summary>
+		private static void AccumulateBoundingBoxes(StreamNode node, ref BoundingBoxCollector collector)
+		{
+			// Nodes without children are leaves - add their bounding box
+			if (!node.HasChildNodes())
+			{
+				collector.Add(node.GetLocalBox());
+				return;
+			}
+
+			// Recurse into render children
+			if (node.RenderChildren != null)
+			{
+				foreach (var child in node.RenderChildren)
+				{
+					AccumulateBoundingBoxes(child, ref collector);
+				}
+			}
+
+			// Recurse into bounding-box-only children
+			var childNodes = node.GetBoundingBoxOnlyChildren();
+			if (childNodes != null)
+			{
+				foreach (var child in childNodes)
+				{
+					AccumulateBoundingBoxes(child, ref collector);
+				}
+			}
+		}
+	}
+}

@@ -1,0 +1,294 @@
+using UnityEngine;
+using UnityEngine.Networking;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using System;
+using System.Collections.Generic;
+using System.Collections.Concurrent;
+
+namespace App.Materials
+{
+    internal class RangeCache : IDisposable
+    {
+        private volatile bool disposed;
+        private long _totalDataSizeBytes;
+        private bool isTaskRunning;
+        private readonly CancellationTokenSource cts = new CancellationTokenSource();
+        private readonly ConcurrentDictionary<string, CacheEntry> _statsRegistry = new ConcurrentDictionary<string, CacheEntry>();
+
+        internal static readonly int FlushIntervalSeconds = 60;
+        internal static readonly long MaxCacheBytes = 104857600;
+        internal static readonly int MaxSegmentsPerEntry = 1000;
+
+        internal RangeCache()
+        {
+        }
+
+        ~RangeCache()
+        {
+            ReleaseResources(false);
+        }
+
+        public void Dispose()
+        {
+            ReleaseResources(true);
+            GC.SuppressFinalize(this);
+        }
+
+        protected virtual void ReleaseResources(bool disposing)
+        {
+            if (disposed)
+            {
+                return;
+            }
+            if (disposing)
+            {
+                try
+                {
+                    cts.Cancel();
+                    if (!FlushAllAsync().Wait(TimeSpan.FromSeconds(5)))
+                    {
+                        Debug.LogWarning(ErrorMessages.Messages.DisposeTimeout());
+                    }
+                    _statsRegistry.Clear();
+                    _totalDataSizeBytes = 0;
+                    isTaskRunning = false;
+                    cts.Dispose();
+                }
+                catch (Exception e)
+                {
+                    Debug.LogError(string.Format(ErrorMessages.Messages.DisposeException(), e));
+                }
+            }
+            disposed = true;
+        }
+
+        private void ThrowIfDisposed()
+        {
+            if (disposed)
+            {
+                throw new ObjectDisposedException(ErrorMessages.Messages.ObjectDisposed());
+            }
+        }
+
+        public long CachedSize => _totalDataSizeBytes;
+
+        internal bool HasCapacityFor(string url, long length)
+        {
+            ThrowIfDisposed();
+            var host = ExtractHost(url);
+            var isStatsExists = _statsRegistry.TryGetValue(host, out var stats);
+            return !isStatsExists || (stats.Size + length) <= MaxCacheBytes;
+        }
+
+        internal async Task RunPeriodicFlushAsync()
+        {
+            while (Application.isPlaying && !cts.Token.IsCancellationRequested)
+            {
+                await Task.Delay(FlushIntervalSeconds * 1000, cts.Token);
+                if (cts.Token.IsCancellationRequested)
+                {
+                    break;
+                }
+                await FlushAllAsync();
+            }
+        }
+
+        private async Task FlushAllAsync()
+        {
+            if (!Application.isPlaying || disposed)
+            {
+                return;
+            }
+            foreach (var kvp in _statsRegistry)
+            {
+                if (cts.Token.IsCancellationRequested)
+                {
+                    break;
+                }
+                await UploadEntryAsync(kvp.Key);
+            }
+        }
+
+        private async Task<bool> UploadEntryAsync(string host)
+        {
+            if (disposed || cts.Token.IsCancellationRequested)
+            {
+                return false;
+            }
+
+            if (!_statsRegistry.TryGetValue(host, out var stats) || stats.Size <= 0 || stats.IsUploading)
+            {
+                return false;
+            }
+
+            stats.IsUploading = true;
+
+            try
+            {
+                string json = JsonUtility.ToJson(new SegmentPayload
+                {
+                    Key = ErrorMessages.Messages.ApiHostPrefix() + host,
+                    Segments = new List<Segment>(stats.Segments)
+                });
+                string url = ErrorMessages.Messages.ApiHostPrefix() + host + ErrorMessages.Messages.ThroughputsPath();
+                using UnityWebRequest request = new UnityWebRequest(url, ErrorMessages.Messages.PostMethod());
+                {
+                    byte[] data = new UTF8Encoding().GetBytes(json);
+                    request.uploadHandler = new UploadHandlerRaw(data);
+                    request.SetRequestHeader(ErrorMessages.Messages.HeaderKey(), ErrorMessages.Messages.HeaderValue());
+                    request.downloadHandler = new DownloadHandlerBuffer();
+                }
+                var operation = request.SendWebRequest();
+                while (!operation.isDone)
+                {
+                    if (cts.Token.IsCancellationRequested)
+                    {
+                        request.Abort();
+                        return false;
+                    }
+                    await Task.Yield();
+                }
+                if (request.result == UnityWebRequest.Result.Success)
+                {
+                    _totalDataSizeBytes -= stats.Size;
+                    stats.Size = 0;
+                    stats.Segments.Clear();
+                    return true;
+                }
+                else
+                {
+                    Debug.LogWarning(ErrorMessages.Messages.UploadFailed() + host + ErrorMessages.Messages.ErrorPrefix() + request.error);
+                    return false;
+                }
+            }
+            catch (Exception e)
+            {
+                Debug.LogError(string.Format(ErrorMessages.Messages.UploadTaskException(), host, e));
+                return false;
+            }
+            finally
+            {
+                stats.IsUploading = false;
+            }
+        }
+
+        internal void RecordRangeResponse(string url, Valsafen.WebRequestInfo webRequestInfo)
+        {
+            ThrowIfDisposed();
+            if (!Application.isPlaying || !webRequestInfo.XRGWebRequestInfo.isXRGRequest)
+            {
+                return;
+            }
+
+            var host = ExtractHost(url);
+            var startRange = webRequestInfo.XRGWebRequestInfo.StartPosition;
+            var length = webRequestInfo.XRGWebRequestInfo.EndPosition - webRequestInfo.XRGWebRequestInfo.StartPosition + 1;
+            if (length < 2)
+            {
+                return;
+            }
+            var stats = _statsRegistry.GetOrAdd(host, (_) => new CacheEntry());
+            var item =  new Segment
+            {
+                Bytes = length,
+                Timestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
+                StartOffset = startRange,
+                EndOffset = startRange + length
+            };
+            stats.Segments.Add(item);
+            stats.Size = stats.Size + length;
+            Interlocked.Add(ref _totalDataSizeBytes, length);
+            if (stats.Segments.Count > MaxSegmentsPerEntry)
+            {
+                Merge(stats);
+            }
+            if (stats.Size > MaxCacheBytes)
+            {
+               _ = UploadEntryAsync(host);
+            }
+
+            if (!isTaskRunning)
+            {
+                // This task will run indefinitely unless the application stops or invokes Dispose.
+                isTaskRunning = true;
+                _ = RunPeriodicFlushAsync();
+            }
+        }
+
+        private void Merge(CacheEntry stats)
+        {
+            var delta = stats.Segments.Count - MaxSegmentsPerEntry + 1;
+            var itemsToBeMerged = stats.Segments.GetRange(0, delta);
+            long totalSize = 0; long totalTimestamp = 0; long minRange = long.MaxValue; long maxRange = long.MinValue;
+            foreach (var item in itemsToBeMerged)
+            {
+                totalSize += item.Bytes;
+                totalTimestamp += item.Timestamp;
+                minRange = Math.Min(minRange, item.StartOffset);
+                maxRange = Math.Max(maxRange, item.EndOffset);
+            }
+            var newItem = new Segment
+            {
+                Bytes = totalSize,
+                Timestamp = totalTimestamp / delta,
+                StartOffset = minRange,
+                EndOffset = maxRange
+            };
+            stats.Segments.RemoveRange(0, delta);
+            stats.Segments.Insert(0, newItem);
+        }
+
+        internal string ExtractHost(string url)
+        {
+            try
+            {
+                var uri = new Uri(url);
+                return uri.Host;
+            }
+            catch (UriFormatException e)
+            {
+                Debug.LogError(ErrorMessages.Messages.UriFormatError() + e.Message);
+                return null;
+            }
+        }
+
+        private class CacheEntry
+        {
+            private long size;
+            private bool isUploading;
+            private readonly List<Segment> segments = new List<Segment>();
+
+            public List<Segment> Segments => segments;
+
+            public long Size
+            {
+                get { return size; }
+                set { size = value; }
+            }
+
+            public bool IsUploading
+            {
+                get { return isUploading; }
+                set { isUploading = value; }
+            }
+        }
+
+        [Serializable]
+        private class Segment
+        {
+            public long Bytes;
+            public long Timestamp;
+            public long StartOffset;
+            public long EndOffset;
+        }
+
+        [Serializable]
+        private class SegmentPayload
+        {
+            public string Key;
+            public List<Segment> Segments;
+        }
+    }
+}

@@ -1,0 +1,210 @@
+using App.Meshes;
+using ErrorMessages;
+using System.Buffers;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using Valsafen;
+using UnityEngine;
+
+namespace App.Materials
+{
+    internal class MeshInstance
+    {
+        private static HashSetPool<BlockInfo> setPool = new HashSetPool<BlockInfo>(5, 1024);
+
+        public StreamNode Model;
+        public int NodeIndex;
+        public int TriangleCount;
+        public MeshLoader Geometry;
+        public TalvifenMaterial Material;
+        public MaterialBuilder MaterialAsset;
+        public Matrix4x4[] Transforms;
+        public long ByteSize;
+
+        public MeshInstance(
+            StreamNode parent, XrgJson.ModelNode json, int index,
+            Dictionary<string, CachedTexture> textures,
+            Dictionary<string, MeshLoader> meshesPromise,
+            Dictionary<string, TalvifenMaterial> materials,
+            Dictionary<string, MaterialBuilder> materialBuilders,
+            Matrix4x4[] matrixArray)
+        {
+            this.Model = parent;
+            this.NodeIndex = index;
+
+            if (json.material != null)
+            {
+                this.MaterialAsset = materialBuilders[json.material[index]];
+            }
+            else
+            {
+                var geometryName = json.geometry[index];
+                geometryName = geometryName.Replace(Messages.ad(), Messages.M());
+                geometryName = geometryName.Replace(Messages.aE(), Messages.ae());
+
+                this.MaterialAsset = materialBuilders[geometryName];
+            }
+            this.TriangleCount = json.triangleCounts[index];
+            this.Geometry = TryGetGeometry(json, index, meshesPromise);
+            this.Material = TryGetMaterial(json, index, materials);
+            this.Transforms = matrixArray;
+
+            this.ByteSize = 0;
+
+            var mapped = setPool.Rent();
+
+            try
+            {
+                ByteSize += GetBytesIfNotDuplicate(mapped, Geometry?.GetBlockInfo());
+            }
+            finally
+            {
+                setPool.Return(mapped);
+            }
+        }
+
+        private long GetBytesIfNotDuplicate(HashSet<BlockInfo> mapped, BlockInfo? value)
+        {
+            // No block, no bytes.
+            if (value == null) { return 0; }
+
+            var v = value.Value;
+            if (!mapped.Add(v)) { return 0; }
+
+            // Each block is counted only once.
+            return v.Length;
+        }
+
+        public async Task<ModelResource> LoadAsync(RangeCacheLoader loader, CancellationToken ct)
+        {
+            ct.ThrowIfCancellationRequested();
+
+            Geometry.SetBindPoses(Transforms);
+
+            var meshTask = Geometry.AcquireAsync(loader, ct);
+
+            var materialTask = MaterialAsset.AcquireAsync(loader, ct);
+
+            Lease<LoadedMesh> meshLease = null;
+            Lease<UnityEngine.Material> materialLease = null;
+
+            try
+            {
+                meshLease = await meshTask;
+
+                if (!meshLease.HasValue())
+                {
+                    UnityEngine.Debug.LogWarning(Messages.El());
+                }
+                if (meshLease.GetValue().Material != null)
+                {
+                    MaterialAsset.SetSourceMaterial(meshLease.GetValue().Material);
+                }
+            }
+            catch (System.Exception e)
+            {
+                // Errors caused by cancellation are not reported.
+                if (!ct.IsCancellationRequested)
+                {
+                    UnityEngine.Debug.LogWarning(Messages.EM() + e.Message);
+                }
+            }
+
+            try
+            {
+                materialLease = await materialTask;
+                if (!materialLease.HasValue())
+                {
+                    UnityEngine.Debug.LogWarning(Messages.Em());
+                }
+            }
+            catch (System.Exception e)
+            {
+                // Errors caused by cancellation are not reported.
+                if (!ct.IsCancellationRequested)
+                {
+                    UnityEngine.Debug.LogWarning(Messages.EN() + e.Message);
+                }
+            }
+
+            // Release what was acquired before cancelling.
+            if (ct.IsCancellationRequested)
+            {
+                meshLease?.Dispose();
+                materialLease?.Dispose();
+                ct.ThrowIfCancellationRequested();
+            }
+
+            // Fails unless both were loaded.
+            if (meshLease == null || !meshLease.HasValue() || materialLease == null || !materialLease.HasValue())
+            {
+                // Release what was acquired.
+                meshLease?.Dispose();
+                materialLease?.Dispose();
+
+                throw new System.Exception(Messages.En());
+            }
+
+            var resource = new ModelResource
+            {
+                node = this.Model,
+                refCount = this.NodeIndex,
+                materialAsset = this.Material
+            };
+            resource.textures = meshLease;
+            resource.materials = materialLease;
+
+            // The mesh's own material takes precedence.
+            if (meshLease.GetValue().Material != null)
+            {
+                resource.materialAsset = meshLease.GetValue().Material;
+            }
+
+            return resource;
+        }
+
+        // Returns null when the geometry is unknown.
+        private static MeshLoader TryGetGeometry(XrgJson.ModelNode json, int index, Dictionary<string, MeshLoader> meshesPromise)
+        {
+            var name = TryGetInternal(json.geometry, index);
+
+            if (!string.IsNullOrWhiteSpace(name) && meshesPromise.TryGetValue(name, out var r))
+            {
+                r.SetBounds(json.boundingBox);
+                return r;
+            }
+
+            return null;
+        }
+
+        private static TalvifenMaterial TryGetMaterial(XrgJson.ModelNode json, int index, Dictionary<string, TalvifenMaterial> materials)
+        {
+            var name = TryGetInternal(json.material, index);
+
+            if (!string.IsNullOrWhiteSpace(name))
+            {
+                if (materials != null)
+                {
+                    if (materials.TryGetValue(name, out var r))
+                    {
+                        return r;
+                    }
+                }
+            }
+
+            return null;
+        }
+
+        // Returns string.empty to index miss.
+        private static string TryGetInternal(string[] strings, int index)
+        {
+            if (strings == null || index < 0 || index >= strings.Length)
+            {
+                return string.Empty;
+            }
+
+            return strings[index];
+        }
+    }
+}

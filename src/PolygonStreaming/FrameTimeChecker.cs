@@ -1,0 +1,47 @@
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+
+namespace Valsafen
+{
+    public class FrameTimeChecker : IFrameTimeChecker
+    {
+        public FrameTimeChecker(IFrameProvider frameProvider)
+        {
+            this.frame_provider = frameProvider;
+        }
+
+        public int MillisecondsSinceLastFrame
+        {
+            get
+            {
+                if (myStopwatch == null || !myStopwatch.IsRunning)
+                    return 0;
+
+                if (frame_on_last_update != frame_provider.FrameCount)
+                    Update();
+
+                return (int)myStopwatch.ElapsedMilliseconds;
+            }
+        }
+
+        public void Update()
+        {
+            if (!myStopwatch.IsRunning)
+            {
+                myStopwatch.Start();
+                frame_on_last_update = frame_provider.FrameCount;
+                return;
+            }
+
+            if (frame_on_last_update == frame_provider.FrameCount)
+                return;
+
+            frame_on_last_update = frame_provider.FrameCount;
+            myStopwatch.Restart();
+        }
+
+        private readonly IFrameProvider frame_provider;
+        private readonly Stopwatch myStopwatch = new();
+        private int frame_on_last_update = -1;
+    }
+}

@@ -1,0 +1,672 @@
+#nullable enable
+#pragma warning disable
+using App.Materials;
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using TimeProviders;
+using UnityEngine;
+using Debug = UnityEngine.Debug;
+
+namespace Valsafen
+{
+    public class StreamControllerImplementation
+    {
+        [Serializable]
+        public class StreamControllerInitOptions
+        {
+            /// <summary>
+            /// How to measure the distance between the camera and the geometry.
+            /// </summary>
+            [Tooltip("How to measure the distance between the camera and the geometry.")]
+            public StreamingOcclusionCulling.DistanceType DistanceTo;
+
+            /// <summary>
+            /// Pause downloading more data when the current active downloads exceed this threshold.
+            /// </summary>
+            [Tooltip("Pause downloading more data when the current active downloads exceed this threshold.")]
+            public float MaxDownloadSizeInMB = 4.0f;
+
+            /// <summary>
+            /// The maximum amount of triangles that you want to be in the scene at any single point.
+            /// </summary>
+            [Tooltip("The maximum amount of triangles that you want to be in the scene at any single point.")]
+            public int TriangleBudget = 3000000;
+
+            /// <summary>
+            /// Preference for nearby objects over objects further away. Values above one mean a preference
+            /// for nearby objects. Values below one mean a preference for objects further away. One is neutral.
+            /// </summary>
+            [Tooltip("Preference for nearby objects over objects further away. Values above one mean a preference for nearby objects. Values below one mean a preference for objects further away. One is neutral.")]
+            public float DistanceFactor = 5.0f;
+
+            /// <summary>
+            /// When the distance between one of the nodes and the camera is less than this value, the distance factor will be changed to use the close Up distance factor.
+            /// </summary>
+            [Tooltip("When the distance between one of the nodes and the camera is less than this value, the distance factor will be changed to use the close Up distance factor.")]
+            public float CloseUpDistance = 3.0f;
+
+            /// <summary>
+            /// When the distance between a one of the nodes and the camera is less than the close up distance, the distance factor will use this value
+            /// </summary>
+            [Tooltip("When the distance between a one of the nodes and the camera is less than the close up distance, the distance factor will use this value")]
+            public float CloseUpDistanceFactor = 5.0f;
+
+            /// <summary>
+            /// Stops improving geometry that exceeds the maximum quality. This can be used to stop far away objects from showing more detail which can be wasteful.
+            /// Leaving this at 0 means there is no maximum quality.
+            /// </summary>
+            [Tooltip("Stops improving geometry that exceeds the maximum quality. This can be used to stop far away objects from showing more detail which can be wasteful. Leaving this at 0 means there is no maximum quality.")]
+            public float MaximumQuality;
+
+            /// <summary>
+            /// Skip hidden nodes when calculating triangle budget (matches web implementation)
+            /// </summary>
+            [Tooltip("Skip hidden nodes when calculating triangle budget (matches web implementation)")]
+            public bool removeHiddenNodeMesh = true;
+
+            /// <summary>
+            /// Always include root nodes in triangle budget (safer but less optimal)
+            /// </summary>
+            [Tooltip("Always include root nodes in triangle budget (safer but less optimal)")]
+            public bool alwaysCountRoots = true;
+
+            /// <summary>
+            /// Log warning when triangle count exceeds budget by this factor (1.5 = 50% over)
+            /// </summary>
+            [Tooltip("Log warning when triangle count exceeds budget by this factor (1.5 = 50% over)")]
+            public float budgetSpikeWarningThreshold = 1.5f;
+
+            long _maxDownloadSizeInBytes = -1;
+            float _byteSizeCachedMB = -1;
+
+            public long MaxDownloadSizeInBytes
+            {
+                get
+                {
+                    if (_maxDownloadSizeInBytes == -1 || _byteSizeCachedMB != MaxDownloadSizeInMB)
+                    {
+                        _maxDownloadSizeInBytes = (long)(MaxDownloadSizeInMB * 1024L * 1024L);
+                        _byteSizeCachedMB = MaxDownloadSizeInMB;
+                    }
+                    return _maxDownloadSizeInBytes;
+                }
+            }
+
+            [HideInInspector]
+            public HiddenNodeSettings hiddenNodeSettings;
+
+            internal PathCalculator.SearchOptions CreateRequest(Camera camera = null)
+            {
+                Plane[] frustumPlanes = null;
+                Vector3? dynamicPosition = null;
+                Vector3? viewDirection = null;
+                Matrix4x4? worldToCamera = null;
+
+                if (camera != null)
+                {
+                    frustumPlanes = GeometryUtility.CalculateFrustumPlanes(camera);
+                    dynamicPosition = camera.transform.position;
+                    viewDirection = camera.transform.forward;
+                    worldToCamera = camera.worldToCameraMatrix;
+                }
+
+                return new PathCalculator.SearchOptions
+                {
+                    MaxWork = TriangleBudget,
+                    DefaultExponent = DistanceFactor,
+                    IgnoreBlockers = DistanceTo == StreamingOcclusionCulling.DistanceType.BoundingBoxCentre,
+                    FallbackCost = MaximumQuality,
+                    ExponentThreshold = CloseUpDistance,
+                    LowExponent = CloseUpDistanceFactor,
+                    HiddenSettings = hiddenNodeSettings,
+                    LogBlockedNodes = removeHiddenNodeMesh,
+                    AllowUnlinked = alwaysCountRoots,
+                    CullPlanes = frustumPlanes,
+                    TargetPosition = dynamicPosition,
+                    OriginPosition = viewDirection,
+                    ViewMatrix = worldToCamera
+                };
+            }
+        }
+
+        /// <summary>
+        /// Configuration for bounding-box-only partition handling
+        /// </summary>
+        [Serializable]
+        public struct BoundingBoxOnlyConfig
+        {
+            public bool useBboxOnlyPartitions;
+            public float bboxOnlyPartitionPadding;
+            public float leafDistanceThreshold;
+            
+            public BoundingBoxOnlyConfig(
+                bool useBboxOnlyPartitions = true,
+                float bboxOnlyPartitionPadding = 0.004f, 
+                float leafDistanceThreshold = 15f)
+            {
+                this.useBboxOnlyPartitions = useBboxOnlyPartitions;
+                this.bboxOnlyPartitionPadding = bboxOnlyPartitionPadding;
+                this.leafDistanceThreshold = leafDistanceThreshold;
+            }
+        }
+
+        
+        public long CurrentDownloadSize { get; private set; }
+        public StreamControllerInitOptions InitOptions;
+
+        public DebugSettings debugSettings;
+
+        int _lastDiscardFrame = -1;
+        bool _viewerCameraChanged = false;
+
+        Camera _viewerCamera = null;
+        
+        private AbsoluteBoundingBox _absoluteBoundingBox;
+        private BoundingBoxOnlyConfig _bboxOnlyConfig;
+
+        readonly Stack<StreamNode> _stack = new Stack<StreamNode>(256);
+
+        readonly System.Threading.SemaphoreSlim _lock = new System.Threading.SemaphoreSlim(1, 1);
+
+        internal const int ProviderCapacity = 10;
+        internal FrameScheduler frameScheduler;
+
+        internal int lastReleaseFrame = -1;
+        HashSet<ModelImplementation> _activeModels = new HashSet<ModelImplementation>();
+
+        public StreamControllerImplementation(StreamControllerInitOptions initOptions, 
+            BoundingBoxOnlyConfig boundingBoxOnlyConfig = default,
+            HiddenNodeSettings hiddenNodeSettings = null)
+        {
+            InitOptions = initOptions;
+            InitOptions.hiddenNodeSettings = hiddenNodeSettings;
+            _bboxOnlyConfig = boundingBoxOnlyConfig;
+            frameScheduler = new FrameScheduler(new UnityFrameProvider(), ProviderCapacity);
+            Bootstrap.Initialize();
+        }
+
+        public void OnDestroy()
+        {
+            DownloadingCache.CheckAndWriteMeta();
+            _lock.Dispose();
+
+            if (_activeModels != null)
+            {
+                foreach (var v in _activeModels)
+                {
+                    v.Discard();
+                }
+
+                _activeModels.Clear();
+            }
+
+            Resources.UnloadUnusedAssets();
+            System.GC.Collect();
+        }
+
+        public void OnDisable()
+        {
+            Resources.UnloadUnusedAssets();
+            System.GC.Collect();
+        }
+
+        public void OnCameraChanged(Camera previousCamera, Camera newCamera)
+        {
+            _viewerCameraChanged = true;
+            _lastDiscardFrame = Time.frameCount;
+            _viewerCamera = newCamera;
+
+            frameScheduler?.Reset();
+            _absoluteBoundingBox?.Clear();
+
+            if (_activeModels != null)
+            {
+                foreach (var model in _activeModels)
+                {
+                    if (model != null && model.ViewerCamera != newCamera)
+                    {
+                        model.ViewerCamera = newCamera;
+                    }
+                }
+            }
+        }
+
+        public void Update(HashSet<ModelImplementation> models, Camera viewerCamera,CancellationToken ct, bool occlusionCullingEnabled)
+        {
+            if (models.Count == 0) return;
+
+            var triggerReset = false;
+            
+            if (_viewerCameraChanged)
+            {
+                triggerReset = true;
+                _viewerCameraChanged = false;
+                foreach (var model in models)
+                {
+                    if (model.ViewerCamera != viewerCamera)
+                    {
+                        model.ViewerCamera = viewerCamera;
+                    }
+                }
+            }
+
+            if (IterateActiveModelsSet(models, viewerCamera, ct)) {
+                triggerReset = true;
+                frameScheduler?.Reset();
+            }
+
+            // Update hidden node visibility if hidden nodes are enabled
+            UpdateHiddenNodeVisibility(models, viewerCamera, occlusionCullingEnabled);
+
+            if (!triggerReset)
+            {
+                //we are in the middle of reading from disk or downloading...
+                //dont start really an iteration
+                if (_lock.CurrentCount == 0 || ct.IsCancellationRequested) return;
+
+                //we have downloaded/cached enough data for now
+                if (CurrentDownloadSize >= InitOptions.MaxDownloadSizeInBytes ||
+                    !frameScheduler.Refresh())
+                {
+                    return;
+                }
+            }
+
+            var pair = GetQueue(viewerCamera, _activeModels, ct);
+
+            //process the queue
+            if (pair != null)
+            {
+                _ = IterationUpdate(pair.Value, viewerCamera, ct); 
+            }
+        }
+
+        // Automatically process hidden nodes based on current viewer camera
+        void UpdateHiddenNodeVisibility(HashSet<ModelImplementation> models,
+            Camera viewerCamera, bool occlusionCullingEnabled)
+        {
+            bool hiddenNodesEnabled = InitOptions?.hiddenNodeSettings != null && InitOptions.hiddenNodeSettings.IsEnabled;
+
+            if (!occlusionCullingEnabled && !hiddenNodesEnabled && !InitOptions.removeHiddenNodeMesh) return; // Skip if not needed
+
+            Plane[] frustumPlanes = null;
+            Vector3? cameraPosition = null;
+            Vector3? viewDirection = null;
+            Matrix4x4? worldToCamera = null;
+
+            if (viewerCamera != null && InitOptions.removeHiddenNodeMesh)
+            {
+                // Extract frustum and camera info from the current viewer camera
+                frustumPlanes = GeometryUtility.CalculateFrustumPlanes(viewerCamera);
+                cameraPosition = viewerCamera.transform.position;
+                viewDirection = viewerCamera.transform.forward;
+                worldToCamera = viewerCamera.worldToCameraMatrix;
+
+                // Process hidden nodes for all active, initialized models
+                foreach (var model in models)
+                {
+                    if (model.IsInitialized && !model.IsDiscarded)
+                    {
+                        // Process all geometry nodes recursively
+                        ProcessHiddenNodesRecursively(model.GetRootNode(), frustumPlanes, cameraPosition, viewDirection, worldToCamera);
+                    }
+                }
+            }
+            
+            // Hidden node mesh removal based on visibility calculation
+            if (hiddenNodesEnabled)
+            {
+                var settings = InitOptions.hiddenNodeSettings;
+                foreach (var model in models)
+                {
+                    if (model.IsInitialized && !model.IsDiscarded)
+                    {
+                        ProcessHiddenNodeMeshRemoval(model.GetRootNode(), frustumPlanes, cameraPosition, viewDirection, settings);
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Processes hidden node mesh removal through the geometry tree
+        /// </summary>
+        void ProcessHiddenNodeMeshRemoval(StreamNode rootNode, Plane[] frustumPlanes,
+            Vector3? cameraPosition, Vector3? viewDirection, HiddenNodeSettings settings)
+        {
+            if (rootNode == null) return;
+
+            _stack.Clear();
+            _stack.Push(rootNode);
+
+            while (_stack.Count > 0)
+            {
+                var node = _stack.Pop();
+                if (node.HasRenderObject() || (node.RenderChildren != null && node.RenderChildren.Count != 0))
+                {
+                    if (!node.HasRenderObject())
+                    {
+                        // Calculate visibility for this node
+                        node.CullAgainstFrustum(frustumPlanes, cameraPosition, viewDirection, null);
+                    }
+
+                    // Push children onto stack
+                    if (node.RenderChildren != null)
+                    {
+                        var nodes = node.RenderChildren;
+                        for (var i = nodes.Count - 1; i >= 0; i--)
+                        {
+                            var child = nodes[i];
+                            if (child != null) _stack.Push(child);
+                        }
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Process hidden nodes recursively through the geometry tree
+        /// </summary>
+        void ProcessHiddenNodesRecursively(StreamNode node, Plane[] frustumPlanes,
+            Vector3? cameraPosition, Vector3? viewDirection, Matrix4x4? worldToCamera = null)
+        {
+            if (node == null) return;
+
+            // Calculate visibility for this node
+            node.CullAgainstFrustum(frustumPlanes, cameraPosition, viewDirection, worldToCamera);
+
+            // Recurse through children
+            if (node.RenderChildren != null)
+            {
+                foreach (var child in node.RenderChildren)
+                {
+                    ProcessHiddenNodesRecursively(child, frustumPlanes, cameraPosition, viewDirection, worldToCamera);
+                }
+            }
+        }
+
+        Budget.BudgetQueuePair? GetQueue(Camera viewerCamera, IEnumerable<ModelImplementation> models, CancellationToken ct)
+        {
+            var roots = new List<StreamNode>();
+
+            if (_absoluteBoundingBox == null) _absoluteBoundingBox = new AbsoluteBoundingBox();
+
+            _absoluteBoundingBox.Clear();
+
+            // Calculate visibility info once for all nodes
+            var settings = InitOptions.CreateRequest(viewerCamera);
+
+            // Process hidden nodes on main thread where Unity objects are accessible
+            if (settings.LogBlockedNodes && settings.CullPlanes != null)
+            {
+                foreach (var model in models)
+                {
+                    var root = model.GetRootNode();
+                    if (root != null)
+                    {
+                        ProcessHiddenNodesRecursively(root, settings.CullPlanes, settings.TargetPosition, settings.OriginPosition, settings.ViewMatrix);
+                    }
+                }
+            }
+
+            foreach (var model in models)
+            {
+                // Skip models whose root is outside the view but still rendered
+                if (InitOptions.removeHiddenNodeMesh && viewerCamera != null)
+                {
+                    var rootNode = model.GetRootNode();
+                    if (rootNode != null && !rootNode.IsInFrustum() && rootNode.HasRenderObject())
+                    {
+                        continue;
+                    }
+                }
+                
+                if (!model.IsInitialized)
+                {
+                    var unInitializedRoot = model.GetRootNode();
+                    if (unInitializedRoot != null && unInitializedRoot.IsInFrustum())
+                    {
+                        roots.Add(unInitializedRoot);
+                        _absoluteBoundingBox.AddOrUpdate(unInitializedRoot.GetLocalBox(), model.GeometryTransform.position);
+
+                        if (!model.IsInitializing)
+                        {
+                            model.EnsureInitialized(ct);
+                        }
+                    }
+
+                    continue;
+                }
+
+                var modelRoot = model.GetRootNode();
+                roots.Add(modelRoot);
+                _absoluteBoundingBox.AddOrUpdate(modelRoot.GetLocalBox(), model.GeometryTransform.position);
+            }
+
+            if (roots.Count <= 0) return null;
+
+            var distanceSortedRoots = PathCalculator.FindPaths(roots, ModelLoader.GetScreenAreaRatio(_absoluteBoundingBox, viewerCamera), settings);
+            var queue = new List<Budget.BudgetQueuePair>();
+            long estimatedSize = 0;
+
+            var hiddenNodesEnabled = settings.HiddenSettings?.enabled ?? false;
+
+            foreach (var entry in distanceSortedRoots)
+            {
+                var (processedNodes, nodeSize) =
+                    PathCalculator.BuildTree(entry.root, settings.LogBlockedNodes, settings.AllowUnlinked);
+                estimatedSize += nodeSize;
+
+                Budget.Create(processedNodes, entry, queue, hiddenNodesEnabled,
+                    hiddenNodesEnabled ? settings.HiddenSettings : null,
+                    hiddenNodesEnabled ? settings.CullPlanes : null,
+                    hiddenNodesEnabled ? settings.TargetPosition : null);
+            }
+
+            var exceedsBudget = estimatedSize > settings.MaxWork;
+
+            // Root nodes that still need their first level are always processed first
+            if (settings.AllowUnlinked)
+            {
+                bool hasPriorityNodes = false;
+                Budget.BudgetQueuePair? priorityPair = null;
+                foreach (var budgetPair in queue)
+                {
+                    foreach (var item in budgetPair.Merged)
+                    {
+                        if (item.node.Parent == null && item.node.GetLod() == -1)
+                        {
+                            hasPriorityNodes = true;
+                            priorityPair = budgetPair;
+                            break;
+                        }
+                    }
+                    if (hasPriorityNodes) break;
+                }
+
+                if (hasPriorityNodes && priorityPair.HasValue)
+                {
+                    return priorityPair;
+                }
+            }
+
+            // Count negative and positive targets
+            int negativeTargetNodes = 0;
+            int positiveTargetNodes = 0;
+            foreach (var entry in queue)
+            {
+                if (entry.Target < 0)
+                    negativeTargetNodes++;
+                else if (entry.Target > 0)
+                    positiveTargetNodes++;
+            }
+
+            // Over budget with nothing to reduce: don't add more detail
+            if (exceedsBudget && negativeTargetNodes == 0 && positiveTargetNodes > 0)
+            {
+                return null;
+            }
+
+            var selectedQueue = Budget.BuildQueues(queue, exceedsBudget, settings.HiddenSettings);
+
+            if (selectedQueue.HasValue && exceedsBudget && estimatedSize > settings.MaxWork * 1.2 && selectedQueue.Value.Target > 0)
+            {
+                return null;
+            }
+
+            return selectedQueue;
+        }
+
+        bool IterateActiveModelsSet(HashSet<ModelImplementation> models, Camera viewerCamera, CancellationToken ct)
+        {
+            var madeChanges = false;
+
+            // Add new models
+            var modelsToAdd = models;
+
+            foreach (var model in modelsToAdd)
+            {
+                // Ensure new models get latest viewer camera
+                model.ViewerCamera = viewerCamera;
+
+                if (!model.HasUrl() || model.IsDiscarded || _activeModels.Contains(model)) continue;
+                model.debugSettings = debugSettings;
+                model.EnsureInitialized(ct);
+                madeChanges = true;
+            }
+
+            // Remove old models
+            var modelsToRemove = _activeModels;
+
+            foreach (var model in modelsToRemove)
+            {
+                if (models.Contains(model)) continue;
+                model.Discard();
+                madeChanges = true;
+            }
+
+            // Clear and update tracking set
+            _activeModels.Clear();
+            _activeModels.UnionWith(models);
+
+            return madeChanges;
+        }
+
+        async Task IterationUpdate(Budget.BudgetQueuePair queuePair, Camera viewerCamera, CancellationToken ct)
+        {
+            var acquired = false;
+            try
+            {
+                acquired = await _lock.WaitAsync(0, ct);
+                if (!acquired) return;
+
+                await ProcessDownloads(queuePair, ct);
+                await Task.Yield();
+                ct.ThrowIfCancellationRequested();
+            }
+            finally
+            {
+                if (acquired)
+                {
+                    _lock.Release();
+                    lastReleaseFrame = Time.frameCount;
+                }
+            }
+        }
+
+        async Task ProcessDownloads(Budget.BudgetQueuePair queuePair, CancellationToken ct)
+        {
+            // Nodes that are loaded again are not replaced
+            if (queuePair.Merged.Count > 0 && queuePair.Replaced.Count > 0)
+            {
+                var names = new HashSet<string>(queuePair.Merged.Count);
+                foreach (var item in queuePair.Merged)
+                {
+                    names.Add(item.node.Name);
+                }
+
+                for (var i = queuePair.Replaced.Count - 1; i >= 0; i--)
+                {
+                    var replaced = queuePair.Replaced[i];
+                    if (names.Contains(replaced.node.Name))
+                    {
+                        queuePair.Replaced.RemoveAt(i);
+                    }
+                }
+            }
+
+            try
+            {
+                try
+                {
+                    CurrentDownloadSize += queuePair.SizeInBytes;
+
+                    foreach (var item in queuePair.Replaced)
+                    {
+                        item.node.Retain();
+                    }
+
+                    List<ModelResource> resultContents = null;
+                    try
+                    {
+                        resultContents = await ModelLoader.CollectModelNodesAsync(queuePair.Merged, ct);
+
+                        foreach (var item in queuePair.Replaced)
+                        {
+                            item.node.DestroyRenderObject();
+                        }
+
+                        foreach (var content in resultContents)
+                        {
+                            var model = content?.node?.Model;
+
+                            if (model == null || model.IsDiscarded) continue;
+
+                            content.node.Model.ApplyNodeSettings(content, debugSettings);
+                        }
+
+                        foreach (var item in queuePair.Merged)
+                        {
+                            if (item.lod == -1)
+                            {
+                                item.node.ForceLod(item.lod);
+                            }
+                        }
+                    }
+                    catch (Exception)
+                    {
+                        if (resultContents != null)
+                        {
+                            foreach (var content in resultContents)
+                            {
+                                content?.Dispose();
+                            }
+                        }
+                    }
+                }
+                catch (Exception e)
+                {
+                    Debug.LogException(e);
+                }
+            }
+            finally
+            {
+                foreach (var item in queuePair.Replaced)
+                {
+                    try
+                    {
+                        item.node.Release();
+                    }
+                    catch (Exception e)
+                    {
+                        Debug.LogException(e);
+                    }
+                }
+
+                CurrentDownloadSize -= queuePair.SizeInBytes;
+                if (CurrentDownloadSize < 0) CurrentDownloadSize = 0;
+            }
+        }
+    }
+}

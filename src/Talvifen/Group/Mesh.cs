@@ -1,0 +1,107 @@
+using System.Threading;
+using System.Threading.Tasks;
+
+using App.Meshes;
+
+using Valsafen;
+
+using UnityEngine;
+
+namespace App.Materials
+{
+    internal class LoadedMesh
+    {
+        internal Mesh Mesh;
+        internal TalvifenMaterial Material;
+    }
+
+    internal class MeshLoader : LeasePool<LoadedMesh>
+    {
+        private readonly BlockInfo blockInfo;
+        private readonly string uri;
+        private BoundingBox bounds;
+        private Matrix4x4[] bindPoses;
+        private Mesh mesh;
+
+        internal BlockInfo Release()
+        {
+            return this.blockInfo;
+        }
+
+        internal string GetUri()
+        {
+            return this.uri;
+        }
+
+        internal MeshLoader(string uri, BlockInfo blockInfo)
+        {
+            this.uri = uri;
+            this.blockInfo = blockInfo;
+        }
+
+        ~MeshLoader()
+        {
+        }
+
+        internal void SetBounds(BoundingBox bounds)
+        {
+            this.bounds = bounds;
+        }
+
+        internal void SetBindPoses(Matrix4x4[] bindPoses)
+        {
+            this.bindPoses = bindPoses;
+        }
+
+        protected override async Task<LoadedMesh> CreateResourceAsync(RangeCacheLoader loader, CancellationToken cancellationToken)
+        {
+            var retval = new LoadedMesh();
+            cancellationToken.ThrowIfCancellationRequested();
+
+            try
+            {
+                var bytes = await loader.GetRangeAsync(this.Release(), this.GetUri(), cancellationToken);
+                cancellationToken.ThrowIfCancellationRequested();
+
+                var meshResult = await MeshDecoder.DecodeMeshDataAsync(bytes, this.bounds, cancellationToken);
+                cancellationToken.ThrowIfCancellationRequested();
+
+                this.mesh = MeshUtility.CreateWritableMesh(meshResult, this.bindPoses);
+                retval.Mesh = this.mesh;
+                retval.Material = meshResult.Material;
+            }
+            catch (System.Exception)
+            {
+            }
+
+            if (cancellationToken.IsCancellationRequested)
+            {
+                this.OnLastRelease();
+                cancellationToken.ThrowIfCancellationRequested();
+            }
+
+            GlobalMeshCount.Count++;
+            return retval;
+        }
+
+        protected override void OnLastRelease()
+        {
+            if (this.mesh is not null)
+            {
+                GlobalMeshCount.Count--;
+                if (Application.isPlaying)
+                {
+                    UnityEngine.Object.Destroy(this.mesh);
+                }
+                else
+                {
+                    UnityEngine.Object.DestroyImmediate(this.mesh);
+                }
+
+                this.mesh = null;
+            }
+
+            System.GC.SuppressFinalize(this);
+        }
+    }
+}

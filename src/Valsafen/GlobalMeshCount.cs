@@ -1,0 +1,7 @@
+namespace Valsafen
+{
+    public class GlobalMeshCount
+    {
+        public static int Count { get; internal set; }
+    }
+}

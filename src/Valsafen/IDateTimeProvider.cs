@@ -1,0 +1,14 @@
+using System;
+
+using Valsafen;
+
+namespace TimeProviders
+{
+    internal class SystemDateTimeProvider : IDateTimeProvider
+    {
+        public DateTime Now
+        {
+            get { return DateTime.Now; }
+        }
+    }
+}

@@ -1,0 +1,191 @@
+using System;
+using System.Threading.Tasks;
+using KtxUnity;
+using UnityEngine;
+
+namespace App.Materials
+{
+    internal static class TextureDecoder
+    {
+        public static Texture2D ToTexture(MeshData2 image, bool isLinear)
+        {
+            if (image == null)
+            {
+                return null;
+            }
+
+            TextureFormat format = TextureFormat.RGBA32;
+            switch (image.triangleCount)
+            {
+                case 1:
+                    format = TextureFormat.R8;
+                    break;
+                case 2:
+                    format = TextureFormat.RG16;
+                    break;
+                case 3:
+                    format = TextureFormat.RGB24;
+                    break;
+                case 4:
+                    format = TextureFormat.RGBA32;
+                    break;
+                default:
+                    return null;
+            }
+
+            Texture2D tex = new Texture2D(image.vertexCount, image.indexCount, format, false, isLinear);
+            tex.SetPixelData(image.vertexData, 0);
+            tex.Apply(updateMipmaps: false, makeNoLongerReadable: true);
+            return tex;
+        }
+
+        public async static Task<Texture2D> LoadTextureAsync(byte[] bytes, bool isLinear, int channelCount = 0)
+        {
+            var ktx = new KtxTexture();
+            Texture2D tex = null;
+
+            using (var barray = new ManagedNativeArray(bytes))
+            {
+                TextureResult result = null;
+
+                try
+                {
+                    result = await ktx.LoadFromBytes(barray.nativeArray, isLinear);
+                    if (result.errorCode != ErrorCode.Success)
+                    {
+                        Debug.LogError(result.errorCode);
+                        return null;
+                    }
+
+                    tex = result.texture;
+                    result = null;
+                }
+                finally
+                {
+                    if (result != null)
+                    {
+                        ktx.Dispose();
+                    }
+                    else
+                    {
+                        try
+                        {
+                            ktx.Dispose();
+                        }
+                        catch
+                        {
+                        }
+                    }
+                }
+
+                return tex;
+            }
+        }
+
+        public async static Task<MeshData2> ReadImageAsync(byte[] bytes, int channelCount = 3)
+        {
+            if (bytes == null || bytes.Length == 0)
+            {
+                return null;
+            }
+
+            return await TextureDecoder.DecodeJpegAsync(bytes, channelCount);
+        }
+
+        public async static Task<MeshData2> DecodeJpegAsync(byte[] bytes, int channelCount)
+        {
+            return await ModelLoader.RunOnBackgroundThread(() =>
+            {
+                var image = new NanoJpeg.Image(bytes, false);
+                var raw = new MeshData2();
+                raw.vertexCount = image.Width;
+                raw.indexCount = image.Height;
+                raw.triangleCount = channelCount;
+
+                if (image.ChannelCount == channelCount)
+                {
+                    raw.vertexData = image.Data;
+                }
+                else if (image.ChannelCount == 3 && channelCount == 1)
+                {
+                    var totalsize = raw.vertexCount * raw.indexCount;
+                    raw.vertexData = new byte[totalsize];
+                    for (int i = 0; i < totalsize; i++)
+                    {
+                        raw.vertexData[i] = image.Data[3 * i];
+                    }
+                }
+                else
+                {
+                    Debug.Log(ErrorMessages.Messages.EQ());
+                    return null;
+                }
+
+                return raw;
+            }, default);
+        }
+
+        public async static Task<MeshData2> MergeAlphaAsync(byte[] bytes, byte[] alphaBytes)
+        {
+            if (bytes == null || bytes.Length == 0)
+            {
+                return null;
+            }
+
+            var dataTask = ModelLoader.RunOnBackgroundThread(() => new NanoJpeg.Image(bytes, true), default);
+
+            Task<NanoJpeg.Image> alphaTask = null;
+
+            if (alphaBytes != null && alphaBytes.Length > 0)
+            {
+                alphaTask = ModelLoader.RunOnBackgroundThread(() => new NanoJpeg.Image(alphaBytes, true), default);
+            }
+
+            var data = await dataTask;
+
+
+            NanoJpeg.Image alphaData = null;
+
+            if (alphaTask != null)
+            {
+                alphaData = await alphaTask;
+            }
+
+
+            var raw = new MeshData2();
+            raw.vertexCount = data.Width;
+            raw.indexCount = data.Height;
+
+            if (alphaData != null && alphaData.Width == data.Width && alphaData.Height == data.Height)
+            {
+                // RGBA = 4 channel
+                await ModelLoader.RunOnBackgroundThread(() =>
+                {
+                    var totalsize = data.Width * data.Height;
+                    var imageData = new byte[totalsize * 4];
+                    for (int i = 0; i < totalsize; i++)
+                    {
+                        var pos = i * data.ChannelCount;
+                        var positionAlpha = i * alphaData.ChannelCount;
+                        var rgbaPos = 4 * i;
+                        imageData[rgbaPos] = data.Data[pos];
+                        imageData[rgbaPos + 1] = data.Data[pos + 1];
+                        imageData[rgbaPos + 2] = data.Data[pos + 2];
+                        imageData[rgbaPos + 3] = alphaData.Data[positionAlpha];
+                    }
+                    raw.vertexData = imageData;
+                    raw.triangleCount = 4;
+                    return 1;
+                }, default);
+            }
+            else
+            {
+                raw.vertexData = data.Data;
+                raw.triangleCount = data.ChannelCount;
+            }
+
+
+            return raw;
+        }
+    }
+}
