@@ -1,0 +1,48 @@
+// Stand-in for Unity's UnityEngine.Object: the base of every Unity asset and scene object
+// (name, instance id, Destroy, and Unity's "== null" after destroy).
+namespace UnityEngine
+{
+    public class Object
+    {
+        static int nextInstanceId;
+        readonly int instanceId = System.Threading.Interlocked.Increment(ref nextInstanceId);
+        internal bool destroyed;
+
+        public string name { get; set; } = "";
+
+        public int GetInstanceID() => instanceId;
+
+        public override string ToString() => name;
+
+        // Called once when the object is destroyed; scene objects override it to tear down.
+        internal virtual void OnDestroyInternal() { }
+
+        public static void Destroy(Object obj)
+        {
+            if (obj is null || obj.destroyed) return;
+            obj.destroyed = true;
+            obj.OnDestroyInternal();
+        }
+
+        public static void Destroy(Object obj, float t) => Destroy(obj);
+
+        public static void DestroyImmediate(Object obj) => Destroy(obj);
+
+        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => Destroy(obj);
+
+        public static bool operator ==(Object a, Object b)
+        {
+            bool aNull = a is null || a.destroyed, bNull = b is null || b.destroyed;
+            if (aNull || bNull) return aNull && bNull;
+            return ReferenceEquals(a, b);
+        }
+
+        public static bool operator !=(Object a, Object b) => !(a == b);
+
+        public static implicit operator bool(Object obj) => !(obj is null) && !obj.destroyed;
+
+        public override bool Equals(object other) => other is Object o ? this == o : other is null && destroyed;
+
+        public override int GetHashCode() => instanceId;
+    }
+}
