@@ -455,7 +455,7 @@ namespace Valsafen
             foreach (var entry in distanceSortedRoots)
             {
                 var (processedNodes, nodeSize) =
-                    PathCalculator.BuildTree(entry.root, settings.LogBlockedNodes, settings.AllowUnlinked);
+                    PathCalculator.BuildTree(entry.Node, settings.LogBlockedNodes, settings.AllowUnlinked);
                 estimatedSize += nodeSize;
 
                 Budget.Create(processedNodes, entry, queue, hiddenNodesEnabled,
@@ -465,6 +465,8 @@ namespace Valsafen
             }
 
             var exceedsBudget = estimatedSize > settings.MaxWork;
+            if (estimatedSize > settings.MaxWork * (double)InitOptions.budgetSpikeWarningThreshold)
+                Debug.LogWarning($"Triangle count {estimatedSize} exceeds the budget {settings.MaxWork} by more than {InitOptions.budgetSpikeWarningThreshold}x");
 
             // Root nodes that still need their first level are always processed first
             if (settings.AllowUnlinked)

@@ -12,3 +12,11 @@ namespace TimeProviders
         }
     }
 }
+
+namespace Valsafen
+{
+    public interface IDateTimeProvider
+    {
+        DateTime Now { get; }
+    }
+}

@@ -7,21 +7,23 @@ namespace UnityEngine
         static int nextInstanceId;
         readonly int instanceId = System.Threading.Interlocked.Increment(ref nextInstanceId);
         internal bool destroyed;
+        bool destroying;
 
-        public string name { get; set; } = "";
+        public virtual string name { get; set; } = "";
 
         public int GetInstanceID() => instanceId;
 
         public override string ToString() => name;
 
-        // Called once when the object is destroyed; scene objects override it to tear down.
+        // Called once when the object is destroyed (it is still alive inside, as in OnDestroy); scene objects override it to tear down.
         internal virtual void OnDestroyInternal() { }
 
         public static void Destroy(Object obj)
         {
-            if (obj is null || obj.destroyed) return;
-            obj.destroyed = true;
+            if (obj is null || obj.destroyed || obj.destroying) return;
+            obj.destroying = true;
             obj.OnDestroyInternal();
+            obj.destroyed = true;
         }
 
         public static void Destroy(Object obj, float t) => Destroy(obj);

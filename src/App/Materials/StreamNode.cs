@@ -619,7 +619,7 @@ namespace App.Materials
 
         public double GetDistanceTo(Vector3 point)
         {
-            return BoundingBoxExtensions.A(this, point);
+            return BoundingBoxExtensions.GetSquaredDistanceToNearestLeaf(this, point);
         }
         
         public bool IsNearPoint(Vector3 point)
@@ -703,11 +703,11 @@ namespace App.Materials
 
             resource = loadedMesh;
             if (flags.normals == NormalsMode.None)
-                loadedMesh.textures.A().bC.normals = null;
+                loadedMesh.textures.GetValue().Mesh.normals = null;
             else if (flags.normals == NormalsMode.GeneratedVertexNormals)
             {
-                loadedMesh.textures.A().bC.normals = null;
-                loadedMesh.textures.A().bC.RecalculateNormals();
+                loadedMesh.textures.GetValue().Mesh.normals = null;
+                loadedMesh.textures.GetValue().Mesh.RecalculateNormals();
             }
 
             RenderObject = new GameObject();
@@ -716,7 +716,7 @@ namespace App.Materials
             if (animationData != null && !(SkinIndex == -1))
             {
                 var componentInChildren = RenderObject.AddComponent<SkinnedMeshRenderer>();
-                componentInChildren.sharedMesh = loadedMesh.textures.A().bC;
+                componentInChildren.sharedMesh = loadedMesh.textures.GetValue().Mesh;
                 componentInChildren.bones = animationData.bones[SkinIndex];
                 componentInChildren.rootBone = animationData.rootBones[SkinIndex];
                 componentInChildren.updateWhenOffscreen = true;
@@ -726,11 +726,11 @@ namespace App.Materials
             {
                 var componentInChildren = RenderObject.AddComponent<MeshRenderer>();
                 var component = RenderObject.AddComponent<MeshFilter>();
-                component.sharedMesh = loadedMesh.textures.A().bC;
+                component.sharedMesh = loadedMesh.textures.GetValue().Mesh;
                 renderer = componentInChildren;
             }
 
-            renderer.sharedMaterial = loadedMesh.materials.A();
+            renderer.sharedMaterial = loadedMesh.materials.GetValue();
             var transform = GlbParentNode == -1 ? this.Model.GeometryTransform : animationData!.allBones[GlbParentNode];
             RenderObject.transform.SetParent(transform, false);
             if (!flags.lightProbeUsage)
@@ -751,7 +751,7 @@ namespace App.Materials
                 this.occlusionCulling = RenderObject.AddComponent<Valsafen.StreamingOcclusionCullingObject>();
                 if (Model.GeometryTransform is not null && RenderObject is not null)
                 {
-                    var mesh = loadedMesh.textures.A().bC;
+                    var mesh = loadedMesh.textures.GetValue().Mesh;
 
                     var bakeMeshJobHandle =
                         new PhysicsMeshBakeJob(mesh.GetInstanceID()).Schedule();
@@ -762,7 +762,7 @@ namespace App.Materials
                             BakeMeshJobHandle = bakeMeshJobHandle
                         };
                     occlusionCulling.Initialize(GetLocalBox(), Model, meshColliderData, bboxOnlyConfig);
-                    occlusionCulling.A(this);
+                    occlusionCulling.SetStreamNode(this);
                 }
             }
 

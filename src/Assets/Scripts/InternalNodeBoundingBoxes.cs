@@ -58,5 +58,22 @@ namespace App.Materials
 				}
 			}
 		}
+
+		/// <summary>
+		/// Squared distance from <paramref name="point"/> to the nearest leaf box of the node (0 inside one), double.MaxValue when it has none
+		/// </summary>
+		internal static double GetSquaredDistanceToNearestLeaf(this StreamNode node, UnityEngine.Vector3 point)
+		{
+			var nearest = double.MaxValue;
+			foreach (var box in node.GetBoundingBoxes())
+			{
+				double dx = System.Math.Max(System.Math.Max(box.minX - point.x, point.x - box.maxX), 0f);
+				double dy = System.Math.Max(System.Math.Max(box.minY - point.y, point.y - box.maxY), 0f);
+				double dz = System.Math.Max(System.Math.Max(box.minZ - point.z, point.z - box.maxZ), 0f);
+				nearest = System.Math.Min(nearest, dx * dx + dy * dy + dz * dz);
+			}
+
+			return nearest;
+		}
 	}
 }

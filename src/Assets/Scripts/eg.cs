@@ -18,20 +18,20 @@ namespace App.Materials
 {
     static class ModelLoader
     {
-        public static async Task<List<ModelResource>> CollectModelNodesAsync(List<ModelItem> items, CancellationToken cts)
+        public static async Task<List<ModelResource>> CollectModelNodesAsync(List<NodeSnapshot> items, CancellationToken cts)
         {
             if (items.Count == 0) return new List<ModelResource>();
             cts.ThrowIfCancellationRequested();
-            var bufferWriter = new RangeCacheLoader(items[0].Node.Model.GetDataSource());
+            var bufferWriter = new RangeCacheLoader(items[0].node.Model.GetDataSource());
             List<Task<ModelResource>> taskList = new List<Task<ModelResource>>();
             List<ModelResource> list = new List<ModelResource>();
-            foreach (ModelItem nodeWrapper in items)
+            foreach (NodeSnapshot nodeWrapper in items)
             {
-                if (nodeWrapper.GeometryIndex != -1) {
-                    if (!nodeWrapper.Node.IsValidGeometryIndex(nodeWrapper.GeometryIndex))
+                if (nodeWrapper.lod != -1) {
+                    if (!nodeWrapper.node.IsValidGeometryIndex(nodeWrapper.lod))
                         Debug.LogWarning(Messages.Eq());
                     else
-                        taskList.Add(nodeWrapper.Node.Geometries[nodeWrapper.GeometryIndex].LoadAsync(bufferWriter, cts));
+                        taskList.Add(nodeWrapper.node.Geometries[nodeWrapper.lod].LoadAsync(bufferWriter, cts));
                 }
             }
             try
@@ -200,7 +200,7 @@ namespace App.Materials
                     }
                     var inf1 = result.AssetsByName[Messages.Er()];
                     BlockInfo? nullable = !(result.AssetsByName.ContainsKey(Messages.ES())) ? new BlockInfo?() : new BlockInfo?(result.AssetsByName[Messages.ES()]);
-                    var length2 = !nullable.HasValue ? inf1.End() : nullable.Value.End();
+                    var length2 = !nullable.HasValue ? inf1.End : nullable.Value.End;
                     if ((long)memoryStream.Length < length2)
                         await ModelLoader.AppendFromStreamAsync(stream, memoryStream, (int)((long)length2 - (long)memoryStream.Length), token);
                     if (token.IsCancellationRequested)
@@ -472,7 +472,7 @@ namespace App.Materials
         }
         public static void CollectMeshNodes(StreamNode node, List<StreamNode> result)
         {
-            if (node.IsValidGeometryIndex(0) && node.Geometries[0].Mesh != null)
+            if (node.IsValidGeometryIndex(0) && node.Geometries[0].Geometry != null)
             {
                 result.Add(node);
             }

@@ -133,7 +133,7 @@ namespace Valsafen
 			{
 				foreach (ModelResource current in m_Meshes)
 				{
-					Graphics.DrawMesh(current.textures.Resolve().mesh, m_Transform.localToWorldMatrix, current.materials.Resolve(), renderLayer);
+					Graphics.DrawMesh(current.textures.GetValue().Mesh, m_Transform.localToWorldMatrix, current.materials.GetValue(), renderLayer);
 				}
 			}
 		}

@@ -23,7 +23,7 @@ namespace App.Materials
         private Matrix4x4[] bindPoses;
         private Mesh mesh;
 
-        internal BlockInfo Release()
+        internal BlockInfo GetBlockInfo()
         {
             return this.blockInfo;
         }
@@ -60,7 +60,7 @@ namespace App.Materials
 
             try
             {
-                var bytes = await loader.GetRangeAsync(this.Release(), this.GetUri(), cancellationToken);
+                var bytes = await loader.GetRangeAsync(this.GetBlockInfo(), this.GetUri(), cancellationToken);
                 cancellationToken.ThrowIfCancellationRequested();
 
                 var meshResult = await MeshDecoder.DecodeMeshDataAsync(bytes, this.bounds, cancellationToken);

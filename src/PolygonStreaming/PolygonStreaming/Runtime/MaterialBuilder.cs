@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using Valsafen;
-using Valsafen.XrgJson;
+using static Valsafen.XrgJson;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
@@ -232,7 +232,7 @@ namespace App.Materials
 
             td.DG = _mat;
 
-            _material = TimeProviders.Bootstrap.A(td);
+            _material = TimeProviders.Bootstrap.CreateMaterial(td);
             GlobalMaterialCount.Count++;
             return _material;
         }

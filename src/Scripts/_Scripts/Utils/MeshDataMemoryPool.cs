@@ -390,6 +390,7 @@ namespace Valsafen
 
             public RentedArray(int size, Allocator allocator = Allocator.Persistent)
             {
+                this = default;
                 (array, poolId) = MeshDataMemoryPool.RawRent<T>(size, allocator);
 
                 Length = size;

@@ -1,0 +1,9 @@
+namespace Valsafen
+{
+    public interface IFrameTimeChecker
+    {
+        int MillisecondsSinceLastFrame { get; }
+
+        void Update();
+    }
+}

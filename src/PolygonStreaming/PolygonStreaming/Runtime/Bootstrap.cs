@@ -1,0 +1,52 @@
+using App.Materials;
+using UnityEngine;
+
+namespace TimeProviders
+{
+    internal static class Bootstrap
+    {
+        private static Shader s_OpaqueShader;
+        private static Shader s_UnlitShader;
+
+        public static void Initialize()
+        {
+            ModelLoader.EnsureMainThread();
+            EnsureShaders();
+        }
+
+        public static void EnsureShaders()
+        {
+            if (s_OpaqueShader == null)
+            {
+                s_OpaqueShader = Shader.Find(BuiltinMaterials.gltfOpaqueShader);
+            }
+
+            if (s_UnlitShader == null)
+            {
+                s_UnlitShader = Shader.Find(BuiltinMaterials.gltfUnlitShader);
+            }
+        }
+
+        /// <summary>
+        /// Copies the standard material (the transparent one for a non-opaque material), or makes one on a built-in
+        /// shader when that template is null, and fills it for its shader.
+        /// </summary>
+        public static Material CreateMaterial(MaterialBuildContext context)
+        {
+            Material template = context.DG.alphaMode != AlphaMode.OPAQUE ? context.DH : context.Dg;
+            Material material;
+            if (template != null)
+            {
+                material = new Material(template);
+            }
+            else
+            {
+                EnsureShaders();
+                material = new Material(ModelLoader.HasRenderPipeline() ? s_OpaqueShader : s_UnlitShader);
+            }
+
+            MaterialApplier.ApplyShaderMaterial(material, context.Df, context.DG, context.Dh);
+            return material;
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Valsafen
+{
+    public class GlobalTextureCount
+    {
+        public static int Count { get; internal set; }
+    }
+}

@@ -1,0 +1,51 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Valsafen
+{
+    public interface IHttpProvider
+    {
+        Task<WebRequestResponse> SendRequestAsync(WebRequestInfo requestInfo, CancellationToken ct);
+    }
+
+    public class WebRequestInfo
+    {
+        public string Url;
+        public Dictionary<string, string> Headers;
+        public XRGWebRequestInfo XRGWebRequestInfo;
+    }
+
+    // A range request of a model's data; EndPosition is inclusive.
+    public struct XRGWebRequestInfo
+    {
+        public bool isXRGRequest;
+        public long StartPosition;
+        public long EndPosition;
+    }
+
+    public class WebRequestResponse
+    {
+        public bool success;
+        public HttpStatusCode statusCode;
+        public Exception exception;
+        public byte[] attachment;
+    }
+
+    // HTTP status codes, and the negative codes of failures that have none.
+    public enum HttpStatusCode
+    {
+        VALSAFEN_EMPTY_RESPONSE_SUSPECTED = -3,
+        HTTP_REQUEST_EXCEPTION = -2,
+        OK = 200,
+        PartialContent = 206,
+        NotFound = 404,
+        RequestedRangeNotSatisfiable = 416,
+    }
+
+    internal static class Constants
+    {
+        public static readonly bool DEBUG_LOG_MESH_REQUEST = false;
+    }
+}

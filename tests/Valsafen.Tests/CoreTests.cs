@@ -1,0 +1,338 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using App.Materials;
+using App.Meshes;
+using ErrorMessages;
+using UnityEngine;
+using Xunit;
+
+namespace Valsafen.Tests
+{
+    // The rules the jobs rest on: mesh decoding and building, box meshes, path search, queues and caches.
+    [Collection("Player")]
+    public class CoreTests
+    {
+        static readonly Vector3[] Positions = { new Vector3(-1, 0.5f, 2), new Vector3(1, 0, 0), new Vector3(0, 2, 0), new Vector3(0, 0, 3) };
+        static readonly int[] Triangles = { 0, 1, 2, 0, 2, 3, 0, 3, 1, 1, 3, 2 };
+        static readonly Vector3[] Normals = Positions.Select(p => p.normalized).ToArray();
+        static readonly Vector2[] Uvs = { new Vector2(0.1f, 0.9f), new Vector2(0.5f, 0.25f), new Vector2(1, 0), new Vector2(0.75f, 0.6f) };
+        static readonly Color[] Colors = { Color.red, new Color(0.2f, 0.4f, 0.6f, 0.8f), Color.white, new Color(0, 1, 0, 0.5f) };
+        static readonly BoneWeight[] Weights =
+        {
+            new BoneWeight { boneIndex0 = 1, weight0 = 1 },
+            new BoneWeight { boneIndex0 = 1, weight0 = 1 },
+            new BoneWeight { boneIndex0 = 2, boneIndex1 = 300, weight0 = 0.25f, weight1 = 0.75f },
+            new BoneWeight { boneIndex0 = 0, boneIndex1 = 3, boneIndex2 = 4, weight0 = 0.5f, weight1 = 0.3f, weight2 = 0.2f },
+        };
+
+        static void Near(Vector3 expected, Vector3 actual, float tolerance)
+        {
+            Assert.True((expected - actual).magnitude <= tolerance, $"expected {expected}, got {actual}");
+        }
+
+        static void Near(float expected, float actual, float tolerance)
+        {
+            Assert.True(Math.Abs(expected - actual) <= tolerance, $"expected {expected}, got {actual}");
+        }
+
+        // Each corner of the mesh holds the attributes of the source corner (the encoder renumbers vertices).
+        static void AssertCorners(Mesh mesh, int[] triangles, float positionTolerance, float uvTolerance, bool colors)
+        {
+            var tris = mesh.triangles;
+            var uv = new List<Vector2>();
+            mesh.GetUVs(0, uv);
+            Assert.Equal(triangles.Length, tris.Length);
+            for (int i = 0; i < tris.Length; i++)
+            {
+                int s = triangles[i], d = tris[i];
+                Near(Positions[s], mesh.vertices[d], positionTolerance);
+                Near(Normals[s], mesh.normals[d], 0.03f);
+                Near(Uvs[s].x, uv[d].x, uvTolerance);
+                Near(Uvs[s].y, uv[d].y, uvTolerance);
+                if (colors)
+                {
+                    var c = mesh.colors[d];
+                    Near(new Vector4(Colors[s].r, Colors[s].g, Colors[s].b, Colors[s].a), new Vector4(c.r, c.g, c.b, c.a), 0.01f);
+                }
+            }
+        }
+
+        [Theory]
+        [InlineData(MeshWriter.Kind.Raw)]
+        [InlineData(MeshWriter.Kind.Meta)]
+        [InlineData(MeshWriter.Kind.Compressed)]
+        [InlineData(MeshWriter.Kind.Boxes)]
+        public void MeshDecoder_EachHeaderKind_BuildsTheSameMesh(MeshWriter.Kind kind)
+        {
+            bool colors = kind >= MeshWriter.Kind.Compressed, bones = kind == MeshWriter.Kind.Boxes;
+            var bytes = MeshWriter.Write(Positions, Triangles, Normals, Uvs, bones ? Weights : null, colors ? Colors : null, kind);
+
+            var data = MeshDecoder.DecodeMeshData(bytes, kind == MeshWriter.Kind.Raw ? MeshWriter.FileBounds(Positions) : default);
+            var mesh = MeshUtility.CreateWritableMesh(data);
+
+            // Formats before 4 carry a material; 11-bit positions before 3.
+            Assert.Equal(kind <= MeshWriter.Kind.Meta, data.Material != null);
+            AssertCorners(mesh, Triangles, kind <= MeshWriter.Kind.Meta ? 0.003f : 0.0002f, kind <= MeshWriter.Kind.Meta ? 0.002f : 0.0001f, colors);
+            Near(new Vector3(-1, 0, 0), mesh.bounds.min, 0.0001f);
+            Near(new Vector3(1, 2, 3), mesh.bounds.max, 0.0001f);
+            if (bones)
+            {
+                var tris = mesh.triangles;
+                var weights = mesh.boneWeights;
+                for (int i = 0; i < tris.Length; i++)
+                {
+                    BoneWeight e = Weights[Triangles[i]], a = weights[tris[i]];
+                    Assert.Equal((e.boneIndex0, e.boneIndex1, e.boneIndex2, e.boneIndex3), (a.boneIndex0, a.boneIndex1, a.boneIndex2, a.boneIndex3));
+                    Near(new Vector4(e.weight0, e.weight1, e.weight2, e.weight3), new Vector4(a.weight0, a.weight1, a.weight2, a.weight3), 0.0001f);
+                }
+            }
+        }
+
+        // A run that starts in the last bytes of a chunk box (here: one triangle) is decoded too.
+        [Fact]
+        public void MeshDecoder_SmallLastRunOfChunkBox_IsKept()
+        {
+            var quad = new[] { 0, 1, 2, 0, 2, 3 };
+            var bytes = MeshWriter.Write(Positions, quad, Normals, Uvs, kind: MeshWriter.Kind.Boxes, trianglesPerRun: 1);
+
+            var mesh = MeshUtility.CreateWritableMesh(MeshDecoder.DecodeMeshData(bytes, default));
+
+            AssertCorners(mesh, quad, 0.0002f, 0.0001f, false);
+        }
+
+        [Theory]
+        [InlineData(WritableMeshCreationCompressionLevel.None, 0.00001f, 0.00001f)]
+        [InlineData(WritableMeshCreationCompressionLevel.Balanced, 0.004f, 0.001f)]
+        [InlineData(WritableMeshCreationCompressionLevel.Aggressive, 0.004f, 0.001f)]
+        public void WritableMeshCreation_EachCompressionLevel_KeepsTheGeometry(WritableMeshCreationCompressionLevel level, float positionTolerance, float uvTolerance)
+        {
+            var data = new MeshSourceData
+            {
+                Vertices = Positions, Normals = Normals, Triangles = Triangles, UvChannels = new List<Vector2[]> { Uvs }, VertexColors = Colors,
+            };
+
+            var mesh = WritableMeshCreation.CreateMesh(data, null, new WritableMeshCreation.MeshCreationOptions { CompressionLevel = level, KeepReadable = true });
+
+            Assert.Equal(Triangles, mesh.triangles);
+            var uv = new List<Vector2>();
+            mesh.GetUVs(0, uv);
+            for (int i = 0; i < Positions.Length; i++)
+            {
+                Near(Positions[i], mesh.vertices[i], positionTolerance);
+                Near(Normals[i], mesh.normals[i], level == WritableMeshCreationCompressionLevel.Aggressive ? 0.02f : 0.0002f);
+                Near(Uvs[i].x, uv[i].x, uvTolerance);
+                Near(Uvs[i].y, uv[i].y, uvTolerance);
+                Near(Colors[i].b, mesh.colors[i].b, 0.004f);
+            }
+            Near(new Vector3(-1, 0, 0), mesh.bounds.min, positionTolerance);
+            Near(new Vector3(1, 2, 3), mesh.bounds.max, positionTolerance);
+        }
+
+        // Compressing positions and normals rents a float3 array twice: created once, reused once, both returned.
+        [Fact]
+        public void MeshDataMemoryPool_CompressedMesh_RentsAndReturnsOneArray()
+        {
+            MeshDataMemoryPool.Clear();
+            var data = new MeshSourceData { Vertices = Positions, Normals = Normals, Triangles = Triangles };
+
+            WritableMeshCreation.CreateMesh(data, null, new WritableMeshCreation.MeshCreationOptions { CompressionLevel = WritableMeshCreationCompressionLevel.Balanced });
+
+            var stats = MeshDataMemoryPool.GetStatistics();
+            Assert.Contains(string.Format(Messages.n_rent_count_n(), 2), stats);
+            Assert.Contains(string.Format(Messages.rate_d_percentage_f2(), 1, 50f), stats);
+            Assert.Contains(string.Format(Messages.n_newAppend_times_count_n(), 1), stats);
+            Assert.Contains(string.Format(Messages.n_release_times_count_n(), 2), stats);
+            Assert.Contains(nameof(Unity.Mathematics.float3) + Messages.pool__() + string.Format(Messages.rate_total_d_used_used_d_n(), 1, 0), stats);
+        }
+
+        [Fact]
+        public void BoundingBoxMeshBuilder_MergedMesh_PrunesContainedBoxes()
+        {
+            var outer = new BoundingBox(0, 0, 0, 4, 4, 4);
+            var apart = new BoundingBox(10, 0, 0, 11, 1, 1);
+            var boxes = new List<BoundingBox> { outer, new BoundingBox(1, 1, 1, 2, 2, 2), apart };
+
+            var all = BoundingBoxMeshBuilder.BuildBoundingBoxesMesh(boxes);
+            var merged = BoundingBoxMeshBuilder.BuildMergedBoundingBoxMesh(boxes);
+
+            Assert.Equal((72, 108), (all.vertexCount, all.triangles.Length));
+            Assert.Equal((48, 72), (merged.vertexCount, merged.triangles.Length));
+            var corners = merged.vertices.Distinct().ToList();
+            Assert.Equal(16, corners.Count);
+            Assert.All(corners, c => Assert.True(c.x == 0 || c.x == 4 || c.x == 10 || c.x == 11));
+            Assert.Equal(47, merged.triangles.Max());
+        }
+
+        static ModelImplementation Model(Vector3 viewer)
+        {
+            var camera = new GameObject("viewer").AddComponent<Camera>();
+            camera.transform.position = viewer;
+            return new ModelImplementation("http://127.0.0.1/model", "hash", null, null, default, new StreamingModelRuntimeOptions(), CancellationToken.None)
+            {
+                GeometryTransform = new GameObject("model").transform,
+                ViewerCamera = camera,
+            };
+        }
+
+        // triangles: per LOD, finest first.
+        static XrgJson.ModelNode Json(BoundingBox box, int[] triangles, params XrgJson.ModelNode[] children) => new XrgJson.ModelNode
+        {
+            boundingBox = box,
+            geometry = triangles.Select((_, i) => "g" + i + ".xrgm").ToArray(),
+            material = triangles.Select(_ => "m").ToArray(),
+            triangleCounts = triangles,
+            children = children,
+        };
+
+        static StreamNode Tree(ModelImplementation model, XrgJson.ModelNode json)
+        {
+            var builders = new Dictionary<string, MaterialBuilder>
+            {
+                ["m"] = new MaterialBuilder("m", new TalvifenMaterial(), new XrgJson.Texture[0], new Dictionary<string, CachedTexture>(), null, null, default),
+            };
+            return new StreamNode(null, model, "", json, new Dictionary<string, CachedTexture>(), new Dictionary<string, MeshLoader>(),
+                new Dictionary<string, TalvifenMaterial>(), builders, null, default);
+        }
+
+        [Fact]
+        public void PartitionBoundsCache_PartitionMesh_HoldsPaddedBoxesOfBoundingBoxOnlyChildren()
+        {
+            var inside = Json(new BoundingBox(1, 1, 1, 2, 2, 2), new int[0]);
+            var outside = Json(new BoundingBox(10, 0, 0, 12, 1, 1), new int[0]);
+            inside.hasBoundingBoxOnly = outside.hasBoundingBoxOnly = true;
+            var root = Tree(Model(new Vector3(0, 0, -50)), Json(new BoundingBox(0, 0, 0, 4, 4, 4), new int[0], inside, outside));
+            var cache = new PartitionBoundsCache(new StreamControllerImplementation.BoundingBoxOnlyConfig(true, 0.5f, 15f));
+
+            var mesh = cache.BuildPartitionMesh(root);
+
+            Assert.Equal(2, cache.GetCachedBoundingBoxes(root).Length);
+            Assert.Equal((48, 72), (mesh.vertexCount, mesh.triangles.Length));
+            // Local boxes mirror x.
+            Near(new Vector3(-12.5f, -0.5f, -0.5f), mesh.bounds.min, 0.0001f);
+            Near(new Vector3(0.5f, 4.5f, 4.5f), mesh.bounds.max, 0.0001f);
+        }
+
+        [Fact]
+        public void PathCalculator_FindPaths_RefinesTheFinestLodBeforeChildren_UntilTheBudget()
+        {
+            var near = Json(new BoundingBox(0, 0, 0, 1, 1, 1), new[] { 500, 50 });
+            var far = Json(new BoundingBox(0, 0, 20, 1, 1, 21), new[] { 500, 50 });
+            var root = Tree(Model(new Vector3(0, 0, -20)), Json(new BoundingBox(0, 0, 0, 1, 1, 21), new[] { 400, 100 }, near, far));
+            var options = new PathCalculator.SearchOptions { DefaultExponent = 1, FallbackCost = 1e9 };
+
+            SearchState Find(int budget)
+            {
+                options.MaxWork = budget;
+                return PathCalculator.FindPaths(new List<StreamNode> { root }, 2f, options).Single();
+            }
+
+            // Work: 100 (root's coarsest), 400 (its finest), 100 (children's coarsest), 550 (the nearer child's finest).
+            var rootOnly = Find(400);
+            Assert.Equal(0, rootOnly.Lod);
+            Assert.Null(rootOnly.Children);
+            var state = Find(550);
+            Assert.Equal(0, state.Lod);
+            Assert.Equal(new[] { (root.RenderChildren[0], 0), (root.RenderChildren[1], 1) }, state.Children.Select(c => (c.Node, c.Lod)));
+            Assert.All(Find(100000).Children, c => Assert.Equal(0, c.Lod));
+        }
+
+        [Fact]
+        public void PathCalculator_BuildTree_EstimatesTheWorkOfAnUnbuiltContainer()
+        {
+            var root = Tree(Model(new Vector3(0, 0, -50)), Json(new BoundingBox(0, 0, 0, 4, 4, 4), new int[0],
+                Json(new BoundingBox(0, 0, 0, 1, 1, 1), new[] { 10 }), Json(new BoundingBox(2, 2, 2, 3, 3, 3), new[] { 10 })));
+
+            var (state, work) = PathCalculator.BuildTree(root);
+
+            Assert.Equal(1000, work);
+            Assert.Equal(root.RenderChildren, state.Children.Select(c => c.Node));
+            Assert.All(state.Children, c => Assert.Equal(-1, c.Lod));
+            Assert.Equal(0, PathCalculator.BuildTree(root, countEmpty: false).Item2);
+        }
+
+        [Fact]
+        public void PriorityQueue_PopsTheLowestPriorityFirst()
+        {
+            var queue = new PriorityQueue<string>();
+            queue.Push("a", 5);
+            queue.Push("b", 1);
+            queue.Push("c", 3);
+            queue.Push("d", 4);
+            queue.UpdatePriority("a", 0);
+            queue.UpdatePriority("b", 3.5f);
+
+            Assert.Equal(0, queue.PeekMinScore());
+            Assert.Equal(new[] { "a", "c", "b", "d" }, new[] { queue.PopMin(), queue.PopMin(), queue.PopMin(), queue.PopMin() });
+            Assert.Null(queue.PopMin());
+            Assert.True(float.IsNaN(queue.PeekMinScore()));
+            Assert.Throws<ArgumentException>(() => queue.UpdatePriority("a", 1));
+        }
+
+        [Fact]
+        public void ScoredSet_PopsByScore()
+        {
+            var set = new ScoredSet<string>();
+            set.Add("x", 2);
+            set.Add("y", 7);
+            set.Add("z", -1);
+
+            Assert.Equal((7f, -1f), (set.GetMaxScore(), set.GetMinScore()));
+            Assert.Equal("y", set.PopMax());
+            Assert.Equal("z", set.PopMin());
+            Assert.Equal(("x", "x", 1), (set.GetMaxItem(), set.GetMinItem(), set.GetCount()));
+        }
+
+        sealed class RecordingSource : IDataSource
+        {
+            public readonly List<(long, long)> Requests = new List<(long, long)>();
+
+            public override Task<byte[]> DownloadRange(long position, long numBytes, CancellationToken ct)
+            {
+                Requests.Add((position, numBytes));
+                return Task.FromResult(Bytes(position, numBytes));
+            }
+        }
+
+        static byte[] Bytes(long position, long length) => Enumerable.Range(0, (int)length).Select(i => (byte)((position + i) % 251)).ToArray();
+
+        [Fact]
+        public async Task RangeCacheLoader_FetchesRangesWithinMaxGapInOneRequest()
+        {
+            var source = new RecordingSource();
+            var loader = new RangeCacheLoader(source);
+            var key = Guid.NewGuid().ToString();
+            long second = 100 + RangeCacheLoader.MaxGapBytes, third = second + 50 + RangeCacheLoader.MaxGapBytes + 1;
+            var ranges = new[] { new Segment(second, 50), new Segment(0, 100), new Segment(third, 10) };
+
+            var tasks = ranges.Select((r, i) => loader.GetRangeAsync(r, key + i)).ToList();
+            await loader.ProcessAllAsync(CancellationToken.None);
+
+            Assert.Equal(new[] { (0L, second + 50), (third, 10L) }, source.Requests);
+            for (int i = 0; i < ranges.Length; i++)
+                Assert.Equal(Bytes(ranges[i].Start, ranges[i].Length), await tasks[i]);
+            // Now in the memory cache: no request.
+            Assert.Equal(Bytes(0, 100), await loader.GetRangeAsync(new Segment(0, 100), key + 1));
+            Assert.Equal(2, source.Requests.Count);
+        }
+
+        [Fact]
+        public void MemoryCache_EvictsTheOldestUnreferencedEntryFirst()
+        {
+            var evicted = new List<string>();
+            var cache = new MemoryCache(new DownloadingCacheConfig { MaxMemoryCacheSize = 100 }, e => evicted.Add(e.Key));
+
+            cache.Insert("a", new byte[40], false);
+            cache.Insert("b", new byte[40], false);
+            cache.Retrieve("a");
+            cache.Insert("c", new byte[40], false);
+            cache.Insert("big", new byte[101], false);
+
+            Assert.Equal(new[] { "b" }, evicted);
+            Assert.Equal((true, false, true, false), (cache.Contains("a"), cache.Contains("b"), cache.Contains("c"), cache.Contains("big")));
+            Assert.Equal(80, cache.GetTotalBytes());
+        }
+    }
+}
