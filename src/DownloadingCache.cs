@@ -39,7 +39,7 @@ namespace Valsafen
                 config.MaxDiskChunkSize = 4 * 1024 * 1024;
                 config.MaxDiskCacheSize = 512 * 1024 * 1024;
             }
-            DownloadingCacheDiskCache diskCache = new DownloadingCacheDiskCache(UnityEngine.Application.persistentDataPath + "\\Caches\\DLCache\\", dateTimeProvider, config);
+            DownloadingCacheDiskCache diskCache = new DownloadingCacheDiskCache(System.IO.Path.Combine(UnityEngine.Application.persistentDataPath, "Caches", "DLCache") + System.IO.Path.DirectorySeparatorChar, dateTimeProvider, config);
             MemoryCache memoryCache = new MemoryCache(config, diskCache.OnChunkReceived);
             DefaultCoordinator = new CacheCoordinator(config, diskCache, memoryCache);
             Bind(DefaultCoordinator);

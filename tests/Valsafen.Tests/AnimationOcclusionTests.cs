@@ -168,7 +168,7 @@ namespace Valsafen.Tests
                     var (model, _) = Start(SkinnedModel(Encoding.ASCII.GetBytes("glTF, but not really")), false, Vector3.zero);
                     Assert.True(Player.FramesUntil(() => Rendered(model)));
 
-                    Assert.NotEmpty(errors);
+                    Assert.Contains(ErrorMessages.Messages.EV(), errors);
                     Assert.Null(Child(model, 0).RenderObject.GetComponent<SkinnedMeshRenderer>());
                     Assert.NotNull(Child(model, 0).RenderObject.GetComponent<MeshRenderer>());
                     Assert.Same(model.transform, Child(model, 1).RenderObject.transform.parent);
@@ -182,6 +182,7 @@ namespace Valsafen.Tests
         }
 
         // "0": a wall at z = 5 that hides "1", a smaller wall at z = 10, from a camera on the z axis before them.
+        // MaximumQuality keeps the far camera at the coarse LODs; within CloseUpDistance everything visible refines.
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
@@ -190,7 +191,7 @@ namespace Valsafen.Tests
             Player.Run(() =>
             {
                 var writer = Model(w => Node(w, "front", -3, 3, -3, 3, 5, 2), w => Node(w, "back", -1, 1, -1, 1, 10, 2));
-                var (model, camera) = Start(writer, occlusion, new Vector3(0, 0, -30), 1e-6f);
+                var (model, camera) = Start(writer, occlusion, new Vector3(0, 0, -30), 1);
                 Assert.True(Player.FramesUntil(() => Rendered(model)));
                 Player.Frames(30);
                 StreamNode front = Child(model, 0), back = Child(model, 1);
@@ -201,8 +202,7 @@ namespace Valsafen.Tests
 
                 camera.transform.position = new Vector3(0, 0, 3);
                 Assert.True(Player.FramesUntil(() => front.GetLod() == 0));
-                Player.Frames(60);
-                Assert.Equal(occlusion ? 1 : 0, back.GetLod());
+                Assert.Equal(!occlusion, Player.FramesUntil(() => back.GetLod() == 0, 600));
             });
         }
     }

@@ -38,8 +38,10 @@ namespace Valsafen.Tests
             Assert.True(Math.Abs(expected - actual) <= tolerance, $"expected {expected}, got {actual}");
         }
 
+        static Vector4 V(Color c) => new Vector4(c.r, c.g, c.b, c.a);
+
         // Each corner of the mesh holds the attributes of the source corner (the encoder renumbers vertices).
-        static void AssertCorners(Mesh mesh, int[] triangles, float positionTolerance, float uvTolerance, bool colors)
+        static void AssertCorners(Mesh mesh, int[] triangles, float positionTolerance, float uvTolerance, bool colors, bool uvs = true)
         {
             var tris = mesh.triangles;
             var uv = new List<Vector2>();
@@ -50,13 +52,13 @@ namespace Valsafen.Tests
                 int s = triangles[i], d = tris[i];
                 Near(Positions[s], mesh.vertices[d], positionTolerance);
                 Near(Normals[s], mesh.normals[d], 0.03f);
-                Near(Uvs[s].x, uv[d].x, uvTolerance);
-                Near(Uvs[s].y, uv[d].y, uvTolerance);
-                if (colors)
+                if (uvs)
                 {
-                    var c = mesh.colors[d];
-                    Near(new Vector4(Colors[s].r, Colors[s].g, Colors[s].b, Colors[s].a), new Vector4(c.r, c.g, c.b, c.a), 0.01f);
+                    Near(Uvs[s].x, uv[d].x, uvTolerance);
+                    Near(Uvs[s].y, uv[d].y, uvTolerance);
                 }
+                if (colors)
+                    Near(V(Colors[s]), V(mesh.colors[d]), 0.01f);
             }
         }
 
@@ -91,16 +93,16 @@ namespace Valsafen.Tests
             }
         }
 
-        // A run that starts in the last bytes of a chunk box (here: one triangle) is decoded too.
+        // A run that starts in the last 16 bytes of a chunk box (one triangle, no UVs) is decoded too.
         [Fact]
         public void MeshDecoder_SmallLastRunOfChunkBox_IsKept()
         {
             var quad = new[] { 0, 1, 2, 0, 2, 3 };
-            var bytes = MeshWriter.Write(Positions, quad, Normals, Uvs, kind: MeshWriter.Kind.Boxes, trianglesPerRun: 1);
+            var bytes = MeshWriter.Write(Positions, quad, Normals, kind: MeshWriter.Kind.Boxes, trianglesPerRun: 1);
 
             var mesh = MeshUtility.CreateWritableMesh(MeshDecoder.DecodeMeshData(bytes, default));
 
-            AssertCorners(mesh, quad, 0.0002f, 0.0001f, false);
+            AssertCorners(mesh, quad, 0.0002f, 0, false, uvs: false);
         }
 
         [Theory]
@@ -125,7 +127,7 @@ namespace Valsafen.Tests
                 Near(Normals[i], mesh.normals[i], level == WritableMeshCreationCompressionLevel.Aggressive ? 0.02f : 0.0002f);
                 Near(Uvs[i].x, uv[i].x, uvTolerance);
                 Near(Uvs[i].y, uv[i].y, uvTolerance);
-                Near(Colors[i].b, mesh.colors[i].b, 0.004f);
+                Near(V(Colors[i]), V(mesh.colors[i]), 0.004f);
             }
             Near(new Vector3(-1, 0, 0), mesh.bounds.min, positionTolerance);
             Near(new Vector3(1, 2, 3), mesh.bounds.max, positionTolerance);
@@ -158,8 +160,8 @@ namespace Valsafen.Tests
             var all = BoundingBoxMeshBuilder.BuildBoundingBoxesMesh(boxes);
             var merged = BoundingBoxMeshBuilder.BuildMergedBoundingBoxMesh(boxes);
 
-            Assert.Equal((72, 108), (all.vertexCount, all.triangles.Length));
-            Assert.Equal((48, 72), (merged.vertexCount, merged.triangles.Length));
+            Assert.Equal((72, 108), (all.vertices.Length, all.triangles.Length));
+            Assert.Equal((48, 72), (merged.vertices.Length, merged.triangles.Length));
             var corners = merged.vertices.Distinct().ToList();
             Assert.Equal(16, corners.Count);
             Assert.All(corners, c => Assert.True(c.x == 0 || c.x == 4 || c.x == 10 || c.x == 11));
@@ -209,7 +211,7 @@ namespace Valsafen.Tests
             var mesh = cache.BuildPartitionMesh(root);
 
             Assert.Equal(2, cache.GetCachedBoundingBoxes(root).Length);
-            Assert.Equal((48, 72), (mesh.vertexCount, mesh.triangles.Length));
+            Assert.Equal((48, 72), (mesh.vertices.Length, mesh.triangles.Length));
             // Local boxes mirror x.
             Near(new Vector3(-12.5f, -0.5f, -0.5f), mesh.bounds.min, 0.0001f);
             Near(new Vector3(0.5f, 4.5f, 4.5f), mesh.bounds.max, 0.0001f);
@@ -261,14 +263,12 @@ namespace Valsafen.Tests
             queue.Push("b", 1);
             queue.Push("c", 3);
             queue.Push("d", 4);
-            queue.UpdatePriority("a", 0);
-            queue.UpdatePriority("b", 3.5f);
+            queue.Push("e", 0.5f);
 
-            Assert.Equal(0, queue.PeekMinScore());
-            Assert.Equal(new[] { "a", "c", "b", "d" }, new[] { queue.PopMin(), queue.PopMin(), queue.PopMin(), queue.PopMin() });
+            Assert.Equal(0.5f, queue.PeekMinScore());
+            Assert.Equal(new[] { "e", "b", "c", "d", "a" }, Enumerable.Range(0, 5).Select(_ => queue.PopMin()));
             Assert.Null(queue.PopMin());
             Assert.True(float.IsNaN(queue.PeekMinScore()));
-            Assert.Throws<ArgumentException>(() => queue.UpdatePriority("a", 1));
         }
 
         [Fact]

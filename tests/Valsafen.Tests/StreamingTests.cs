@@ -95,7 +95,7 @@ namespace Valsafen.Tests
                 Assert.True(stage.Until(() => Rendered(model).StartsWith("0_0@")));
                 stage.Run(60);
 
-                Assert.DoesNotContain("0@", Rendered(model));
+                Assert.False(model.GetRootNode().RenderChildren[0].HasRenderObject());
                 // Budget plus the last step (node 0's finest LOD, 24 triangles more than the one before).
                 Assert.InRange(Triangles(model), 10, 40 + 24);
             });
@@ -303,7 +303,7 @@ namespace Valsafen.Tests
             var node = Tree(Far).RenderChildren[1];
 
             // Leaves x 3..4 and 4..5 (y 0..1, z 0..2).
-            Assert.Equal(4 + 9, node.GetDistanceTo(new Vector3(4.5f, 3, -2)), 4);
+            Assert.Equal(1 + 4 + 4, node.GetDistanceTo(new Vector3(6, 3, -2)), 4);
             Assert.Equal(0, node.GetDistanceTo(new Vector3(3.5f, 0.5f, 1)));
         }
     }

@@ -345,6 +345,7 @@ namespace Valsafen
         public static async Task<UnityEngine.Mesh> FetchColliderMesh(string url)
         {
             byte[] data = await DownloadCollider(url);
+            if (data == null) return null;
 
             BoundingBox bou = new BoundingBox(0, 0, 0, 1, 1, 2);
 

@@ -155,7 +155,7 @@ namespace App.Meshes
 
             int bitOffset = (int)dataOffset * 8;
             int indiceOffset = -1;
-            int bitsToRead = (int)(dataOffset + length - dataOffset) * 8;
+            int bitsToRead = (int)(dataOffset + length) * 8;
 
             BoundingBox b = bounds;
             if (decodeType >= 0)
