@@ -149,7 +149,10 @@ namespace UnityEngine
     // The stand-in has no display: labels are not drawn.
     public static class GUI
     {
-        public static void Label(Rect position, string text) { }
+        // Stand-in only: the labels drawn, so that tests can read them.
+        public static readonly List<string> StandInLabels = new List<string>();
+
+        public static void Label(Rect position, string text) => StandInLabels.Add(text);
     }
 
     // Inspector markers: nothing reads them outside the editor.

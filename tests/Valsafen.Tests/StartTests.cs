@@ -97,6 +97,9 @@ namespace Valsafen.Tests
                 Assert.StartsWith("XRG Parts in Model: 4\n", text);
                 Assert.Contains("\nTriangles to be Rendered: 0,032\n", text);
                 Assert.Contains("\nStreaming Bandwidth Used: 0,000 KB\n", text);
+                GUI.StandInLabels.Clear();
+                statistics.OnGUI();
+                Assert.Equal(new[] { text }, GUI.StandInLabels);
             });
         }
 
