@@ -166,6 +166,13 @@ namespace Valsafen.Tests
             Assert.Equal(16, corners.Count);
             Assert.All(corners, c => Assert.True(c.x == 0 || c.x == 4 || c.x == 10 || c.x == 11));
             Assert.Equal(47, merged.triangles.Max());
+            // Each triangle lies in a face of its box: its corners share an x, a y or a z.
+            var v = all.vertices;
+            for (var t = 0; t < all.triangles.Length; t += 3)
+            {
+                var (a, b, c) = (v[all.triangles[t]], v[all.triangles[t + 1]], v[all.triangles[t + 2]]);
+                Assert.True(a.x == b.x && b.x == c.x || a.y == b.y && b.y == c.y || a.z == b.z && b.z == c.z);
+            }
         }
 
         static ModelImplementation Model(Vector3 viewer)

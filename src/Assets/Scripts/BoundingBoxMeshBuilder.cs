@@ -41,7 +41,7 @@ namespace Valsafen
 		static BoundingBoxMeshBuilder()
 		{
 			CubeTriangles = new int [] {
-				0, 1, 2, 3, 5, 4, 7, 6, 4, 0, 3, 7, 1, 5, 6, 2, 3, 2, 6, 7, 4, 5, 1, 0
+				0, 1, 3, 2, 5, 4, 6, 7, 4, 0, 2, 6, 1, 5, 7, 3, 2, 3, 7, 6, 4, 5, 1, 0
 			};
 
 			_sharedInited = false;
