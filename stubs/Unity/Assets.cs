@@ -107,9 +107,9 @@ namespace UnityEngine
         }
 
         // Raw bytes of the texture's format.
-        public void SetPixelData<T>(T[] data, int mipLevel, int sourceDataStartIndex = 0) where T : struct
+        public void SetPixelData<T>(T[] data, int mipLevel) where T : struct
         {
-            var bytes = System.Runtime.InteropServices.MemoryMarshal.AsBytes(data.AsSpan(sourceDataStartIndex));
+            var bytes = System.Runtime.InteropServices.MemoryMarshal.AsBytes(data.AsSpan());
             var dst = Pixels(mipLevel);
             if (bytes.Length < dst.Length) throw new ArgumentException($"SetPixelData: not enough data provided (will result in overread). Expected {dst.Length} bytes, got {bytes.Length}.");
             bytes.Slice(0, dst.Length).CopyTo(dst);

@@ -1,12 +1,12 @@
 // Stand-in for Unity.Collections: NativeArray<T> over real unmanaged memory (views share it), Allocator,
-// the job-safety attributes (markers) and the Unsafe utilities that are called.
+// the job-safety attributes (markers) and the NativeArrayUnsafeUtility calls.
 using System;
 using System.Runtime.InteropServices;
 using Unity.Collections.LowLevel.Unsafe;
 
 namespace Unity.Collections
 {
-    public enum Allocator { Invalid = 0, None = 1, Temp = 2, TempJob = 3, Persistent = 4 }
+    public enum Allocator { None = 1, TempJob = 3, Persistent = 4 }
 
     public enum NativeArrayOptions { UninitializedMemory = 0, ClearMemory = 1 }
 
@@ -19,14 +19,15 @@ namespace Unity.Collections
         internal void* m_Buffer;
         internal int m_Length;
         internal Allocator m_AllocatorLabel;
+        internal static readonly int ElementSize = MemoryMarshal.AsBytes(new Span<T>(new T[1])).Length;
 
         public NativeArray(int length, Allocator allocator, NativeArrayOptions options = NativeArrayOptions.ClearMemory)
         {
             if (length < 0) throw new ArgumentOutOfRangeException(nameof(length));
             if (allocator <= Allocator.None) throw new ArgumentException("Allocator must be Temp, TempJob or Persistent", nameof(allocator));
-            long bytes = (long)length * UnsafeUtility.SizeOf<T>();
-            m_Buffer = UnsafeUtility.Malloc(bytes, 16, allocator);
-            if (options == NativeArrayOptions.ClearMemory) UnsafeUtility.MemClear(m_Buffer, bytes);
+            long bytes = (long)length * ElementSize;
+            m_Buffer = (void*)Marshal.AllocHGlobal((IntPtr)Math.Max(bytes, 1));
+            if (options == NativeArrayOptions.ClearMemory) new Span<byte>(m_Buffer, checked((int)bytes)).Clear();
             m_Length = length;
             m_AllocatorLabel = allocator;
         }
@@ -47,7 +48,7 @@ namespace Unity.Collections
         public void Dispose()
         {
             if (m_Buffer == null) return;
-            if (m_AllocatorLabel > Allocator.None) UnsafeUtility.Free(m_Buffer, m_AllocatorLabel);
+            if (m_AllocatorLabel > Allocator.None) Marshal.FreeHGlobal((IntPtr)m_Buffer);
             m_Buffer = null;
             m_Length = 0;
         }
@@ -65,44 +66,26 @@ namespace Unity.Collections
         public NativeArray<T> GetSubArray(int start, int length)
         {
             if (start < 0 || length < 0 || start + length > m_Length) throw new ArgumentOutOfRangeException(nameof(length));
-            return NativeArrayUnsafeUtility.ConvertExistingDataToNativeArray<T>((byte*)m_Buffer + (long)start * UnsafeUtility.SizeOf<T>(), length, Allocator.None);
+            return NativeArrayUnsafeUtility.ConvertExistingDataToNativeArray<T>((byte*)m_Buffer + (long)start * ElementSize, length, Allocator.None);
         }
 
         public NativeArray<U> Reinterpret<U>(int expectedTypeSize) where U : struct
         {
-            if (expectedTypeSize != UnsafeUtility.SizeOf<T>()) throw new InvalidOperationException("Type size does not match the expected size");
+            if (expectedTypeSize != ElementSize) throw new InvalidOperationException("Type size does not match the expected size");
             long bytes = (long)m_Length * expectedTypeSize;
-            int size = UnsafeUtility.SizeOf<U>();
+            int size = NativeArray<U>.ElementSize;
             if (bytes % size != 0) throw new InvalidOperationException("Types are not compatible in size");
             return NativeArrayUnsafeUtility.ConvertExistingDataToNativeArray<U>(m_Buffer, (int)(bytes / size), Allocator.None);
         }
-
-
     }
 }
 
 namespace Unity.Collections.LowLevel.Unsafe
 {
-    public static unsafe class UnsafeUtility
-    {
-        static class Size<T> where T : struct
-        {
-            public static readonly int Value = MemoryMarshal.AsBytes(new Span<T>(new T[1])).Length;
-        }
-
-        public static int SizeOf<T>() where T : struct => Size<T>.Value;
-
-        public static void* Malloc(long size, int alignment, Allocator allocator) => (void*)Marshal.AllocHGlobal((IntPtr)Math.Max(size, 1));
-        public static void Free(void* memory, Allocator allocator) => Marshal.FreeHGlobal((IntPtr)memory);
-        public static void MemClear(void* destination, long size) => new Span<byte>(destination, checked((int)size)).Clear();
-    }
-
     public static unsafe class NativeArrayUnsafeUtility
     {
         // The array does not own the memory when allocator is None.
         public static NativeArray<T> ConvertExistingDataToNativeArray<T>(void* dataPointer, int length, Allocator allocator) where T : struct =>
             new NativeArray<T> { m_Buffer = dataPointer, m_Length = length, m_AllocatorLabel = allocator };
-
-        public static void* GetUnsafeReadOnlyPtr<T>(this NativeArray<T> array) where T : struct => array.m_Buffer;
     }
 }

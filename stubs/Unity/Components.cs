@@ -9,24 +9,15 @@ namespace UnityEngine
     public sealed class Camera : Behaviour
     {
         static readonly List<Camera> cameras = new List<Camera>();
-        float? fixedAspect;
 
         public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
-
-        // The screen's aspect unless set.
-        public float aspect
-        {
-            get => fixedAspect ?? (float)Screen.width / Screen.height;
-            set => fixedAspect = value;
-        }
 
         // Camera space looks down -Z; the transform's scale does not count, as in Unity.
         public Matrix4x4 worldToCameraMatrix =>
             Matrix4x4.Scale(new Vector3(1, 1, -1)) * Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse;
 
-        public Matrix4x4 projectionMatrix => Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane);
+        // Unity's default clip planes (0.3, 1000) and the screen's aspect.
+        public Matrix4x4 projectionMatrix => Matrix4x4.Perspective(fieldOfView, (float)Screen.width / Screen.height, 0.3f, 1000f);
 
         // The most recently created enabled camera (Unity: the first enabled one tagged MainCamera).
         public static Camera main
@@ -84,9 +75,6 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-
-        // Unity gives the filter its own copy here; the stand-in hands out the shared mesh.
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     // length: set by whoever builds the clip (the glTF stand-in); Unity computes it from the curves.
@@ -142,18 +130,6 @@ namespace UnityEngine
         public override Bounds bounds => Physics.ToWorld(sharedMesh, transform);
     }
 
-    public struct Ray
-    {
-        public Ray(Vector3 origin, Vector3 direction)
-        {
-            this.origin = origin;
-            this.direction = direction.normalized;
-        }
-
-        public Vector3 origin { get; set; }
-        public Vector3 direction { get; set; }
-    }
-
     public struct RaycastHit
     {
         public Collider collider { get; internal set; }
@@ -169,17 +145,14 @@ namespace UnityEngine
         // Unity prepares the mesh's collision data here; raycasts of the stand-in need none.
         public static void BakeMesh(int meshID, bool convex) { }
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) =>
-            Raycast(new Ray(origin, direction), out hitInfo, maxDistance, layerMask);
-
         // The nearest enabled collider in layerMask whose world box the ray enters
         // (a box that holds the origin is not hit, as in Unity).
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers)
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers)
         {
             hitInfo = default;
             Collider[] colliders;
             lock (Collider.all) colliders = Collider.all.ToArray();
-            Vector3 o = ray.origin, d = ray.direction;
+            Vector3 o = origin, d = direction.normalized;
             if (d == Vector3.zero) return false;
             float best = maxDistance;
             foreach (var c in colliders)
@@ -225,7 +198,7 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum LightProbeUsage { Off = 0, BlendProbes = 1, UseProxyVolume = 2, CustomProvided = 4 }
+    public enum LightProbeUsage { Off = 0, BlendProbes = 1 }
 
     public abstract class RenderPipelineAsset : Object { }
 

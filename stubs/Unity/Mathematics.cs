@@ -6,7 +6,6 @@ namespace Unity.Mathematics
     public struct float2
     {
         public float x, y;
-        public float2(float x, float y) { this.x = x; this.y = y; }
     }
 
     public struct float3

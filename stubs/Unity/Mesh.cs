@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Unity.Collections;
-using Unity.Collections.LowLevel.Unsafe;
 using Unity.Mathematics;
 using UnityEngine.Rendering;
 
@@ -21,7 +20,7 @@ namespace UnityEngine.Rendering
     public enum VertexAttributeFormat { Float32, Float16, UNorm8, SNorm8, UNorm16, SNorm16, UInt8, SInt8, UInt16, SInt16, UInt32, SInt32 }
 
     [Flags]
-    public enum MeshUpdateFlags { Default = 0, DontValidateIndices = 1, DontResetBoneBounds = 2, DontNotifyMeshUsers = 4, DontRecalculateBounds = 8 }
+    public enum MeshUpdateFlags { Default = 0, DontRecalculateBounds = 8 }
 
     public struct VertexAttributeDescriptor
     {
@@ -56,7 +55,7 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine
 {
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
+    public enum MeshTopology { Triangles = 0 }
 
     public sealed class Mesh : Object
     {
@@ -325,7 +324,7 @@ namespace UnityEngine
                 var a = s.attributes[i];
                 int stride = s.strides[a.stream], size = FormatSize(a.format);
                 var result = new Vector4[s.vertexCount];
-                byte* basePtr = (byte*)s.streams[a.stream].GetUnsafeReadOnlyPtr() + s.offsets[i];
+                byte* basePtr = (byte*)s.streams[a.stream].m_Buffer + s.offsets[i];
                 for (int v = 0; v < result.Length; v++)
                 {
                     var r = new Vector4(0, 0, 0, 0);

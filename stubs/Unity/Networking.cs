@@ -11,17 +11,13 @@ namespace UnityEngine.Networking
 {
     public class UnityWebRequest : IDisposable
     {
-        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+        public enum Result { InProgress, Success, ConnectionError, ProtocolError }
 
         static readonly HttpClient client = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
         readonly Dictionary<string, string> headers = new Dictionary<string, string>();
         readonly CancellationTokenSource cancel = new CancellationTokenSource();
         UnityWebRequestAsyncOperation operation;
         bool aborted;
-
-        public UnityWebRequest() { }
-
-        public UnityWebRequest(string url) => this.url = url;
 
         public UnityWebRequest(string url, string method)
         {
@@ -35,8 +31,6 @@ namespace UnityEngine.Networking
             this.uploadHandler = uploadHandler;
         }
 
-        public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, "GET", new DownloadHandlerBuffer(), null);
-
         public string url { get; set; }
         public string method { get; set; } = "GET";
         public int timeout { get; set; }
@@ -46,7 +40,6 @@ namespace UnityEngine.Networking
         public string error { get; private set; }
         public Result result { get; private set; }
         public bool isDone => result != Result.InProgress;
-        public ulong downloadedBytes { get; private set; }
 
         public void SetRequestHeader(string name, string value) => headers[name] = value;
 
@@ -93,11 +86,7 @@ namespace UnityEngine.Networking
                 if (isDone) return;
                 responseCode = code;
                 error = message;
-                if (body != null)
-                {
-                    downloadedBytes = (ulong)body.Length;
-                    downloadHandler?.Receive(body);
-                }
+                if (body != null) downloadHandler?.Receive(body);
                 result = outcome;
                 operation.Complete();
             });

@@ -26,11 +26,7 @@ namespace UnityEngine
             obj.destroyed = true;
         }
 
-        public static void Destroy(Object obj, float t) => Destroy(obj);
-
         public static void DestroyImmediate(Object obj) => Destroy(obj);
-
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => Destroy(obj);
 
         public static bool operator ==(Object a, Object b)
         {

@@ -108,14 +108,13 @@ namespace UnityEngine.StandIn
         }
 
         // Calls the [RuntimeInitializeOnLoadMethod] static methods of the assemblies that use the stand-in (loading
-        // those they reference), in the order of Unity's load types.
+        // those they reference).
         static void RunInitializeMethods()
         {
             var stubs = typeof(Player).Assembly;
             var seen = new HashSet<string>();
             var pending = new Queue<Assembly>(AppDomain.CurrentDomain.GetAssemblies());
-            var methods = new List<(MethodInfo method, int rank)>();
-            int[] rankOf = { 4, 3, 1, 2, 0 };
+            var methods = new List<MethodInfo>();
             while (pending.Count > 0)
             {
                 var assembly = pending.Dequeue();
@@ -131,12 +130,9 @@ namespace UnityEngine.StandIn
                 catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
                 foreach (var type in types.Where(t => !t.ContainsGenericParameters))
                     foreach (var method in type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    {
-                        var attribute = method.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>();
-                        if (attribute != null) methods.Add((method, rankOf[(int)attribute.loadType]));
-                    }
+                        if (method.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>() != null) methods.Add(method);
             }
-            foreach (var (method, _) in methods.OrderBy(m => m.rank))
+            foreach (var method in methods)
                 try { method.Invoke(null, null); }
                 catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
         }

@@ -74,8 +74,6 @@ namespace UnityEngine
         internal virtual void Added() { }
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
-        public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
 
         internal override void OnDestroyInternal() => gameObject.components.Remove(this);
     }
@@ -181,7 +179,6 @@ namespace UnityEngine
         }
 
         public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
 
         public void SetParent(Transform p, bool worldPositionStays)
         {

@@ -89,18 +89,10 @@ namespace UnityEngine.Pool
             inactive = new List<T>(defaultCapacity);
         }
 
-        public int CountAll { get; private set; }
-        public int CountActive => CountAll - CountInactive;
-        public int CountInactive => inactive.Count;
-
         public T Get()
         {
             T element;
-            if (inactive.Count == 0)
-            {
-                element = createFunc();
-                CountAll++;
-            }
+            if (inactive.Count == 0) element = createFunc();
             else
             {
                 element = inactive[inactive.Count - 1];
@@ -115,33 +107,22 @@ namespace UnityEngine.Pool
             if (collectionCheck && inactive.Contains(element))
                 throw new InvalidOperationException("Trying to release an object that has already been released to the pool.");
             actionOnRelease?.Invoke(element);
-            if (CountInactive < maxSize) inactive.Add(element);
-            else
-            {
-                CountAll--;
-                actionOnDestroy?.Invoke(element);
-            }
+            if (inactive.Count < maxSize) inactive.Add(element);
+            else actionOnDestroy?.Invoke(element);
         }
 
         public void Clear()
         {
             if (actionOnDestroy != null) foreach (var element in inactive) actionOnDestroy(element);
             inactive.Clear();
-            CountAll = 0;
         }
     }
 }
 
 namespace UnityEngine.PlayerLoop
 {
-    // Markers of the default loop's phases.
-    public struct Initialization { }
-    public struct EarlyUpdate { }
-    public struct FixedUpdate { }
-    public struct PreUpdate { }
+    // Marker of the default loop's Update phase (the only phase called).
     public struct Update { }
-    public struct PreLateUpdate { }
-    public struct PostLateUpdate { }
 }
 
 namespace UnityEngine.LowLevel
@@ -157,21 +138,10 @@ namespace UnityEngine.LowLevel
 
     public static class PlayerLoop
     {
-        static PlayerLoopSystem current = GetDefaultPlayerLoop();
-
-        public static PlayerLoopSystem GetDefaultPlayerLoop()
+        static PlayerLoopSystem current = new PlayerLoopSystem
         {
-            var phases = new[]
-            {
-                typeof(UnityEngine.PlayerLoop.Initialization), typeof(UnityEngine.PlayerLoop.EarlyUpdate), typeof(UnityEngine.PlayerLoop.FixedUpdate),
-                typeof(UnityEngine.PlayerLoop.PreUpdate), typeof(UnityEngine.PlayerLoop.Update), typeof(UnityEngine.PlayerLoop.PreLateUpdate),
-                typeof(UnityEngine.PlayerLoop.PostLateUpdate),
-            };
-            return new PlayerLoopSystem
-            {
-                subSystemList = Array.ConvertAll(phases, t => new PlayerLoopSystem { type = t, subSystemList = new PlayerLoopSystem[0] }),
-            };
-        }
+            subSystemList = new[] { new PlayerLoopSystem { type = typeof(UnityEngine.PlayerLoop.Update), subSystemList = new PlayerLoopSystem[0] } },
+        };
 
         public static PlayerLoopSystem GetCurrentPlayerLoop() => Copy(current);
 
