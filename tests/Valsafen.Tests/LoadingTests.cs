@@ -212,23 +212,27 @@ namespace Valsafen.Tests
 
             try
             {
-                // Memory holds one block: the fetched (pinned) blocks are evicted to one disk chunk, unpinned data is not.
-                var caches = BindCaches(true, largest, meshes.Sum(b => b.Length));
+                // Memory holds one block, a disk chunk one block: the fetched (pinned) blocks are evicted to disk chunks
+                // written back to back, unpinned data is not; the index is saved as the controller's OnDestroy saves it.
+                var caches = BindCaches(true, largest);
                 Fetch(meshes);
                 caches.Memory.Insert("unpinned", new byte[largest], false);
                 caches.Memory.Insert("other", new byte[largest], false);
+                Assert.True(SpinWait.SpinUntil(() => keys.All(caches.Disk.DiskContains), 10000));
+                caches.Disk.CheckAndWriteMeta();
                 var index = new ConcurrentDictionary<string, List<DownloadingCacheDiskCache.ChunkInfo>>();
                 Assert.True(SpinWait.SpinUntil(() =>
                 {
                     try { new DiskCacheIndex(cacheFolder, new SystemDateTimeProvider()).Load(index, new ConcurrentDictionary<string, string>(), out _); }
-                    catch (IOException) { }
+                    catch (IOException) { return false; }
                     return index.Values.SelectMany(c => c).Count() == meshes.Count;
                 }, 10000));
-                Assert.Equal(keys.OrderBy(k => k), index.Values.Single().Select(c => c.fileName).OrderBy(k => k));
+                Assert.Equal(keys.OrderBy(k => k), index.Values.SelectMany(c => c).Select(c => c.fileName).OrderBy(k => k));
                 Assert.False(caches.Disk.DiskContains("unpinned"));
 
-                // New caches load the index; the blocks come from disk without a request.
+                // New caches load the index and keep its two files; the blocks come from disk without a request.
                 var reloaded = BindCaches(true, 1 << 20);
+                Assert.Equal(index.Count + 2, Directory.GetFiles(cacheFolder).Length);
                 int requests = server.Requests.Length;
                 var data = Fetch(meshes);
                 Assert.Equal(requests, server.Requests.Length);

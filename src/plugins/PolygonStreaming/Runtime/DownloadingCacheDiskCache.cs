@@ -134,7 +134,7 @@ namespace Valsafen
             foreach (var filePath in Directory.EnumerateFiles(_cacheFolder))
             {
                 var fileName = Path.GetFileName(filePath);
-                if (!string.IsNullOrEmpty(fileName) && !_indexFile.IsOtherFile(fileName) && !_diskFileMap.ContainsKey(fileName))
+                if (!string.IsNullOrEmpty(fileName) && _indexFile.IsOtherFile(fileName) && !_diskFileMap.ContainsKey(fileName))
                     removeFilePaths.Add(filePath);
             }
 
@@ -299,7 +299,7 @@ namespace Valsafen
 
         async Task WriteLocalDiskCacheAsync(byte[] data, ChunkInfo[] cacheRecords)
         {
-            var diskFileName = GetEncodedFileName(_dateTime.Now.ToString());
+            var diskFileName = GetEncodedFileName(_dateTime.Now.Ticks.ToString());
             string cachedFilePath = GetLocalFilePath(diskFileName); // This is the full path
 
             if (data.Length > _cacheConfig.MaxDiskCacheSize)
@@ -500,7 +500,8 @@ namespace Valsafen
         public virtual string GetEncodedFileName(string url)
         {
             var bytes = Encoding.Default.GetBytes(url);
-            return Convert.ToBase64String(_sha.ComputeHash(bytes)).Replace('/', '_'); // replace / with _ in case disk cache doesn't handle / properly. actually url's name has been already encoded
+            lock (_sha)
+                return Convert.ToBase64String(_sha.ComputeHash(bytes)).Replace('/', '_'); // replace / with _ in case disk cache doesn't handle / properly. actually url's name has been already encoded
         }
 
         private string GetLocalFilePath(string fileName)
