@@ -95,8 +95,8 @@ namespace Valsafen.Tests
                 statistics.Update();
                 var text = statistics.textElementToUpdate.text;
                 Assert.StartsWith("XRG Parts in Model: 4\n", text);
-                Assert.Contains("\nTriangles to be Rendered: 0,032\n", text);
-                Assert.Contains("\nStreaming Bandwidth Used: 0,000 KB\n", text);
+                Assert.Contains("\nTriangles to be Rendered: " + 32.ToString("0,000") + "\n", text);
+                Assert.Contains("\nStreaming Bandwidth Used: " + 0.ToString("0,000") + " KB\n", text);
                 GUI.StandInLabels.Clear();
                 statistics.OnGUI();
                 Assert.Equal(new[] { text }, GUI.StandInLabels);
