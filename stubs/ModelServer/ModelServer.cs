@@ -68,13 +68,8 @@ namespace ModelServer
                 if (range != null && range.StartsWith("bytes="))
                 {
                     string[] bounds = range.Substring(6).Split('-');
-                    if (bounds[0].Length == 0)
-                        start = Math.Max(0, data.Length - long.Parse(bounds[1]));
-                    else
-                    {
-                        start = long.Parse(bounds[0]);
-                        if (bounds[1].Length > 0) end = Math.Min(end, long.Parse(bounds[1]));
-                    }
+                    start = long.Parse(bounds[0]);
+                    end = Math.Min(end, long.Parse(bounds[1]));
                     if (start >= data.Length || start > end)
                     {
                         response.StatusCode = 416;

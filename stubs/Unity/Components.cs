@@ -48,18 +48,9 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public Material sharedMaterial { get; set; }
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
-
-        // The world-space box of the rendered mesh.
-        public Bounds bounds => Physics.ToWorld(RenderedMesh, BoundsSpace);
-
-        internal virtual Mesh RenderedMesh => null;
-        internal virtual Transform BoundsSpace => transform;
     }
 
-    public class MeshRenderer : Renderer
-    {
-        internal override Mesh RenderedMesh => GetComponent<MeshFilter>()?.sharedMesh;
-    }
+    public class MeshRenderer : Renderer { }
 
     public class SkinnedMeshRenderer : Renderer
     {
@@ -67,9 +58,6 @@ namespace UnityEngine
         public Transform[] bones { get; set; } = new Transform[0];
         public Transform rootBone { get; set; }
         public bool updateWhenOffscreen { get; set; }
-
-        internal override Mesh RenderedMesh => sharedMesh;
-        internal override Transform BoundsSpace => rootBone is null ? transform : rootBone;
     }
 
     public sealed class MeshFilter : Component
@@ -133,9 +121,6 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Collider collider { get; internal set; }
-        public float distance { get; internal set; }
-        public Vector3 point { get; internal set; }
-        public Transform transform => collider is null ? null : collider.transform;
     }
 
     public static class Physics
@@ -175,7 +160,7 @@ namespace UnityEngine
                 }
                 if (enter > exit || enter < 0 || enter > best) continue;
                 best = enter;
-                hitInfo = new RaycastHit { collider = c, distance = enter, point = o + d * enter };
+                hitInfo = new RaycastHit { collider = c };
             }
             return !(hitInfo.collider is null);
         }

@@ -37,17 +37,12 @@ namespace UnityEngine
 
         public static bool isPlaying => true;
 
-        // Stand-in: settable, so that a test or host can act as another platform.
-        public static RuntimePlatform platform { get; set; } =
+        public static RuntimePlatform platform { get; } =
             Environment.OSVersion.Platform == PlatformID.Win32NT ? RuntimePlatform.WindowsPlayer
             : Environment.OSVersion.Platform == PlatformID.MacOSX ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
 
-        // Stand-in: a folder under the temp folder unless set by a test or host.
-        public static string persistentDataPath
-        {
-            get => dataPath ??= Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "UnityStandIn", "persistent")).FullName;
-            set => dataPath = value;
-        }
+        // Stand-in: a folder under the temp folder.
+        public static string persistentDataPath => dataPath ??= Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "UnityStandIn", "persistent")).FullName;
 
         static Func<bool> quitHandlers;
 

@@ -41,14 +41,12 @@ namespace UnityEngine.Rendering
         public int indexCount { get; set; }
         public MeshTopology topology { get; set; }
         public int baseVertex { get; set; }
-        public int firstVertex { get; set; }
-        public int vertexCount { get; set; }
         public Bounds bounds { get; set; }
 
         public SubMeshDescriptor(int indexStart, int indexCount, MeshTopology topology = MeshTopology.Triangles)
         {
             this.indexStart = indexStart; this.indexCount = indexCount; this.topology = topology;
-            baseVertex = firstVertex = vertexCount = 0; bounds = default;
+            baseVertex = 0; bounds = default;
         }
     }
 }
@@ -221,8 +219,6 @@ namespace UnityEngine
 
             internal MeshData(MeshDataStorage storage) { m_Storage = storage; }
 
-            public int vertexCount => m_Storage.vertexCount;
-
             static int FormatSize(VertexAttributeFormat f) =>
                 f == VertexAttributeFormat.Float32 || f >= VertexAttributeFormat.UInt32 ? 4 :
                 f == VertexAttributeFormat.Float16 || f == VertexAttributeFormat.UNorm16 || f == VertexAttributeFormat.SNorm16 || f == VertexAttributeFormat.UInt16 || f == VertexAttributeFormat.SInt16 ? 2 : 1;
@@ -272,17 +268,16 @@ namespace UnityEngine
                 set => Array.Resize(ref m_Storage.subMeshes, value);
             }
 
-            // Unless told not to, computes the vertex range and bounds of the submesh from its indices.
+            // Unless told not to, computes the bounds of the submesh from its indices.
             public void SetSubMesh(int index, SubMeshDescriptor desc, MeshUpdateFlags flags = MeshUpdateFlags.Default)
             {
                 if ((flags & MeshUpdateFlags.DontRecalculateBounds) == 0 && desc.indexCount > 0)
                 {
                     var idx = ReadIndices().Skip(desc.indexStart).Take(desc.indexCount).Select(i => i + desc.baseVertex).ToArray();
                     var pos = ReadAttribute(VertexAttribute.Position);
-                    int lo = idx.Min(), hi = idx.Max();
-                    var b = new Bounds(pos[lo], Vector3.zero);
+                    var b = new Bounds(pos[idx[0]], Vector3.zero);
                     foreach (var i in idx) b.Encapsulate(pos[i]);
-                    desc.firstVertex = lo; desc.vertexCount = hi - lo + 1; desc.bounds = b;
+                    desc.bounds = b;
                 }
                 m_Storage.subMeshes[index] = desc;
             }

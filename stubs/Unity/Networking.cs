@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -120,7 +119,6 @@ namespace UnityEngine.Networking
         byte[] received;
 
         public byte[] data => received;
-        public string text => received is null ? null : Encoding.UTF8.GetString(received);
 
         internal void Receive(byte[] bytes) => received = bytes;
 

@@ -33,15 +33,11 @@ namespace Valsafen
         public byte[] attachment;
     }
 
-    // HTTP status codes, and the negative codes of failures that have none.
+    // HTTP status codes (cast from the response code), and the negative codes of failures that have none.
     public enum HttpStatusCode
     {
         VALSAFEN_EMPTY_RESPONSE_SUSPECTED = -3,
         HTTP_REQUEST_EXCEPTION = -2,
-        OK = 200,
-        PartialContent = 206,
-        NotFound = 404,
-        RequestedRangeNotSatisfiable = 416,
     }
 
     internal static class Constants
