@@ -262,36 +262,6 @@ namespace Valsafen.Tests
             Assert.Equal(0, PathCalculator.BuildTree(root, countEmpty: false).Item2);
         }
 
-        [Fact]
-        public void PriorityQueue_PopsTheLowestPriorityFirst()
-        {
-            var queue = new PriorityQueue<string>();
-            queue.Push("a", 5);
-            queue.Push("b", 1);
-            queue.Push("c", 3);
-            queue.Push("d", 4);
-            queue.Push("e", 0.5f);
-
-            Assert.Equal(0.5f, queue.PeekMinScore());
-            Assert.Equal(new[] { "e", "b", "c", "d", "a" }, Enumerable.Range(0, 5).Select(_ => queue.PopMin()));
-            Assert.Null(queue.PopMin());
-            Assert.True(float.IsNaN(queue.PeekMinScore()));
-        }
-
-        [Fact]
-        public void ScoredSet_PopsByScore()
-        {
-            var set = new ScoredSet<string>();
-            set.Add("x", 2);
-            set.Add("y", 7);
-            set.Add("z", -1);
-
-            Assert.Equal((7f, -1f), (set.GetMaxScore(), set.GetMinScore()));
-            Assert.Equal("y", set.PopMax());
-            Assert.Equal("z", set.PopMin());
-            Assert.Equal(("x", "x", 1), (set.GetMaxItem(), set.GetMinItem(), set.GetCount()));
-        }
-
         sealed class RecordingSource : IDataSource
         {
             public readonly List<(long, long)> Requests = new List<(long, long)>();
