@@ -213,7 +213,10 @@ namespace Valsafen.Tests
             try
             {
                 // Memory holds one block, a disk chunk one block: the fetched (pinned) blocks are evicted to disk chunks
-                // written back to back, unpinned data is not; the index is saved as the controller's OnDestroy saves it.
+                // written back to back, unpinned data is not. The folder holds an earlier start's (empty) index, so the
+                // writes save none: the one save is the controller's OnDestroy's.
+                Directory.CreateDirectory(cacheFolder);
+                new DiskCacheIndex(cacheFolder, new SystemDateTimeProvider()).SaveAsync(new(), new()).Wait();
                 var caches = BindCaches(true, largest);
                 Fetch(meshes);
                 caches.Memory.Insert("unpinned", new byte[largest], false);
