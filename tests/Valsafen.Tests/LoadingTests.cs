@@ -216,7 +216,8 @@ namespace Valsafen.Tests
                 // written back to back, unpinned data is not. The folder holds an earlier start's (empty) index, so the
                 // writes save none: the one save is the controller's OnDestroy's.
                 Directory.CreateDirectory(cacheFolder);
-                new DiskCacheIndex(cacheFolder, new SystemDateTimeProvider()).SaveAsync(new(), new()).Wait();
+                var indexFile = new DiskCacheIndex(cacheFolder, new SystemDateTimeProvider());
+                indexFile.SaveAsync(new(), new()).Wait();
                 var caches = BindCaches(true, largest);
                 Fetch(meshes);
                 caches.Memory.Insert("unpinned", new byte[largest], false);
@@ -226,7 +227,7 @@ namespace Valsafen.Tests
                 var index = new ConcurrentDictionary<string, List<DownloadingCacheDiskCache.ChunkInfo>>();
                 Assert.True(SpinWait.SpinUntil(() =>
                 {
-                    try { new DiskCacheIndex(cacheFolder, new SystemDateTimeProvider()).Load(index, new ConcurrentDictionary<string, string>(), out _); }
+                    try { indexFile.Load(index, new ConcurrentDictionary<string, string>(), out _); }
                     catch (IOException) { return false; }
                     return index.Values.SelectMany(c => c).Count() == meshes.Count;
                 }, 10000));
