@@ -45,6 +45,6 @@ namespace Unity.Jobs.LowLevel.Unsafe
 {
     public static class JobsUtility
     {
-        public static int JobWorkerCount => Math.Max(1, Environment.ProcessorCount - 1);
+        public static int JobWorkerCount { get; set; } = Math.Max(1, Environment.ProcessorCount - 1);
     }
 }

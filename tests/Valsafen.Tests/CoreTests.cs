@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using App.Materials;
 using App.Meshes;
 using ErrorMessages;
+using Unity.Jobs.LowLevel.Unsafe;
 using UnityEngine;
 using Xunit;
 
@@ -155,12 +156,13 @@ namespace Valsafen.Tests
         {
             var outer = new BoundingBox(0, 0, 0, 4, 4, 4);
             var apart = new BoundingBox(10, 0, 0, 11, 1, 1);
-            var boxes = new List<BoundingBox> { outer, new BoundingBox(1, 1, 1, 2, 2, 2), apart };
+            // Of two identical boxes one is kept.
+            var boxes = new List<BoundingBox> { outer, new BoundingBox(1, 1, 1, 2, 2, 2), apart, apart };
 
             var all = BoundingBoxMeshBuilder.BuildBoundingBoxesMesh(boxes);
             var merged = BoundingBoxMeshBuilder.BuildMergedBoundingBoxMesh(boxes);
 
-            Assert.Equal((72, 108), (all.vertices.Length, all.triangles.Length));
+            Assert.Equal((96, 144), (all.vertices.Length, all.triangles.Length));
             Assert.Equal((48, 72), (merged.vertices.Length, merged.triangles.Length));
             var corners = merged.vertices.Distinct().ToList();
             Assert.Equal(16, corners.Count);
@@ -172,6 +174,22 @@ namespace Valsafen.Tests
             {
                 var (a, b, c) = (v[all.triangles[t]], v[all.triangles[t + 1]], v[all.triangles[t + 2]]);
                 Assert.True(a.x == b.x && b.x == c.x || a.y == b.y && b.y == c.y || a.z == b.z && b.z == c.z);
+            }
+        }
+
+        [Fact]
+        public void BoundingBoxMeshBuilder_BuildsWithNoJobWorkerThreads()
+        {
+            int workers = JobsUtility.JobWorkerCount;
+            JobsUtility.JobWorkerCount = 0;
+            try
+            {
+                var mesh = BoundingBoxMeshBuilder.BuildBoundingBoxesMesh(new List<BoundingBox> { new BoundingBox(0, 0, 0, 1, 1, 1) });
+                Assert.Equal((24, 36), (mesh.vertices.Length, mesh.triangles.Length));
+            }
+            finally
+            {
+                JobsUtility.JobWorkerCount = workers;
             }
         }
 

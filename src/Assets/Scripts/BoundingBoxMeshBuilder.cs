@@ -142,7 +142,7 @@ namespace Valsafen
 				};
 
 				// Calculate optimal batch size to minimize job overhead
-				var batchSize = math.max(1, boundingBoxes.Count / (JobsUtility.JobWorkerCount * 4));
+				var batchSize = math.max(1, boundingBoxes.Count / math.max(1, JobsUtility.JobWorkerCount * 4));
 				var handle1 = bbVertexConstructionJob.ScheduleBatch(boundingBoxes.Count, batchSize);
 				handle1.Complete(); // Complete immediately
 
@@ -308,7 +308,8 @@ namespace Valsafen
 				// Check if current box is contained in any other box
 				for (int j = 0; j < d.Count; j++)
 				{
-					if (i != j)
+					// Of identical boxes the first is kept, as in the large path
+					if (i != j && (j < i || !d[j].Equals(currentBox)))
 					{
 						var containerBox = d[j];
 						if (currentBox.minX >= containerBox.minX && currentBox.maxX <= containerBox.maxX &&
