@@ -284,6 +284,20 @@ namespace Valsafen.Tests
         }
 
         [Fact]
+        public void ACorruptMeshBlockGivesNoLease()
+        {
+            string url = Publish("corrupt.xrgm", new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 });
+            Player.Run(() =>
+            {
+                var loader = new RangeCacheLoader(DataSourceLoader.FetchRawAsync(url, default).Result);
+                var lease = new MeshLoader(url, new BlockInfo(0, 8, "", 0, false)).AcquireAsync(loader, default);
+                var all = loader.ProcessAllAsync(default);
+                Assert.True(Player.FramesUntil(() => lease.IsCompleted && all.IsCompleted));
+                Assert.Null(lease.Result);
+            });
+        }
+
+        [Fact]
         public void FetchColliderMeshDecodesAMeshFileOrGivesNull()
         {
             var (positions, triangles) = ContainerWriter.Grid(0, 4, 0, 2, 2);

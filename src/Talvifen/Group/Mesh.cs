@@ -67,11 +67,14 @@ namespace App.Materials
                 cancellationToken.ThrowIfCancellationRequested();
 
                 this.mesh = MeshUtility.CreateWritableMesh(meshResult, this.bindPoses);
+                GlobalMeshCount.Count++;
                 retval.Mesh = this.mesh;
                 retval.Material = meshResult.Material;
             }
             catch (System.Exception)
             {
+                if (!cancellationToken.IsCancellationRequested)
+                    throw;
             }
 
             if (cancellationToken.IsCancellationRequested)
@@ -80,7 +83,6 @@ namespace App.Materials
                 cancellationToken.ThrowIfCancellationRequested();
             }
 
-            GlobalMeshCount.Count++;
             return retval;
         }
 
