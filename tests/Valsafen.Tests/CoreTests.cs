@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using App.Materials;
@@ -149,6 +150,12 @@ namespace Valsafen.Tests
             Assert.Contains(string.Format(Messages.n_newAppend_times_count_n(), 1), stats);
             Assert.Contains(string.Format(Messages.n_release_times_count_n(), 2), stats);
             Assert.Contains(nameof(Unity.Mathematics.float3) + Messages.pool__() + string.Format(Messages.rate_total_d_used_used_d_n(), 1, 0), stats);
+
+            // An array too large for the pool is freed when it is returned.
+            var large = new MeshDataMemoryPool.RentedArray<Unity.Mathematics.float3>(65536 * 3 + 1);
+            large.Dispose();
+            var array = typeof(MeshDataMemoryPool.RentedArray<Unity.Mathematics.float3>).GetField("array", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(large);
+            Assert.False(((Unity.Collections.NativeArray<Unity.Mathematics.float3>)array).IsCreated);
         }
 
         [Fact]

@@ -53,7 +53,7 @@ namespace Valsafen
             // 尺寸不满足池化要求
             if (size <= 0 || size > MAX_ARRAY_CAPACITY)
             {
-                poolCreateCount++;
+                lock (poolLock) poolCreateCount++;
                 return (new NativeArray<T>(size, allocator), 0);
             }
 
@@ -412,6 +412,8 @@ namespace Valsafen
             {
                 if (!disposed)
                 {
+                    // 不池化的数组由租用者释放
+                    if (poolId == 0) array.Dispose();
                     MeshDataMemoryPool.RawRelease<T>(poolId);
                     disposed = true;
                 }
