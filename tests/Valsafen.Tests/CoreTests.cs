@@ -237,10 +237,14 @@ namespace Valsafen.Tests
             var inside = Json(new BoundingBox(1, 1, 1, 2, 2, 2), new int[0]);
             var outside = Json(new BoundingBox(10, 0, 0, 12, 1, 1), new int[0]);
             inside.hasBoundingBoxOnly = outside.hasBoundingBoxOnly = true;
-            var root = Tree(Model(new Vector3(0, 0, -50)), Json(new BoundingBox(0, 0, 0, 4, 4, 4), new int[0], inside, outside));
+            var root = Tree(Model(new Vector3(0, 0, -5)), Json(new BoundingBox(0, 0, 0, 4, 4, 4), new int[0], inside, outside));
             var cache = new PartitionBoundsCache(new StreamControllerImplementation.BoundingBoxOnlyConfig(true, 0.5f, 15f));
 
             var mesh = cache.BuildPartitionMesh(root);
+
+            // Within the threshold: the distance to the nearest child box (local x -12..-10), squared when asked.
+            Assert.Equal(3, cache.GetDistanceToPoint(root, new Vector3(-11, 0.5f, -3), false), 4);
+            Assert.Equal(9, cache.GetDistanceToPoint(root, new Vector3(-11, 0.5f, -3), true), 4);
 
             Assert.Equal(2, cache.GetCachedBoundingBoxes(root).Length);
             Assert.Equal((48, 72), (mesh.vertices.Length, mesh.triangles.Length));

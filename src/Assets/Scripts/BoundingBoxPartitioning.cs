@@ -189,15 +189,16 @@ namespace App.Materials
 					double minDistance = double.MaxValue;
 					foreach (var bbox in childBoxes)
 					{
-						var distance = squaredDist ? bbox.DistanceToCentre(viewerPoint) : bbox.Distance(viewerPoint);
-						minDistance = Math.Min(minDistance, distance);
+						double distance = bbox.Distance(viewerPoint);
+						minDistance = Math.Min(minDistance, squaredDist ? distance * distance : distance);
 					}
 					return minDistance;
 				}
 			}
 		
 			// Fall back to original method
-			return node.GetDistanceWithOffset(squaredDist, true, 0d);
+			var fallbackDistance = node.GetDistanceWithOffset(squaredDist, true, 0d);
+			return squaredDist ? fallbackDistance * fallbackDistance : fallbackDistance;
 		}
 
 		/// <summary>
