@@ -93,11 +93,11 @@ namespace App.Materials
             {
                 meshLease = await meshTask;
 
-                if (!meshLease.HasValue())
+                if (meshLease == null || !meshLease.HasValue())
                 {
                     UnityEngine.Debug.LogWarning(Messages.El());
                 }
-                if (meshLease.GetValue().Material != null)
+                else if (meshLease.GetValue().Material != null)
                 {
                     MaterialAsset.SetSourceMaterial(meshLease.GetValue().Material);
                 }
@@ -114,7 +114,7 @@ namespace App.Materials
             try
             {
                 materialLease = await materialTask;
-                if (!materialLease.HasValue())
+                if (materialLease == null || !materialLease.HasValue())
                 {
                     UnityEngine.Debug.LogWarning(Messages.Em());
                 }

@@ -62,14 +62,17 @@ namespace App.Materials
             }
             catch (Exception)
             {
+                if (!cancellation.IsCancellationRequested)
+                    throw;
             }
+
+            if (texture != null)
+                GlobalTextureCount.Count++;
 
             if (cancellation.IsCancellationRequested)
                 OnLastRelease();
 
             cancellation.ThrowIfCancellationRequested();
-
-            GlobalTextureCount.Count++;
 
             return texture;
         }

@@ -70,6 +70,7 @@ namespace Unity.Mathematics
     public static class math
     {
         public static float3 normalize(float3 v) => v * (1f / (float)Math.Sqrt(v.x * v.x + v.y * v.y + v.z * v.z));
+        public static float3 normalizesafe(float3 v, float3 defaultvalue = default) => v.x * v.x + v.y * v.y + v.z * v.z > 1.17549435e-38f ? normalize(v) : defaultvalue;
         public static float round(float f) => (float)Math.Round(f, MidpointRounding.ToEven);
         public static int min(int a, int b) => a < b ? a : b;
         public static int max(int a, int b) => a > b ? a : b;

@@ -163,14 +163,15 @@ namespace App.Materials
                 {
                     var totalsize = data.Width * data.Height;
                     var imageData = new byte[totalsize * 4];
+                    var step = data.ChannelCount >= 3 ? 1 : 0; // a grayscale base gives all three colours
                     for (int i = 0; i < totalsize; i++)
                     {
                         var pos = i * data.ChannelCount;
                         var positionAlpha = i * alphaData.ChannelCount;
                         var rgbaPos = 4 * i;
                         imageData[rgbaPos] = data.Data[pos];
-                        imageData[rgbaPos + 1] = data.Data[pos + 1];
-                        imageData[rgbaPos + 2] = data.Data[pos + 2];
+                        imageData[rgbaPos + 1] = data.Data[pos + step];
+                        imageData[rgbaPos + 2] = data.Data[pos + 2 * step];
                         imageData[rgbaPos + 3] = alphaData.Data[positionAlpha];
                     }
                     raw.vertexData = imageData;

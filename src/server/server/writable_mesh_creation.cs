@@ -41,10 +41,11 @@ namespace Valsafen
         /// </summary>
         /// <param name="tempData">Decoded geometry (vertices / normals / uvs etc.)</param>
         /// <param name="bindPoses">Optional bind poses to assign.</param>
-        /// <param name="options">Compression level and readability of the built mesh.</param>
+        /// <param name="creationOptions">Compression level and readability of the built mesh (Default() when omitted).</param>
         /// <returns>A fully built Mesh.</returns>
-        public static Mesh CreateMesh(MeshSourceData tempData, Matrix4x4[] bindPoses, MeshCreationOptions options = default)
+        public static Mesh CreateMesh(MeshSourceData tempData, Matrix4x4[] bindPoses, MeshCreationOptions? creationOptions = null)
         {
+            var options = creationOptions ?? MeshCreationOptions.Default();
             if (tempData == null || tempData.Vertices == null || tempData.Vertices.Length == 0)
             {
                 return null; // Not enough data
@@ -262,7 +263,7 @@ namespace Valsafen
         /// <param name="bindPosesArray">Array of bind poses for each mesh</param>
         /// <param name="options">Options applied to every mesh</param>
         /// <returns>Array of built meshes</returns>
-        public static Mesh[] CreateMeshes(MeshSourceData[] tempDataArray, Matrix4x4[][] bindPosesArray, MeshCreationOptions options = default)
+        public static Mesh[] CreateMeshes(MeshSourceData[] tempDataArray, Matrix4x4[][] bindPosesArray, MeshCreationOptions? options = null)
         {
             if (tempDataArray == null || tempDataArray.Length == 0)
             {

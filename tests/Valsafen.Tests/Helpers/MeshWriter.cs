@@ -82,10 +82,10 @@ namespace Valsafen.Tests
                 float c = axis == 0 ? -p.x : axis == 1 ? p.y : p.z;
                 return hi[axis] > lo[axis] ? (int)Math.Round((c - lo[axis]) / (hi[axis] - lo[axis]) * ((1 << posBits) - 1)) : 0;
             }
-            int Uv(int id, int axis, bool first)
+            int Uv(int id, int axis)
             {
                 var uv = uvs[order[id]];
-                float scale = first ? (1 << uvBits) : (1 << uvBits) - 1;
+                float scale = (1 << uvBits) - 1;
                 return (int)Math.Round(((axis == 0 ? uv.x - uOff : uv.y - vOff)) * scale - 0.5f);
             }
             void Color(int id)
@@ -114,7 +114,7 @@ namespace Valsafen.Tests
                 w.Normal(normals, order[firstVertex]);
                 if (version < 6) w.Bits(layers, 16);
                 int[] uvq = new int[2];
-                for (int a = 0; a < 2 * layers; a++) { uvq[a] = Uv(firstVertex, a, true); w.Bits(uvq[a], uvAbsBits); }
+                for (int a = 0; a < 2 * layers; a++) { uvq[a] = Uv(firstVertex, a); w.Bits(uvq[a], uvAbsBits); }
                 w.Bits(end - firstVertex, 16);
                 w.Bits(t - start, 16);
                 if (version >= 5)
@@ -126,7 +126,7 @@ namespace Valsafen.Tests
                 {
                     for (int a = 0; a < 3; a++) w.Delta(ref q[a], Quant(id, a), 16);
                     w.Normal(normals, order[id]);
-                    for (int a = 0; a < 2 * layers; a++) w.Delta(ref uvq[a], Uv(id, a, false), uvAbsBits);
+                    for (int a = 0; a < 2 * layers; a++) w.Delta(ref uvq[a], Uv(id, a), uvAbsBits);
                     if (colors != null) Color(id);
                 }
 

@@ -214,10 +214,10 @@ namespace App.Materials
 
             if(_mat == null)
             {
-                await _readyEvent.Task;
+                await Task.WhenAny(_readyEvent.Task, Task.Delay(-1, ct));
             }
 
-            if(_mat == null)
+            if(_mat == null && !ct.IsCancellationRequested)
             {
                 Debug.LogError(ErrorMessages.Messages.Ep());
                 _mat = new TalvifenMaterial();

@@ -315,16 +315,16 @@ namespace App.Meshes
                 {
                     for(int i = 0; i < numUVLayers; ++i)
                     {
-                        vertexUvs[i].Add(uvLayerOffsets_x[i] + (offsX[i] + 0.5f) / (1<<uvOffsetBitsX));
-                        vertexUvs[i].Add(uvLayerOffsets_y[i] + (offsY[i] + 0.5f) / (1 << uvOffsetBitsY));
+                        vertexUvs[i].Add(uvLayerOffsets_x[i] + (offsX[i] + 0.5f) / ((1 << uvOffsetBitsX) - 1));
+                        vertexUvs[i].Add(uvLayerOffsets_y[i] + (offsY[i] + 0.5f) / ((1 << uvOffsetBitsY) - 1));
                     }
                 }
                 else
                 {
                     for (int i = 0; i < numUVLayers; ++i)
                     {
-                        vertexUvs[i].Add(uvOffsetCenterX + (offsX[i] + 0.5f) / (1 << uvOffsetBitsX));
-                        vertexUvs[i].Add(uvOffsetCenterY + (offsY[i] + 0.5f) / (1 << uvOffsetBitsY));
+                        vertexUvs[i].Add(uvOffsetCenterX + (offsX[i] + 0.5f) / ((1 << uvOffsetBitsX) - 1));
+                        vertexUvs[i].Add(uvOffsetCenterY + (offsY[i] + 0.5f) / ((1 << uvOffsetBitsY) - 1));
                     }
                 }                
 

@@ -201,7 +201,7 @@ namespace App.Materials
 
             public void Execute(int index)
             {
-                var v = math.normalize(Normals[index]);
+                var v = math.normalizesafe(Normals[index]);
                 Output[index] = new ShortVector4(
                     (short)math.round(v.x * 32767),
                     (short)math.round(v.y * 32767),
@@ -216,7 +216,7 @@ namespace App.Materials
 
             public void Execute(int index)
             {
-                var v = math.normalize(Normals[index]);
+                var v = math.normalizesafe(Normals[index]);
                 Output[index] = new ShortVector3(
                     (short)math.round(v.x * 32767),
                     (short)math.round(v.y * 32767),
@@ -231,7 +231,7 @@ namespace App.Materials
 
             public void Execute(int index)
             {
-                var v = math.normalize(Normals[index]);
+                var v = math.normalizesafe(Normals[index]);
                 Output[index] = new SByteVector3(
                     (sbyte)math.round(v.x * 127),
                     (sbyte)math.round(v.y * 127),
@@ -246,7 +246,7 @@ namespace App.Materials
 
             public void Execute(int index)
             {
-                var v = math.normalize(Normals[index]);
+                var v = math.normalizesafe(Normals[index]);
                 Output[index] = new SByteVector4(
                     (sbyte)math.round(v.x * 127),
                     (sbyte)math.round(v.y * 127),
@@ -293,7 +293,7 @@ namespace App.Materials
             
             var compressedSize = compressedPositionSize + compressedNormalSize + compressedUVSize;
             
-            return (originalSize, compressedSize, (1 - (float)compressedSize/ originalSize) * 100);
+            return (originalSize, compressedSize, originalSize == 0 ? 0 : (1 - (float)compressedSize/ originalSize) * 100);
         }
     }
 
