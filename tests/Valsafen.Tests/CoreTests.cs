@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using App.Materials;
 using App.Meshes;
 using ErrorMessages;
+using Unity.Jobs.LowLevel.Unsafe;
 using UnityEngine;
 using Xunit;
 
@@ -148,6 +150,12 @@ namespace Valsafen.Tests
             Assert.Contains(string.Format(Messages.n_newAppend_times_count_n(), 1), stats);
             Assert.Contains(string.Format(Messages.n_release_times_count_n(), 2), stats);
             Assert.Contains(nameof(Unity.Mathematics.float3) + Messages.pool__() + string.Format(Messages.rate_total_d_used_used_d_n(), 1, 0), stats);
+
+            // An array too large for the pool is freed when it is returned.
+            var large = new MeshDataMemoryPool.RentedArray<Unity.Mathematics.float3>(65536 * 3 + 1);
+            large.Dispose();
+            var array = typeof(MeshDataMemoryPool.RentedArray<Unity.Mathematics.float3>).GetField("array", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(large);
+            Assert.False(((Unity.Collections.NativeArray<Unity.Mathematics.float3>)array).IsCreated);
         }
 
         [Fact]
@@ -155,12 +163,13 @@ namespace Valsafen.Tests
         {
             var outer = new BoundingBox(0, 0, 0, 4, 4, 4);
             var apart = new BoundingBox(10, 0, 0, 11, 1, 1);
-            var boxes = new List<BoundingBox> { outer, new BoundingBox(1, 1, 1, 2, 2, 2), apart };
+            // Of two identical boxes one is kept.
+            var boxes = new List<BoundingBox> { outer, new BoundingBox(1, 1, 1, 2, 2, 2), apart, apart };
 
             var all = BoundingBoxMeshBuilder.BuildBoundingBoxesMesh(boxes);
             var merged = BoundingBoxMeshBuilder.BuildMergedBoundingBoxMesh(boxes);
 
-            Assert.Equal((72, 108), (all.vertices.Length, all.triangles.Length));
+            Assert.Equal((96, 144), (all.vertices.Length, all.triangles.Length));
             Assert.Equal((48, 72), (merged.vertices.Length, merged.triangles.Length));
             var corners = merged.vertices.Distinct().ToList();
             Assert.Equal(16, corners.Count);
@@ -172,6 +181,22 @@ namespace Valsafen.Tests
             {
                 var (a, b, c) = (v[all.triangles[t]], v[all.triangles[t + 1]], v[all.triangles[t + 2]]);
                 Assert.True(a.x == b.x && b.x == c.x || a.y == b.y && b.y == c.y || a.z == b.z && b.z == c.z);
+            }
+        }
+
+        [Fact]
+        public void BoundingBoxMeshBuilder_BuildsWithNoJobWorkerThreads()
+        {
+            int workers = JobsUtility.JobWorkerCount;
+            JobsUtility.JobWorkerCount = 0;
+            try
+            {
+                var mesh = BoundingBoxMeshBuilder.BuildBoundingBoxesMesh(new List<BoundingBox> { new BoundingBox(0, 0, 0, 1, 1, 1) });
+                Assert.Equal((24, 36), (mesh.vertices.Length, mesh.triangles.Length));
+            }
+            finally
+            {
+                JobsUtility.JobWorkerCount = workers;
             }
         }
 
@@ -212,10 +237,14 @@ namespace Valsafen.Tests
             var inside = Json(new BoundingBox(1, 1, 1, 2, 2, 2), new int[0]);
             var outside = Json(new BoundingBox(10, 0, 0, 12, 1, 1), new int[0]);
             inside.hasBoundingBoxOnly = outside.hasBoundingBoxOnly = true;
-            var root = Tree(Model(new Vector3(0, 0, -50)), Json(new BoundingBox(0, 0, 0, 4, 4, 4), new int[0], inside, outside));
+            var root = Tree(Model(new Vector3(0, 0, -5)), Json(new BoundingBox(0, 0, 0, 4, 4, 4), new int[0], inside, outside));
             var cache = new PartitionBoundsCache(new StreamControllerImplementation.BoundingBoxOnlyConfig(true, 0.5f, 15f));
 
             var mesh = cache.BuildPartitionMesh(root);
+
+            // Within the threshold: the distance to the nearest child box (local x -12..-10), squared when asked.
+            Assert.Equal(3, cache.GetDistanceToPoint(root, new Vector3(-11, 0.5f, -3), false), 4);
+            Assert.Equal(9, cache.GetDistanceToPoint(root, new Vector3(-11, 0.5f, -3), true), 4);
 
             Assert.Equal(2, cache.GetCachedBoundingBoxes(root).Length);
             Assert.Equal((48, 72), (mesh.vertices.Length, mesh.triangles.Length));
