@@ -58,8 +58,8 @@ namespace App.Materials
             if (current.Lod >= 0)
             {
                 // nothing is refined under a hidden or fully occluded node
-                if (node.IsOverridden()) return;
                 var refines = split || target.Lod >= 0 && target.Lod < current.Lod;
+                if (refines && node.IsOverridden()) return;
                 if (refines && node.GetVisibility() <= 0) return;
                 if (split || target.Lod >= 0 && target.Lod != current.Lod)
                     Add(queue, Collect(target, true), Collect(current, false));

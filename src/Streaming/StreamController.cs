@@ -235,7 +235,7 @@ namespace Valsafen
 
         public void Update(HashSet<ModelImplementation> models, Camera viewerCamera,CancellationToken ct, bool occlusionCullingEnabled)
         {
-            if (models.Count == 0) return;
+            if (models.Count == 0 && _activeModels.Count == 0) return;
 
             var triggerReset = false;
             

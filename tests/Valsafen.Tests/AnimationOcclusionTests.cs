@@ -94,8 +94,8 @@ namespace Valsafen.Tests
 
         static bool Rendered(StreamingModel model) => Child(model, 0)?.HasRenderObject() == true && Child(model, 1).HasRenderObject();
 
-        // armature (0) -> hip (1, turned and moved) -> hand (2); the skin's joints are [hand, hip], its skeleton the armature.
-        static byte[] SkinnedGlb()
+        // armature (0) -> hip (1, turned and moved) -> hand (2); the skin's joints are [hand, hip], its skeleton the armature or none.
+        static byte[] SkinnedGlb(bool skeleton = true)
         {
             var gltf = ModelRoot.CreateModel();
             var armature = gltf.UseScene("scene").CreateNode("armature");
@@ -105,7 +105,7 @@ namespace Valsafen.Tests
             hand.LocalMatrix = Num.Matrix4x4.CreateTranslation(0, 2, 0);
             var skin = gltf.CreateSkin("skin");
             skin.BindJoints(Num.Matrix4x4.Identity, hand, hip);
-            skin.Skeleton = armature;
+            if (skeleton) skin.Skeleton = armature;
             gltf.CreateAnimation("wave").CreateRotationChannel(hip, new Dictionary<float, Num.Quaternion>
             {
                 [0] = Num.Quaternion.Identity, [1] = Num.Quaternion.CreateFromAxisAngle(Num.Vector3.UnitZ, 1)
@@ -123,18 +123,20 @@ namespace Valsafen.Tests
             return writer;
         }
 
-        [Fact]
-        public void SkinnedModel_GetsBonesBindPosesAndAttachedNodes()
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void SkinnedModel_GetsBonesBindPosesAndAttachedNodes(bool skeleton)
         {
             Player.Run(() =>
             {
-                var (model, _) = Start(SkinnedModel(SkinnedGlb()), false, Vector3.zero);
+                var (model, _) = Start(SkinnedModel(SkinnedGlb(skeleton)), false, Vector3.zero);
                 Assert.True(Player.FramesUntil(() => Rendered(model)));
 
                 var body = Child(model, 0).RenderObject.GetComponent<SkinnedMeshRenderer>();
                 Assert.Equal(new[] { "hand", "hip" }, body.bones.Select(b => b.name));
-                Assert.Equal("armature", body.rootBone.name);
-                Assert.Same(model.transform, body.rootBone.parent);
+                Assert.Equal(skeleton ? "armature" : null, body.rootBone?.name);
+                if (skeleton) Assert.Same(model.transform, body.rootBone.parent);
                 Assert.Equal(2, body.sharedMesh.bindposes.Length);
                 for (int i = 0; i < 2; i++)
                 {

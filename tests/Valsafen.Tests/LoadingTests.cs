@@ -132,6 +132,23 @@ namespace Valsafen.Tests
         }
 
         [Fact]
+        public void AMissingMeshBlockFailsTheLoad()
+        {
+            var writer = ContainerWriter.SampleModel("hash", grandchildren: 0);
+            writer.Json["children"][0]["geometry"][1] = "missing.xrgm";
+            var model = new ModelImplementation(Publish("bad.xrg", writer.ToArray()), "hash", null, null, default, new StreamingModelRuntimeOptions(), CancellationToken.None)
+            {
+                GeometryTransform = new GameObject("model").transform,
+            };
+            Exception failure = null;
+            model.OnLoadFail = e => failure = e;
+
+            Assert.False(Load(null, model).succeeded || model.IsInitialized);
+            Assert.NotNull(failure);
+            Assert.Null(model.GetRootNode());
+        }
+
+        [Fact]
         public void VersionsBefore003GetEstimatedSurfacesAndTriangleCounts()
         {
             XrgJson.RootNode Parse(string version, bool compressed)

@@ -196,6 +196,21 @@ namespace Valsafen.Tests
             });
         }
 
+        [Fact]
+        public void RemovingTheLastModel_DiscardsIt()
+        {
+            Player.Run(() =>
+            {
+                using var stage = new Stage();
+                var model = stage.Add();
+                Assert.True(stage.Until(() => model.IsInitialized));
+                var objects = RenderedNodes(model).Select(n => n.RenderObject).ToList();
+                stage.Models.Remove(model);
+                Assert.True(stage.Until(() => objects.All(o => o == null), 5));
+                Assert.True(model.IsDiscarded);
+            });
+        }
+
         // A node spanning x [x0, x1] with LODs of these triangle counts (finest first); LOD i's mesh block has 3000 / 10^i bytes.
         static XrgJson.ModelNode Json(float x0, float x1, int[] triangles, params XrgJson.ModelNode[] children) => new XrgJson.ModelNode
         {
@@ -248,6 +263,20 @@ namespace Valsafen.Tests
             queue.Clear();
             Budget.Create(current, current, queue, false, null, null, null);
             Assert.Empty(queue);
+
+            // A hidden node is made coarser, never finer.
+            c.SetOverridden(true);
+            Budget.Create(State(root, -1, State(c, 0)), State(root, -1, State(c, 2)), queue, false, null, null, null);
+            Budget.Create(State(root, -1, State(c, 2)), State(root, -1, State(c, 0)), queue, false, null, null, null);
+            Assert.Equal(new[] { "2@2 2@0" }, queue.Select(p => Describe(p.Merged) + " " + Describe(p.Replaced)));
+        }
+
+        [Fact]
+        public void StreamNodeBuild_WithoutALoadedMesh_BuildsNothing()
+        {
+            var node = Tree(Far).RenderChildren[0];
+            Assert.False(node.Build(null, null, null, default, false, 0, default, null));
+            Assert.Equal(-1, node.GetLod());
         }
 
         static Budget.BudgetQueuePair Pair(int target, NodeSnapshot merged, params NodeSnapshot[] replaced) =>

@@ -682,7 +682,7 @@ namespace App.Materials
         {
             this.DestroyRenderObject();
             this.boundingBoxOnlyConfig = bboxOnlyConfig;
-            this.SetLod(loadedMesh.refCount);
+            this.SetLod(loadedMesh?.refCount ?? -1);
             if (!Application.isPlaying)
             {
                 SetLod(-1);

@@ -335,7 +335,7 @@ namespace App.Materials
                 List<Transform> rootBones = animationData.rootBones;
                 Transform[] objArray = transformArray;
                 var index2 = skins[index].skeleton;
-                Transform transform = objArray[(int)index2];
+                Transform transform = index2 < 0 ? null : objArray[(int)index2];
                 rootBones.Add(transform);
             }
             return animationData;

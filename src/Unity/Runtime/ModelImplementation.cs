@@ -244,12 +244,14 @@ namespace Valsafen
                         initialization = null;
                     }
 
+                    if (!linkedToken.IsCancellationRequested) throw;
                     return;
                 }
 
                 if (this.IsDiscarded && disposeTextureCollection != null)
                 {
                     foreach (var v in disposeTextureCollection) v.Dispose();
+                    return;
                 }
 
                 foreach (var node in disposeTextureCollection)
@@ -266,6 +268,7 @@ namespace Valsafen
                 {
                     initialization = null;
                 }
+                dataSource?.CleanUp();
                 Debug.LogException(e);
                 OnLoadFail?.Invoke(e);
             }
