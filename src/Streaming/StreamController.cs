@@ -190,7 +190,7 @@ namespace Valsafen
         public void OnDestroy()
         {
             DownloadingCache.CheckAndWriteMeta();
-            _lock.Dispose();
+            if (_lock.CurrentCount > 0) _lock.Dispose();
 
             if (_activeModels != null)
             {
@@ -645,6 +645,8 @@ namespace Valsafen
                                 content?.Dispose();
                             }
                         }
+
+                        throw;
                     }
                 }
                 catch (Exception e)

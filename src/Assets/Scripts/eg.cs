@@ -38,8 +38,10 @@ namespace App.Materials
             {
                 await bufferWriter.ProcessAllAsync(cts);
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                if (!cts.IsCancellationRequested)
+                    Debug.LogException(e);
             }
             bool flag = true;
             foreach (Task<ModelResource> task in taskList)
@@ -255,7 +257,7 @@ namespace App.Materials
                     }
                     else
                     {
-                        ModelLoader.RegisterGeometryMaterials(root, result.MaterialEntries, result.Extensions, implementation);
+                        ModelLoader.RegisterGeometryMaterials(root, result.MaterialEntries, result.Extensions, implementation, flags);
                     }
                     if (token.IsCancellationRequested)
                         return result;
@@ -353,7 +355,9 @@ namespace App.Materials
         }
         public static async Task CopyStreamAsync(Stream stream, MemoryStream memoryStream, int count, CancellationToken cancellationToken)
         {
-            await stream.CopyToAsync(memoryStream, count, cancellationToken);
+            byte[] buffer = new byte[count];
+            await ModelLoader.ReadExactAsync(stream, buffer, 0, count, cancellationToken);
+            await memoryStream.WriteAsync(buffer, 0, count, cancellationToken);
         }
         public static async Task ReadExactAsync(Stream stream, byte[] buffer, int offset, int length, CancellationToken ct)
         {
@@ -404,7 +408,7 @@ namespace App.Materials
             return (input - inStart) / (inEnd - inStart) * (outEnd - outStart) + outStart;
         }
         public static void RegisterGeometryMaterials(Valsafen.XrgJson.ModelNode modelNode, Dictionary<string, MaterialBuilder> builders,
-            Dictionary<string, CachedTexture> textures, ModelImplementation implementation)
+            Dictionary<string, CachedTexture> textures, ModelImplementation implementation, MaterialFlags flags)
         {
             for (int index = 0; index < modelNode.geometry.Length; ++index)
             {
@@ -412,12 +416,12 @@ namespace App.Materials
                 key = key.Replace(Messages.ad(), Messages.M());
                 key = key.Replace(Messages.aE(), Messages.ae());
                 if (!builders.ContainsKey(key))
-                    builders[key] = new MaterialBuilder(key, modelNode, index, textures, implementation.material, implementation.transparentMaterial, implementation.materialFlags);
+                    builders[key] = new MaterialBuilder(key, modelNode, index, textures, implementation.material, implementation.transparentMaterial, flags);
             }
             if (modelNode.children == null)
                 return;
             foreach (var child in modelNode.children)
-                RegisterGeometryMaterials(child, builders, textures, implementation);
+                RegisterGeometryMaterials(child, builders, textures, implementation, flags);
         }
         
         public static (Valsafen.XrgJson.ModelNode, int) FindMaterialNode(Valsafen.XrgJson.ModelNode node, string materialName)

@@ -27,6 +27,7 @@ namespace Valsafen
 		private IDataSource m_DataSource;
 		private Material m_Material;
 		private	List<ModelResource> m_Meshes;
+		private bool m_Disposed;
 		private static readonly System.Random s_Random = new System.Random();
 
 		private static Color GetRandomColor()
@@ -51,7 +52,7 @@ namespace Valsafen
 				m_Material = new Material(Shader.Find(BuiltinMaterials.gltfUnlitShader));
 			}
 
-            Init(cancellationToken);
+            Init(cancellationToken).ContinueWith(t => Debug.LogException(t.Exception), TaskContinuationOptions.OnlyOnFaulted);
         }
 
         private List<StreamNode> GetMeshesAtLevel(List<StreamNode> meshes)
@@ -116,6 +117,7 @@ namespace Valsafen
 				var instantiationTasks = await ModelLoader.CollectModelNodesAsync(subMeshes, cancellationToken);
 
 				m_Meshes = instantiationTasks;
+				if (m_Disposed) m_Meshes.ForEach(mesh => mesh.Dispose());
 			}
 			catch (Exception)
 			{
@@ -155,6 +157,7 @@ namespace Valsafen
 				}
 			}
 
+			m_Disposed = true;
 			Destroy(m_Material);
 			m_Meshes?.ForEach(mesh => mesh.Dispose());
 		}

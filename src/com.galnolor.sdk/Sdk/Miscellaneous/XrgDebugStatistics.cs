@@ -124,8 +124,8 @@ namespace Valsafen
                 "\nBest Score: " + bestScore.ToString("0,000") +
                 "\nWorst Score: " + worstScore.ToString("0,000") +
                 "\n---------------------" +
-                GeoChildrenstr +
-                Levelsstr;
+                "\n" + GeoChildrenstr +
+                "\n" + Levelsstr;
 
             if(textElementToUpdate != null)
             {
