@@ -122,6 +122,7 @@ namespace Valsafen
 			catch (Exception)
 			{
 				m_Meshes?.ForEach(mesh => mesh.Dispose());
+				throw;
 			}
 		}
 
