@@ -190,7 +190,7 @@ namespace Valsafen
         public void OnDestroy()
         {
             DownloadingCache.CheckAndWriteMeta();
-            _lock.Dispose();
+            if (_lock.CurrentCount > 0) _lock.Dispose();
 
             if (_activeModels != null)
             {
@@ -235,7 +235,7 @@ namespace Valsafen
 
         public void Update(HashSet<ModelImplementation> models, Camera viewerCamera,CancellationToken ct, bool occlusionCullingEnabled)
         {
-            if (models.Count == 0) return;
+            if (models.Count == 0 && _activeModels.Count == 0) return;
 
             var triggerReset = false;
             
@@ -645,6 +645,8 @@ namespace Valsafen
                                 content?.Dispose();
                             }
                         }
+
+                        throw;
                     }
                 }
                 catch (Exception e)
