@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using App.Materials;
 using App.Meshes;
 using ErrorMessages;
+using TimeProviders;
 using UnityEngine;
 using Xunit;
 
@@ -293,6 +295,41 @@ namespace Valsafen.Tests
             // Now in the memory cache: no request.
             Assert.Equal(Bytes(0, 100), await loader.GetRangeAsync(new Segment(0, 100), key + 1));
             Assert.Equal(2, source.Requests.Count);
+        }
+
+        sealed class OfflineSource : IDataSource
+        {
+            public OfflineSource() => EnableDiskCache = true;
+
+            public override Task<byte[]> DownloadRange(long position, long numBytes, CancellationToken ct) => Task.FromException<byte[]>(new IOException("offline"));
+        }
+
+        // The index names keys "disk*" in a chunk file that is gone: the retrieved data lacks them.
+        sealed class GoneChunkDisk : DownloadingCacheDiskCache
+        {
+            public GoneChunkDisk(DownloadingCacheConfig config) : base(Path.GetTempPath(), new SystemDateTimeProvider(), config) { }
+            public override bool DiskContains(string fileName) => fileName.StartsWith("disk");
+            public override string GetDiskFileName(string fileName) => "gone";
+            public override Task<Dictionary<string, byte[]>> DiskRetrieve(string diskFileName, CancellationToken ct) => Task.FromResult(new Dictionary<string, byte[]>());
+        }
+
+        [Fact]
+        public async Task RangeCacheLoader_AFailedDownloadOrAGoneDiskChunk_FailsEachOfItsRequests()
+        {
+            var config = new DownloadingCacheConfig();
+            var disk = new GoneChunkDisk(config);
+            DownloadingCache.Bind(new CacheCoordinator(config, disk, new MemoryCache(config, disk.OnChunkReceived)));
+            try
+            {
+                var loader = new RangeCacheLoader(new OfflineSource());
+                var tasks = new[] { "net0", "net1", "disk0", "disk1" }.Select((k, i) => loader.GetRangeAsync(new Segment(i * 10, 10), k)).ToList();
+                await Assert.ThrowsAnyAsync<Exception>(() => loader.ProcessAllAsync(CancellationToken.None));
+                Assert.All(tasks, t => Assert.True(t.IsFaulted));
+            }
+            finally
+            {
+                DownloadingCache.Reinitialize();
+            }
         }
 
         [Fact]

@@ -263,6 +263,27 @@ namespace Valsafen.Tests
         }
 
         [Fact]
+        public void ADiskCacheOf4096MBTakesChunks_AndTheLeastRecentlyReadChunkGoesFirst()
+        {
+            string cacheFolder = Path.Combine(folder, "lru") + Path.DirectorySeparatorChar;
+            Directory.CreateDirectory(cacheFolder);
+            new DiskCacheIndex(cacheFolder, new SystemDateTimeProvider()).SaveAsync(new(), new()).Wait();
+            var config = new DownloadingCacheConfig { MaxDiskChunkSize = 1 };
+            var disk = new DownloadingCacheDiskCache(cacheFolder, new SystemDateTimeProvider(), config);
+            disk.InitDiskCache(1, true, 4096);
+            void Write(string key) => disk.OnChunkReceived(new CacheCoordinator.CacheEntry { Key = key, Data = new byte[10], IsPinned = true });
+
+            Write("a");
+            Assert.True(SpinWait.SpinUntil(() => disk.DiskContains("a"), 10000));
+            // Room for one chunk: "a" is read, then "b" is written, so "a" goes.
+            config.MaxDiskCacheSize = 15;
+            Assert.Equal(new[] { "a" }, disk.DiskRetrieve(disk.GetDiskFileName("a"), default).Result.Keys);
+            Write("b");
+            Assert.True(SpinWait.SpinUntil(() => !disk.DiskContains("a") && Directory.GetFiles(cacheFolder).Length == 3, 10000));
+            Assert.True(disk.DiskContains("b"));
+        }
+
+        [Fact]
         public void RangeStatisticsArePerHostAndMergeTheOldestSegments()
         {
             using var cache = new RangeCache();

@@ -32,6 +32,7 @@ namespace Valsafen
         private readonly SemaphoreSlim _diskCacheCleanupSemaphore = new(1, 1);
 
         private long _diskCacheSize;
+        private long _diskFileCount; // tells apart the names of chunks written within one clock tick
 
         private readonly ConcurrentDictionary<string, string>
             _diskCacheIndex = new(); // cached file name, disk file name
@@ -93,7 +94,7 @@ namespace Valsafen
                 }
                 else
                 {
-                    _cacheConfig.MaxMemoryCacheSize = memoryCacheSizeInMB * 1024 * 1024;
+                    _cacheConfig.MaxMemoryCacheSize = memoryCacheSizeInMB * 1024L * 1024;
                 }
 
                 _isDiskCacheEnabled = enableDiskCache;
@@ -101,7 +102,7 @@ namespace Valsafen
                 if (!enableDiskCache)
                     return;
 
-                _cacheConfig.MaxDiskCacheSize = diskCacheSizeInMB * 1024 * 1024;
+                _cacheConfig.MaxDiskCacheSize = diskCacheSizeInMB * 1024L * 1024;
 
                 if (!Directory.Exists(_cacheFolder))
                 {
@@ -174,8 +175,11 @@ namespace Valsafen
                 _diskFileNameQueue.Clear();
                 _diskCacheSize = 0;
 
-                _diskBuffer.Clear();
-                _cacheRecordList.Clear();
+                lock (_cacheReadWriteSemaphore)
+                {
+                    _diskBuffer.Clear();
+                    _cacheRecordList.Clear();
+                }
             }
         }
 
@@ -238,7 +242,7 @@ namespace Valsafen
 
         public virtual async Task<Dictionary<string, byte[]>> DiskRetrieve(string diskFileName, CancellationToken ct)
         {
-            _diskFileRef[diskFileName]++;
+            _diskFileRef.AddOrUpdate(diskFileName, 1, (_, count) => count + 1);
             _diskFileNameQueue.Enqueue(diskFileName);
             var cachedFilePath = GetLocalFilePath(diskFileName);
             var results = new Dictionary<string, byte[]>();
@@ -299,7 +303,7 @@ namespace Valsafen
 
         async Task WriteLocalDiskCacheAsync(byte[] data, ChunkInfo[] cacheRecords)
         {
-            var diskFileName = GetEncodedFileName(_dateTime.Now.Ticks.ToString());
+            var diskFileName = GetEncodedFileName(_dateTime.Now.Ticks + "-" + Interlocked.Increment(ref _diskFileCount));
             string cachedFilePath = GetLocalFilePath(diskFileName); // This is the full path
 
             if (data.Length > _cacheConfig.MaxDiskCacheSize)
@@ -339,7 +343,7 @@ namespace Valsafen
                 _diskFileMap.TryAdd(diskFileName, cacheRecords.ToList());
                 _diskFileRef.TryAdd(diskFileName, 1);
                 _diskFileNameQueue.Enqueue(diskFileName);
-                _diskCacheSize += data.Length;
+                Interlocked.Add(ref _diskCacheSize, data.Length);
 
                 if (_diskCacheSize > _cacheConfig.MaxDiskCacheSize) // need to clean up
                 {
@@ -386,8 +390,8 @@ namespace Valsafen
                 while (_diskCacheSize > _cacheConfig.MaxDiskCacheSize &&
                       _diskFileNameQueue.TryDequeue(out var diskFileName))
                 {
-                    if (!_diskFileRef.TryGetValue(diskFileName, out int diskFileRef)
-                        || Interlocked.Decrement(ref diskFileRef) > 0)
+                    if (!_diskFileRef.ContainsKey(diskFileName)
+                        || _diskFileRef.AddOrUpdate(diskFileName, 0, (_, count) => count - 1) > 0)
                         continue;
                     {
                         if (!_diskFileMap.TryGetValue(diskFileName, out var allRecords))
@@ -466,7 +470,7 @@ namespace Valsafen
                     return false;
 
                 var encodedFileName = GetEncodedFileName(fileName);
-                return _diskCacheIndex.ContainsKey(encodedFileName) && _diskFileMap.ContainsKey(_diskCacheIndex[encodedFileName]);
+                return _diskCacheIndex.TryGetValue(encodedFileName, out var diskFileName) && _diskFileMap.ContainsKey(diskFileName);
             }
         }
         public virtual string GetDiskFileName(string fileName)

@@ -145,18 +145,27 @@ namespace App.Materials
 
         private async Task DownloadBatchFromDisk(string diskFile, List<PendingRequest> requests, CancellationToken ct)
         {
-            var data = await Valsafen.DownloadingCache.DiskRetrieve(diskFile, ct);
-
-            foreach(var request in requests)
+            try
             {
-                var requestContent = data[request.Key];
-                if(requestContent == null)
-                    request.Completion.SetException(new Exception("External: Failed to download " + request.Key));
-                else
+                var data = await Valsafen.DownloadingCache.DiskRetrieve(diskFile, ct);
+
+                foreach(var request in requests)
                 {
-                    Valsafen.DownloadingCache.MemoryInsert(request.Key, requestContent, _ds.EnableDiskCache);
-                    request.Completion.SetResult(requestContent);
+                    data.TryGetValue(request.Key, out var requestContent);
+                    if(requestContent == null)
+                        request.Completion.SetException(new Exception("External: Failed to download " + request.Key));
+                    else
+                    {
+                        Valsafen.DownloadingCache.MemoryInsert(request.Key, requestContent, _ds.EnableDiskCache);
+                        request.Completion.SetResult(requestContent);
+                    }
                 }
+            }
+            catch(Exception e)
+            {
+                foreach(var request in requests)
+                    request.Completion.TrySetException(e);
+                throw;
             }
         }
 
@@ -177,33 +186,42 @@ namespace App.Materials
 
         private async Task DownloadBatch(List<PendingRequest> batch, CancellationToken ct)
         {
-            if(batch.Count == 1 || NeedsBatching(batch))
+            try
             {
-                foreach(var request in batch)
+                if(batch.Count == 1 || NeedsBatching(batch))
                 {
-                    var requestContent = await _ds.DownloadRange(request.Range.Start, request.Range.Length, ct);
-                    Valsafen.DownloadingCache.MemoryInsert(request.Key, requestContent, _ds.EnableDiskCache);
-                    request.Completion.SetResult(requestContent);
+                    foreach(var request in batch)
+                    {
+                        var requestContent = await _ds.DownloadRange(request.Range.Start, request.Range.Length, ct);
+                        Valsafen.DownloadingCache.MemoryInsert(request.Key, requestContent, _ds.EnableDiskCache);
+                        request.Completion.SetResult(requestContent);
+                    }
+                }
+                else
+                {
+                    var batchStart = batch[0].Range.Start;
+                    var batchEndInclusive = (batch[^1].Range.Start + batch[^1].Range.Length);
+                    var batchLength = batchEndInclusive - batchStart;
+
+                    var requestContent = await _ds.DownloadRange(batchStart, batchLength, ct);
+
+                    foreach(var request in batch)
+                    {
+                        var offset = (int)(request.Range.Start - batchStart);
+
+                        var requestData = new byte[request.Range.Length];
+                        Buffer.BlockCopy(requestContent, offset, requestData, 0, (int)request.Range.Length);
+
+                        Valsafen.DownloadingCache.MemoryInsert(request.Key, requestData, _ds.EnableDiskCache);
+                        request.Completion.SetResult(requestData);
+                    }
                 }
             }
-            else
+            catch(Exception e)
             {
-                var batchStart = batch[0].Range.Start;
-                var batchEndInclusive = (batch[^1].Range.Start + batch[^1].Range.Length);
-                var batchLength = batchEndInclusive - batchStart;
-
-                var requestContent = await _ds.DownloadRange(batchStart, batchLength, ct);
-
                 foreach(var request in batch)
-                {
-                    var offset = (int)(request.Range.Start - batchStart);
-
-                    var requestData = new byte[request.Range.Length];
-                    Buffer.BlockCopy(requestContent, offset, requestData, 0, (int)request.Range.Length);
-
-                    Valsafen.DownloadingCache.MemoryInsert(request.Key, requestData, _ds.EnableDiskCache);
-                    request.Completion.SetResult(requestData);
-                }
+                    request.Completion.TrySetException(e);
+                throw;
             }
         }
 
