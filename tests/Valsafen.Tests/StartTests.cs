@@ -134,10 +134,21 @@ namespace Valsafen.Tests
                 Assert.False(awaiting.IsCompleted);
                 Thread.Sleep(150);
                 Assert.True(longFrame.IsCompleted);
-                Assert.True(awaiting.Wait(5000));
+                Assert.True(Player.FramesUntil(() => awaiting.IsCompleted));
+                Assert.Equal(Thread.CurrentThread, awaiting.Result);
+
+                // Unpolled, the awaiting method resumes on the main thread too once 100 ms have passed.
+                Player.Frame();
+                var unpolled = Await(longFrame);
+                Assert.True(Player.FramesUntil(() => unpolled.IsCompleted, 30000));
+                Assert.Equal(Thread.CurrentThread, unpolled.Result);
             });
 
-            static async Task Await(AwaitIfFrameLongerThan awaitable) => await awaitable;
+            static async Task<Thread> Await(AwaitIfFrameLongerThan awaitable)
+            {
+                await awaitable;
+                return Thread.CurrentThread;
+            }
         }
     }
 }

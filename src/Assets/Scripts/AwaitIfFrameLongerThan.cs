@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace Valsafen
@@ -41,10 +42,12 @@ namespace Valsafen
 
 		public void OnCompleted(Action continuation)
 		{
-			_tcs.Task.ContinueWith((_) =>
+			// Resumes on the awaiting thread's context once the threshold has passed since the frame began, or IsCompleted found a longer frame
+			var frameLongerThanThreshold = Task.Delay(TimeSpan.FromMilliseconds(Math.Max(0, _thresholdMilliseconds - _frameTimeChecker.MillisecondsSinceLastFrame) + 1));
+			Task.WhenAny(_tcs.Task, frameLongerThanThreshold).ContinueWith((_) =>
 			{
 				continuation();
-			});
+			}, SynchronizationContext.Current != null ? TaskScheduler.FromCurrentSynchronizationContext() : TaskScheduler.Current);
 		}
 
 		public void GetResult()
