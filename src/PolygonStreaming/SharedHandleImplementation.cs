@@ -8,7 +8,7 @@ namespace App.Materials
 {
     internal class ScoredSet<T0>
     {
-        public void Add(T0 item, float priority) => Entries.Add(new(priority, item));
+        public void Add(T0 item, float priority) => Entries.Add(new Entry(priority, item, added++));
 
         public T0 GetMaxItem() => Entries.Max.Item2;
 
@@ -47,10 +47,24 @@ namespace App.Materials
 
         internal SortedSet<Tuple<float, T0>> Entries = new(new ScoreComparer());
 
-        // Create a comparer for the SortedSet that sorts only by the first item
+        private long added;
+
+        // An entry remembers when it was added, so that entries of equal score stay apart
+        private class Entry : Tuple<float, T0>
+        {
+            internal readonly long Order;
+
+            internal Entry(float priority, T0 item, long order) : base(priority, item) => Order = order;
+        }
+
+        // Create a comparer for the SortedSet that sorts by the first item, then by the order of adding
         private class ScoreComparer : Comparer<Tuple<float, T0>>
         {
-            public override int Compare(Tuple<float, T0> lhs, Tuple<float, T0> rhs) => lhs.Item1.CompareTo(rhs.Item1);
+            public override int Compare(Tuple<float, T0> lhs, Tuple<float, T0> rhs)
+            {
+                var byScore = lhs.Item1.CompareTo(rhs.Item1);
+                return byScore != 0 ? byScore : ((Entry)lhs).Order.CompareTo(((Entry)rhs).Order);
+            }
         }
     }
 
@@ -72,7 +86,7 @@ namespace App.Materials
 
             token.ThrowIfCancellationRequested();
 
-            if (result_task == null)
+            if (result_task == null || result_task.IsFaulted || result_task.IsCanceled)
             {
                 cancellationTokenSource = new CancellationTokenSource();
                 result_task = CreateResourceAsync(loader, cancellationTokenSource.Token);
@@ -140,7 +154,7 @@ namespace App.Materials
             }
             else
             {
-                UnityEngine.Debug.LogWarning("ReferenceCountedAndTimeDelayedAction GetHandleInternal error");
+                UnityEngine.Debug.LogWarning("ReferenceCountedAndTimeDelayedAction GetHandleInternal error " + result_task?.Exception);
             }
 
             return null;

@@ -9,6 +9,7 @@ using App.Meshes;
 using ErrorMessages;
 using TimeProviders;
 using UnityEngine;
+using UnityEngine.StandIn;
 using Xunit;
 
 namespace Valsafen.Tests
@@ -330,6 +331,40 @@ namespace Valsafen.Tests
             {
                 DownloadingCache.Reinitialize();
             }
+        }
+
+        // Its first load fails, the next ones succeed.
+        sealed class FlakyPool : LeasePool<string>
+        {
+            int loads;
+
+            protected override Task<string> CreateResourceAsync(RangeCacheLoader loader, CancellationToken token) =>
+                ++loads == 1 ? Task.FromException<string>(new IOException("load error")) : Task.FromResult("loaded");
+        }
+
+        [Fact]
+        public void LeasePool_AfterAFailedLoad_TheNextAcquireLoadsAgain()
+        {
+            Player.Run(() =>
+            {
+                var pool = new FlakyPool();
+                Assert.Null(pool.AcquireAsync(null, CancellationToken.None).Result);
+                using var lease = pool.AcquireAsync(null, CancellationToken.None).Result;
+                Assert.Equal("loaded", lease?.GetValue());
+            });
+        }
+
+        [Fact]
+        public void ScoredSet_KeepsEachItemOfAnEqualScore()
+        {
+            var set = new ScoredSet<string>();
+            set.Add("a", 1);
+            set.Add("b", 2);
+            set.Add("c", 1);
+
+            Assert.Equal(3, set.GetCount());
+            Assert.Equal("b", set.PopMax());
+            Assert.Equal(new[] { "a", "c" }, new[] { set.PopMin(), set.PopMin() }.OrderBy(i => i));
         }
 
         [Fact]
