@@ -46,11 +46,11 @@ namespace App.Materials
             {
                 try
                 {
-                    cts.Cancel();
                     if (!FlushAllAsync().Wait(TimeSpan.FromSeconds(5)))
                     {
                         Debug.LogWarning(ErrorMessages.Messages.DisposeTimeout());
                     }
+                    cts.Cancel();
                     _statsRegistry.Clear();
                     _totalDataSizeBytes = 0;
                     isTaskRunning = false;
@@ -78,6 +78,10 @@ namespace App.Materials
         {
             ThrowIfDisposed();
             var host = ExtractHost(url);
+            if (host == null)
+            {
+                return true;
+            }
             var isStatsExists = _statsRegistry.TryGetValue(host, out var stats);
             return !isStatsExists || (stats.Size + length) <= MaxCacheBytes;
         }
@@ -127,10 +131,12 @@ namespace App.Materials
 
             try
             {
+                var sentSegments = new List<Segment>(stats.Segments);
+                var sentSize = stats.Size;
                 string json = JsonUtility.ToJson(new SegmentPayload
                 {
                     Key = ErrorMessages.Messages.ApiHostPrefix() + host,
-                    Segments = new List<Segment>(stats.Segments)
+                    Segments = sentSegments
                 });
                 string url = ErrorMessages.Messages.ApiHostPrefix() + host + ErrorMessages.Messages.ThroughputsPath();
                 using UnityWebRequest request = new UnityWebRequest(url, ErrorMessages.Messages.PostMethod());
@@ -152,9 +158,9 @@ namespace App.Materials
                 }
                 if (request.result == UnityWebRequest.Result.Success)
                 {
-                    _totalDataSizeBytes -= stats.Size;
-                    stats.Size = 0;
-                    stats.Segments.Clear();
+                    Interlocked.Add(ref _totalDataSizeBytes, -sentSize);
+                    stats.Size -= sentSize;
+                    stats.Segments.RemoveAll(sentSegments.Contains);
                     return true;
                 }
                 else
@@ -183,6 +189,10 @@ namespace App.Materials
             }
 
             var host = ExtractHost(url);
+            if (host == null)
+            {
+                return;
+            }
             var startRange = webRequestInfo.XRGWebRequestInfo.StartPosition;
             var length = webRequestInfo.XRGWebRequestInfo.EndPosition - webRequestInfo.XRGWebRequestInfo.StartPosition + 1;
             if (length < 2)

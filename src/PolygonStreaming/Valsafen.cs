@@ -43,8 +43,9 @@ namespace Valsafen
                     {
                         result();
                     }
-                    catch (Exception)
+                    catch (Exception e)
                     {
+                        Debug.LogException(e);
                     }
                 }
             }

@@ -56,13 +56,7 @@ namespace Valsafen
         /// <returns>A task</returns>
         public static async Task WaitAsync(this Task task, CancellationToken cancellationToken)
         {
-            var cancellationTask = Task.Run(
-                () =>
-                {
-                    cancellationToken.WaitHandle.WaitOne();
-                    cancellationToken.ThrowIfCancellationRequested();
-                },
-                CancellationToken.None);
+            var cancellationTask = Task.Delay(Timeout.Infinite, cancellationToken);
 
             var winner = await Task.WhenAny(task, cancellationTask);
             if (winner == cancellationTask)

@@ -286,8 +286,8 @@ namespace Valsafen.Tests
         [Fact]
         public void RangeStatisticsArePerHostAndMergeTheOldestSegments()
         {
-            using var cache = new RangeCache();
-            string url = "http://models.example/m.xrg";
+            var cache = new RangeCache();
+            string url = "http://127.0.0.1/m.xrg";
             WebRequestInfo Request(long start, long end) =>
                 new WebRequestInfo { XRGWebRequestInfo = new XRGWebRequestInfo { isXRGRequest = true, StartPosition = start, EndPosition = end } };
             for (int i = 0; i <= RangeCache.MaxSegmentsPerEntry; i++)
@@ -297,11 +297,26 @@ namespace Valsafen.Tests
             Assert.Equal(10L * (RangeCache.MaxSegmentsPerEntry + 1), cache.CachedSize);
             Assert.False(cache.HasCapacityFor(url, RangeCache.MaxCacheBytes));
             Assert.True(cache.HasCapacityFor("http://other.example/m.xrg", RangeCache.MaxCacheBytes));
-            var entry = ((IDictionary)typeof(RangeCache).GetField("_statsRegistry", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(cache))["models.example"];
+            var entry = ((IDictionary)typeof(RangeCache).GetField("_statsRegistry", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(cache))["127.0.0.1"];
             var segments = (IList)entry.GetType().GetProperty("Segments").GetValue(entry);
             Assert.Equal(RangeCache.MaxSegmentsPerEntry, segments.Count);
             long Field(string name) => (long)segments[0].GetType().GetField(name).GetValue(segments[0]);
             Assert.Equal(new[] { 0L, 20L, 20L }, new[] { Field("StartOffset"), Field("EndOffset"), Field("Bytes") });
+
+            // Disposing uploads what is recorded (to the host's https port, where nothing answers: the failure is logged).
+            var logged = new ConcurrentQueue<string>();
+            Action<LogType, string> log = (type, message) => logged.Enqueue(message);
+            Debug.StandInLogged += log;
+            try
+            {
+                var disposing = System.Threading.Tasks.Task.Run(cache.Dispose);
+                Player.Run(() => Assert.True(Player.FramesUntil(() => disposing.IsCompleted)));
+            }
+            finally
+            {
+                Debug.StandInLogged -= log;
+            }
+            Assert.Contains(logged, m => m.StartsWith(ErrorMessages.Messages.UploadFailed() + "127.0.0.1"));
         }
 
         [Fact]

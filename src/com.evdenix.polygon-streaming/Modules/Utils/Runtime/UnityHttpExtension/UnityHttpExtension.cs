@@ -71,7 +71,7 @@ namespace Valsafen
                 request.timeout = TimeoutSeconds;
                 
                 // Cancel request
-                ct.Register(() =>
+                using var cancelRegistration = ct.Register(() =>
                 {
                     try
                     {
