@@ -27,7 +27,7 @@ namespace Valsafen
 
             if (!result || ct.IsCancellationRequested)
             {
-                Debug.LogError(ErrorMessages.Messages.Ej());
+                Debug.LogError(ErrorMessages.Messages.GltfSceneInstantiateFailed());
                 return null;
             }
 
@@ -118,7 +118,7 @@ namespace Valsafen
         /// <inheritdoc />
         public void SetNodeName(uint nodeIndex, string name)
         {
-            this.nodesByIndex[nodeIndex].name = name ?? string.Format(ErrorMessages.Messages.EK(), nodeIndex);
+            this.nodesByIndex[nodeIndex].name = name ?? string.Format(ErrorMessages.Messages.NodeNameFormat(), nodeIndex);
         }
 
         /// <inheritdoc />

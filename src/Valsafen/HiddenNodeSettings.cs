@@ -32,7 +32,7 @@ namespace Valsafen
             if (this.removalPadding < this.creationPadding)
             {
                 this.removalPadding = this.creationPadding;
-                Debug.LogWarning(string.Format(ErrorMessages.Messages.s(), this.removalPadding) + ErrorMessages.Messages.T());
+                Debug.LogWarning(string.Format(ErrorMessages.Messages.RemovalPaddingTooSmallFormat(), this.removalPadding) + ErrorMessages.Messages.CreationPaddingSuffix());
             }
         }
     }

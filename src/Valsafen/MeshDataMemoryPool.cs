@@ -248,7 +248,7 @@ namespace Valsafen
 
             if (freedCount > 0)
             {
-                Debug.Log(string.Format(ErrorMessages.Messages.message_Release_MeshDataMemoryPool_succeed_format_d_typename(), freedCount, typeof(T).Name));
+                Debug.Log(string.Format(ErrorMessages.Messages.MeshDataMemoryPoolReleasedFormat(), freedCount, typeof(T).Name));
             }
         }
 
@@ -270,21 +270,21 @@ namespace Valsafen
         {
             lock (poolLock)
             {
-                string stats = ErrorMessages.Messages.title_MeshDataMemoryPool_statistic();
-                stats += string.Format(ErrorMessages.Messages.n_rent_count_n(), totalRentCount);
+                string stats = ErrorMessages.Messages.MeshDataMemoryPoolStatisticsTitle();
+                stats += string.Format(ErrorMessages.Messages.RentCountFormat(), totalRentCount);
 
                 if (totalRentCount > 0)
                 {
-                    stats += string.Format(ErrorMessages.Messages.rate_d_percentage_f2(), successfulRentCount, (float)successfulRentCount / totalRentCount * 100);
+                    stats += string.Format(ErrorMessages.Messages.ReusedFormat(), successfulRentCount, (float)successfulRentCount / totalRentCount * 100);
                 }
                 else
                 {
-                    stats += ErrorMessages.Messages.rate_0_api_0();
+                    stats += ErrorMessages.Messages.ReusedNone();
                 }
 
-                stats += string.Format(ErrorMessages.Messages.n_newAppend_times_count_n(), poolCreateCount);
-                stats += string.Format(ErrorMessages.Messages.n_release_times_count_n(), returnCount);
-                stats += string.Format(ErrorMessages.Messages.n_type_count_d_n(), memoryPoolRefDic.Count);
+                stats += string.Format(ErrorMessages.Messages.CreatedCountFormat(), poolCreateCount);
+                stats += string.Format(ErrorMessages.Messages.ReturnedCountFormat(), returnCount);
+                stats += string.Format(ErrorMessages.Messages.TypeCountFormat(), memoryPoolRefDic.Count);
 
                 foreach (var kvp in memoryPoolRefDic)
                 {
@@ -307,7 +307,7 @@ namespace Valsafen
                         poolStats = GetPoolStats<SByteVector3>((List<PooledArray2<SByteVector3>>)poolObj);
 
                     if (poolStats != null)
-                        stats += ErrorMessages.Messages._sFlat() + type.Name + ErrorMessages.Messages.pool__() + poolStats + ErrorMessages.Messages.flat_backline();
+                        stats += ErrorMessages.Messages.Indent() + type.Name + ErrorMessages.Messages.PoolLabel() + poolStats + ErrorMessages.Messages.NewLine();
 
                 }
 
@@ -325,7 +325,7 @@ namespace Valsafen
             {
                 if (entry.inUse) used++;
             }
-            return string.Format(ErrorMessages.Messages.rate_total_d_used_used_d_n(), total, used);
+            return string.Format(ErrorMessages.Messages.PoolTotalUsedFormat(), total, used);
         }
 
 
@@ -346,7 +346,7 @@ namespace Valsafen
                 }
                 catch (Exception ex)
                 {
-                    Debug.LogError(string.Format(ErrorMessages.Messages.message_MeshDataMemoryPool_cleanup_failed_format(), ex));
+                    Debug.LogError(string.Format(ErrorMessages.Messages.MeshDataMemoryPoolCleanupFailedFormat(), ex));
                     return false;
                 }
             }

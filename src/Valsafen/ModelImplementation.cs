@@ -408,7 +408,7 @@ namespace Valsafen
             }
             catch (Exception e)
             {
-                Debug.LogError(ErrorMessages.Messages.aa() + e.Message);
+                Debug.LogError(ErrorMessages.Messages.ViewerPositionFailed() + e.Message);
                 return Vector3.zero;
             }
         }

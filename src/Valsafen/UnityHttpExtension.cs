@@ -62,7 +62,7 @@ namespace Valsafen
             Exception exception = null;
                 
             var url = requestInfo.Url;
-            using (var request = new UnityWebRequest(url, ErrorMessages.Messages.F_Http_Method(), new DownloadHandlerBuffer(), null))
+            using (var request = new UnityWebRequest(url, ErrorMessages.Messages.GetMethod(), new DownloadHandlerBuffer(), null))
             {
                 if (requestInfo.Headers != null)
                     foreach (var header in requestInfo.Headers)
@@ -150,7 +150,7 @@ namespace Valsafen
             long requestContentLength = requestInfo.EndPosition - requestInfo.StartPosition + 1;
             if (attachment == null)
             {
-                UnityEngine.Debug.LogError(ErrorMessages.Messages.F_Mesh_Missing_Critical() + (requestContentLength).ToString());
+                UnityEngine.Debug.LogError(ErrorMessages.Messages.MeshRequestEmpty() + (requestContentLength).ToString());
                 return;
             }
 
@@ -169,7 +169,7 @@ namespace Valsafen
                 attachmentLength = attachment.Count();
             }
             if (requestContentLength != attachmentLength)
-                UnityEngine.Debug.LogError(string.Format(ErrorMessages.Messages.F_Mesh_RequestLengthDoesNotMatch(),
+                UnityEngine.Debug.LogError(string.Format(ErrorMessages.Messages.MeshRequestLengthMismatchFormat(),
                     requestInfo.StartPosition, requestInfo.EndPosition, requestContentLength, attachmentLength));
         }
         

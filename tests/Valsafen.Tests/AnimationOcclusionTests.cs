@@ -170,7 +170,7 @@ namespace Valsafen.Tests
                     var (model, _) = Start(SkinnedModel(Encoding.ASCII.GetBytes("glTF, but not really")), false, Vector3.zero);
                     Assert.True(Player.FramesUntil(() => Rendered(model)));
 
-                    Assert.Contains(ErrorMessages.Messages.EV(), errors);
+                    Assert.Contains(ErrorMessages.Messages.AnimationGltfLoadFailed(), errors);
                     Assert.Null(Child(model, 0).RenderObject.GetComponent<SkinnedMeshRenderer>());
                     Assert.NotNull(Child(model, 0).RenderObject.GetComponent<MeshRenderer>());
                     Assert.Same(model.transform, Child(model, 1).RenderObject.transform.parent);

@@ -148,11 +148,11 @@ namespace Valsafen.Tests
             WritableMeshCreation.CreateMesh(data, null, new WritableMeshCreation.MeshCreationOptions { CompressionLevel = WritableMeshCreationCompressionLevel.Balanced });
 
             var stats = MeshDataMemoryPool.GetStatistics();
-            Assert.Contains(string.Format(Messages.n_rent_count_n(), 2), stats);
-            Assert.Contains(string.Format(Messages.rate_d_percentage_f2(), 1, 50f), stats);
-            Assert.Contains(string.Format(Messages.n_newAppend_times_count_n(), 1), stats);
-            Assert.Contains(string.Format(Messages.n_release_times_count_n(), 2), stats);
-            Assert.Contains(nameof(Unity.Mathematics.float3) + Messages.pool__() + string.Format(Messages.rate_total_d_used_used_d_n(), 1, 0), stats);
+            Assert.Contains(string.Format(Messages.RentCountFormat(), 2), stats);
+            Assert.Contains(string.Format(Messages.ReusedFormat(), 1, 50f), stats);
+            Assert.Contains(string.Format(Messages.CreatedCountFormat(), 1), stats);
+            Assert.Contains(string.Format(Messages.ReturnedCountFormat(), 2), stats);
+            Assert.Contains(nameof(Unity.Mathematics.float3) + Messages.PoolLabel() + string.Format(Messages.PoolTotalUsedFormat(), 1, 0), stats);
 
             // An array too large for the pool is freed when it is returned.
             var large = new MeshDataMemoryPool.RentedArray<Unity.Mathematics.float3>(65536 * 3 + 1);

@@ -127,12 +127,12 @@ namespace App.Materials
 
         private static SourceKind GetSourceKind(string label)
         {
-            if (MatchesSuffix(label, ErrorMessages.Messages.Cc(), ErrorMessages.Messages.CD()))
+            if (MatchesSuffix(label, ErrorMessages.Messages.KtxExtension(), ErrorMessages.Messages.Ktx2Extension()))
             {
                 return SourceKind.Primary;
             }
 
-            if (MatchesSuffix(label, ErrorMessages.Messages.Cd(), ErrorMessages.Messages.CE()))
+            if (MatchesSuffix(label, ErrorMessages.Messages.JpgExtension(), ErrorMessages.Messages.JpegExtension()))
             {
                 return SourceKind.Secondary;
             }

@@ -877,7 +877,7 @@ namespace App.Materials
             }
             else
             {
-                Debug.LogWarning("Shader: " + material.name + ErrorMessages.Messages.bD());
+                Debug.LogWarning("Shader: " + material.name + ErrorMessages.Messages.NoAlphaCutoffProperty());
             }
 
             if (material.HasProperty(PolygonValsaFenShaderConstants.litColorName))
@@ -888,14 +888,14 @@ namespace App.Materials
             }
             else
             {
-                Debug.LogWarning("Shader: " + material.name + ErrorMessages.Messages.bd());
+                Debug.LogWarning("Shader: " + material.name + ErrorMessages.Messages.NoBaseColorProperty());
             }
 
             if (materialInfo.Texture1 != null)
             {
                 if (material.HasProperty(PolygonValsaFenShaderConstants.litMainTextureName))
                 {
-                    Debug.Log(ErrorMessages.Messages.be());
+                    Debug.Log(ErrorMessages.Messages.SettingLitBaseMap());
                     material.SetTexture(PolygonValsaFenShaderConstants.litMainTextureName, materialInfo.Texture1);
                     material.SetTextureScale(PolygonValsaFenShaderConstants.litMainTextureName,
                         new Vector2(talvifenMaterial.albedoUvScale.x, talvifenMaterial.albedoUvScale.y));
@@ -904,7 +904,7 @@ namespace App.Materials
                 }
                 else
                 {
-                    Debug.LogWarning("Shader: " + material.name + ErrorMessages.Messages.bF());
+                    Debug.LogWarning("Shader: " + material.name + ErrorMessages.Messages.NoBaseMapProperty());
                 }
             }
 
@@ -921,7 +921,7 @@ namespace App.Materials
                 }
                 else
                 {
-                    Debug.LogWarning("Shader: " + material.name + ErrorMessages.Messages.bG());
+                    Debug.LogWarning("Shader: " + material.name + ErrorMessages.Messages.NoMetallicGlossMapProperty());
                 }
             }
             else
@@ -932,7 +932,7 @@ namespace App.Materials
                 }
                 else
                 {
-                    Debug.LogWarning("Shader: " + material.name + ErrorMessages.Messages.bH());
+                    Debug.LogWarning("Shader: " + material.name + ErrorMessages.Messages.NoMetallicProperty());
                 }
 
                 if (material.HasProperty(PolygonValsaFenShaderConstants.litSmoothnessName))
@@ -941,7 +941,7 @@ namespace App.Materials
                 }
                 else
                 {
-                    Debug.LogWarning("Shader: " + material.name + ErrorMessages.Messages.bI());
+                    Debug.LogWarning("Shader: " + material.name + ErrorMessages.Messages.NoSmoothnessProperty());
                 }
             }
 
@@ -959,7 +959,7 @@ namespace App.Materials
                 }
                 else
                 {
-                    Debug.LogWarning("Shader: " + material.name + ErrorMessages.Messages.bj());
+                    Debug.LogWarning("Shader: " + material.name + ErrorMessages.Messages.NoNormalMapProperty());
                 }
             }
             else
@@ -971,7 +971,7 @@ namespace App.Materials
             {
                 if (material.HasProperty(PolygonValsaFenShaderConstants.litEmissionTextureName))
                 {
-                    Debug.Log(ErrorMessages.Messages.bk());
+                    Debug.Log(ErrorMessages.Messages.SettingLitEmissionMap());
                     material.SetTexture(PolygonValsaFenShaderConstants.litEmissionTextureName, materialInfo.Texture2);
                     material.SetTextureScale(PolygonValsaFenShaderConstants.litEmissionTextureName,
                         new Vector2(talvifenMaterial.emissiveUvScale.x, talvifenMaterial.emissiveUvScale.y));
@@ -981,7 +981,7 @@ namespace App.Materials
                 }
                 else
                 {
-                    Debug.LogWarning("Shader: " + material.name + ErrorMessages.Messages.bL());
+                    Debug.LogWarning("Shader: " + material.name + ErrorMessages.Messages.NoEmissionMapProperty());
                 }
             }
             else
@@ -997,7 +997,7 @@ namespace App.Materials
             }
             else
             {
-                Debug.LogWarning("Shader: " + material.name + ErrorMessages.Messages.bM());
+                Debug.LogWarning("Shader: " + material.name + ErrorMessages.Messages.NoEmissionColorProperty());
             }
 
             if (materialInfo.Texture4 != null)
@@ -1019,7 +1019,7 @@ namespace App.Materials
                 }
                 else
                 {
-                    Debug.LogWarning("Shader: " + material.name + ErrorMessages.Messages.bO());
+                    Debug.LogWarning("Shader: " + material.name + ErrorMessages.Messages.NoOcclusionMapProperty());
                 }
             }
             else

@@ -219,7 +219,7 @@ namespace App.Materials
 
             if(_mat == null && !ct.IsCancellationRequested)
             {
-                Debug.LogError(ErrorMessages.Messages.Ep());
+                Debug.LogError(ErrorMessages.Messages.MaterialDescriptionMissing());
                 _mat = new TalvifenMaterial();
             }
 

@@ -40,8 +40,8 @@ namespace App.Materials
             else
             {
                 var geometryName = json.geometry[index];
-                geometryName = geometryName.Replace(Messages.ad(), Messages.M());
-                geometryName = geometryName.Replace(Messages.aE(), Messages.ae());
+                geometryName = geometryName.Replace(Messages.MeshSuffix(), Messages.Empty());
+                geometryName = geometryName.Replace(Messages.GeometrySuffix(), Messages.MaterialSuffix());
 
                 this.MaterialAsset = materialBuilders[geometryName];
             }
@@ -95,7 +95,7 @@ namespace App.Materials
 
                 if (meshLease == null || !meshLease.HasValue())
                 {
-                    UnityEngine.Debug.LogWarning(Messages.El());
+                    UnityEngine.Debug.LogWarning(Messages.MeshLeaseEmpty());
                 }
                 else if (meshLease.GetValue().Material != null)
                 {
@@ -107,7 +107,7 @@ namespace App.Materials
                 // Errors caused by cancellation are not reported.
                 if (!ct.IsCancellationRequested)
                 {
-                    UnityEngine.Debug.LogWarning(Messages.EM() + e.Message);
+                    UnityEngine.Debug.LogWarning(Messages.MeshLoadFailed() + e.Message);
                 }
             }
 
@@ -116,7 +116,7 @@ namespace App.Materials
                 materialLease = await materialTask;
                 if (materialLease == null || !materialLease.HasValue())
                 {
-                    UnityEngine.Debug.LogWarning(Messages.Em());
+                    UnityEngine.Debug.LogWarning(Messages.MaterialLeaseEmpty());
                 }
             }
             catch (System.Exception e)
@@ -124,7 +124,7 @@ namespace App.Materials
                 // Errors caused by cancellation are not reported.
                 if (!ct.IsCancellationRequested)
                 {
-                    UnityEngine.Debug.LogWarning(Messages.EN() + e.Message);
+                    UnityEngine.Debug.LogWarning(Messages.MaterialLoadFailed() + e.Message);
                 }
             }
 
@@ -143,7 +143,7 @@ namespace App.Materials
                 meshLease?.Dispose();
                 materialLease?.Dispose();
 
-                throw new System.Exception(Messages.En());
+                throw new System.Exception(Messages.ResourceLoadFailed());
             }
 
             var resource = new ModelResource

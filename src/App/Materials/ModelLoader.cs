@@ -29,7 +29,7 @@ namespace App.Materials
             {
                 if (nodeWrapper.lod != -1) {
                     if (!nodeWrapper.node.IsValidGeometryIndex(nodeWrapper.lod))
-                        Debug.LogWarning(Messages.Eq());
+                        Debug.LogWarning(Messages.InvalidGeometryIndex());
                     else
                         taskList.Add(nodeWrapper.node.Geometries[nodeWrapper.lod].LoadAsync(bufferWriter, cts));
                 }
@@ -61,7 +61,7 @@ namespace App.Materials
                 foreach (ModelResource mesh in (IEnumerable<ModelResource>)list)
                     mesh.Dispose();
                 cts.ThrowIfCancellationRequested();
-                throw new Exception(Messages.ER());
+                throw new Exception(Messages.NodeMeshesLoadFailed());
             }
             List<ModelResource> meshList = new List<ModelResource>();
             foreach (Task<ModelResource> task in taskList)
@@ -116,11 +116,11 @@ namespace App.Materials
         }
         internal static bool HasKnownSuffix(string name)
         {
-            return EndsWithEither(name, Messages.Ce(), Messages.CF());
+            return EndsWithEither(name, Messages.JpgSuffix(), Messages.Ktx2Suffix());
         }
         internal static bool HasSuffixFromTable(string str)
         {
-            return (str.Length >= 5 && (str.AsSpan(str.Length - 5).SequenceEqual(Messages.ad().AsSpan())));
+            return (str.Length >= 5 && (str.AsSpan(str.Length - 5).SequenceEqual(Messages.MeshSuffix().AsSpan())));
         }
         private sealed class MeshBytesHolder
         {
@@ -200,8 +200,8 @@ namespace App.Materials
                         else if (ModelLoader.HasSuffixFromTable(name))
                             result.Extras.Add(name, new MeshLoader(implementation.CachePrefix, exinf));
                     }
-                    var inf1 = result.AssetsByName[Messages.Er()];
-                    BlockInfo? nullable = !(result.AssetsByName.ContainsKey(Messages.ES())) ? new BlockInfo?() : new BlockInfo?(result.AssetsByName[Messages.ES()]);
+                    var inf1 = result.AssetsByName[Messages.ModelJsonBlock()];
+                    BlockInfo? nullable = !(result.AssetsByName.ContainsKey(Messages.AnimationsBlock())) ? new BlockInfo?() : new BlockInfo?(result.AssetsByName[Messages.AnimationsBlock()]);
                     var length2 = !nullable.HasValue ? inf1.End : nullable.Value.End;
                     if ((long)memoryStream.Length < length2)
                         await ModelLoader.AppendFromStreamAsync(stream, memoryStream, (int)((long)length2 - (long)memoryStream.Length), token);
@@ -217,7 +217,7 @@ namespace App.Materials
                         }
                         catch (Exception ex)
                         {
-                            Debug.LogError(Messages.Es() + ex.Message);
+                            Debug.LogError(Messages.AnimationBlockReadFailed() + ex.Message);
                         }
                         try
                         {
@@ -225,7 +225,7 @@ namespace App.Materials
                         }
                         catch (Exception ex)
                         {
-                            Debug.LogError(Messages.ET() + ex.Message);
+                            Debug.LogError(Messages.AnimationsLoadFailed() + ex.Message);
                         }
                     }
                     if (token.IsCancellationRequested)
@@ -264,11 +264,11 @@ namespace App.Materials
                     try
                     {
                         result.Materials = root.materials;
-                        result.Root = new StreamNode(null, implementation, Messages.M(), root, result.Extensions, result.Extras, result.Materials, result.MaterialEntries, ani, flags);
+                        result.Root = new StreamNode(null, implementation, Messages.Empty(), root, result.Extensions, result.Extras, result.Materials, result.MaterialEntries, ani, flags);
                     }
                     catch (Exception ex)
                     {
-                        Debug.LogError(Messages.Et() + ex.Message);
+                        Debug.LogError(Messages.NodeTreeBuildFailed() + ex.Message);
                     }
                 }
                 catch (Exception ex2)
@@ -288,7 +288,7 @@ namespace App.Materials
                 holder.Data = await Task.Run(() => holder.Decompress());
             if (holder.Data == null)
             {
-                Debug.LogError(Messages.EU());
+                Debug.LogError(Messages.AnimationDecompressionFailed());
                 return null;
             }
             ImportSettings settings = new ImportSettings()
@@ -304,22 +304,22 @@ namespace App.Materials
             }
             catch (Exception ex)
             {
-                Debug.LogError(Messages.Eu() + ex.Message + Messages.y() + ex.StackTrace);
+                Debug.LogError(Messages.AnimationGltfImportFailed() + ex.Message + Messages.NewLine() + ex.StackTrace);
                 return null;
             }
             if (!flag)
             {
-                Debug.LogError(Messages.EV());
+                Debug.LogError(Messages.AnimationGltfLoadFailed());
                 return null;
             }
             Valsafen.GLTFast.Schema.Root sourceRoot = gltfImport.GetSourceRoot();
             if (sourceRoot == null)
-                Debug.LogError(Messages.Ev());
+                Debug.LogError(Messages.AnimationGltfNoSourceRoot());
             IReadOnlyList<Valsafen.GLTFast.Schema.Skin> skins = sourceRoot.Skins;
             Transform[] transformArray = await Gltf.InstantiateNodes(gltfImport, root, token);
             if (transformArray == null)
             {
-                Debug.LogError(Messages.EW());
+                Debug.LogError(Messages.AnimationNodesInstantiateFailed());
                 return null;
             }
             AnimationData animationData = new AnimationData();
@@ -372,7 +372,7 @@ namespace App.Materials
         }
         public static string RandomString(int length)
         {
-            string ar = Messages.Cf();
+            string ar = Messages.RandomStringCharacters();
             char[] chArray = new char[length];
             Random random = new Random();
             for (int index = 0; index < chArray.Length; ++index)
@@ -413,8 +413,8 @@ namespace App.Materials
             for (int index = 0; index < modelNode.geometry.Length; ++index)
             {
                 string key = modelNode.geometry[index];
-                key = key.Replace(Messages.ad(), Messages.M());
-                key = key.Replace(Messages.aE(), Messages.ae());
+                key = key.Replace(Messages.MeshSuffix(), Messages.Empty());
+                key = key.Replace(Messages.GeometrySuffix(), Messages.MaterialSuffix());
                 if (!builders.ContainsKey(key))
                     builders[key] = new MaterialBuilder(key, modelNode, index, textures, implementation.material, implementation.transparentMaterial, flags);
             }
@@ -539,7 +539,7 @@ namespace App.Materials
                 {
                     for (int i = 0; i < hashBytes.Length; i++)
                     {
-                        sb.Append(hashBytes[i].ToString(Messages.CG()));
+                        sb.Append(hashBytes[i].ToString(Messages.HexByteFormat()));
                     }
                     return sb.ToString();
                 }
@@ -557,8 +557,8 @@ namespace App.Materials
 	        {
 		        if (currentThreadId != id)
 		        {
-			        Debug.LogError(Messages.Cg());
-			        throw new InvalidOperationException(Messages.Cg()); 
+			        Debug.LogError(Messages.NotOnMainThread());
+			        throw new InvalidOperationException(Messages.NotOnMainThread()); 
 		        }
 	        }
 	        else

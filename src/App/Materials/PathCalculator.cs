@@ -202,7 +202,7 @@ namespace App.Materials
                 bool isUnlinkedRoot = state.Node.Parent == null && options.AllowUnlinked;
                 if (options.LogBlockedNodes && state.Node.HasRenderObject() && !state.Node.IsRenderable() && !isUnlinkedRoot)
                 {
-                    Debug.Log(state.Node.Name + ErrorMessages.Messages.bW());
+                    Debug.Log(state.Node.Name + ErrorMessages.Messages.BlockedNotRenderable());
                 }
                 else
                 {

@@ -68,7 +68,7 @@ namespace App.Materials
         {
             if (disposed)
             {
-                throw new ObjectDisposedException(ErrorMessages.Messages.ObjectDisposed());
+                throw new ObjectDisposedException(ErrorMessages.Messages.DisposedObjectName());
             }
         }
 
@@ -135,15 +135,15 @@ namespace App.Materials
                 var sentSize = stats.Size;
                 string json = JsonUtility.ToJson(new SegmentPayload
                 {
-                    Key = ErrorMessages.Messages.ApiHostPrefix() + host,
+                    Key = ErrorMessages.Messages.HttpsPrefix() + host,
                     Segments = sentSegments
                 });
-                string url = ErrorMessages.Messages.ApiHostPrefix() + host + ErrorMessages.Messages.ThroughputsPath();
+                string url = ErrorMessages.Messages.HttpsPrefix() + host + ErrorMessages.Messages.ThroughputsPath();
                 using UnityWebRequest request = new UnityWebRequest(url, ErrorMessages.Messages.PostMethod());
                 {
                     byte[] data = new UTF8Encoding().GetBytes(json);
                     request.uploadHandler = new UploadHandlerRaw(data);
-                    request.SetRequestHeader(ErrorMessages.Messages.HeaderKey(), ErrorMessages.Messages.HeaderValue());
+                    request.SetRequestHeader(ErrorMessages.Messages.ContentTypeHeader(), ErrorMessages.Messages.JsonContentType());
                     request.downloadHandler = new DownloadHandlerBuffer();
                 }
                 var operation = request.SendWebRequest();
@@ -171,7 +171,7 @@ namespace App.Materials
             }
             catch (Exception e)
             {
-                Debug.LogError(string.Format(ErrorMessages.Messages.UploadTaskException(), host, e));
+                Debug.LogError(string.Format(ErrorMessages.Messages.UploadThrewFormat(), host, e));
                 return false;
             }
             finally
@@ -259,7 +259,7 @@ namespace App.Materials
             }
             catch (UriFormatException e)
             {
-                Debug.LogError(ErrorMessages.Messages.UriFormatError() + e.Message);
+                Debug.LogError(ErrorMessages.Messages.InvalidUrl() + e.Message);
                 return null;
             }
         }

@@ -156,7 +156,7 @@ namespace App.Materials
                     }
                     catch (Exception ex)
                     {
-                        Debug.LogError((ErrorMessages.Messages.ab() + this.Name + ErrorMessages.Messages.Y()) + ex.Message);
+                        Debug.LogError((ErrorMessages.Messages.NodePriorityFailed() + this.Name + ErrorMessages.Messages.ErrorPrefix()) + ex.Message);
                         ClearComputedPokePriority();
                     }    
                 }
@@ -331,7 +331,7 @@ namespace App.Materials
         {
             if (this.retained)
             {
-                Debug.LogWarning((ErrorMessages.Messages.aC() + this.Name + ErrorMessages.Messages.ac()));
+                Debug.LogWarning((ErrorMessages.Messages.NodePrefix() + this.Name + ErrorMessages.Messages.AlreadyRetained()));
             }
             else
             {
@@ -345,7 +345,7 @@ namespace App.Materials
         {
             if (!this.retained)
             {
-                Debug.LogWarning((ErrorMessages.Messages.aC() + this.Name + ErrorMessages.Messages.aD()));
+                Debug.LogWarning((ErrorMessages.Messages.NodePrefix() + this.Name + ErrorMessages.Messages.ReleasedButNotRetained()));
             }
             else
             {
@@ -487,7 +487,7 @@ namespace App.Materials
 
         private void SetLod(int value) => this.lod = value;
 
-        public string GetCachePrefix() => this.Model == null ? ErrorMessages.Messages.M() : this.Model.CachePrefix;
+        public string GetCachePrefix() => this.Model == null ? ErrorMessages.Messages.Empty() : this.Model.CachePrefix;
 
         public StreamNode(StreamNode? contentPlayerNode, ModelImplementation modelImplementation,
             string name,

@@ -117,7 +117,7 @@ namespace App.Materials
                 }
                 else
                 {
-                    Debug.Log(ErrorMessages.Messages.EQ());
+                    Debug.Log(ErrorMessages.Messages.UnsupportedJpegChannelCount());
                     return null;
                 }
 

@@ -4,9 +4,9 @@ namespace Polygon.Shaders
 {
     public static class PolygonValsaFenShaderConstants
     {
-        public static readonly string valsafenUnlitName = ErrorMessages.Messages.af();
+        public static readonly string valsafenUnlitName = ErrorMessages.Messages.UnlitShader();
         
-        public static readonly string valsafenUnlitTALVIFENName = ErrorMessages.Messages.aG();
+        public static readonly string valsafenUnlitTALVIFENName = ErrorMessages.Messages.UnlitTalvifenShader();
         public static readonly string valsafenUnlitTALVIFENColorName = "Color_bba2d0412132439aba8882757612c39c";
         public static readonly string valsafenUnlitTALVIFENTexName = "Texture2D_71bd19d66cde4147912699388b454e19";
         public static readonly string valsafenUnlitTALVIFENColorUvsName = "Float_ecb7c5b966b345c690b73d8fde11eab4";
@@ -65,17 +65,17 @@ namespace Polygon.Shaders
             "Vector4_ee5d9a92dd3442f792b2afe3309c44ce";
 
 
-        public static readonly string ValsafenUnlit_I420TintName = ErrorMessages.Messages.ai();
+        public static readonly string ValsafenUnlit_I420TintName = ErrorMessages.Messages.UnlitI420TintShader();
 
-        public static readonly string valsafenUnlitI420Name = ErrorMessages.Messages.ag();
-        public static readonly string valsafenUnlitI420TALVIFENName = ErrorMessages.Messages.aH();
+        public static readonly string valsafenUnlitI420Name = ErrorMessages.Messages.UnlitI420Shader();
+        public static readonly string valsafenUnlitI420TALVIFENName = ErrorMessages.Messages.UnlitI420TalvifenShader();
         
-        public static readonly string valsafenUnlitNv12Name = ErrorMessages.Messages.ah();
-        public static readonly string valsafenUnlitNv12TALVIFENName = ErrorMessages.Messages.aI();
+        public static readonly string valsafenUnlitNv12Name = ErrorMessages.Messages.UnlitNv12Shader();
+        public static readonly string valsafenUnlitNv12TALVIFENName = ErrorMessages.Messages.UnlitNv12TalvifenShader();
 
-        public static readonly string ValsafenUnlit_NV12_I420_TintName = ErrorMessages.Messages.aJ();
+        public static readonly string ValsafenUnlit_NV12_I420_TintName = ErrorMessages.Messages.UnlitNv12I420TintShader();
 
-        public static readonly string usdPreviewSurfaceShaderName = ErrorMessages.Messages.aF();
+        public static readonly string usdPreviewSurfaceShaderName = ErrorMessages.Messages.UsdPreviewSurfaceShader();
 
         public static readonly string usdPreviewSurfaceKeyword = "_SURFACE_TYPE_USD_PREVIEW_SURFACE";
         public static readonly string usdPreviewSurfaceMetalRoughnessKeyword = "_USE_METALLIC_ROUGHNESS_TEX";
@@ -119,19 +119,19 @@ namespace Polygon.Shaders
         public static readonly string usdPreviewSurfaceInputNormalTransformName = "_BumpMapTransform";
         public static readonly string usdPreviewSurfaceInputNormalScaleName = "_BumpScale";
 
-        public static readonly string litShaderName = ErrorMessages.Messages.aj();
-        public static readonly string litAlphaCutoffName = ErrorMessages.Messages.bc();
-        public static readonly string litColorName = ErrorMessages.Messages.aL();
-        public static readonly string litMainTextureName = ErrorMessages.Messages.bE();
-        public static readonly string litMetallicGlossTextureName = ErrorMessages.Messages.bf();
-        public static readonly string litMetallicName = ErrorMessages.Messages.bg();
-        public static readonly string litSmoothnessName = ErrorMessages.Messages.bh();
-        public static readonly string litNormalTextureName = ErrorMessages.Messages.bi();
-        public static readonly string litNormalScaleName = ErrorMessages.Messages.bJ();
-        public static readonly string litEmissionTextureName = ErrorMessages.Messages.bK();
-        public static readonly string litEmissionColorName = ErrorMessages.Messages.bl();
-        public static readonly string litOcclusionTextureName = ErrorMessages.Messages.bm();
-        public static readonly string litOcclusionStrengthName = ErrorMessages.Messages.bN();
-        public static readonly string litOcclusionKeyword = ErrorMessages.Messages.bn();
+        public static readonly string litShaderName = ErrorMessages.Messages.UrpLitShader();
+        public static readonly string litAlphaCutoffName = ErrorMessages.Messages.CutoffProperty();
+        public static readonly string litColorName = ErrorMessages.Messages.BaseColorProperty();
+        public static readonly string litMainTextureName = ErrorMessages.Messages.BaseMapProperty();
+        public static readonly string litMetallicGlossTextureName = ErrorMessages.Messages.MetallicGlossMapProperty();
+        public static readonly string litMetallicName = ErrorMessages.Messages.MetallicProperty();
+        public static readonly string litSmoothnessName = ErrorMessages.Messages.SmoothnessProperty();
+        public static readonly string litNormalTextureName = ErrorMessages.Messages.BumpMapProperty();
+        public static readonly string litNormalScaleName = ErrorMessages.Messages.BumpScaleProperty();
+        public static readonly string litEmissionTextureName = ErrorMessages.Messages.EmissionMapProperty();
+        public static readonly string litEmissionColorName = ErrorMessages.Messages.EmissionColorProperty();
+        public static readonly string litOcclusionTextureName = ErrorMessages.Messages.OcclusionMapProperty();
+        public static readonly string litOcclusionStrengthName = ErrorMessages.Messages.OcclusionStrengthProperty();
+        public static readonly string litOcclusionKeyword = ErrorMessages.Messages.OcclusionMapKeyword();
     }
 }
