@@ -21,7 +21,7 @@ namespace Valsafen
 		/// <summary>
 		/// Number of boxes above which the boxes are pruned first and merged if necessary
 		/// </summary>
-		private const int MeshVerticesLimit = 10000;
+		private const int MaxBoxesPerMesh = 10000;
 		
 		/// <summary>
 		/// Padding for each axis of bbox if we should add padding
@@ -31,21 +31,21 @@ namespace Valsafen
 		/// <summary>
 		/// Corner indices of the four vertices of each cube face. Bit 0 selects max X, bit 1 max Y, bit 2 max Z.
 		/// </summary>
-		static readonly int[] CubeTriangles;
+		static readonly int[] FaceCornerIndices;
 
 		// Shared corner index table used by the vertex job
 		static NativeArray<int> _sharedIndices;            // lifetime follows the process
 		static bool _sharedInited;                     // has the table been allocated?
-		static SafeMeshDataHandle _InitCancel; // releases the shared table on shutdown
+		static SharedIndicesReleaseHandle _sharedIndicesReleaser; // releases the shared table on shutdown
 
 		static BoundingBoxMeshBuilder()
 		{
-			CubeTriangles = new int [] {
+			FaceCornerIndices = new int [] {
 				0, 1, 3, 2, 5, 4, 6, 7, 4, 0, 2, 6, 1, 5, 7, 3, 2, 3, 7, 6, 4, 5, 1, 0
 			};
 
 			_sharedInited = false;
-			_InitCancel = new SafeMeshDataHandle();
+			_sharedIndicesReleaser = new SharedIndicesReleaseHandle();
 			InitSharedIndices();
 			IJobParallelForBatchExtensions.EarlyJobInit<BoxVertexJob>();
 			IJobParallelForBatchExtensions.EarlyJobInit<TriangleIndexJob>();
@@ -60,7 +60,7 @@ namespace Valsafen
 			// Allocate on first call (zero-cost afterwards)
 			if (!_sharedInited)
 			{
-				_sharedIndices = new NativeArray<int>(CubeTriangles, Unity.Collections.Allocator.Persistent);
+				_sharedIndices = new NativeArray<int>(FaceCornerIndices, Unity.Collections.Allocator.Persistent);
 				_sharedInited  = true;
 			}
 		}
@@ -94,14 +94,14 @@ namespace Valsafen
 
 			// Check if we should use the merged mesh approach for large datasets
 			const int verticesPerBox = 24; // 6 faces * 4 vertices per face
-			if (boundingBoxes.Count > MeshVerticesLimit)
+			if (boundingBoxes.Count > MaxBoxesPerMesh)
 			{
 				return BuildMergedBoundingBoxMesh(boundingBoxes, addPadding, customPadding);
 			}
 
 			var padding = customPadding >= 0 ? customPadding : (addPadding ? BBOX_PADDING : 0.0f);
 
-			var numBBTCs = boundingBoxes.Count * verticesPerBox;
+			var numVertices = boundingBoxes.Count * verticesPerBox;
 			const int indicesPerBox = 6 * 6; // 6 faces * 2 triangles * 3 indices
 			var numIndices = boundingBoxes.Count * indicesPerBox;
 
@@ -115,15 +115,15 @@ namespace Valsafen
 				new VertexAttributeDescriptor(VertexAttribute.Position,    VertexAttributeFormat.Float32, 3),
 				new VertexAttributeDescriptor(VertexAttribute.Normal,      VertexAttributeFormat.Float32, 3)
 			};
-			meshData.SetVertexBufferParams(numBBTCs, vertexAttributes);
+			meshData.SetVertexBufferParams(numVertices, vertexAttributes);
 
 			// Allocate index buffer with 32-bit indices
 			bool is32Bit = true;
-			IndexFormat permittedIndexFormat;
+			IndexFormat indexFormat;
 			if (is32Bit)
-				permittedIndexFormat = IndexFormat.UInt32;
-			else permittedIndexFormat = IndexFormat.UInt16;
-			meshData.SetIndexBufferParams(numIndices, permittedIndexFormat);
+				indexFormat = IndexFormat.UInt32;
+			else indexFormat = IndexFormat.UInt16;
+			meshData.SetIndexBufferParams(numIndices, indexFormat);
 
 			// Convert List to array for direct memory access (avoids managed iterator overhead)
 			var bboxArray = boundingBoxes.ToArray();
@@ -133,7 +133,7 @@ namespace Valsafen
 			
 			try
 			{
-				var bbVertexConstructionJob = new BoxVertexJob
+				var vertexJob = new BoxVertexJob
 				{
 					boxes = bboxNativeArray,
 					padding = padding,
@@ -143,8 +143,8 @@ namespace Valsafen
 
 				// Calculate optimal batch size to minimize job overhead
 				var batchSize = math.max(1, boundingBoxes.Count / math.max(1, JobsUtility.JobWorkerCount * 4));
-				var handle1 = bbVertexConstructionJob.ScheduleBatch(boundingBoxes.Count, batchSize);
-				handle1.Complete(); // Complete immediately
+				var vertexHandle = vertexJob.ScheduleBatch(boundingBoxes.Count, batchSize);
+				vertexHandle.Complete(); // Complete immediately
 
 				// Schedule index buffer job with its own output slice
 				if (is32Bit)
@@ -202,7 +202,7 @@ namespace Valsafen
 			var boxes = PruneRedundantBoxes(boundingBoxes);
 			var totalVertices 
 				= boxes.Count * verticesPerBox;
-			if (totalVertices <= maxVerticesPerMesh && boxes.Count <= MeshVerticesLimit)
+			if (totalVertices <= maxVerticesPerMesh && boxes.Count <= MaxBoxesPerMesh)
 			{
 				// Fits comfortably in one mesh
 				return BuildBoundingBoxesMesh(boxes, addPadding, customPadding);
@@ -216,12 +216,12 @@ namespace Valsafen
 
 			foreach (var box in boxes)
 			{
-				minX = Mathf.Min(minX, (float)box.minX);
-				minY = Mathf.Min(minY, (float)box.minY);
-				minZ = Mathf.Min(minZ, (float)box.minZ);
-				maxX = Mathf.Max(maxX, (float)box.maxX);
-				maxY = Mathf.Max(maxY, (float)box.maxY);
-				maxZ = Mathf.Max(maxZ, (float)box.maxZ);
+				minX = Mathf.Min(minX, box.minX);
+				minY = Mathf.Min(minY, box.minY);
+				minZ = Mathf.Min(minZ, box.minZ);
+				maxX = Mathf.Max(maxX, box.maxX);
+				maxY = Mathf.Max(maxY, box.maxY);
+				maxZ = Mathf.Max(maxZ, box.maxZ);
 			}
 
 			var mergedBox = new BoundingBox(minX, minY, minZ, maxX, maxY, maxZ);
@@ -231,39 +231,39 @@ namespace Valsafen
 		/// <summary>
 		/// Prune tiny boxes that are fully contained inside a larger one.
 		/// </summary>
-		private static List<BoundingBox> PruneRedundantBoxes(List<BoundingBox> d)
+		private static List<BoundingBox> PruneRedundantBoxes(List<BoundingBox> boxes)
 		{
-			if (d.Count <= 1) return d;
+			if (boxes.Count <= 1) return boxes;
 
 			// For small lists the O(n²) version is plenty fast
-			if (d.Count < 100) return PruneSmall(d);
+			if (boxes.Count < 100) return PruneSmall(boxes);
 
 			// Sort by volume (largest first) - boxes with larger volume might contain smaller boxes
-			var sortedIndex = new List<(BoundingBox box, int originalIndex, double volume)>(d.Count);
-			for (int i = 0; i < d.Count; i++)
+			var sortedBoxes = new List<(BoundingBox box, int originalIndex, double volume)>(boxes.Count);
+			for (int i = 0; i < boxes.Count; i++)
 			{
-				var box = d[i];
+				var box = boxes[i];
 				var volume = (box.maxX - box.minX) * (box.maxY - box.minY) * (box.maxZ - box.minZ);
-				sortedIndex.Add((box, i, volume));
+				sortedBoxes.Add((box, i, volume));
 			}
 
-			sortedIndex.Sort((a, b) => b.volume.CompareTo(a.volume));
+			sortedBoxes.Sort((a, b) => b.volume.CompareTo(a.volume));
 
 			// For each box, check if it's fully contained within any already processed box
-			var keep = new bool[d.Count];
-			for (int i = 0; i < sortedIndex.Count; i++)
+			var redundant = new bool[boxes.Count];
+			for (int i = 0; i < sortedBoxes.Count; i++)
 			{
-				if (keep[sortedIndex[i].originalIndex]) continue; // Already marked as redundant
+				if (redundant[sortedBoxes[i].originalIndex]) continue; // Already marked as redundant
 				
-				var currentBox = sortedIndex[i].box;
+				var currentBox = sortedBoxes[i].box;
 				var isContained = false;
 
 				// Check if current box is contained in any previously processed box
 				for (int j = 0; j < i; j++)
 				{
-					if (keep[sortedIndex[j].originalIndex]) continue; // Skip marked boxes
+					if (redundant[sortedBoxes[j].originalIndex]) continue; // Skip marked boxes
 					
-					var containerBox = sortedIndex[j].box;
+					var containerBox = sortedBoxes[j].box;
 					if (currentBox.minX >= containerBox.minX && currentBox.maxX <= containerBox.maxX &&
 					    currentBox.minY >= containerBox.minY && currentBox.maxY <= containerBox.maxY &&
 					    currentBox.minZ >= containerBox.minZ && currentBox.maxZ <= containerBox.maxZ)
@@ -273,22 +273,22 @@ namespace Valsafen
 					}
 				}
 
-				keep[sortedIndex[i].originalIndex] = isContained;
+				redundant[sortedBoxes[i].originalIndex] = isContained;
 			}
 
 			// Build result list from non-contained boxes
 			var result = new List<BoundingBox>();
-			for (int i = 0; i < d.Count; i++)
+			for (int i = 0; i < boxes.Count; i++)
 			{
-				if (!keep[i]) // Keep if not contained in any other box
+				if (!redundant[i]) // Keep if not contained in any other box
 				{
-					result.Add(d[i]);
+					result.Add(boxes[i]);
 				}
 			}
 
 			// Debug log for performance monitoring - useful for large datasets
-			if (result.Count < d.Count)
-				Debug.Log($"Pruned {d.Count - result.Count} redundant bounding boxes from {d.Count} total (may improve performance for large datasets).");
+			if (result.Count < boxes.Count)
+				Debug.Log($"Pruned {boxes.Count - result.Count} redundant bounding boxes from {boxes.Count} total (may improve performance for large datasets).");
 
 			return result;
 		}
@@ -296,22 +296,22 @@ namespace Valsafen
 		/// <summary>
 		/// Prunes contained boxes with a plain O(N²) comparison; used for small lists.
 		/// </summary>
-		private static List<BoundingBox> PruneSmall(List<BoundingBox> d)
+		private static List<BoundingBox> PruneSmall(List<BoundingBox> boxes)
 		{
 			var result = new List<BoundingBox>();
 			
-			for (int i = 0; i < d.Count; i++)
+			for (int i = 0; i < boxes.Count; i++)
 			{
-				var currentBox = d[i];
+				var currentBox = boxes[i];
 				var isContained = false;
 				
 				// Check if current box is contained in any other box
-				for (int j = 0; j < d.Count; j++)
+				for (int j = 0; j < boxes.Count; j++)
 				{
 					// Of identical boxes the first is kept, as in the large path
-					if (i != j && (j < i || !d[j].Equals(currentBox)))
+					if (i != j && (j < i || !boxes[j].Equals(currentBox)))
 					{
-						var containerBox = d[j];
+						var containerBox = boxes[j];
 						if (currentBox.minX >= containerBox.minX && currentBox.maxX <= containerBox.maxX &&
 						    currentBox.minY >= containerBox.minY && currentBox.maxY <= containerBox.maxY &&
 						    currentBox.minZ >= containerBox.minZ && currentBox.maxZ <= containerBox.maxZ)
@@ -362,12 +362,12 @@ namespace Valsafen
 				// ----------------------------------------------------------------
 				// Face normals (-Z,+Z,-X,+X,+Y,-Y).
 				// ----------------------------------------------------------------
-				var ROT_160_0_NORMAL = new float3(0f, 0f, -1f);
-				var ROT_160_1_NORMAL = new float3(0f, 0f, 1f);
-				var ROT_160_2_NORMAL = new float3(-1f, 0f, 0f);
-				var ROT_160_3_NORMAL = new float3(1f, 0f, 0f);
-				var PITCH_160_NORMAL = new float3(0f, 1f, 0f);
-				var PITCH_160_NORMAL_NEG = new float3(0f, -1f, 0f);
+				var negZNormal = new float3(0f, 0f, -1f);
+				var posZNormal = new float3(0f, 0f, 1f);
+				var negXNormal = new float3(-1f, 0f, 0f);
+				var posXNormal = new float3(1f, 0f, 0f);
+				var posYNormal = new float3(0f, 1f, 0f);
+				var negYNormal = new float3(0f, -1f, 0f);
 
 				for (int i = start; i < end; i++)
 				{
@@ -376,13 +376,13 @@ namespace Valsafen
 
 					// Pre-pad min/max for branchless select
 					var minXYZ = new float3(
-						(float)bbox.minX - padding,
-						(float)bbox.minY - padding,
-						(float)bbox.minZ - padding);
+						bbox.minX - padding,
+						bbox.minY - padding,
+						bbox.minZ - padding);
 					var maxXYZ = new float3(
-						(float)bbox.maxX + padding,
-						(float)bbox.maxY + padding,
-						(float)bbox.maxZ + padding);
+						bbox.maxX + padding,
+						bbox.maxY + padding,
+						bbox.maxZ + padding);
 
 					for (int face = 0; face < 6; ++face)
 					{
@@ -391,16 +391,16 @@ namespace Valsafen
 						// ------------------------------------------------------------
 						// Select the face normal once – no per-vertex special cases.
 						// ------------------------------------------------------------
-						float3 N;
+						float3 faceNormal;
 						switch (face)
 						{
-							case 0: N = ROT_160_0_NORMAL; break;
-							case 1: N = ROT_160_1_NORMAL; break;
-							case 2: N = ROT_160_2_NORMAL; break;
-							case 3: N = ROT_160_3_NORMAL; break;
-							case 4: N = PITCH_160_NORMAL; break;
-							case 5: N = PITCH_160_NORMAL_NEG; break;
-							default: N = ROT_160_0_NORMAL; break;
+							case 0: faceNormal = negZNormal; break;
+							case 1: faceNormal = posZNormal; break;
+							case 2: faceNormal = negXNormal; break;
+							case 3: faceNormal = posXNormal; break;
+							case 4: faceNormal = posYNormal; break;
+							case 5: faceNormal = negYNormal; break;
+							default: faceNormal = negZNormal; break;
 						}
 
 						for (int v = 0; v < 4; ++v)
@@ -416,11 +416,11 @@ namespace Valsafen
 												 (cornerID & 2) != 0,
 												 (cornerID & 4) != 0));
 
-							int wr = faceBase + v;
-							vertices[wr] = new MeshVertex
+							int vertexIndex = faceBase + v;
+							vertices[vertexIndex] = new MeshVertex
 							{
 								position = pos,
-								normal = N,
+								normal = faceNormal,
 							};
 						}
 					}
@@ -440,8 +440,8 @@ namespace Valsafen
 
 			public void Execute(int startIndex, int count)
 			{
-				int inputs = triangleIndices.Length / 36;             // 36 indices per box
-				int end   = math.min(startIndex + count, inputs);
+				int boxCount = triangleIndices.Length / 36;             // 36 indices per box
+				int end   = math.min(startIndex + count, boxCount);
 
 				for (int i = startIndex; i < end; ++i)
 				{
@@ -477,8 +477,8 @@ namespace Valsafen
 
 			public void Execute(int startIndex, int count)
 			{
-				int inputs = indices16.Length / 36;
-				int end   = math.min(startIndex + count, inputs);
+				int boxCount = indices16.Length / 36;
+				int end   = math.min(startIndex + count, boxCount);
 
 				for (int i = startIndex; i < end; ++i)
 				{
@@ -515,9 +515,9 @@ namespace Valsafen
 		// SafeHandle wrapper → releases the shared index table when
 		// the handle is finalised.
 		// ---------------------------------------------------------
-		sealed class SafeMeshDataHandle : SafeHandleZeroOrMinusOneIsInvalid
+		sealed class SharedIndicesReleaseHandle : SafeHandleZeroOrMinusOneIsInvalid
 		{
-			public SafeMeshDataHandle() : base(ownsHandle: true)
+			public SharedIndicesReleaseHandle() : base(ownsHandle: true)
 			{
 				// We only need _some_ non-null, non-zero pointer value
 				// so the base class doesn't complain. Any dummy works.
