@@ -183,8 +183,8 @@ namespace Valsafen
 		/// </summary>
 		public readonly UnityEngine.Bounds ToUnityBounds()
 		{
-			var center = new Vector3((float)(minX + maxX) / 2f, (float)(minY + maxY) / 2f, (float)(minZ + maxZ) / 2f);
-			var size = new Vector3((float)(maxX - minX), (float)(maxY - minY), (float)(maxZ - minZ));
+			var center = new Vector3((minX + maxX) / 2f, (minY + maxY) / 2f, (minZ + maxZ) / 2f);
+			var size = new Vector3(maxX - minX, maxY - minY, maxZ - minZ);
 			return new UnityEngine.Bounds(center, size);
 		}
 

@@ -49,10 +49,10 @@ namespace App.Materials
 			}
 
 			// Recurse into bounding-box-only children
-			var childNodes = node.GetBoundingBoxOnlyChildren();
-			if (childNodes != null)
+			var boundingBoxOnlyChildren = node.GetBoundingBoxOnlyChildren();
+			if (boundingBoxOnlyChildren != null)
 			{
-				foreach (var child in childNodes)
+				foreach (var child in boundingBoxOnlyChildren)
 				{
 					AccumulateBoundingBoxes(child, ref collector);
 				}

@@ -64,8 +64,7 @@ namespace App.Materials
 			if (node.HasSkinOrAnimation())
 				return false;
 			
-			var distance = node.GetDistance();
-			return distance <= _leafDistanceThreshold;
+			return node.GetDistance() <= _leafDistanceThreshold;
 		}
 
 		/// <summary>
