@@ -33,7 +33,7 @@ namespace TimeProviders
         /// </summary>
         public static Material CreateMaterial(MaterialBuildContext context)
         {
-            Material template = context.DG.alphaMode != AlphaMode.OPAQUE ? context.DH : context.Dg;
+            Material template = context.SourceMaterial.alphaMode != AlphaMode.OPAQUE ? context.TransparentTemplate : context.StandardTemplate;
             Material material;
             if (template != null)
             {
@@ -45,7 +45,7 @@ namespace TimeProviders
                 material = new Material(ModelLoader.HasRenderPipeline() ? s_OpaqueShader : s_UnlitShader);
             }
 
-            MaterialApplier.ApplyShaderMaterial(material, context.Df, context.DG, context.Dh);
+            MaterialApplier.ApplyShaderMaterial(material, context.Textures, context.SourceMaterial, context.Flags);
             return material;
         }
     }

@@ -8,13 +8,13 @@ namespace App.Materials
 {
     internal static class MaterialApplier
     {
-        public static void ApplyShaderMaterial(Material material, TextureSet materialInfo,
+        public static void ApplyShaderMaterial(Material material, TextureSet textures,
             TalvifenMaterial talvifenMaterial, MaterialFlags materialFlags)
         {
             var shaderName = material.shader.name;
             if (shaderName == PolygonValsaFenShaderConstants.usdPreviewSurfaceShaderName)
             {
-                SetValuesUsdShaderUnchecked(material, materialInfo, talvifenMaterial, materialFlags);
+                SetValuesUsdShaderUnchecked(material, textures, talvifenMaterial, materialFlags);
             }
             else if (shaderName == PolygonValsaFenShaderConstants.valsafenUnlitName
                      || shaderName == PolygonValsaFenShaderConstants.valsafenUnlitTALVIFENName
@@ -23,29 +23,29 @@ namespace App.Materials
                      || shaderName == PolygonValsaFenShaderConstants.valsafenUnlitNv12Name
                      || shaderName == PolygonValsaFenShaderConstants.valsafenUnlitNv12TALVIFENName)
             {
-                SetValuesValsafenUnlit(material, materialInfo, talvifenMaterial, materialFlags);
+                SetValuesValsafenUnlit(material, textures, talvifenMaterial, materialFlags);
             }
             else if (shaderName == PolygonValsaFenShaderConstants.ValsafenUnlit_I420TintName)
             {
-                SetValuesValsafenUnlitI420(material, materialInfo, talvifenMaterial, materialFlags);
+                SetValuesValsafenUnlitI420(material, textures, talvifenMaterial, materialFlags);
             }
             else if (shaderName == PolygonValsaFenShaderConstants.ValsafenUnlit_NV12_I420_TintName)
             {
-                SetValuesValsafenUnlitTextureTint(material, materialInfo, talvifenMaterial, materialFlags);
+                SetValuesValsafenUnlitTextureTint(material, textures, talvifenMaterial, materialFlags);
             }
             else if (shaderName == PolygonValsaFenShaderConstants.litShaderName)
             {
-                SetValuesLitShader(material, materialInfo, talvifenMaterial, materialFlags);
+                SetValuesLitShader(material, textures, talvifenMaterial, materialFlags);
             }
             else
             {
-                SetValuesUsdShader(material, materialInfo, talvifenMaterial, materialFlags);
+                SetValuesUsdShader(material, textures, talvifenMaterial, materialFlags);
             }
         }
 
         public static void SetBaseColor(Material material, UnityEngine.Color color)
         {
-            var valuePacked = new Vector4(color.r, color.g, color.b, color.a);
+            var colorVector = new Vector4(color.r, color.g, color.b, color.a);
             var shaderName = material.shader.name;
             if (shaderName == PolygonValsaFenShaderConstants.usdPreviewSurfaceShaderName)
             {
@@ -58,7 +58,7 @@ namespace App.Materials
                      || shaderName == PolygonValsaFenShaderConstants.valsafenUnlitNv12Name
                      || shaderName == PolygonValsaFenShaderConstants.valsafenUnlitNv12TALVIFENName)
             {
-                material.SetVector(PolygonValsaFenShaderConstants.valsafenUnlitTALVIFENColorName, valuePacked);
+                material.SetVector(PolygonValsaFenShaderConstants.valsafenUnlitTALVIFENColorName, colorVector);
             }
             else if (shaderName == PolygonValsaFenShaderConstants.ValsafenUnlit_I420TintName)
             {
@@ -78,15 +78,13 @@ namespace App.Materials
             }
         }
 
-        static void SetValuesValsafenUnlit(Material material, TextureSet materialInfo,
+        static void SetValuesValsafenUnlit(Material material, TextureSet textures,
             TalvifenMaterial talvifenMaterial, MaterialFlags materialFlags)
         {
-            var valuePacked = new Vector4(talvifenMaterial.albedo.x, talvifenMaterial.albedo.y,
-                talvifenMaterial.albedo.z, talvifenMaterial.albedo.w);
-            material.SetVector(PolygonValsaFenShaderConstants.valsafenUnlitTALVIFENColorName, valuePacked);
-            if (materialInfo.Texture1 != null)
+            material.SetVector(PolygonValsaFenShaderConstants.valsafenUnlitTALVIFENColorName, talvifenMaterial.albedo);
+            if (textures.Albedo != null)
             {
-                material.SetTexture(PolygonValsaFenShaderConstants.valsafenUnlitTALVIFENTexName, materialInfo.Texture1);
+                material.SetTexture(PolygonValsaFenShaderConstants.valsafenUnlitTALVIFENTexName, textures.Albedo);
                 material.SetFloat(PolygonValsaFenShaderConstants.valsafenUnlitTALVIFENColorUvsName, talvifenMaterial.albedoUvs);
                 material.SetVector(PolygonValsaFenShaderConstants.valsafenUnlitTALVIFENColorUvTransformName,
                     new Vector4
@@ -96,13 +94,13 @@ namespace App.Materials
                     });
             }
 
-            var valuePacked2 = new Vector4(0, talvifenMaterial.roughness,
+            var metalRoughness = new Vector4(0, talvifenMaterial.roughness,
                 talvifenMaterial.metalness, 0.0f);
-            material.SetVector(PolygonValsaFenShaderConstants.valsafenUnlitTALVIFENVectorMetalnessName, valuePacked2);
-            if (materialInfo.Texture3 != null)
+            material.SetVector(PolygonValsaFenShaderConstants.valsafenUnlitTALVIFENVectorMetalnessName, metalRoughness);
+            if (textures.MetalRoughness != null)
             {
                 material.SetTexture(PolygonValsaFenShaderConstants.valsafenUnlitTALVIFENVectorMetalnessTexName,
-                    materialInfo.Texture3);
+                    textures.MetalRoughness);
                 material.SetFloat(PolygonValsaFenShaderConstants.valsafenUnlitTALVIFENVectorMetalnessUv,
                     talvifenMaterial.metalRoughnessUvs);
                 material.SetVector(PolygonValsaFenShaderConstants.valsafenUnlitTALVIFENVectorMetalnessUvTransformName,
@@ -117,10 +115,10 @@ namespace App.Materials
                 talvifenMaterial.emissiveScale.z, 1.0f);
             material.SetFloat(PolygonValsaFenShaderConstants.valsafenUnlitTALVIFENEmissiveStrengthName, talvifenMaterial.emissiveStrength);
             material.SetVector(PolygonValsaFenShaderConstants.valsafenUnlitTALVIFENEmissiveName, emissiveVector);
-            if (materialInfo.Texture2 != null)
+            if (textures.Emissive != null)
             {
                 material.SetTexture(PolygonValsaFenShaderConstants.valsafenUnlitTALVIFENEmissiveTexName,
-                    materialInfo.Texture2);
+                    textures.Emissive);
                 material.SetFloat(PolygonValsaFenShaderConstants.valsafenUnlitTALVIFENEmissiveUvs,
                     talvifenMaterial.emissiveUvs);
                 material.SetVector(PolygonValsaFenShaderConstants.valsafenUnlitTALVIFENEmissiveUvTransformName,
@@ -131,10 +129,10 @@ namespace App.Materials
                     });
             }
 
-            if (materialInfo.Texture5 != null)
+            if (textures.Normal != null)
             {
                 material.SetTexture(PolygonValsaFenShaderConstants.valsafenUnlitTALVIFENNormalTexName,
-                    materialInfo.Texture5);
+                    textures.Normal);
                 material.SetFloat(PolygonValsaFenShaderConstants.valsafenUnlitTALVIFENNormalUvsName,
                     talvifenMaterial.normalUvs);
                 material.SetVector(PolygonValsaFenShaderConstants.valsafenUnlitTALVIFENNormalUvTransformName,
@@ -146,10 +144,10 @@ namespace App.Materials
                 material.SetFloat(PolygonValsaFenShaderConstants.valsafenUnlitTALVIFENNormalScaleName, talvifenMaterial.normalScale);
             }
 
-            if (materialInfo.Texture4 != null)
+            if (textures.Occlusion != null)
             {
                 material.SetTexture(PolygonValsaFenShaderConstants.valsafenUnlitTALVIFENOcclusionTexName,
-                    materialInfo.Texture4);
+                    textures.Occlusion);
                 material.SetFloat(PolygonValsaFenShaderConstants.valsafenUnlitTALVIFENOcclusionUvs,
                     talvifenMaterial.occlusionUvs);
                 material.SetVector(PolygonValsaFenShaderConstants.valsafenUnlitTALVIFENOcclusionUvTransformName,
@@ -166,10 +164,10 @@ namespace App.Materials
             material.SetFloat(PolygonValsaFenShaderConstants.valsafenUnlitTALVIFENAlphaCutoffName, talvifenMaterial.alphaCutoff);
 
             material.SetFloat(PolygonValsaFenShaderConstants.valsafenUnlitTALVIFENClearcoatName, talvifenMaterial.clearcoat);
-            if (materialInfo.Texture8 != null)
+            if (textures.Clearcoat != null)
             {
                 material.SetTexture(PolygonValsaFenShaderConstants.valsafenUnlitTALVIFENClearcoatTexName,
-                    materialInfo.Texture8);
+                    textures.Clearcoat);
                 material.SetFloat(PolygonValsaFenShaderConstants.valsafenUnlitTALVIFENClearcoatUvs,
                     talvifenMaterial.clearcoatUvs);
                 material.SetVector(PolygonValsaFenShaderConstants.valsafenUnlitTALVIFENClearcoatUvTransformName,
@@ -182,10 +180,10 @@ namespace App.Materials
 
             material.SetFloat(PolygonValsaFenShaderConstants.valsafenUnlitTALVIFENClearcoatRoughnessName,
                 talvifenMaterial.clearcoatRoughness);
-            if (materialInfo.Texture9 != null)
+            if (textures.ClearcoatRoughness != null)
             {
                 material.SetTexture(PolygonValsaFenShaderConstants.valsafenUnlitTALVIFENClearcoatRoughnessTexName,
-                    materialInfo.Texture9);
+                    textures.ClearcoatRoughness);
                 material.SetFloat(PolygonValsaFenShaderConstants.valsafenUnlitTALVIFENClearcoatRoughnessUvs,
                     talvifenMaterial.clearcoatRoughnessUvs);
                 material.SetVector(PolygonValsaFenShaderConstants.valsafenUnlitTALVIFENClearcoatRoughnessUvTransformName,
@@ -197,7 +195,7 @@ namespace App.Materials
             }
         }
 
-        static void SetValuesUsdShader(Material material, TextureSet materialInfo,
+        static void SetValuesUsdShader(Material material, TextureSet textures,
             TalvifenMaterial talvifenMaterial, MaterialFlags materialFlags)
         {
             if (talvifenMaterial == null)
@@ -228,12 +226,12 @@ namespace App.Materials
                 Debug.LogWarning("Shader: " + material.name + " Not Support Diffuse Color.");
             }
 
-            if (materialInfo.Texture1 != null)
+            if (textures.Albedo != null)
             {
                 if (material.HasProperty(PolygonValsaFenShaderConstants.usdPreviewSurfaceInputDiffuseTextureName))
                 {
                     material.SetTexture(PolygonValsaFenShaderConstants.usdPreviewSurfaceInputDiffuseTextureName,
-                        materialInfo.Texture1);
+                        textures.Albedo);
                     material.SetFloat(PolygonValsaFenShaderConstants.usdPreviewSurfaceInputDiffuseUvsName,
                         talvifenMaterial.albedoUvs);
                 }
@@ -257,15 +255,15 @@ namespace App.Materials
                 }
             }
 
-            if (materialInfo.Texture3 != null)
+            if (textures.MetalRoughness != null)
             {
                 if (material.HasProperty(PolygonValsaFenShaderConstants.usdPreviewSurfaceInputMetalnessTextureName))
                 {
                     material.SetTexture(PolygonValsaFenShaderConstants.usdPreviewSurfaceInputMetalnessTextureName,
-                        materialInfo.Texture3);
+                        textures.MetalRoughness);
                     material.EnableKeyword(PolygonValsaFenShaderConstants.usdPreviewSurfaceMetalRoughnessKeyword);
                     material.SetFloat(PolygonValsaFenShaderConstants.usdPreviewSurfaceInputMetalnessUvsName,
-                        (float) talvifenMaterial.metalRoughnessUvs);
+                        talvifenMaterial.metalRoughnessUvs);
                 }
                 else
                 {
@@ -311,12 +309,12 @@ namespace App.Materials
                 Debug.LogWarning("Shader: " + material.name + " Not Support Roughness Color.");
             }
 
-            if (materialInfo.Texture2 != null)
+            if (textures.Emissive != null)
             {
                 if (material.HasProperty(PolygonValsaFenShaderConstants.usdPreviewSurfaceInputEmissionTextureName))
                 {
                     material.SetTexture(PolygonValsaFenShaderConstants.usdPreviewSurfaceInputEmissionTextureName,
-                        materialInfo.Texture2);
+                        textures.Emissive);
                     material.SetFloat(PolygonValsaFenShaderConstants.usdPreviewSurfaceInputEmissionUvsName,
                         talvifenMaterial.emissiveUvs);
                     material.EnableKeyword(PolygonValsaFenShaderConstants.usdPreviewSurfaceEmissionKeyword);
@@ -370,14 +368,14 @@ namespace App.Materials
                 material.DisableKeyword(PolygonValsaFenShaderConstants.usdPreviewSurfaceEmissStrengthKeyword);
             }
 
-            if (materialInfo.Texture4 != null)
+            if (textures.Occlusion != null)
             {
                 if (material.HasProperty(PolygonValsaFenShaderConstants.usdPreviewSurfaceInputOcclusionTextureName))
                 {
                     material.SetFloat(PolygonValsaFenShaderConstants.usdPreviewSurfaceInputOcclusionUvsName,
                         talvifenMaterial.occlusionUvs);
                     material.SetTexture(PolygonValsaFenShaderConstants.usdPreviewSurfaceInputOcclusionTextureName,
-                        materialInfo.Texture4);
+                        textures.Occlusion);
                     material.EnableKeyword(PolygonValsaFenShaderConstants.usdPreviewSurfaceInputOcclusionKeyword);
                 }
                 else
@@ -414,12 +412,12 @@ namespace App.Materials
                 material.DisableKeyword(PolygonValsaFenShaderConstants.usdPreviewSurfaceInputOcclusionKeyword);
             }
 
-            if (materialInfo.Texture5 != null)
+            if (textures.Normal != null)
             {
                 if (material.HasProperty(PolygonValsaFenShaderConstants.usdPreviewSurfaceInputNormalTextureName))
                 {
                     material.SetTexture(PolygonValsaFenShaderConstants.usdPreviewSurfaceInputNormalTextureName,
-                        materialInfo.Texture5);
+                        textures.Normal);
                     material.SetFloat(PolygonValsaFenShaderConstants.usdPreviewSurfaceInputNormalUvsName,
                         talvifenMaterial.normalUvs);
                     if (talvifenMaterial.normalMapType == 1)
@@ -457,7 +455,7 @@ namespace App.Materials
             }
         }
 
-        static void SetValuesValsafenUnlitTextureTint(Material material, TextureSet materialInfo,
+        static void SetValuesValsafenUnlitTextureTint(Material material, TextureSet textures,
             TalvifenMaterial talvifenMaterial, MaterialFlags materialFlags)
         {
             if (talvifenMaterial == null)
@@ -482,12 +480,12 @@ namespace App.Materials
                 Debug.LogWarning("Shader: " + material.name + "Not Support Diffuse Color.");
             }
 
-            if (materialInfo.Texture6 != null)
+            if (textures.Diffuse != null)
             {
                 if (material.HasProperty(PolygonValsaFenShaderConstants.usdPreviewSurfaceInputDiffuseTextureName))
                 {
                     material.SetTexture(PolygonValsaFenShaderConstants.usdPreviewSurfaceInputDiffuseTextureName,
-                        materialInfo.Texture6);
+                        textures.Diffuse);
                     material.SetFloat(PolygonValsaFenShaderConstants.usdPreviewSurfaceInputDiffuseUvsName,
                         talvifenMaterial.diffuseUvs);
                 }
@@ -511,7 +509,7 @@ namespace App.Materials
                 }
             }
 
-            if (materialInfo.Texture7 != null)
+            if (textures.Specular != null)
             {
                 material.DisableKeyword(PolygonValsaFenShaderConstants.usdPreviewSurfaceMetalRoughnessKeyword);
                 if (material.HasProperty(
@@ -519,9 +517,9 @@ namespace App.Materials
                 {
                     material.SetTexture(
                         PolygonValsaFenShaderConstants.usdPreviewSurfaceInputSpecularGlossinessTextureName,
-                        materialInfo.Texture7);
+                        textures.Specular);
                     material.SetFloat(PolygonValsaFenShaderConstants.usdPreviewSurfaceInputSpecularGlossinessUvsName,
-                        (float) talvifenMaterial.specularGlossinessUvs);
+                        talvifenMaterial.specularGlossinessUvs);
                     material.EnableKeyword(PolygonValsaFenShaderConstants.usdPreviewSurfaceSpecularKeyword);
                 }
                 else
@@ -576,12 +574,12 @@ namespace App.Materials
                     "Shader: " + material.name + "Not Support Glossiness Color.");
             }
 
-            if (materialInfo.Texture2 != null)
+            if (textures.Emissive != null)
             {
                 if (material.HasProperty(PolygonValsaFenShaderConstants.usdPreviewSurfaceInputEmissionTextureName))
                 {
                     material.SetTexture(PolygonValsaFenShaderConstants.usdPreviewSurfaceInputEmissionTextureName,
-                        materialInfo.Texture2);
+                        textures.Emissive);
                     material.SetFloat(PolygonValsaFenShaderConstants.usdPreviewSurfaceInputEmissionUvsName,
                         talvifenMaterial.emissiveUvs);
                     material.EnableKeyword(PolygonValsaFenShaderConstants.usdPreviewSurfaceEmissionKeyword);
@@ -635,14 +633,14 @@ namespace App.Materials
                 Debug.LogWarning("Shader: " + material.name + " Not Support Emission Color.");
             }
 
-            if (materialInfo.Texture4 != null)
+            if (textures.Occlusion != null)
             {
                 if (material.HasProperty(PolygonValsaFenShaderConstants.usdPreviewSurfaceInputOcclusionTextureName))
                 {
                     material.SetFloat(PolygonValsaFenShaderConstants.usdPreviewSurfaceInputOcclusionUvsName,
                         talvifenMaterial.occlusionUvs);
                     material.SetTexture(PolygonValsaFenShaderConstants.usdPreviewSurfaceInputOcclusionTextureName,
-                        materialInfo.Texture4);
+                        textures.Occlusion);
                     material.EnableKeyword(PolygonValsaFenShaderConstants.usdPreviewSurfaceInputOcclusionKeyword);
                 }
                 else
@@ -680,12 +678,12 @@ namespace App.Materials
             }
 
 
-            if (materialInfo.Texture5 != null)
+            if (textures.Normal != null)
             {
                 if (material.HasProperty(PolygonValsaFenShaderConstants.usdPreviewSurfaceInputNormalTextureName))
                 {
                     material.SetTexture(PolygonValsaFenShaderConstants.usdPreviewSurfaceInputNormalTextureName,
-                        materialInfo.Texture5);
+                        textures.Normal);
                     material.SetFloat(PolygonValsaFenShaderConstants.usdPreviewSurfaceInputNormalUvsName,
                         talvifenMaterial.normalUvs);
                     if (talvifenMaterial.normalMapType == 1)
@@ -723,7 +721,7 @@ namespace App.Materials
             }
         }
         
-        static void SetValuesValsafenUnlitI420(Material material, TextureSet materialInfo,
+        static void SetValuesValsafenUnlitI420(Material material, TextureSet textures,
             TalvifenMaterial talvifenMaterial, MaterialFlags materialFlags)
         {
             if (talvifenMaterial == null)
@@ -747,10 +745,10 @@ namespace App.Materials
             material.SetFloat(PolygonValsaFenShaderConstants.usdPreviewSurfaceInputOpacityThresholdName, talvifenMaterial.alphaCutoff);
             material.SetColor(PolygonValsaFenShaderConstants.usdPreviewSurfaceInputDiffuseColorName, color.gamma);
             
-            if (materialInfo.Texture1 != null)
+            if (textures.Albedo != null)
                 {
                     material.SetTexture(PolygonValsaFenShaderConstants.usdPreviewSurfaceInputDiffuseTextureName,
-                        materialInfo.Texture1);
+                        textures.Albedo);
                     if (material.HasProperty(PolygonValsaFenShaderConstants.usdPreviewSurfaceInputDiffuseTransformName))
                     {
                         material.SetVector(PolygonValsaFenShaderConstants.usdPreviewSurfaceInputDiffuseTransformName,
@@ -765,10 +763,10 @@ namespace App.Materials
                         Debug.LogWarning("Shader: " + material.name + " Not Support Diffuse Texture Transform.");
                     }
                 }
-                else if (materialInfo.Texture6 != null)
+                else if (textures.Diffuse != null)
                 {
                     material.SetTexture(PolygonValsaFenShaderConstants.usdPreviewSurfaceInputDiffuseTextureName,
-                        materialInfo.Texture6);
+                        textures.Diffuse);
                     if (material.HasProperty(PolygonValsaFenShaderConstants.usdPreviewSurfaceInputDiffuseTransformName))
                     {
                         material.SetVector(PolygonValsaFenShaderConstants.usdPreviewSurfaceInputDiffuseTransformName,
@@ -785,7 +783,7 @@ namespace App.Materials
                 }
         }
 
-        static void SetValuesUsdShaderUnchecked(Material material, TextureSet materialInfo,
+        static void SetValuesUsdShaderUnchecked(Material material, TextureSet textures,
             TalvifenMaterial talvifenMaterial, MaterialFlags materialFlags)
         {
             if (talvifenMaterial == null)
@@ -794,10 +792,10 @@ namespace App.Materials
             }
 
             UnityEngine.Color emissionColor;
-            if (materialInfo.Texture1 != null)
+            if (textures.Albedo != null)
             {
                 material.SetTexture(PolygonValsaFenShaderConstants.usdPreviewSurfaceInputDiffuseTextureName,
-                    materialInfo.Texture1);
+                    textures.Albedo);
             }
             else
             {
@@ -806,10 +804,10 @@ namespace App.Materials
                 material.SetColor(PolygonValsaFenShaderConstants.usdPreviewSurfaceInputDiffuseColorName, albedoColor.gamma);
             }
 
-            if (materialInfo.Texture3 != null)
+            if (textures.MetalRoughness != null)
             {
                 material.SetTexture(PolygonValsaFenShaderConstants.usdPreviewSurfaceInputMetalnessTextureName,
-                    materialInfo.Texture3);
+                    textures.MetalRoughness);
                 material.SetFloat(PolygonValsaFenShaderConstants.usdPreviewSurfaceInputRoughnessColorName,
                     talvifenMaterial.roughness);
                 material.SetFloat(PolygonValsaFenShaderConstants.usdPreviewSurfaceInputMetalnessColorName,
@@ -829,28 +827,28 @@ namespace App.Materials
                 talvifenMaterial.emissiveScale.z);
             material.SetColor(PolygonValsaFenShaderConstants.usdPreviewSurfaceInputEmissionColorName, emissionColor.gamma);
 
-            if (materialInfo.Texture2 != null)
+            if (textures.Emissive != null)
             {
                 material.SetTexture(PolygonValsaFenShaderConstants.usdPreviewSurfaceInputEmissionTextureName,
-                    materialInfo.Texture2);
+                    textures.Emissive);
                 material.EnableKeyword(PolygonValsaFenShaderConstants.usdPreviewSurfaceEmissionKeyword);
             }
 
-            if (materialInfo.Texture4 != null)
+            if (textures.Occlusion != null)
             {
                 material.SetTexture(PolygonValsaFenShaderConstants.usdPreviewSurfaceInputOcclusionTextureName,
-                    materialInfo.Texture4);
+                    textures.Occlusion);
                 material.SetFloat(PolygonValsaFenShaderConstants.usdPreviewSurfaceInputOcclusionScaleName,
                     talvifenMaterial.occlusionScale);
                 material.EnableKeyword(PolygonValsaFenShaderConstants.usdPreviewSurfaceInputOcclusionKeyword);
             }
 
-            if (materialInfo.Texture5 != null)
+            if (textures.Normal != null)
             {
                 material.SetFloat(PolygonValsaFenShaderConstants.usdPreviewSurfaceInputNormalScaleName,
                     talvifenMaterial.normalScale);
                 material.SetTexture(PolygonValsaFenShaderConstants.usdPreviewSurfaceInputNormalTextureName,
-                    materialInfo.Texture5);
+                    textures.Normal);
                 material.EnableKeyword(PolygonValsaFenShaderConstants.usdPreviewSurfaceInputNormalKeyword);
             }
 
@@ -863,7 +861,7 @@ namespace App.Materials
             }
         }
 
-        static void SetValuesLitShader(Material material, TextureSet materialInfo,
+        static void SetValuesLitShader(Material material, TextureSet textures,
             TalvifenMaterial talvifenMaterial, MaterialFlags materialFlags)
         {
             if (talvifenMaterial == null)
@@ -891,12 +889,12 @@ namespace App.Materials
                 Debug.LogWarning("Shader: " + material.name + ErrorMessages.Messages.NoBaseColorProperty());
             }
 
-            if (materialInfo.Texture1 != null)
+            if (textures.Albedo != null)
             {
                 if (material.HasProperty(PolygonValsaFenShaderConstants.litMainTextureName))
                 {
                     Debug.Log(ErrorMessages.Messages.SettingLitBaseMap());
-                    material.SetTexture(PolygonValsaFenShaderConstants.litMainTextureName, materialInfo.Texture1);
+                    material.SetTexture(PolygonValsaFenShaderConstants.litMainTextureName, textures.Albedo);
                     material.SetTextureScale(PolygonValsaFenShaderConstants.litMainTextureName,
                         new Vector2(talvifenMaterial.albedoUvScale.x, talvifenMaterial.albedoUvScale.y));
                     material.SetTextureOffset(PolygonValsaFenShaderConstants.litMainTextureName,
@@ -908,11 +906,11 @@ namespace App.Materials
                 }
             }
 
-            if (materialInfo.Texture3 != null)
+            if (textures.MetalRoughness != null)
             {
                 if (material.HasProperty(PolygonValsaFenShaderConstants.litMetallicGlossTextureName))
                 {
-                    material.SetTexture(PolygonValsaFenShaderConstants.litMetallicGlossTextureName, materialInfo.Texture3);
+                    material.SetTexture(PolygonValsaFenShaderConstants.litMetallicGlossTextureName, textures.MetalRoughness);
                     material.SetTextureScale(PolygonValsaFenShaderConstants.litMetallicGlossTextureName,
                         new Vector2(talvifenMaterial.metalRoughnessUvScale.x, talvifenMaterial.metalRoughnessUvScale.y));
                     material.SetTextureOffset(PolygonValsaFenShaderConstants.litMetallicGlossTextureName,
@@ -945,11 +943,11 @@ namespace App.Materials
                 }
             }
 
-            if (materialInfo.Texture5 != null)
+            if (textures.Normal != null)
             {
                 if (material.HasProperty(PolygonValsaFenShaderConstants.litNormalTextureName))
                 {
-                    material.SetTexture(PolygonValsaFenShaderConstants.litNormalTextureName, materialInfo.Texture5);
+                    material.SetTexture(PolygonValsaFenShaderConstants.litNormalTextureName, textures.Normal);
                     material.SetTextureScale(PolygonValsaFenShaderConstants.litNormalTextureName,
                         new Vector2(talvifenMaterial.normalUvScale.x, talvifenMaterial.normalUvScale.y));
                     material.SetTextureOffset(PolygonValsaFenShaderConstants.litNormalTextureName,
@@ -967,12 +965,12 @@ namespace App.Materials
                 material.DisableKeyword(PolygonValsaFenShaderConstants.usdPreviewSurfaceInputNormalKeyword);
             }
 
-            if (materialInfo.Texture2 != null)
+            if (textures.Emissive != null)
             {
                 if (material.HasProperty(PolygonValsaFenShaderConstants.litEmissionTextureName))
                 {
                     Debug.Log(ErrorMessages.Messages.SettingLitEmissionMap());
-                    material.SetTexture(PolygonValsaFenShaderConstants.litEmissionTextureName, materialInfo.Texture2);
+                    material.SetTexture(PolygonValsaFenShaderConstants.litEmissionTextureName, textures.Emissive);
                     material.SetTextureScale(PolygonValsaFenShaderConstants.litEmissionTextureName,
                         new Vector2(talvifenMaterial.emissiveUvScale.x, talvifenMaterial.emissiveUvScale.y));
                     material.SetTextureOffset(PolygonValsaFenShaderConstants.litEmissionTextureName,
@@ -1000,11 +998,11 @@ namespace App.Materials
                 Debug.LogWarning("Shader: " + material.name + ErrorMessages.Messages.NoEmissionColorProperty());
             }
 
-            if (materialInfo.Texture4 != null)
+            if (textures.Occlusion != null)
             {
                 if (material.HasProperty(PolygonValsaFenShaderConstants.litOcclusionTextureName))
                 {
-                    material.SetTexture(PolygonValsaFenShaderConstants.litOcclusionTextureName, materialInfo.Texture4);
+                    material.SetTexture(PolygonValsaFenShaderConstants.litOcclusionTextureName, textures.Occlusion);
                     material.SetTextureScale(PolygonValsaFenShaderConstants.litOcclusionTextureName,
                         new Vector2(talvifenMaterial.occlusionUvScale.x, talvifenMaterial.occlusionUvScale.y));
                     material.SetTextureOffset(PolygonValsaFenShaderConstants.litOcclusionTextureName,

@@ -5,10 +5,10 @@ namespace App.Materials
 {
     internal class MaterialBuildContext
     {
-        public TextureSet Df;         // decoded textures
-        public TalvifenMaterial DG;   // the model's material values
-        public Material Dg;           // standard template
-        public Material DH;           // transparent template
-        public MaterialFlags Dh;
+        public TextureSet Textures;             // decoded textures
+        public TalvifenMaterial SourceMaterial; // the model's material values
+        public Material StandardTemplate;
+        public Material TransparentTemplate;
+        public MaterialFlags Flags;
     }
 }

@@ -104,11 +104,11 @@ namespace App.Materials
 
             MaterialBuildContext td = new MaterialBuildContext
             {
-                Df = new TextureSet(),
-                DG = _mat,
-                Dg = _standardMaterial,
-                DH = _shaderMaterial,
-                Dh = _flags
+                Textures = new TextureSet(),
+                SourceMaterial = _mat,
+                StandardTemplate = _standardMaterial,
+                TransparentTemplate = _shaderMaterial,
+                Flags = _flags
             };
 
             // Fire off all of these tasks first.
@@ -194,16 +194,16 @@ namespace App.Materials
             catch
             { }
 
-            td.Df.Texture1 = _albedoImage?.GetValue();
-            td.Df.Texture2 = _emissiveImage?.GetValue();
-            td.Df.Texture3 = _metalRoughImage?.GetValue();
-            td.Df.Texture4 = _occlusionImage?.GetValue();
-            td.Df.Texture5 = _normalImage?.GetValue();
-            td.Df.Texture6 = _diffuseImage?.GetValue();
-            td.Df.Texture7 = _specularImage?.GetValue();
-            td.Df.Texture8 = _clearcoatImage?.GetValue();
-            td.Df.Texture9 = _clearcoatRoughImage?.GetValue();
-            td.Df.Texture10 = _clearcoatNormalImage?.GetValue();
+            td.Textures.Albedo = _albedoImage?.GetValue();
+            td.Textures.Emissive = _emissiveImage?.GetValue();
+            td.Textures.MetalRoughness = _metalRoughImage?.GetValue();
+            td.Textures.Occlusion = _occlusionImage?.GetValue();
+            td.Textures.Normal = _normalImage?.GetValue();
+            td.Textures.Diffuse = _diffuseImage?.GetValue();
+            td.Textures.Specular = _specularImage?.GetValue();
+            td.Textures.Clearcoat = _clearcoatImage?.GetValue();
+            td.Textures.ClearcoatRoughness = _clearcoatRoughImage?.GetValue();
+            td.Textures.ClearcoatNormal = _clearcoatNormalImage?.GetValue();
 
             if (ct.IsCancellationRequested)
             {
@@ -230,7 +230,7 @@ namespace App.Materials
             ct.ThrowIfCancellationRequested();
 
 
-            td.DG = _mat;
+            td.SourceMaterial = _mat;
 
             _material = TimeProviders.Bootstrap.CreateMaterial(td);
             GlobalMaterialCount.Count++;

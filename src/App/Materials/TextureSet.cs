@@ -5,15 +5,15 @@ namespace App.Materials
 {
     internal class TextureSet
     {
-        public Texture2D Texture1;
-        public Texture2D Texture2;
-        public Texture2D Texture3;
-        public Texture2D Texture4;
-        public Texture2D Texture5;
-        public Texture2D Texture6;
-        public Texture2D Texture7;
-        public Texture2D Texture8;
-        public Texture2D Texture9;
-        public Texture2D Texture10;
+        public Texture2D Albedo;
+        public Texture2D Emissive;
+        public Texture2D MetalRoughness;
+        public Texture2D Occlusion;
+        public Texture2D Normal;
+        public Texture2D Diffuse;
+        public Texture2D Specular;
+        public Texture2D Clearcoat;
+        public Texture2D ClearcoatRoughness;
+        public Texture2D ClearcoatNormal;
     }
 }
