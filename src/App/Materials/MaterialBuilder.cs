@@ -16,7 +16,7 @@ namespace App.Materials
         private TalvifenMaterial _mat;
 
         private UnityEngine.Material _standardMaterial;
-        private UnityEngine.Material _shaderMaterial;
+        private UnityEngine.Material _transparentMaterial;
         private MaterialFlags       _flags;
 
         private TaskCompletionSource<bool> _readyEvent;
@@ -47,33 +47,33 @@ namespace App.Materials
 
         public string Name => _name;
 
-        public MaterialBuilder(string name, ModelNode matDesc, int index, Dictionary<string, CachedTexture> textures, UnityEngine.Material standardMaterial, UnityEngine.Material shaderMaterial, MaterialFlags flags)
+        public MaterialBuilder(string name, ModelNode node, int index, Dictionary<string, CachedTexture> textures, UnityEngine.Material standardMaterial, UnityEngine.Material transparentMaterial, MaterialFlags flags)
         {
             _name = name;
             _mat = null;
             _standardMaterial = standardMaterial;
-            _shaderMaterial = shaderMaterial;
+            _transparentMaterial = transparentMaterial;
             _flags = flags;
             _readyEvent = new TaskCompletionSource<bool>();
-            this.SetFromNode(matDesc, index, textures);
+            this.SetFromNode(node, index, textures);
         }
 
-        public MaterialBuilder(string name, TalvifenMaterial mat, ModelNode matDesc, int index, Dictionary<string, CachedTexture> textures, UnityEngine.Material standardMaterial, UnityEngine.Material shaderMaterial, MaterialFlags flags)
+        public MaterialBuilder(string name, TalvifenMaterial mat, ModelNode node, int index, Dictionary<string, CachedTexture> textures, UnityEngine.Material standardMaterial, UnityEngine.Material transparentMaterial, MaterialFlags flags)
         {
             _name = name;
             _mat = mat;
             _standardMaterial = standardMaterial;
-            _shaderMaterial = shaderMaterial;
+            _transparentMaterial = transparentMaterial;
             _flags = flags;
-            this.SetFromNode(matDesc, index, textures);
+            this.SetFromNode(node, index, textures);
         }
         
-        public MaterialBuilder(string name, TalvifenMaterial mat, XrgJson.Texture[] texTable, Dictionary<string, CachedTexture> textures, UnityEngine.Material standardMaterial, UnityEngine.Material shaderMaterial, MaterialFlags flags)
+        public MaterialBuilder(string name, TalvifenMaterial mat, XrgJson.Texture[] texTable, Dictionary<string, CachedTexture> textures, UnityEngine.Material standardMaterial, UnityEngine.Material transparentMaterial, MaterialFlags flags)
         {
             _name = name;
             _mat = mat;
             _standardMaterial = standardMaterial;
-            _shaderMaterial = shaderMaterial;
+            _transparentMaterial = transparentMaterial;
             _flags = flags;
             this.SetFromTexTable(mat, texTable, textures);
         }
@@ -102,26 +102,26 @@ namespace App.Materials
         {
             ct.ThrowIfCancellationRequested();
 
-            MaterialBuildContext td = new MaterialBuildContext
+            MaterialBuildContext context = new MaterialBuildContext
             {
                 Textures = new TextureSet(),
                 SourceMaterial = _mat,
                 StandardTemplate = _standardMaterial,
-                TransparentTemplate = _shaderMaterial,
+                TransparentTemplate = _transparentMaterial,
                 Flags = _flags
             };
 
             // Fire off all of these tasks first.
             Task<Lease<Texture2D>> albedoImageTask = _albedo?.AcquireAsync(loader, ct);
             Task<Lease<Texture2D>> emissiveImageTask = _emissive?.AcquireAsync(loader, ct);
-            Task<Lease<Texture2D>> metalroughImageTask = _metalRough?.AcquireAsync(loader, ct);
+            Task<Lease<Texture2D>> metalRoughImageTask = _metalRough?.AcquireAsync(loader, ct);
             Task<Lease<Texture2D>> occlusionImageTask = _occlusion?.AcquireAsync(loader, ct);
             Task<Lease<Texture2D>> normalImageTask = _normal?.AcquireAsync(loader, ct);
             Task<Lease<Texture2D>> diffuseImageTask = _diffuse?.AcquireAsync(loader, ct);
             Task<Lease<Texture2D>> specularImageTask = _specular?.AcquireAsync(loader, ct);
             Task<Lease<Texture2D>> clearcoatImageTask = _clearcoat?.AcquireAsync(loader, ct);
-            Task<Lease<Texture2D>> clearcoatRoughnessImageTask = _clearcoatRough?.AcquireAsync(loader, ct);
-            Task<Lease<Texture2D>> clearcoatNormalTask = _clearcoatNormal?.AcquireAsync(loader, ct);
+            Task<Lease<Texture2D>> clearcoatRoughImageTask = _clearcoatRough?.AcquireAsync(loader, ct);
+            Task<Lease<Texture2D>> clearcoatNormalImageTask = _clearcoatNormal?.AcquireAsync(loader, ct);
 
             // Await and null-protect
             try
@@ -140,7 +140,7 @@ namespace App.Materials
 
             try
             {
-                _metalRoughImage = await metalroughImageTask;
+                _metalRoughImage = await metalRoughImageTask;
             }
             catch
             { }
@@ -182,28 +182,28 @@ namespace App.Materials
 
             try
             {
-                _clearcoatRoughImage = await clearcoatRoughnessImageTask;
+                _clearcoatRoughImage = await clearcoatRoughImageTask;
             }
             catch
             { }
 
             try
             {
-                _clearcoatNormalImage = await clearcoatNormalTask;
+                _clearcoatNormalImage = await clearcoatNormalImageTask;
             }
             catch
             { }
 
-            td.Textures.Albedo = _albedoImage?.GetValue();
-            td.Textures.Emissive = _emissiveImage?.GetValue();
-            td.Textures.MetalRoughness = _metalRoughImage?.GetValue();
-            td.Textures.Occlusion = _occlusionImage?.GetValue();
-            td.Textures.Normal = _normalImage?.GetValue();
-            td.Textures.Diffuse = _diffuseImage?.GetValue();
-            td.Textures.Specular = _specularImage?.GetValue();
-            td.Textures.Clearcoat = _clearcoatImage?.GetValue();
-            td.Textures.ClearcoatRoughness = _clearcoatRoughImage?.GetValue();
-            td.Textures.ClearcoatNormal = _clearcoatNormalImage?.GetValue();
+            context.Textures.Albedo = _albedoImage?.GetValue();
+            context.Textures.Emissive = _emissiveImage?.GetValue();
+            context.Textures.MetalRoughness = _metalRoughImage?.GetValue();
+            context.Textures.Occlusion = _occlusionImage?.GetValue();
+            context.Textures.Normal = _normalImage?.GetValue();
+            context.Textures.Diffuse = _diffuseImage?.GetValue();
+            context.Textures.Specular = _specularImage?.GetValue();
+            context.Textures.Clearcoat = _clearcoatImage?.GetValue();
+            context.Textures.ClearcoatRoughness = _clearcoatRoughImage?.GetValue();
+            context.Textures.ClearcoatNormal = _clearcoatNormalImage?.GetValue();
 
             if (ct.IsCancellationRequested)
             {
@@ -230,9 +230,9 @@ namespace App.Materials
             ct.ThrowIfCancellationRequested();
 
 
-            td.SourceMaterial = _mat;
+            context.SourceMaterial = _mat;
 
-            _material = TimeProviders.Bootstrap.CreateMaterial(td);
+            _material = TimeProviders.Bootstrap.CreateMaterial(context);
             GlobalMaterialCount.Count++;
             return _material;
         }
@@ -267,59 +267,59 @@ namespace App.Materials
             GC.SuppressFinalize(this);
         }
 
-        private void SetFromNode(ModelNode matDesc, int index, Dictionary<string, CachedTexture> textures)
+        private void SetFromNode(ModelNode node, int index, Dictionary<string, CachedTexture> textures)
         {
-            if (matDesc.colorMap != null && matDesc.colorMap.Length > index)
+            if (node.colorMap != null && node.colorMap.Length > index)
             {
-                textures.TryGetValue(matDesc.colorMap[index], out _albedo);
+                textures.TryGetValue(node.colorMap[index], out _albedo);
                 _albedo?.SetSrgb(true);
             }
-            if (matDesc.emissiveMap != null && matDesc.emissiveMap.Length > index)
+            if (node.emissiveMap != null && node.emissiveMap.Length > index)
             {
-                textures.TryGetValue(matDesc.emissiveMap[index], out _emissive);
+                textures.TryGetValue(node.emissiveMap[index], out _emissive);
                 _emissive?.SetSrgb(true);
             }
-            if (matDesc.metRoughMap != null && matDesc.metRoughMap.Length > index)
+            if (node.metRoughMap != null && node.metRoughMap.Length > index)
             {
-                textures.TryGetValue(matDesc.metRoughMap[index], out _metalRough);
+                textures.TryGetValue(node.metRoughMap[index], out _metalRough);
                 _metalRough?.SetSrgb(false);
             }
-            if (matDesc.occlusionMap != null && matDesc.occlusionMap.Length > index)
+            if (node.occlusionMap != null && node.occlusionMap.Length > index)
             {
-                textures.TryGetValue(matDesc.occlusionMap[index], out _occlusion);
+                textures.TryGetValue(node.occlusionMap[index], out _occlusion);
                 _occlusion?.SetSrgb(false);
             }
-            if (matDesc.normalMap != null && matDesc.normalMap.Length > index)
+            if (node.normalMap != null && node.normalMap.Length > index)
             {
-                textures.TryGetValue(matDesc.normalMap[index], out _normal);
+                textures.TryGetValue(node.normalMap[index], out _normal);
                 _normal?.SetSrgb(false);
             }
-            if (matDesc.diffuseMap != null && matDesc.diffuseMap.Length > index)
+            if (node.diffuseMap != null && node.diffuseMap.Length > index)
             {
-                textures.TryGetValue(matDesc.diffuseMap[index], out _diffuse);
+                textures.TryGetValue(node.diffuseMap[index], out _diffuse);
                 _diffuse?.SetSrgb(true);
             }
-            if (matDesc.specularGlossinessMap != null && matDesc.specularGlossinessMap.Length > index)
+            if (node.specularGlossinessMap != null && node.specularGlossinessMap.Length > index)
             {
-                textures.TryGetValue(matDesc.specularGlossinessMap[index], out _specular);
+                textures.TryGetValue(node.specularGlossinessMap[index], out _specular);
                 _specular?.SetSrgb(true);
             }
 
-            if (matDesc.clearcoatMap != null && matDesc.clearcoatMap.Length > index)
+            if (node.clearcoatMap != null && node.clearcoatMap.Length > index)
             {
-                textures.TryGetValue(matDesc.clearcoatMap[index], out _clearcoat);
+                textures.TryGetValue(node.clearcoatMap[index], out _clearcoat);
                 _clearcoat?.SetSrgb(false);
             }
 
-            if (matDesc.clearcoatRoughnessMap != null && matDesc.clearcoatRoughnessMap.Length > index)
+            if (node.clearcoatRoughnessMap != null && node.clearcoatRoughnessMap.Length > index)
             {
-                textures.TryGetValue(matDesc.clearcoatRoughnessMap[index], out _clearcoatRough);
+                textures.TryGetValue(node.clearcoatRoughnessMap[index], out _clearcoatRough);
                 _clearcoatRough?.SetSrgb(false);
             }
 
-            if (matDesc.clearcoatNormalMap != null && matDesc.clearcoatNormalMap.Length > index)
+            if (node.clearcoatNormalMap != null && node.clearcoatNormalMap.Length > index)
             {
-                textures.TryGetValue(matDesc.clearcoatNormalMap[index], out _clearcoatNormal);
+                textures.TryGetValue(node.clearcoatNormalMap[index], out _clearcoatNormal);
                 _clearcoatNormal?.SetSrgb(false);
             }
         }
