@@ -11,19 +11,19 @@ namespace App.Materials
 {
     internal class CachedTexture : LeasePool<Texture2D>
     {
-        private readonly BlockInfo info;
-        private readonly string endPoint;
+        private readonly BlockInfo blockInfo;
+        private readonly string cachePrefix;
         private bool isSrgb;
         private Texture2D texture;
 
-        internal BlockInfo Release() => info;
+        internal BlockInfo GetBlockInfo() => blockInfo;
 
-        internal string GetAssetPath() => endPoint;
+        internal string GetCachePrefix() => cachePrefix;
 
-        internal CachedTexture(string endPoint, BlockInfo info)
+        internal CachedTexture(string cachePrefix, BlockInfo blockInfo)
         {
-            this.endPoint = endPoint;
-            this.info = info;
+            this.cachePrefix = cachePrefix;
+            this.blockInfo = blockInfo;
         }
 
         ~CachedTexture()
@@ -38,24 +38,24 @@ namespace App.Materials
 
             try
             {
-                var type = GetSourceKind(info.Label);
+                var kind = GetSourceKind(blockInfo.Label);
 
-                var bytes = await fetcher.GetRangeAsync(info, endPoint, cancellation);
+                var bytes = await fetcher.GetRangeAsync(blockInfo, cachePrefix, cancellation);
 
                 cancellation.ThrowIfCancellationRequested();
 
-                switch (type)
+                switch (kind)
                 {
-                    case SourceKind.Primary:
+                    case SourceKind.Ktx:
                         {
                             texture = await TextureDecoder.LoadTextureAsync(bytes, !isSrgb, 0);
                             break;
                         }
-                    case SourceKind.Secondary:
+                    case SourceKind.Jpeg:
                         {
-                            var result = await TextureDecoder.ReadImageAsync(bytes, 3);
+                            var image = await TextureDecoder.ReadImageAsync(bytes, 3);
                             if (!cancellation.IsCancellationRequested)
-                                texture = TextureDecoder.ToTexture(result, !isSrgb);
+                                texture = TextureDecoder.ToTexture(image, !isSrgb);
                             break;
                         }
                 }
@@ -108,33 +108,33 @@ namespace App.Materials
                 return false;
             }
 
-            var aspan = label.AsSpan(label.Length - 3);
+            var lastThree = label.AsSpan(label.Length - 3);
 
             if ((label.Length >= 4) && label.AsSpan(label.Length - 4).SequenceEqual(longSuffix.AsSpan()))
             {
                 return true;
             }
 
-            return aspan.EndsWith(shortSuffix.AsSpan());
+            return lastThree.EndsWith(shortSuffix.AsSpan());
         }
 
         private enum SourceKind
         {
             Unknown,
-            Primary,
-            Secondary,
+            Ktx,
+            Jpeg,
         }
 
         private static SourceKind GetSourceKind(string label)
         {
             if (MatchesSuffix(label, ErrorMessages.Messages.KtxExtension(), ErrorMessages.Messages.Ktx2Extension()))
             {
-                return SourceKind.Primary;
+                return SourceKind.Ktx;
             }
 
             if (MatchesSuffix(label, ErrorMessages.Messages.JpgExtension(), ErrorMessages.Messages.JpegExtension()))
             {
-                return SourceKind.Secondary;
+                return SourceKind.Jpeg;
             }
 
             return SourceKind.Unknown;

@@ -44,13 +44,13 @@ namespace App.Materials
             var ktx = new KtxTexture();
             Texture2D tex = null;
 
-            using (var barray = new ManagedNativeArray(bytes))
+            using (var nativeBytes = new ManagedNativeArray(bytes))
             {
                 TextureResult result = null;
 
                 try
                 {
-                    result = await ktx.LoadFromBytes(barray.nativeArray, isLinear);
+                    result = await ktx.LoadFromBytes(nativeBytes.nativeArray, isLinear);
                     if (result.errorCode != ErrorCode.Success)
                     {
                         Debug.LogError(result.errorCode);
@@ -108,9 +108,9 @@ namespace App.Materials
                 }
                 else if (image.ChannelCount == 3 && channelCount == 1)
                 {
-                    var totalsize = raw.vertexCount * raw.indexCount;
-                    raw.vertexData = new byte[totalsize];
-                    for (int i = 0; i < totalsize; i++)
+                    var pixelCount = raw.vertexCount * raw.indexCount;
+                    raw.vertexData = new byte[pixelCount];
+                    for (int i = 0; i < pixelCount; i++)
                     {
                         raw.vertexData[i] = image.Data[3 * i];
                     }
@@ -161,10 +161,10 @@ namespace App.Materials
                 // RGBA = 4 channel
                 await ModelLoader.RunOnBackgroundThread(() =>
                 {
-                    var totalsize = data.Width * data.Height;
-                    var imageData = new byte[totalsize * 4];
+                    var pixelCount = data.Width * data.Height;
+                    var imageData = new byte[pixelCount * 4];
                     var step = data.ChannelCount >= 3 ? 1 : 0; // a grayscale base gives all three colours
-                    for (int i = 0; i < totalsize; i++)
+                    for (int i = 0; i < pixelCount; i++)
                     {
                         var pos = i * data.ChannelCount;
                         var positionAlpha = i * alphaData.ChannelCount;
