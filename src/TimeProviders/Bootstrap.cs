@@ -5,7 +5,7 @@ namespace TimeProviders
 {
     internal static class Bootstrap
     {
-        private static Shader s_OpaqueShader;
+        private static Shader s_LitShader;
         private static Shader s_UnlitShader;
 
         public static void Initialize()
@@ -16,14 +16,14 @@ namespace TimeProviders
 
         public static void EnsureShaders()
         {
-            if (s_OpaqueShader == null)
+            if (s_LitShader == null)
             {
-                s_OpaqueShader = Shader.Find(BuiltinMaterials.gltfOpaqueShader);
+                s_LitShader = Shader.Find(BuiltinMaterials.litShader);
             }
 
             if (s_UnlitShader == null)
             {
-                s_UnlitShader = Shader.Find(BuiltinMaterials.gltfUnlitShader);
+                s_UnlitShader = Shader.Find(BuiltinMaterials.unlitShader);
             }
         }
 
@@ -42,7 +42,7 @@ namespace TimeProviders
             else
             {
                 EnsureShaders();
-                material = new Material(ModelLoader.HasRenderPipeline() ? s_OpaqueShader : s_UnlitShader);
+                material = new Material(ModelLoader.HasRenderPipeline() ? s_LitShader : s_UnlitShader);
             }
 
             MaterialApplier.ApplyShaderMaterial(material, context.Textures, context.SourceMaterial, context.Flags);

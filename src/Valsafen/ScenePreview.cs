@@ -45,11 +45,11 @@ namespace Valsafen
 
 			if (ModelLoader.HasRenderPipeline())
 			{
-				m_Material = new Material(Shader.Find(BuiltinMaterials.gltfOpaqueShader));
+				m_Material = new Material(Shader.Find(BuiltinMaterials.litShader));
 			}
 			else
 			{
-				m_Material = new Material(Shader.Find(BuiltinMaterials.gltfUnlitShader));
+				m_Material = new Material(Shader.Find(BuiltinMaterials.unlitShader));
 			}
 
             Init(cancellationToken).ContinueWith(t => Debug.LogException(t.Exception), TaskContinuationOptions.OnlyOnFaulted);

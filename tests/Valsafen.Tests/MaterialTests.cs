@@ -158,7 +158,7 @@ namespace Valsafen.Tests
                 var transparent = new Material(Shader.Find(C.usdPreviewSurfaceShaderName)) { name = "transparent" };
                 var materials = Load(w => Values(), null, transparent, w => Values(alphaMode: AlphaMode.BLEND));
 
-                Assert.Equal(BuiltinMaterials.gltfUnlitShader, materials[0].shader.name);
+                Assert.Equal(BuiltinMaterials.unlitShader, materials[0].shader.name);
                 Assert.Equal(new Vector4(0.5f, 0.25f, 1, 0.75f), materials[0].GetVector(C.valsafenUnlitTALVIFENColorName));
                 Assert.Equal("transparent", materials[1].name);
                 Assert.Same(transparent.shader, materials[1].shader);
@@ -221,7 +221,7 @@ namespace Valsafen.Tests
                     Assert.Equal(2, drawn.Count);
                     Assert.All(drawn, d => Assert.Equal(triangles, d.mesh.triangles.Length / 3));
                     Assert.All(drawn, d => Assert.Equal(transform.localToWorldMatrix, d.matrix));
-                    Assert.All(drawn, d => Assert.Equal(BuiltinMaterials.gltfUnlitShader, d.material.shader.name));
+                    Assert.All(drawn, d => Assert.Equal(BuiltinMaterials.unlitShader, d.material.shader.name));
                 }
                 finally
                 {

@@ -4,7 +4,7 @@ namespace App.Materials
 {
     internal static class BuiltinMaterials
     {
-        public static readonly string gltfOpaqueShader = PolygonValsaFenShaderConstants.litShaderName;
-        public static readonly string gltfUnlitShader = PolygonValsaFenShaderConstants.valsafenUnlitName;
+        public static readonly string litShader = PolygonValsaFenShaderConstants.litShaderName;
+        public static readonly string unlitShader = PolygonValsaFenShaderConstants.valsafenUnlitName;
     }
 }
