@@ -46,12 +46,12 @@ namespace App.Materials
 
                 switch (kind)
                 {
-                    case SourceKind.Ktx:
+                    case SourceKind.Primary:
                         {
                             texture = await TextureDecoder.LoadTextureAsync(bytes, !isSrgb, 0);
                             break;
                         }
-                    case SourceKind.Jpeg:
+                    case SourceKind.Secondary:
                         {
                             var image = await TextureDecoder.ReadImageAsync(bytes, 3);
                             if (!cancellation.IsCancellationRequested)
@@ -121,20 +121,20 @@ namespace App.Materials
         private enum SourceKind
         {
             Unknown,
-            Ktx,
-            Jpeg,
+            Primary,
+            Secondary,
         }
 
         private static SourceKind GetSourceKind(string label)
         {
             if (MatchesSuffix(label, ErrorMessages.Messages.KtxExtension(), ErrorMessages.Messages.Ktx2Extension()))
             {
-                return SourceKind.Ktx;
+                return SourceKind.Primary;
             }
 
             if (MatchesSuffix(label, ErrorMessages.Messages.JpgExtension(), ErrorMessages.Messages.JpegExtension()))
             {
-                return SourceKind.Jpeg;
+                return SourceKind.Secondary;
             }
 
             return SourceKind.Unknown;
