@@ -38,7 +38,7 @@ namespace Valsafen
         private static MemoryPoolCleanupSafeHandle safeHandle;
 
         /// <summary> mesh 数据内存池 </summary>
-        private static readonly Dictionary<Type, object> memoryPoolRefDic = new Dictionary<Type, object>();
+        private static readonly Dictionary<Type, object> poolsByType = new Dictionary<Type, object>();
 
         static MeshDataMemoryPool()
         {
@@ -63,14 +63,14 @@ namespace Valsafen
 
                 // 获取对应类型的池子
                 var type = typeof(T);
-                List<PooledArray2<T>> pool;
-                if (!memoryPoolRefDic.TryGetValue(type, out var poolObj))
+                List<PoolEntry<T>> pool;
+                if (!poolsByType.TryGetValue(type, out var poolObj))
                 {
-                    pool = new List<PooledArray2<T>>();
-                    memoryPoolRefDic[type] = pool;
+                    pool = new List<PoolEntry<T>>();
+                    poolsByType[type] = pool;
                 }
                 else
-                    pool = (List<PooledArray2<T>>)poolObj;
+                    pool = (List<PoolEntry<T>>)poolObj;
 
                 // 查找可用的数组
                 for (int i = 0; i < pool.Count; i++)
@@ -102,7 +102,7 @@ namespace Valsafen
                 if (pool.Count < MAX_POOL_COUNT)
                 {
                     int poolId = Interlocked.Increment(ref nextPoolId);
-                    pool.Add(new PooledArray2<T>
+                    pool.Add(new PoolEntry<T>
                     {
                         array = newArray,
                         capacity = newCapacity,
@@ -134,10 +134,10 @@ namespace Valsafen
             lock (poolLock)
             {
                 var type = typeof(T);
-                if (!memoryPoolRefDic.TryGetValue(type, out var poolObj))
+                if (!poolsByType.TryGetValue(type, out var poolObj))
                     return;
 
-                var pool = (List<PooledArray2<T>>)poolObj;
+                var pool = (List<PoolEntry<T>>)poolObj;
 
                 // 查找并标记为未使用
                 for (int i = 0; i < pool.Count; i++)
@@ -163,27 +163,27 @@ namespace Valsafen
             lock (poolLock)
             {
                 // 释放所有类型池的数组
-                foreach (var kvp in memoryPoolRefDic)
+                foreach (var kvp in poolsByType)
                 {
                     var type = kvp.Key;
                     var poolObj = kvp.Value;
 
                     if (type == typeof(float3))
-                        Clear((List<PooledArray2<float3>>)poolObj);
+                        Clear((List<PoolEntry<float3>>)poolObj);
                     else if (type == typeof(float2))
-                        Clear((List<PooledArray2<float2>>)poolObj);
+                        Clear((List<PoolEntry<float2>>)poolObj);
                     else if (type == typeof(HalfVector3))
-                        Clear((List<PooledArray2<HalfVector3>>)poolObj);
+                        Clear((List<PoolEntry<HalfVector3>>)poolObj);
                     else if (type == typeof(HalfVector2))
-                        Clear((List<PooledArray2<HalfVector2>>)poolObj);
+                        Clear((List<PoolEntry<HalfVector2>>)poolObj);
                     else if (type == typeof(ShortVector3))
-                        Clear((List<PooledArray2<ShortVector3>>)poolObj);
+                        Clear((List<PoolEntry<ShortVector3>>)poolObj);
                     else if (type == typeof(SByteVector3))
-                        Clear((List<PooledArray2<SByteVector3>>)poolObj);
+                        Clear((List<PoolEntry<SByteVector3>>)poolObj);
                 }
 
                 // 清空字典
-                memoryPoolRefDic.Clear();
+                poolsByType.Clear();
 
                 // 重置统计
                 totalRentCount = 0;
@@ -194,7 +194,7 @@ namespace Valsafen
         }
 
         /// <summary> 清空特定类型的数组池 </summary>
-        private static void Clear<T>(List<PooledArray2<T>> pool) where T : struct
+        private static void Clear<T>(List<PoolEntry<T>> pool) where T : struct
         {
             foreach (var entry in pool)
             {
@@ -210,28 +210,28 @@ namespace Valsafen
         {
             lock (poolLock)
             {
-                foreach (var kvp in memoryPoolRefDic)
+                foreach (var kvp in poolsByType)
                 {
                     var type = kvp.Key;
                     var poolObj = kvp.Value;
                     if (type == typeof(float3))
-                        Trim((List<PooledArray2<float3>>)poolObj, maxArraysPerType);
+                        Trim((List<PoolEntry<float3>>)poolObj, maxArraysPerType);
                     else if (type == typeof(float2))
-                        Trim((List<PooledArray2<float2>>)poolObj, maxArraysPerType);
+                        Trim((List<PoolEntry<float2>>)poolObj, maxArraysPerType);
                     else if (type == typeof(HalfVector3))
-                        Trim((List<PooledArray2<HalfVector3>>)poolObj, maxArraysPerType);
+                        Trim((List<PoolEntry<HalfVector3>>)poolObj, maxArraysPerType);
                     else if (type == typeof(HalfVector2))
-                        Trim((List<PooledArray2<HalfVector2>>)poolObj, maxArraysPerType);
+                        Trim((List<PoolEntry<HalfVector2>>)poolObj, maxArraysPerType);
                     else if (type == typeof(ShortVector3))
-                        Trim((List<PooledArray2<ShortVector3>>)poolObj, maxArraysPerType);
+                        Trim((List<PoolEntry<ShortVector3>>)poolObj, maxArraysPerType);
                     else if (type == typeof(SByteVector3))
-                        Trim((List<PooledArray2<SByteVector3>>)poolObj, maxArraysPerType);
+                        Trim((List<PoolEntry<SByteVector3>>)poolObj, maxArraysPerType);
                 }
             }
         }
 
         /// <summary> 清理特定类型的池子 </summary>
-        private static void Trim<T>(List<PooledArray2<T>> pool, int maxCount) where T : struct
+        private static void Trim<T>(List<PoolEntry<T>> pool, int maxCount) where T : struct
         {
             int freedCount = 0;
 
@@ -284,9 +284,9 @@ namespace Valsafen
 
                 stats += string.Format(ErrorMessages.Messages.CreatedCountFormat(), poolCreateCount);
                 stats += string.Format(ErrorMessages.Messages.ReturnedCountFormat(), returnCount);
-                stats += string.Format(ErrorMessages.Messages.TypeCountFormat(), memoryPoolRefDic.Count);
+                stats += string.Format(ErrorMessages.Messages.TypeCountFormat(), poolsByType.Count);
 
-                foreach (var kvp in memoryPoolRefDic)
+                foreach (var kvp in poolsByType)
                 {
                     var type = kvp.Key;
                     var poolObj = kvp.Value;
@@ -294,17 +294,17 @@ namespace Valsafen
                     string poolStats = null;
 
                     if (type == typeof(float3))
-                        poolStats = GetPoolStats<float3>((List<PooledArray2<float3>>)poolObj);
+                        poolStats = GetPoolStats<float3>((List<PoolEntry<float3>>)poolObj);
                     else if (type == typeof(float2))
-                        poolStats = GetPoolStats<float2>((List<PooledArray2<float2>>)poolObj);
+                        poolStats = GetPoolStats<float2>((List<PoolEntry<float2>>)poolObj);
                     else if (type == typeof(HalfVector3))
-                        poolStats = GetPoolStats<HalfVector3>((List<PooledArray2<HalfVector3>>)poolObj);
+                        poolStats = GetPoolStats<HalfVector3>((List<PoolEntry<HalfVector3>>)poolObj);
                     else if (type == typeof(HalfVector2))
-                        poolStats = GetPoolStats<HalfVector2>((List<PooledArray2<HalfVector2>>)poolObj);
+                        poolStats = GetPoolStats<HalfVector2>((List<PoolEntry<HalfVector2>>)poolObj);
                     else if (type == typeof(ShortVector3))
-                        poolStats = GetPoolStats<ShortVector3>((List<PooledArray2<ShortVector3>>)poolObj);
+                        poolStats = GetPoolStats<ShortVector3>((List<PoolEntry<ShortVector3>>)poolObj);
                     else if (type == typeof(SByteVector3))
-                        poolStats = GetPoolStats<SByteVector3>((List<PooledArray2<SByteVector3>>)poolObj);
+                        poolStats = GetPoolStats<SByteVector3>((List<PoolEntry<SByteVector3>>)poolObj);
 
                     if (poolStats != null)
                         stats += ErrorMessages.Messages.Indent() + type.Name + ErrorMessages.Messages.PoolLabel() + poolStats + ErrorMessages.Messages.NewLine();
@@ -316,7 +316,7 @@ namespace Valsafen
         }
 
         /// <summary> 获取特定类型池子的统计 </summary>
-        private static string GetPoolStats<T>(List<PooledArray2<T>> pool) where T : struct
+        private static string GetPoolStats<T>(List<PoolEntry<T>> pool) where T : struct
         {
             int total = pool.Count;
             int used = 0;
@@ -353,7 +353,7 @@ namespace Valsafen
         }
 
         /// <summary> 数组 </summary>
-        private struct PooledArray2<T> : IDisposable where T : struct
+        private struct PoolEntry<T> : IDisposable where T : struct
         {
             public NativeArray<T> array;
             public int capacity;
