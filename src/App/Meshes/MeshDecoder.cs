@@ -72,10 +72,9 @@ namespace App.Meshes
             Enabled = 1,
         }
 
-        static ChunkHeader GetValsafenBoxHeader(byte[] data, ulong offset)
+        static ChunkHeader ReadChunkHeader(byte[] data, ulong offset)
         {
-            var header = new ChunkHeader() { Size = (uint)Read(data, offset + 0, 4), Kind = (ushort)Read(data, offset + 4, 2), Version = (ushort)Read(data, offset + 6, 2), };
-            return header;
+            return new ChunkHeader() { Size = (uint)Read(data, offset + 0, 4), Kind = (ushort)Read(data, offset + 4, 2), Version = (ushort)Read(data, offset + 6, 2), };
         }
 
         static float ReadNormalized(ref int bitOffset, int bitCount, byte[] data)
@@ -93,18 +92,18 @@ namespace App.Meshes
             var bytes = new byte[4];
             for (int i = 0; i < 4; ++i)
             {
-                bytes[i] = (byte)Read(ref bitOffset, 8, data);
+                bytes[i] = (byte)Read(ref bitOffset, BYTE_SIZE, data);
             }
 
             return BitConverter.ToSingle(bytes, 0);
         }
 
-        static float ReadByte(ref int bitOffset, byte[] data)
+        static float ReadNormalizedByte(ref int bitOffset, byte[] data)
         {
-            return ReadNormalized(ref bitOffset, 8, data);
+            return ReadNormalized(ref bitOffset, BYTE_SIZE, data);
         }
 
-        static float ToSigned(float f)
+        static float SignNotZero(float f)
         {
             if (f >= 0.0f)
             {
@@ -117,29 +116,29 @@ namespace App.Meshes
         static Vector3 DecodeOctNormal(float x, float y)
         {
             float[] e = new float[] { x * 2.0f - 1.0f, y * 2.0f - 1.0f };
-            float v = e[0];
-            float v1 = e[1];
+            float nx = e[0];
+            float ny = e[1];
 
             bool negative = Mathf.Abs(e[0]) + Mathf.Abs(e[1]) > 1.0f;
 
             if (negative)
             {
-                v = (1 - Mathf.Abs(e[1])) * ToSigned(e[0]);
-                v1 = (1 - Mathf.Abs(e[0])) * ToSigned(e[1]);
+                nx = (1 - Mathf.Abs(e[1])) * SignNotZero(e[0]);
+                ny = (1 - Mathf.Abs(e[0])) * SignNotZero(e[1]);
             }
 
-            float vz = (1 - Mathf.Abs(v) - Mathf.Abs(v1)) * (negative ? -1 : 1);
+            float nz = (1 - Mathf.Abs(nx) - Mathf.Abs(ny)) * (negative ? -1 : 1);
 
-            float length = Mathf.Sqrt(v * v + v1 * v1 + vz * vz);
+            float length = Mathf.Sqrt(nx * nx + ny * ny + nz * nz);
 
-            v /= length;
-            v1 /= length;
-            vz /= length;
+            nx /= length;
+            ny /= length;
+            nz /= length;
 
-            return new Vector3(-v, v1, vz);
+            return new Vector3(-nx, ny, nz);
         }
 
-        static void ProcessMesh(byte[] data, ulong dataOffset, ulong length, MeshSourceData xrgContainer, int decodeType, BoundingBox bounds)
+        static void ProcessMesh(byte[] data, ulong dataOffset, ulong length, MeshSourceData sourceData, int version, BoundingBox bounds)
         {
             if(data == null || data.Length == 0)
             {
@@ -153,20 +152,20 @@ namespace App.Meshes
             List<Color> vertexColors = new List<Color>();
             int vertexCountEstimate = 0;
 
-            int bitOffset = (int)dataOffset * 8;
+            int bitOffset = (int)dataOffset * BYTE_SIZE;
             int indiceOffset = -1;
-            int bitsToRead = (int)(dataOffset + length) * 8;
+            int endBitOffset = (int)(dataOffset + length) * BYTE_SIZE;
 
             BoundingBox b = bounds;
-            if (decodeType >= 0)
+            if (version >= 0)
             {
-                float MinX = ReadFloat(ref bitOffset, data);
-                float MaxX = ReadFloat(ref bitOffset, data);
-                float MinY = ReadFloat(ref bitOffset, data);
-                float MaxY = ReadFloat(ref bitOffset, data);
-                float MinZ = ReadFloat(ref bitOffset, data);
-                float MaxZ = ReadFloat(ref bitOffset, data);
-                b = new BoundingBox(MinX, MinY, MinZ, MaxX, MaxY, MaxZ);
+                float minX = ReadFloat(ref bitOffset, data);
+                float maxX = ReadFloat(ref bitOffset, data);
+                float minY = ReadFloat(ref bitOffset, data);
+                float maxY = ReadFloat(ref bitOffset, data);
+                float minZ = ReadFloat(ref bitOffset, data);
+                float maxZ = ReadFloat(ref bitOffset, data);
+                b = new BoundingBox(minX, minY, minZ, maxX, maxY, maxZ);
             }
 
             float uvOffsetCenterX = 0;
@@ -176,14 +175,14 @@ namespace App.Meshes
             List<float> uvLayerOffsets_y = new List<float>();
             List<float> uvLayerScales_x = new List<float>();
             List<float> uvLayerScales_y = new List<float>();
-            if(decodeType >= 1 && decodeType < 6)
+            if(version >= 1 && version < 6)
             {
                 uvOffsetCenterX = ReadFloat(ref bitOffset, data);
                 float uvScaleX = ReadFloat(ref bitOffset, data);
                 uvOffsetCenterY = ReadFloat(ref bitOffset, data);
                 float uvScaleY = ReadFloat(ref bitOffset, data);
             }
-            else if(decodeType >= 6)
+            else if(version >= 6)
             {
                 numUVLayers = ReadInt(ref bitOffset, data);
                 for(int i = 0; i < numUVLayers; ++i)
@@ -195,79 +194,79 @@ namespace App.Meshes
                 }
             }
 
-            int positionOffsetBits = 11;
-            int positionScaleBits = 11;
-            int positionBits = 11;
-            if(decodeType >= 3)
+            int positionBitsX = 11;
+            int positionBitsY = 11;
+            int positionBitsZ = 11;
+            if(version >= 3)
             {
-                positionOffsetBits = Read(ref bitOffset, BYTE_SIZE, data);
-                positionScaleBits = Read(ref bitOffset, BYTE_SIZE, data);
-                positionBits = Read(ref bitOffset, BYTE_SIZE, data);
+                positionBitsX = Read(ref bitOffset, BYTE_SIZE, data);
+                positionBitsY = Read(ref bitOffset, BYTE_SIZE, data);
+                positionBitsZ = Read(ref bitOffset, BYTE_SIZE, data);
             }
 
-            float positionOffsetScale = 1.0f/((1 << positionOffsetBits) - 1);
-            float positionScaleScale = 1.0f/((1 << positionScaleBits) - 1);
-            float positionScale = 1.0f/((1 << positionBits) - 1);
+            float positionScaleX = 1.0f/((1 << positionBitsX) - 1);
+            float positionScaleY = 1.0f/((1 << positionBitsY) - 1);
+            float positionScaleZ = 1.0f/((1 << positionBitsZ) - 1);
 
             int uvOffsetBitsX = 11;
             int uvOffsetBitsY = 11;
-            if (decodeType >= 6)
+            if (version >= 6)
             {
                 uvOffsetBitsX = Read(ref bitOffset, BYTE_SIZE, data);
                 uvOffsetBitsY = Read(ref bitOffset, BYTE_SIZE, data);
             }
 
-            TalvifenMaterial valsafenTalvifenMaterial = null;
-            if (decodeType < 4)
+            TalvifenMaterial material = null;
+            if (version < 4)
             {
-                valsafenTalvifenMaterial = new TalvifenMaterial();
+                material = new TalvifenMaterial();
                 
-                valsafenTalvifenMaterial.albedo = new Vector4() { x = ReadByte(ref bitOffset, data), y = ReadByte(ref bitOffset, data), z = ReadByte(ref bitOffset, data), w = ReadByte(ref bitOffset, data), };
-                valsafenTalvifenMaterial.albedoMap = (Read(ref bitOffset, BYTE_SIZE, data)) - 1;
-                valsafenTalvifenMaterial.albedoUvs = (Read(ref bitOffset, BYTE_SIZE, data)) - 1;
-                valsafenTalvifenMaterial.emissiveScale = new Vector3() { x = ReadByte(ref bitOffset, data), y = ReadByte(ref bitOffset, data), z = ReadByte(ref bitOffset, data), };
-                valsafenTalvifenMaterial.emissiveMap = (Read(ref bitOffset, BYTE_SIZE, data)) - 1;
-                valsafenTalvifenMaterial.emissiveUvs = (Read(ref bitOffset, BYTE_SIZE, data)) - 1;
-                valsafenTalvifenMaterial.metalness = ReadByte(ref bitOffset, data);
-                valsafenTalvifenMaterial.roughness = ReadByte(ref bitOffset, data);
-                valsafenTalvifenMaterial.metalRoughnessMap = (Read(ref bitOffset, BYTE_SIZE, data)) - 1;
-                valsafenTalvifenMaterial.metalRoughnessUvs = (Read(ref bitOffset, BYTE_SIZE, data)) - 1;
-                valsafenTalvifenMaterial.normalScale = ReadByte(ref bitOffset, data);
-                valsafenTalvifenMaterial.normalMap = (Read(ref bitOffset, BYTE_SIZE, data)) - 1;
-                valsafenTalvifenMaterial.normalUvs = (Read(ref bitOffset, BYTE_SIZE, data)) - 1;
-                valsafenTalvifenMaterial.occlusionScale = ReadByte(ref bitOffset, data);
-                valsafenTalvifenMaterial.occlusionMap = (Read(ref bitOffset, BYTE_SIZE, data)) - 1;
-                valsafenTalvifenMaterial.occlusionUvs = (Read(ref bitOffset, BYTE_SIZE, data)) - 1;
-                if(decodeType >= 2)
+                material.albedo = new Vector4() { x = ReadNormalizedByte(ref bitOffset, data), y = ReadNormalizedByte(ref bitOffset, data), z = ReadNormalizedByte(ref bitOffset, data), w = ReadNormalizedByte(ref bitOffset, data), };
+                material.albedoMap = (Read(ref bitOffset, BYTE_SIZE, data)) - 1;
+                material.albedoUvs = (Read(ref bitOffset, BYTE_SIZE, data)) - 1;
+                material.emissiveScale = new Vector3() { x = ReadNormalizedByte(ref bitOffset, data), y = ReadNormalizedByte(ref bitOffset, data), z = ReadNormalizedByte(ref bitOffset, data), };
+                material.emissiveMap = (Read(ref bitOffset, BYTE_SIZE, data)) - 1;
+                material.emissiveUvs = (Read(ref bitOffset, BYTE_SIZE, data)) - 1;
+                material.metalness = ReadNormalizedByte(ref bitOffset, data);
+                material.roughness = ReadNormalizedByte(ref bitOffset, data);
+                material.metalRoughnessMap = (Read(ref bitOffset, BYTE_SIZE, data)) - 1;
+                material.metalRoughnessUvs = (Read(ref bitOffset, BYTE_SIZE, data)) - 1;
+                material.normalScale = ReadNormalizedByte(ref bitOffset, data);
+                material.normalMap = (Read(ref bitOffset, BYTE_SIZE, data)) - 1;
+                material.normalUvs = (Read(ref bitOffset, BYTE_SIZE, data)) - 1;
+                material.occlusionScale = ReadNormalizedByte(ref bitOffset, data);
+                material.occlusionMap = (Read(ref bitOffset, BYTE_SIZE, data)) - 1;
+                material.occlusionUvs = (Read(ref bitOffset, BYTE_SIZE, data)) - 1;
+                if(version >= 2)
                 {
-                    valsafenTalvifenMaterial.lightMap = Read(ref bitOffset, BYTE_SIZE, data);
-                    valsafenTalvifenMaterial.lightUvs = Read(ref bitOffset, BYTE_SIZE, data);
-                    valsafenTalvifenMaterial.lightMapRGBM = Read(ref bitOffset, BYTE_SIZE, data) > 0 ?  true : false;
+                    material.lightMap = Read(ref bitOffset, BYTE_SIZE, data);
+                    material.lightUvs = Read(ref bitOffset, BYTE_SIZE, data);
+                    material.lightMapRGBM = Read(ref bitOffset, BYTE_SIZE, data) > 0;
                 }
-                valsafenTalvifenMaterial.alphaMode = (byte)Read(ref bitOffset, BYTE_SIZE, data);
-                if (decodeType >= 3)
+                material.alphaMode = (byte)Read(ref bitOffset, BYTE_SIZE, data);
+                if (version >= 3)
                 {
-                    valsafenTalvifenMaterial.doubleSided = Read(ref bitOffset, BYTE_SIZE, data) != 0 ? true : false;
+                    material.doubleSided = Read(ref bitOffset, BYTE_SIZE, data) != 0;
                 }
             }
 
             bool hasColors = false;
 
-            while (bitOffset < bitsToRead)
+            while (bitOffset < endBitOffset)
             {
-                int vertPosBitsX = ReadInt(ref bitOffset, data);
-                int vertPosBitsY = ReadInt(ref bitOffset, data);
-                int vertPosBitsZ = ReadInt(ref bitOffset, data);
+                int quantizedX = ReadInt(ref bitOffset, data);
+                int quantizedY = ReadInt(ref bitOffset, data);
+                int quantizedZ = ReadInt(ref bitOffset, data);
 
-                vertexPositions.Add(b.minX + vertPosBitsX * positionOffsetScale * (b.maxX - b.minX));
-                vertexPositions.Add(b.minY + vertPosBitsY * positionScaleScale * (b.maxY - b.minY));
-                vertexPositions.Add(b.minZ + vertPosBitsZ * positionScale * (b.maxZ - b.minZ));
+                vertexPositions.Add(b.minX + quantizedX * positionScaleX * (b.maxX - b.minX));
+                vertexPositions.Add(b.minY + quantizedY * positionScaleY * (b.maxY - b.minY));
+                vertexPositions.Add(b.minZ + quantizedZ * positionScaleZ * (b.maxZ - b.minZ));
 
-                float normX = ReadByte(ref bitOffset, data);
-                float normY = ReadByte(ref bitOffset, data);
+                float normX = ReadNormalizedByte(ref bitOffset, data);
+                float normY = ReadNormalizedByte(ref bitOffset, data);
                 vertexNormals.Add(DecodeOctNormal(normX, normY));
 
-                if (decodeType < 6)
+                if (version < 6)
                 {
                     numUVLayers = ReadInt(ref bitOffset, data);
                 }
@@ -282,7 +281,7 @@ namespace App.Meshes
 
                 for (int i = 0; i < numUVLayers; ++i)
                 {
-                    if (decodeType < 1)
+                    if (version < 1)
                     {
                         offsX.Add(ReadInt(ref bitOffset, data));
                         offsY.Add(ReadInt(ref bitOffset, data));
@@ -297,9 +296,9 @@ namespace App.Meshes
                 int vertexCount = Read(ref bitOffset, 16, data);
                 int indexCount = Read(ref bitOffset, 16, data);
                 bool vertexHasColors = false;
-                if (decodeType >= 5)
+                if (version >= 5)
                 {
-                    hasColors = Read(ref bitOffset, BYTE_SIZE, data) > 0 ? true : false;
+                    hasColors = Read(ref bitOffset, BYTE_SIZE, data) > 0;
                     if (hasColors)
                     {
                         vertexHasColors = Read(ref bitOffset, BYTE_SIZE, data) >= 4;
@@ -311,7 +310,7 @@ namespace App.Meshes
                     }
                 }
 
-                if(decodeType >= 6)
+                if(version >= 6)
                 {
                     for(int i = 0; i < numUVLayers; ++i)
                     {
@@ -332,17 +331,17 @@ namespace App.Meshes
 
                 for (int i = 1; i < vertexCount; ++i)
                 {
-                    int nextVertPosBitsX = Read(ref bitOffset, BYTE_SIZE, data) - 127;
-                    vertPosBitsX = nextVertPosBitsX == 128 ? ReadInt(ref bitOffset, data) : vertPosBitsX + nextVertPosBitsX;
+                    int deltaX = Read(ref bitOffset, BYTE_SIZE, data) - 127;
+                    quantizedX = deltaX == 128 ? ReadInt(ref bitOffset, data) : quantizedX + deltaX;
 
-                    int nextVertPosBitsY = Read(ref bitOffset, BYTE_SIZE, data) - 127;
-                    vertPosBitsY = nextVertPosBitsY == 128 ? ReadInt(ref bitOffset, data) : vertPosBitsY + nextVertPosBitsY;
+                    int deltaY = Read(ref bitOffset, BYTE_SIZE, data) - 127;
+                    quantizedY = deltaY == 128 ? ReadInt(ref bitOffset, data) : quantizedY + deltaY;
 
-                    int nextVertPosBitsZ = Read(ref bitOffset, BYTE_SIZE, data) - 127;
-                    vertPosBitsZ = nextVertPosBitsZ == 128 ? ReadInt(ref bitOffset, data) : vertPosBitsZ + nextVertPosBitsZ;
+                    int deltaZ = Read(ref bitOffset, BYTE_SIZE, data) - 127;
+                    quantizedZ = deltaZ == 128 ? ReadInt(ref bitOffset, data) : quantizedZ + deltaZ;
 
-                    normX = ReadByte(ref bitOffset, data);
-                    normY = ReadByte(ref bitOffset, data);
+                    normX = ReadNormalizedByte(ref bitOffset, data);
+                    normY = ReadNormalizedByte(ref bitOffset, data);
                     vertexNormals.Add(DecodeOctNormal(normX, normY));
 
                     for (int j = 0; j < numUVLayers; ++j)
@@ -350,7 +349,7 @@ namespace App.Meshes
                         int nextOffsX = Read(ref bitOffset, BYTE_SIZE, data) - 127;
                         if (nextOffsX == 128)
                         {
-                            offsX[j] = Read(ref bitOffset, decodeType < 1 ? 16 : 24, data);
+                            offsX[j] = Read(ref bitOffset, version < 1 ? 16 : 24, data);
                         }
                         else
                         {
@@ -360,7 +359,7 @@ namespace App.Meshes
                         int nextOffsY = Read(ref bitOffset, BYTE_SIZE, data) - 127;
                         if (nextOffsY == 128)
                         {
-                            offsY[j] = Read(ref bitOffset, decodeType < 1 ? 16 : 24, data);
+                            offsY[j] = Read(ref bitOffset, version < 1 ? 16 : 24, data);
                         }
                         else
                         {
@@ -368,11 +367,11 @@ namespace App.Meshes
                         }
                     }
 
-                    vertexPositions.Add(b.minX + vertPosBitsX * positionOffsetScale * (b.maxX - b.minX));
-                    vertexPositions.Add(b.minY + vertPosBitsY * positionScaleScale * (b.maxY - b.minY));
-                    vertexPositions.Add(b.minZ + vertPosBitsZ * positionScale * (b.maxZ - b.minZ));
+                    vertexPositions.Add(b.minX + quantizedX * positionScaleX * (b.maxX - b.minX));
+                    vertexPositions.Add(b.minY + quantizedY * positionScaleY * (b.maxY - b.minY));
+                    vertexPositions.Add(b.minZ + quantizedZ * positionScaleZ * (b.maxZ - b.minZ));
 
-                    if (decodeType >= 5 && hasColors)
+                    if (version >= 5 && hasColors)
                     {
                         var red = ReadNormalized(ref bitOffset, BYTE_SIZE, data);
                         var green = ReadNormalized(ref bitOffset, BYTE_SIZE, data);
@@ -381,7 +380,7 @@ namespace App.Meshes
                         vertexColors.Add(new Color(red, green, blue, alpha));
                     }
 
-                    if(decodeType >= 6)
+                    if(version >= 6)
                     {
                         for (int j = 0; j < numUVLayers; ++j)
                         {
@@ -451,20 +450,20 @@ namespace App.Meshes
                 indexes[i+1] = tmp;
             }
 
-            xrgContainer.Material = valsafenTalvifenMaterial;
-            xrgContainer.Triangles = indexes.ToArray();
-            xrgContainer.Normals = vertexNormals.ToArray();
-            xrgContainer.Bounds = b;
+            sourceData.Material = material;
+            sourceData.Triangles = indexes.ToArray();
+            sourceData.Normals = vertexNormals.ToArray();
+            sourceData.Bounds = b;
 
-            xrgContainer.Vertices = new Vector3[vertexPositions.Count / 3];
-            for(int i = 0; i < xrgContainer.Vertices.Length; ++i)
+            sourceData.Vertices = new Vector3[vertexPositions.Count / 3];
+            for(int i = 0; i < sourceData.Vertices.Length; ++i)
             {
-                xrgContainer.Vertices[i].x = -vertexPositions[3 * i];
-                xrgContainer.Vertices[i].y = vertexPositions[3 * i + 1];
-                xrgContainer.Vertices[i].z = vertexPositions[3 * i + 2];
+                sourceData.Vertices[i].x = -vertexPositions[3 * i];
+                sourceData.Vertices[i].y = vertexPositions[3 * i + 1];
+                sourceData.Vertices[i].z = vertexPositions[3 * i + 2];
             }
 
-            xrgContainer.UvChannels = new List<Vector2[]>();
+            sourceData.UvChannels = new List<Vector2[]>();
             for (int layer = 0; layer < vertexUvs.Count; ++layer)
             {
                 Vector2[] layerUvs = new Vector2[vertexUvs[layer].Count / 2];
@@ -473,117 +472,117 @@ namespace App.Meshes
                     layerUvs[i].x = vertexUvs[layer][2 * i];
                     layerUvs[i].y = vertexUvs[layer][2 * i + 1];
                 }
-                xrgContainer.UvChannels.Add(layerUvs);
+                sourceData.UvChannels.Add(layerUvs);
             }
 
-            xrgContainer.VertexColors = vertexColors.Count > 0 ? vertexColors.ToArray() : null;
+            sourceData.VertexColors = vertexColors.Count > 0 ? vertexColors.ToArray() : null;
         }
         
-        static void ProcessBonesBox(byte[] data, ulong dataOffset, MeshSourceData xrgContainer)
+        static void ProcessBonesBox(byte[] data, ulong dataOffset, MeshSourceData sourceData)
         {
-            ChunkHeader header = GetValsafenBoxHeader(data, dataOffset);
+            ChunkHeader header = ReadChunkHeader(data, dataOffset);
             if (header.Kind != (ushort)ChunkKind.BoneIndices || header.Size <= 8 || header.Version != 1)
             {
                 return;
             }
-            if(xrgContainer.BoneWeights == null)
+            if(sourceData.BoneWeights == null)
             {
-                xrgContainer.BoneWeights = new List<BoneWeight>(xrgContainer.Vertices == null ? 0 : xrgContainer.Vertices.Length);
+                sourceData.BoneWeights = new List<BoneWeight>(sourceData.Vertices == null ? 0 : sourceData.Vertices.Length);
             }
             ulong bufferOffset = 8;
-            int numVert = 0;
-            ulong indexCntType = data[dataOffset + bufferOffset];
+            int vertexIndex = 0;
+            ulong valueSize = data[dataOffset + bufferOffset];
             ++bufferOffset;
-            ulong countCntType = data[dataOffset + bufferOffset];
+            ulong countSize = data[dataOffset + bufferOffset];
             ++bufferOffset;
 
             while(bufferOffset < header.Size)
             {
-                var b0 = Read(data, dataOffset + bufferOffset, indexCntType);
-                var b1 = Read(data, dataOffset + bufferOffset + indexCntType, indexCntType);
-                var b2 = Read(data, dataOffset + bufferOffset + 2 * indexCntType, indexCntType);
-                var b3 = Read(data, dataOffset + bufferOffset + 3 * indexCntType, indexCntType);
-                int count = (int)Read(data, dataOffset + bufferOffset + 4 * indexCntType, countCntType);
-                bufferOffset = bufferOffset + 4 * indexCntType + countCntType;
+                var b0 = Read(data, dataOffset + bufferOffset, valueSize);
+                var b1 = Read(data, dataOffset + bufferOffset + valueSize, valueSize);
+                var b2 = Read(data, dataOffset + bufferOffset + 2 * valueSize, valueSize);
+                var b3 = Read(data, dataOffset + bufferOffset + 3 * valueSize, valueSize);
+                int count = (int)Read(data, dataOffset + bufferOffset + 4 * valueSize, countSize);
+                bufferOffset = bufferOffset + 4 * valueSize + countSize;
                 for (int i = 0; i < count; ++i)
                 {
-                    if (numVert < xrgContainer.BoneWeights.Count)
+                    if (vertexIndex < sourceData.BoneWeights.Count)
                     {
-                        var temp = xrgContainer.BoneWeights[numVert];
-                        temp.boneIndex0 = (int)b0;
-                        temp.boneIndex1 = (int)b1;
-                        temp.boneIndex2 = (int)b2;
-                        temp.boneIndex3 = (int)b3;
-                        xrgContainer.BoneWeights[numVert] = temp;
+                        var boneWeight = sourceData.BoneWeights[vertexIndex];
+                        boneWeight.boneIndex0 = (int)b0;
+                        boneWeight.boneIndex1 = (int)b1;
+                        boneWeight.boneIndex2 = (int)b2;
+                        boneWeight.boneIndex3 = (int)b3;
+                        sourceData.BoneWeights[vertexIndex] = boneWeight;
                     }
                     else
                     {
-                        xrgContainer.BoneWeights.Add(new BoneWeight() { boneIndex0 = (int)b0, boneIndex1 = (int)b1, boneIndex2 = (int)b2, boneIndex3 = (int)b3,});
+                        sourceData.BoneWeights.Add(new BoneWeight() { boneIndex0 = (int)b0, boneIndex1 = (int)b1, boneIndex2 = (int)b2, boneIndex3 = (int)b3,});
                     }
 
-                    ++numVert;
+                    ++vertexIndex;
                 }
             }
         }
 
-        static void ProcessWeightsBox(byte[] data, ulong dataOffset, MeshSourceData xrgContainer)
+        static void ProcessWeightsBox(byte[] data, ulong dataOffset, MeshSourceData sourceData)
         {
-            ChunkHeader header = GetValsafenBoxHeader(data, dataOffset);
+            ChunkHeader header = ReadChunkHeader(data, dataOffset);
             if (header.Kind != (ushort)ChunkKind.BoneWeights || header.Size <= 8 || header.Version != 1)
             {
                 return;
             }
             ulong bufferOffset = 8;
-            int numVert = 0;
-            ulong indexCntType = data[dataOffset + bufferOffset];
+            int vertexIndex = 0;
+            ulong valueSize = data[dataOffset + bufferOffset];
             ++bufferOffset;
-            ulong countCntType = data[dataOffset + bufferOffset];
+            ulong countSize = data[dataOffset + bufferOffset];
             ++bufferOffset;
-            float max = (1 << (BYTE_SIZE * (int)indexCntType)) - 1;
+            float max = (1 << (BYTE_SIZE * (int)valueSize)) - 1;
             while (bufferOffset < header.Size)
             {
-                var w0 = Read(data, dataOffset + bufferOffset, indexCntType) / max;
-                var w1 = Read(data, dataOffset + bufferOffset + indexCntType, indexCntType) / max;
-                var w2 = Read(data, dataOffset + bufferOffset + 2 * indexCntType, indexCntType) / max;
-                var w3 = Read(data, dataOffset + bufferOffset + 3 * indexCntType, indexCntType) / max;
-                int count = (int)Read(data, dataOffset + bufferOffset + 4 * indexCntType, countCntType);
-                bufferOffset = bufferOffset + 4 * indexCntType + countCntType;
+                var w0 = Read(data, dataOffset + bufferOffset, valueSize) / max;
+                var w1 = Read(data, dataOffset + bufferOffset + valueSize, valueSize) / max;
+                var w2 = Read(data, dataOffset + bufferOffset + 2 * valueSize, valueSize) / max;
+                var w3 = Read(data, dataOffset + bufferOffset + 3 * valueSize, valueSize) / max;
+                int count = (int)Read(data, dataOffset + bufferOffset + 4 * valueSize, countSize);
+                bufferOffset = bufferOffset + 4 * valueSize + countSize;
                 for (int i = 0; i < count; ++i)
                 {
-                    if(numVert < xrgContainer.BoneWeights.Count)
+                    if(vertexIndex < sourceData.BoneWeights.Count)
                     {
-                        var temp = xrgContainer.BoneWeights[numVert];
-                        temp.weight0 = w0;
-                        temp.weight1 = w1;
-                        temp.weight2 = w2;
-                        temp.weight3 = w3;
-                        xrgContainer.BoneWeights[numVert] = temp;
+                        var boneWeight = sourceData.BoneWeights[vertexIndex];
+                        boneWeight.weight0 = w0;
+                        boneWeight.weight1 = w1;
+                        boneWeight.weight2 = w2;
+                        boneWeight.weight3 = w3;
+                        sourceData.BoneWeights[vertexIndex] = boneWeight;
                     }
                     else
                     {
-                        xrgContainer.BoneWeights.Add(new BoneWeight() { weight0 = w0, weight1 = w1, weight2 = w2, weight3 = w3,});
+                        sourceData.BoneWeights.Add(new BoneWeight() { weight0 = w0, weight1 = w1, weight2 = w2, weight3 = w3,});
                     }
 
-                    ++numVert;
+                    ++vertexIndex;
                 }
             }
         }
 
-        static ChunkHeader ProcessBox(byte[] data, ulong dataOffset, MeshSourceData xrgContainer, int decodeType)
+        static ChunkHeader ProcessBox(byte[] data, ulong dataOffset, MeshSourceData sourceData, int version)
         {            
-            ChunkHeader header = GetValsafenBoxHeader(data, dataOffset);
+            ChunkHeader header = ReadChunkHeader(data, dataOffset);
             
             if(header.Kind == (ushort)ChunkKind.Container)
             {
-                ProcessMesh(data, dataOffset + 8, header.Size - 8, xrgContainer, decodeType, default(BoundingBox));
+                ProcessMesh(data, dataOffset + 8, header.Size - 8, sourceData, version, default(BoundingBox));
             }
             else if(header.Kind == (ushort)ChunkKind.BoneIndices)
             {
-                ProcessBonesBox(data, dataOffset, xrgContainer);
+                ProcessBonesBox(data, dataOffset, sourceData);
             }
             else if(header.Kind == (ushort)ChunkKind.BoneWeights)
             {
-                ProcessWeightsBox(data, dataOffset, xrgContainer);
+                ProcessWeightsBox(data, dataOffset, sourceData);
             }
 
             return header;
@@ -591,8 +590,8 @@ namespace App.Meshes
 
         public static MeshSourceData DecodeMeshData(byte[] data, BoundingBox bounds)
         {
-            int metaBoxOffset = 0;
-            var xrgContainer = new MeshSourceData();
+            int bitOffset = 0;
+            var sourceData = new MeshSourceData();
 
             int valsafenVersion = -1;
             string first4Bytes = System.Text.Encoding.ASCII.GetString(data, 0, 4);
@@ -600,30 +599,30 @@ namespace App.Meshes
             string first5Bytes = System.Text.Encoding.ASCII.GetString(data, 0, 5);
             if (first4Bytes == ValsafenConstants.VALSAFEN_META_BOX_HEADER)
             {
-                metaBoxOffset = 32;
+                bitOffset = 32;
                 valsafenVersion = 0;
             }
             else if(first5Bytes == ValsafenConstants.VALSAFEN_COMPRESSED_BOX_HEADER)
             {
-                metaBoxOffset = 40;
-                valsafenVersion = Read(ref metaBoxOffset, BYTE_SIZE, data) * 65536 + Read(ref metaBoxOffset, BYTE_SIZE, data) * 256 + Read(ref metaBoxOffset, BYTE_SIZE, data);
+                bitOffset = 40;
+                valsafenVersion = Read(ref bitOffset, BYTE_SIZE, data) * 65536 + Read(ref bitOffset, BYTE_SIZE, data) * 256 + Read(ref bitOffset, BYTE_SIZE, data);
             }
 
             if(valsafenVersion < 7)
             {
-                ProcessMesh(data, (ulong)metaBoxOffset / 8, (ulong)data.Length - ((ulong)metaBoxOffset / 8), xrgContainer, valsafenVersion, bounds);
+                ProcessMesh(data, (ulong)bitOffset / BYTE_SIZE, (ulong)data.Length - ((ulong)bitOffset / BYTE_SIZE), sourceData, valsafenVersion, bounds);
             }
             else
             {
-                ulong offset = (ulong)metaBoxOffset / 8;
+                ulong offset = (ulong)bitOffset / BYTE_SIZE;
                 while(offset < (ulong)data.Length)
                 {
-                    var header = ProcessBox(data, offset, xrgContainer, valsafenVersion);
+                    var header = ProcessBox(data, offset, sourceData, valsafenVersion);
                     offset += header.Size;
                 }
             }
 
-            return xrgContainer;
+            return sourceData;
         }
 
         public static Task<MeshSourceData> DecodeMeshDataAsync(byte[] data, BoundingBox bounds, CancellationToken cancellationToken = default)
