@@ -39,14 +39,14 @@ namespace Valsafen
         /// <summary>
         /// Build a mesh using the WritableMeshData path.
         /// </summary>
-        /// <param name="tempData">Decoded geometry (vertices / normals / uvs etc.)</param>
+        /// <param name="sourceData">Decoded geometry (vertices / normals / uvs etc.)</param>
         /// <param name="bindPoses">Optional bind poses to assign.</param>
         /// <param name="creationOptions">Compression level and readability of the built mesh (Default() when omitted).</param>
         /// <returns>A fully built Mesh.</returns>
-        public static Mesh CreateMesh(MeshSourceData tempData, Matrix4x4[] bindPoses, MeshCreationOptions? creationOptions = null)
+        public static Mesh CreateMesh(MeshSourceData sourceData, Matrix4x4[] bindPoses, MeshCreationOptions? creationOptions = null)
         {
             var options = creationOptions ?? MeshCreationOptions.Default();
-            if (tempData == null || tempData.Vertices == null || tempData.Vertices.Length == 0)
+            if (sourceData == null || sourceData.Vertices == null || sourceData.Vertices.Length == 0)
             {
                 return null; // Not enough data
             }
@@ -55,8 +55,8 @@ namespace Valsafen
             {
                 var mesh = new Mesh();
 
-                int vertexCount = tempData.Vertices.Length;
-                int indexCount = tempData.Triangles?.Length ?? 0;
+                int vertexCount = sourceData.Vertices.Length;
+                int indexCount = sourceData.Triangles?.Length ?? 0;
                 var compressionLevel = options.CompressionLevel;
                 // Determine vertex attributes
                 var meshDataArray = Mesh.AllocateWritableMeshData(1);
@@ -74,7 +74,7 @@ namespace Valsafen
                 vertexAttributes.Add(new VertexAttributeDescriptor(VertexAttribute.Position, posFormat, posDim, streamIndex++));
 
                 // Normals optional - separate stream
-                bool hasNormals = tempData.Normals != null && tempData.Normals.Length == vertexCount;
+                bool hasNormals = sourceData.Normals != null && sourceData.Normals.Length == vertexCount;
                 int normalStreamIdx = -1;
                 if (hasNormals)
                 {
@@ -90,22 +90,22 @@ namespace Valsafen
                 }
 
                 // UV channels
-                var uvChannelIndices = new List<(int channel, int streamIdx, Vector2[] data)>();
-                if (tempData.UvChannels != null)
+                var uvStreams = new List<(int channel, int streamIdx, Vector2[] data)>();
+                if (sourceData.UvChannels != null)
                 {
                     var uvFormat = compressionLevel == WritableMeshCreationCompressionLevel.None ? VertexAttributeFormat.Float32 : VertexAttributeFormat.Float16;
-                    for (int uvIdx = 0; uvIdx < tempData.UvChannels.Count && uvIdx < 8 && streamIndex < 4; uvIdx++)
+                    for (int uvIdx = 0; uvIdx < sourceData.UvChannels.Count && uvIdx < 8 && streamIndex < 4; uvIdx++)
                     {
-                        if (tempData.UvChannels[uvIdx] != null && tempData.UvChannels[uvIdx].Length == vertexCount)
+                        if (sourceData.UvChannels[uvIdx] != null && sourceData.UvChannels[uvIdx].Length == vertexCount)
                         {
-                            uvChannelIndices.Add((uvIdx, streamIndex, tempData.UvChannels[uvIdx]));
+                            uvStreams.Add((uvIdx, streamIndex, sourceData.UvChannels[uvIdx]));
                             vertexAttributes.Add(new VertexAttributeDescriptor((VertexAttribute)((int)VertexAttribute.TexCoord0 + uvIdx), uvFormat, 2, streamIndex++));
                         }
                     }
                 }
 
                 // Color stream
-                bool hasColors = tempData.VertexColors != null && tempData.VertexColors.Length == vertexCount && streamIndex < 4;
+                bool hasColors = sourceData.VertexColors != null && sourceData.VertexColors.Length == vertexCount && streamIndex < 4;
                 int colorStreamIdx = -1;
                 if (hasColors)
                 {
@@ -128,11 +128,11 @@ namespace Valsafen
                 if (compressionLevel != WritableMeshCreationCompressionLevel.None)
                 {
                     var dst = meshData.GetVertexData<HalfVector4>(0);
-                    VertexCompressor.CompressToHalf3(tempData.Vertices, dst);
+                    VertexCompressor.CompressToHalf(sourceData.Vertices, dst);
                 }
                 else
                 {
-                    CopyToVertexBufferVec3(tempData.Vertices, meshData.GetVertexData<Vector3>());
+                    CopyToVertexBufferVec3(sourceData.Vertices, meshData.GetVertexData<Vector3>());
                 }
 
                 // 2. Normals (if present)
@@ -141,32 +141,32 @@ namespace Valsafen
                     if (compressionLevel == WritableMeshCreationCompressionLevel.Balanced)
                     {
                         var dst = meshData.GetVertexData<ShortVector4>(normalStreamIdx);
-                        VertexCompressor.CompressToHalf3(tempData.Normals, dst);
+                        VertexCompressor.CompressNormals(sourceData.Normals, dst);
                     }
                     else if (compressionLevel == WritableMeshCreationCompressionLevel.Aggressive)
                     {
                         var dst = meshData.GetVertexData<SByteVector4>(normalStreamIdx);
-                        VertexCompressor.CompressToHalf3(tempData.Normals, dst);
+                        VertexCompressor.CompressNormals(sourceData.Normals, dst);
                     }
                     else
                     {
-                        CopyToVertexBufferVec3(tempData.Normals, meshData.GetVertexData<Vector3>(normalStreamIdx));
+                        CopyToVertexBufferVec3(sourceData.Normals, meshData.GetVertexData<Vector3>(normalStreamIdx));
                     }
                 }
 
                 // 3. UV channels (newly indexed streams)
-                foreach (var uvInfo in uvChannelIndices)
+                foreach (var uvInfo in uvStreams)
                 {
-                    int uvCh = uvInfo.streamIdx;
+                    int uvStream = uvInfo.streamIdx;
                     var uvData = uvInfo.data;
                     if (compressionLevel != WritableMeshCreationCompressionLevel.None)
                     {
-                        var dst = meshData.GetVertexData<HalfVector2>(uvCh);
+                        var dst = meshData.GetVertexData<HalfVector2>(uvStream);
                         CopyToVertexBufferVec2(uvData, dst);
                     }
                     else
                     {
-                        CopyToVertexBufferVec2(uvData, meshData.GetVertexData<Vector2>(uvCh));
+                        CopyToVertexBufferVec2(uvData, meshData.GetVertexData<Vector2>(uvStream));
                     }
                 }
 
@@ -176,11 +176,11 @@ namespace Valsafen
                     if (compressionLevel != WritableMeshCreationCompressionLevel.None)
                     {
                         var dst = meshData.GetVertexData<Color32>(colorStreamIdx);
-                        CopyToVertexBufferColor(tempData.VertexColors, dst);
+                        CopyToVertexBufferColor(sourceData.VertexColors, dst);
                     }
                     else
                     {
-                        CopyToVertexBufferColor(tempData.VertexColors, meshData.GetVertexData<Color>(colorStreamIdx));
+                        CopyToVertexBufferColor(sourceData.VertexColors, meshData.GetVertexData<Color>(colorStreamIdx));
                     }
                 }
 
@@ -189,11 +189,11 @@ namespace Valsafen
                 {
                     if (use32BitIndices)
                     {
-                        CopyToIndexBufferIndices(tempData.Triangles, meshData.GetIndexData<int>());
+                        CopyToIndexBufferIndices(sourceData.Triangles, meshData.GetIndexData<int>());
                     }
                     else
                     {
-                        CopyToIndexBufferIndices(tempData.Triangles, meshData.GetIndexData<ushort>());
+                        CopyToIndexBufferIndices(sourceData.Triangles, meshData.GetIndexData<ushort>());
                     }
                 }
 
@@ -208,12 +208,12 @@ namespace Valsafen
                 mesh.indexFormat = indexFormat;
 
                 // Calculate bounds using pre-computed values when available (avoiding RecalculateBounds hitch)
-                if (tempData.Bounds.minX != 0 || tempData.Bounds.maxX != 0 || tempData.Bounds.minY != 0 || tempData.Bounds.maxY != 0 || tempData.Bounds.minZ != 0 || tempData.Bounds.maxZ != 0)
+                if (sourceData.Bounds.minX != 0 || sourceData.Bounds.maxX != 0 || sourceData.Bounds.minY != 0 || sourceData.Bounds.maxY != 0 || sourceData.Bounds.minZ != 0 || sourceData.Bounds.maxZ != 0)
                 {
                     // Use pre-computed bounds
                     // Converting from talvifen format: negate X due to right-handed to left-handed conversion
-                    Vector3 minBounds = new Vector3(-tempData.Bounds.maxX, tempData.Bounds.minY, tempData.Bounds.minZ);
-                    Vector3 maxBounds = new Vector3(-tempData.Bounds.minX, tempData.Bounds.maxY, tempData.Bounds.maxZ);
+                    Vector3 minBounds = new Vector3(-sourceData.Bounds.maxX, sourceData.Bounds.minY, sourceData.Bounds.minZ);
+                    Vector3 maxBounds = new Vector3(-sourceData.Bounds.minX, sourceData.Bounds.maxY, sourceData.Bounds.maxZ);
 
                     var bounds = new Bounds();
                     bounds.SetMinMax(minBounds, maxBounds);
@@ -223,8 +223,8 @@ namespace Valsafen
                 else if (compressionLevel != WritableMeshCreationCompressionLevel.None)
                 {
                     // Compute an AABB from the source vertices.
-                    Bounds halfBounds = ComputeBounds(tempData.Vertices);
-                    mesh.bounds = halfBounds;
+                    Bounds vertexBounds = ComputeBounds(sourceData.Vertices);
+                    mesh.bounds = vertexBounds;
                 }
                 else
                 {
@@ -238,9 +238,9 @@ namespace Valsafen
                     mesh.bindposes = bindPoses;
                 }
 
-                if (tempData.BoneWeights != null && tempData.BoneWeights.Count > 0)
+                if (sourceData.BoneWeights != null && sourceData.BoneWeights.Count > 0)
                 {
-                    mesh.boneWeights = tempData.BoneWeights.ToArray();
+                    mesh.boneWeights = sourceData.BoneWeights.ToArray();
                 }
 
                 // Release the CPU copy unless the mesh should stay readable
@@ -259,26 +259,26 @@ namespace Valsafen
         /// <summary>
         /// Builds multiple meshes, one per entry of the source data
         /// </summary>
-        /// <param name="tempDataArray">Array of processed mesh data</param>
+        /// <param name="sourceDataArray">Array of processed mesh data</param>
         /// <param name="bindPosesArray">Array of bind poses for each mesh</param>
         /// <param name="options">Options applied to every mesh</param>
         /// <returns>Array of built meshes</returns>
-        public static Mesh[] CreateMeshes(MeshSourceData[] tempDataArray, Matrix4x4[][] bindPosesArray, MeshCreationOptions? options = null)
+        public static Mesh[] CreateMeshes(MeshSourceData[] sourceDataArray, Matrix4x4[][] bindPosesArray, MeshCreationOptions? options = null)
         {
-            if (tempDataArray == null || tempDataArray.Length == 0)
+            if (sourceDataArray == null || sourceDataArray.Length == 0)
             {
                 return new Mesh[0];
             }
 
             try
             {
-                var meshes = new Mesh[tempDataArray.Length];
+                var meshes = new Mesh[sourceDataArray.Length];
 
                 // Process meshes one by one
-                for (int i = 0; i < tempDataArray.Length; i++)
+                for (int i = 0; i < sourceDataArray.Length; i++)
                 {
                     meshes[i] = CreateMesh(
-                        tempDataArray[i], 
+                        sourceDataArray[i], 
                         bindPosesArray != null ? bindPosesArray[i] : null,
                         options
                     );
@@ -308,7 +308,7 @@ namespace Valsafen
                     
                     var job = new VertexCompressor.ToHalf2Job
                     {
-                        Positions = inputArray,
+                        Uvs = inputArray,
                         Output = destination
                     };
                     
@@ -432,7 +432,7 @@ namespace Valsafen
                             NativeArray<int> inputArray = NativeArrayHelpers.ConvertExistingDataToNativeArray<int>(inputPtr, source.Length);
                             
                             // Scope the native array while the conversion job runs
-                            using (var temp32 = NativeArrayHelpers.CreateScope<int>(ref inputArray))
+                            using (var inputScope = NativeArrayHelpers.CreateScope<int>(ref inputArray))
                             {
                                 // Convert each int32 value to uint16
                                 var indexJob = new IntToUShortCopyJob
@@ -480,21 +480,21 @@ namespace Valsafen
         /// <summary>
         /// Determine if we can safely use pre-computed bounds for fast mesh creation
         /// </summary>
-        private static bool HasValidBoundsForFastCreation(MeshSourceData tempData)
+        private static bool HasValidBoundsForFastCreation(MeshSourceData sourceData)
         {
             // Check if bounds are available and non-zero
-            if (tempData.Bounds.minX == 0 && tempData.Bounds.maxX == 0 && 
-                tempData.Bounds.minY == 0 && tempData.Bounds.maxY == 0 && 
-                tempData.Bounds.minZ == 0 && tempData.Bounds.maxZ == 0)
+            if (sourceData.Bounds.minX == 0 && sourceData.Bounds.maxX == 0 && 
+                sourceData.Bounds.minY == 0 && sourceData.Bounds.maxY == 0 && 
+                sourceData.Bounds.minZ == 0 && sourceData.Bounds.maxZ == 0)
             {
                 // Fallback: validate half bounds, else require full precision
-                return HasNoBadHalfs(tempData.Vertices);
+                return HasNoBadHalfs(sourceData.Vertices);
             }
 
             // Expand bounds to hard 16-bit range guard
-            var scaleX = Mathf.Max(Mathf.Abs(tempData.Bounds.minX), Mathf.Abs(tempData.Bounds.maxX));
-            var scaleY = Mathf.Max(Mathf.Abs(tempData.Bounds.minY), Mathf.Abs(tempData.Bounds.maxY));
-            var scaleZ = Mathf.Max(Mathf.Abs(tempData.Bounds.minZ), Mathf.Abs(tempData.Bounds.maxZ));
+            var scaleX = Mathf.Max(Mathf.Abs(sourceData.Bounds.minX), Mathf.Abs(sourceData.Bounds.maxX));
+            var scaleY = Mathf.Max(Mathf.Abs(sourceData.Bounds.minY), Mathf.Abs(sourceData.Bounds.maxY));
+            var scaleZ = Mathf.Max(Mathf.Abs(sourceData.Bounds.minZ), Mathf.Abs(sourceData.Bounds.maxZ));
 
             if (scaleX > 65504 || scaleY > 65504 || scaleZ > 65504)
             {

@@ -14,7 +14,7 @@ namespace App.Materials
     internal static class VertexCompressor
     {
         
-        public static void CompressToHalf3([NotNull] Vector3[] input, NativeArray<HalfVector3> vertices)
+        public static void CompressToHalf([NotNull] Vector3[] input, NativeArray<HalfVector3> output)
         {
             if (input == null || input.Length == 0) return;
             
@@ -28,7 +28,7 @@ namespace App.Materials
                 var job = new ToHalf3Job
                 {
                     Positions = tempInputArray,
-                    Output = vertices
+                    Output = output
                 };
                 
                 var handle = new JobHandle();
@@ -39,7 +39,7 @@ namespace App.Materials
             }
         }
         
-        public static void CompressToHalf3([NotNull] Vector3[] input, NativeArray<ShortVector4> vertices)
+        public static void CompressNormals([NotNull] Vector3[] input, NativeArray<ShortVector4> output)
         {
             if (input == null || input.Length == 0) return;
             using (var tempInput = new MeshDataMemoryPool.RentedArray<float3>(input.Length, Allocator.Persistent)) {
@@ -52,7 +52,7 @@ namespace App.Materials
                 var job = new ToShort4NormalJob
                 {
                     Normals = tempInputArray,
-                    Output = vertices
+                    Output = output
                 };
 
                 var handle = new JobHandle();
@@ -63,7 +63,7 @@ namespace App.Materials
             }
         }
         
-        public static void CompressToHalf3([NotNull] Vector3[] input, NativeArray<ShortVector3> vertices)
+        public static void CompressNormals([NotNull] Vector3[] input, NativeArray<ShortVector3> output)
         {
             if (input == null || input.Length == 0) return;
             using (var tempInput = new MeshDataMemoryPool.RentedArray<float3>(input.Length, Allocator.Persistent)) {
@@ -76,7 +76,7 @@ namespace App.Materials
                 var job = new ToShort3NormalJob
                 {
                     Normals = tempInputArray,
-                    Output = vertices
+                    Output = output
                 };
 
                 var handle = new JobHandle();
@@ -87,7 +87,7 @@ namespace App.Materials
             }
         }
         
-        public static void CompressToHalf3([NotNull] Vector3[] input, NativeArray<SByteVector3> vertices)
+        public static void CompressNormals([NotNull] Vector3[] input, NativeArray<SByteVector3> output)
         {
             if (input == null || input.Length == 0) return;
             using (var tempInput = new MeshDataMemoryPool.RentedArray<float3>(input.Length, Allocator.Persistent)) {
@@ -100,7 +100,7 @@ namespace App.Materials
                 var job = new ToSByte3NormalJob
                 {
                     Normals = tempInputArray,
-                    Output = vertices
+                    Output = output
                 };
 
                 var handle = new JobHandle();
@@ -111,7 +111,7 @@ namespace App.Materials
             }
         }
         
-        public static void CompressToHalf3([NotNull] Vector3[] input, NativeArray<SByteVector4> vertices)
+        public static void CompressNormals([NotNull] Vector3[] input, NativeArray<SByteVector4> output)
         {
             if (input == null || input.Length == 0) return;
             using (var tempInput = new MeshDataMemoryPool.RentedArray<float3>(input.Length, Allocator.Persistent)) {
@@ -124,7 +124,7 @@ namespace App.Materials
                 var job = new ToSByte4NormalJob
                 {
                     Normals = tempInputArray,
-                    Output = vertices
+                    Output = output
                 };
 
                 var handle = new JobHandle();
@@ -136,7 +136,7 @@ namespace App.Materials
         }
         
         // Use HalfVector4 for half precision positions padded to four components
-        public static void CompressToHalf3([NotNull] Vector3[] input, NativeArray<HalfVector4> vertices)
+        public static void CompressToHalf([NotNull] Vector3[] input, NativeArray<HalfVector4> output)
         {
             if (input == null || input.Length == 0) return;
 
@@ -150,7 +150,7 @@ namespace App.Materials
                 var job = new ToHalf4Job
                 {
                     Positions = tempInputArray,
-                    Output = vertices,
+                    Output = output,
                 };
                 
                 var handle = new JobHandle();
@@ -163,12 +163,12 @@ namespace App.Materials
         
         public struct ToHalf2Job : IJobParallelFor
         {
-            [ReadOnly] public NativeArray<float2> Positions;
+            [ReadOnly] public NativeArray<float2> Uvs;
             [WriteOnly] public NativeArray<HalfVector2> Output;
 
             public void Execute(int index)
             {
-                Output[index] = new HalfVector2(Positions[index]);
+                Output[index] = new HalfVector2(Uvs[index]);
             }
         }
            
@@ -261,7 +261,7 @@ namespace App.Materials
             int vertexCount,
             bool includeNormal,
             int uvCount,
-            WritableMeshCreationCompressionLevel positionNormalCompressionMode)
+            WritableMeshCreationCompressionLevel compressionLevel)
         {
             // Default is Uncompressed mode
             var positionSize = vertexCount * 3 * sizeof(float);
@@ -274,7 +274,7 @@ namespace App.Materials
             var compressedNormalSize = normalSize;
             var compressedUVSize = uvSize;
             
-            switch(positionNormalCompressionMode)
+            switch(compressionLevel)
             {
                 case WritableMeshCreationCompressionLevel.Balanced:
                     // Apply 'Balanced Compression' mode values
@@ -301,13 +301,13 @@ namespace App.Materials
     {
         public half X;
         public half Y;
-        public half Z2;
+        public half Z;
 
         public HalfVector3(float3 input)
         {
             X = new half(input.x);
             Y = new half(input.y);
-            Z2 = new half(input.z);
+            Z = new half(input.z);
         }
     }
 
