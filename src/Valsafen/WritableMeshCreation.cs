@@ -488,7 +488,7 @@ namespace Valsafen
                 sourceData.Bounds.minZ == 0 && sourceData.Bounds.maxZ == 0)
             {
                 // Fallback: validate half bounds, else require full precision
-                return HasNoBadHalfs(sourceData.Vertices);
+                return AllWithinHalfRange(sourceData.Vertices);
             }
 
             // Expand bounds to hard 16-bit range guard
@@ -504,7 +504,7 @@ namespace Valsafen
             return true;
         }
 
-        private static bool HasNoBadHalfs(Vector3[] vertices)
+        private static bool AllWithinHalfRange(Vector3[] vertices)
         {
             if (vertices == null || vertices.Length == 0) return true;
             foreach (var v in vertices)
