@@ -37,7 +37,7 @@ namespace Valsafen
                 var r = JsonHelper.FromJson<RootNode>(strJson);
 
                 // Up to version 0.0.3, surface areas and triangle counts are estimated.
-                if (!ModelLoader.IsVersionNewer(ModelLoader.ParseVersion(r.version), new Vector3Int(0, 0, 3)))
+                if (!ModelLoader.IsVersionAtLeast(ModelLoader.ParseVersion(r.version), new Vector3Int(0, 0, 3)))
                 {
                     // Calculation of Total Surface Area, Roots only
                     r.surfaceArea = r.boundingBox.GetSurfaceArea();

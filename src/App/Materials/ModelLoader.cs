@@ -22,63 +22,62 @@ namespace App.Materials
         {
             if (items.Count == 0) return new List<ModelResource>();
             cts.ThrowIfCancellationRequested();
-            var bufferWriter = new RangeCacheLoader(items[0].node.Model.GetDataSource());
-            List<Task<ModelResource>> taskList = new List<Task<ModelResource>>();
-            List<ModelResource> list = new List<ModelResource>();
-            foreach (NodeSnapshot nodeWrapper in items)
+            var rangeLoader = new RangeCacheLoader(items[0].node.Model.GetDataSource());
+            List<Task<ModelResource>> loadTasks = new List<Task<ModelResource>>();
+            List<ModelResource> loaded = new List<ModelResource>();
+            foreach (NodeSnapshot snapshot in items)
             {
-                if (nodeWrapper.lod != -1) {
-                    if (!nodeWrapper.node.IsValidGeometryIndex(nodeWrapper.lod))
+                if (snapshot.lod != -1) {
+                    if (!snapshot.node.IsValidGeometryIndex(snapshot.lod))
                         Debug.LogWarning(Messages.InvalidGeometryIndex());
                     else
-                        taskList.Add(nodeWrapper.node.Geometries[nodeWrapper.lod].LoadAsync(bufferWriter, cts));
+                        loadTasks.Add(snapshot.node.Geometries[snapshot.lod].LoadAsync(rangeLoader, cts));
                 }
             }
             try
             {
-                await bufferWriter.ProcessAllAsync(cts);
+                await rangeLoader.ProcessAllAsync(cts);
             }
             catch (Exception e)
             {
                 if (!cts.IsCancellationRequested)
                     Debug.LogException(e);
             }
-            bool flag = true;
-            foreach (Task<ModelResource> task in taskList)
+            bool allLoaded = true;
+            foreach (Task<ModelResource> task in loadTasks)
             {
                 try
                 {
-                    ModelResource resource = await task;
-                    list.Add(resource);
+                    loaded.Add(await task);
                 }
                 catch (Exception)
                 {
-                    flag = false;
+                    allLoaded = false;
                 }
             }
-            if (!flag || cts.IsCancellationRequested)
+            if (!allLoaded || cts.IsCancellationRequested)
             {
-                foreach (ModelResource mesh in (IEnumerable<ModelResource>)list)
-                    mesh.Dispose();
+                foreach (ModelResource resource in loaded)
+                    resource.Dispose();
                 cts.ThrowIfCancellationRequested();
                 throw new Exception(Messages.NodeMeshesLoadFailed());
             }
-            List<ModelResource> meshList = new List<ModelResource>();
-            foreach (Task<ModelResource> task in taskList)
+            List<ModelResource> resources = new List<ModelResource>();
+            foreach (Task<ModelResource> task in loadTasks)
             {
                 if (task.IsCompleted)
                 {
-                    var res = task.Result;
-                    if (res != null)
-                        meshList.Add(res);
+                    var resource = task.Result;
+                    if (resource != null)
+                        resources.Add(resource);
                 }
             }
-            return meshList;
+            return resources;
         }
         public static bool IsWithinBoundsWithMargin(Vector3 point, double margin, Valsafen.BoundingBox bb)
         {
-            return point.x >= (double)bb.minX - margin && point.x <= (double)bb.maxX + margin && point.y >= (double)bb.minY - margin && point.y <= (double)bb.maxY + margin &&
-                   point.z >= (double)bb.minZ - margin && point.z <= (double)bb.maxZ + margin;
+            return point.x >= bb.minX - margin && point.x <= bb.maxX + margin && point.y >= bb.minY - margin && point.y <= bb.maxY + margin &&
+                   point.z >= bb.minZ - margin && point.z <= bb.maxZ + margin;
         }
         public static Task<T> RunOnBackgroundThread<T>(Func<T> func, CancellationToken cancellationToken = default)
         {
@@ -109,20 +108,19 @@ namespace App.Materials
         }
         public static async Task<LoadResult> LoadModelAsync(IDataSource dataSource, ModelImplementation implementation, MaterialFlags flags, CancellationToken token)
         {
-            await using ImporterWrapper hReadWrap = new ImporterWrapper(dataSource);
+            await using ImporterWrapper stream = new ImporterWrapper(dataSource);
 
-            LoadResult res = await LoadModelFromStreamAsync(hReadWrap, implementation, flags, token);
-            return res;
+            return await LoadModelFromStreamAsync(stream, implementation, flags, token);
         }
-        internal static bool HasKnownSuffix(string name)
+        internal static bool HasTextureSuffix(string name)
         {
             return EndsWithEither(name, Messages.JpgSuffix(), Messages.Ktx2Suffix());
         }
-        internal static bool HasSuffixFromTable(string str)
+        internal static bool HasMeshSuffix(string name)
         {
-            return (str.Length >= 5 && (str.AsSpan(str.Length - 5).SequenceEqual(Messages.MeshSuffix().AsSpan())));
+            return (name.Length >= 5 && (name.AsSpan(name.Length - 5).SequenceEqual(Messages.MeshSuffix().AsSpan())));
         }
-        private sealed class MeshBytesHolder
+        private sealed class GltfBytesHolder
         {
             // data
             public byte[] Data;
@@ -132,26 +130,26 @@ namespace App.Materials
                 return StreamDecompressor.Decompress(Data);
             }
         }
-        private static async Task AppendFromStreamAsync(Stream stream, MemoryStream memoryStream, int count, CancellationToken cT)
+        private static async Task AppendFromStreamAsync(Stream stream, MemoryStream memoryStream, int count, CancellationToken ct)
         {
             memoryStream.Position = memoryStream.Length;
             try
             {
                 while (count > 0)
                 {
-                    var readBytes = Math.Min(81920, count);
-                    var bytes = ArrayPool<byte>.Shared.Rent(readBytes);
+                    var chunkSize = Math.Min(81920, count);
+                    var chunk = ArrayPool<byte>.Shared.Rent(chunkSize);
                     try
                     {
-                        var actual = await stream.ReadAsync(bytes, 0, readBytes, cT);
-                        if (actual == 0)
+                        var read = await stream.ReadAsync(chunk, 0, chunkSize, ct);
+                        if (read == 0)
                             break;
-                        await memoryStream.WriteAsync(bytes, 0, actual, cT);
-                        count -= actual;
+                        await memoryStream.WriteAsync(chunk, 0, read, ct);
+                        count -= read;
                     }
                     finally
                     {
-                        ArrayPool<byte>.Shared.Return(bytes);
+                        ArrayPool<byte>.Shared.Return(chunk);
                     }
                 }
             }
@@ -172,14 +170,14 @@ namespace App.Materials
                     if (memoryStream.Length == 0L) return result;
                     memoryStream.Position = 0L;
                     result.Header = ContainerReader.ReadHeader(new ReadOnlySpan<byte>(memoryStream.GetBuffer(), 0, (int)memoryStream.Length).ToArray());
-                    string str2 = ExtractKeyParts(ComputeMd5Hex(implementation.GetStoredHashCode()));
+                    string expectedKey = ExtractKeyParts(ComputeMd5Hex(implementation.GetStoredHashCode()));
                     if (result.Header.Uri != null) {
-                        if (!result.Header.Uri.Equals(str2))
+                        if (!result.Header.Uri.Equals(expectedKey))
                             return result; //解析を殺す
                     }
-                    long length1 = result.Header.Offset + result.Header.Size;
-                    if (memoryStream.Length < length1)
-                        await ModelLoader.AppendFromStreamAsync(stream, memoryStream, (int)(length1 - memoryStream.Length), token);
+                    long directoryEnd = result.Header.Offset + result.Header.Size;
+                    if (memoryStream.Length < directoryEnd)
+                        await ModelLoader.AppendFromStreamAsync(stream, memoryStream, (int)(directoryEnd - memoryStream.Length), token);
                     if (token.IsCancellationRequested)
                         return result;
                     memoryStream.Position = 0L;
@@ -188,32 +186,32 @@ namespace App.Materials
                         return result;
                     // extract
                     result.AssetsByName = new Dictionary<string, BlockInfo>();
-                    result.Extensions = new Dictionary<string, CachedTexture>();
-                    result.Extras = new Dictionary<string, MeshLoader>();
-                    foreach (BlockInfo exinf in result.Assets)
+                    result.Textures = new Dictionary<string, CachedTexture>();
+                    result.Meshes = new Dictionary<string, MeshLoader>();
+                    foreach (BlockInfo block in result.Assets)
                     {
-                        result.AssetsByName[exinf.Label] = exinf;
-                        string name = exinf.Label;
-                        if (ModelLoader.HasKnownSuffix(name)) {
-                            result.Extensions.Add(name, new CachedTexture(implementation.CachePrefix, exinf));
+                        result.AssetsByName[block.Label] = block;
+                        string name = block.Label;
+                        if (ModelLoader.HasTextureSuffix(name)) {
+                            result.Textures.Add(name, new CachedTexture(implementation.CachePrefix, block));
                         }
-                        else if (ModelLoader.HasSuffixFromTable(name))
-                            result.Extras.Add(name, new MeshLoader(implementation.CachePrefix, exinf));
+                        else if (ModelLoader.HasMeshSuffix(name))
+                            result.Meshes.Add(name, new MeshLoader(implementation.CachePrefix, block));
                     }
-                    var inf1 = result.AssetsByName[Messages.ModelJsonBlock()];
-                    BlockInfo? nullable = !(result.AssetsByName.ContainsKey(Messages.AnimationsBlock())) ? new BlockInfo?() : new BlockInfo?(result.AssetsByName[Messages.AnimationsBlock()]);
-                    var length2 = !nullable.HasValue ? inf1.End : nullable.Value.End;
-                    if ((long)memoryStream.Length < length2)
-                        await ModelLoader.AppendFromStreamAsync(stream, memoryStream, (int)((long)length2 - (long)memoryStream.Length), token);
+                    var modelJsonBlock = result.AssetsByName[Messages.ModelJsonBlock()];
+                    BlockInfo? animationsBlock = !(result.AssetsByName.ContainsKey(Messages.AnimationsBlock())) ? new BlockInfo?() : new BlockInfo?(result.AssetsByName[Messages.AnimationsBlock()]);
+                    var requiredLength = !animationsBlock.HasValue ? modelJsonBlock.End : animationsBlock.Value.End;
+                    if (memoryStream.Length < requiredLength)
+                        await ModelLoader.AppendFromStreamAsync(stream, memoryStream, (int)(requiredLength - memoryStream.Length), token);
                     if (token.IsCancellationRequested)
                         return result;
-                    MemoryStream memoryStream2 = new MemoryStream(memoryStream.GetBuffer(), (int)inf1.Offset, (int)inf1.Length, false);
-                    Task<Valsafen.XrgJson.RootNode> Gl = Valsafen.XrgJson.Parse(memoryStream2, inf1.IsCompressed, token);
-                    AnimationData ani = null;
-                    if (nullable.HasValue) {
-                        byte[] array = new byte[nullable.Value.Length];
+                    MemoryStream jsonStream = new MemoryStream(memoryStream.GetBuffer(), (int)modelJsonBlock.Offset, (int)modelJsonBlock.Length, false);
+                    Task<Valsafen.XrgJson.RootNode> parseTask = Valsafen.XrgJson.Parse(jsonStream, modelJsonBlock.IsCompressed, token);
+                    AnimationData animation = null;
+                    if (animationsBlock.HasValue) {
+                        byte[] animationBytes = new byte[animationsBlock.Value.Length];
                         try {
-                            Array.Copy(memoryStream.GetBuffer(), nullable.Value.Offset, array, 0L, (int)nullable.Value.Length);
+                            Array.Copy(memoryStream.GetBuffer(), animationsBlock.Value.Offset, animationBytes, 0L, (int)animationsBlock.Value.Length);
                         }
                         catch (Exception ex)
                         {
@@ -221,7 +219,7 @@ namespace App.Materials
                         }
                         try
                         {
-                            ani = await ModelLoader.LoadAnimationAsync(array, nullable.Value.IsCompressed, implementation.GeometryTransform, token);
+                            animation = await ModelLoader.LoadAnimationAsync(animationBytes, animationsBlock.Value.IsCompressed, implementation.GeometryTransform, token);
                         }
                         catch (Exception ex)
                         {
@@ -231,40 +229,40 @@ namespace App.Materials
                     if (token.IsCancellationRequested)
                         return result;
                     // returns root from parallel
-                    var root = await Gl;
+                    var root = await parseTask;
                     var version = ModelLoader.ParseVersion(root.version);
                     result.MaterialEntries = new Dictionary<string, MaterialBuilder>();
-                    if (ModelLoader.IsVersionNewer(version, new Vector3Int(0, 0, 6)))
+                    if (ModelLoader.IsVersionAtLeast(version, new Vector3Int(0, 0, 6)))
                     {
-                        foreach (var t in root.materials)
+                        foreach (var entry in root.materials)
                         {
-                            var (mString, material) = t;
-                            result.MaterialEntries[mString] = new MaterialBuilder(mString, material, root.textures, result.Extensions, implementation.material, implementation.transparentMaterial, flags);
+                            var (name, material) = entry;
+                            result.MaterialEntries[name] = new MaterialBuilder(name, material, root.textures, result.Textures, implementation.material, implementation.transparentMaterial, flags);
                         }
                     }
-                    else if (ModelLoader.IsVersionNewer(version, new Vector3Int(0, 0, 4)))
+                    else if (ModelLoader.IsVersionAtLeast(version, new Vector3Int(0, 0, 4)))
                     {
-                        foreach (var t in root.materials)
+                        foreach (var entry in root.materials)
                         {
-                            var (name, legacyMaterial) = t;
+                            var (name, legacyMaterial) = entry;
                             var matPair = ModelLoader.FindMaterialNode(root, name);
                             Valsafen.XrgJson.ModelNode node = matPair.Item1;
                             int matIndex = matPair.Item2;
                             if (node != null) {
-                                result.MaterialEntries[name] = new MaterialBuilder(name, legacyMaterial, node, matIndex, result.Extensions, implementation.material, implementation.transparentMaterial, flags);
+                                result.MaterialEntries[name] = new MaterialBuilder(name, legacyMaterial, node, matIndex, result.Textures, implementation.material, implementation.transparentMaterial, flags);
                             }
                         }
                     }
                     else
                     {
-                        ModelLoader.RegisterGeometryMaterials(root, result.MaterialEntries, result.Extensions, implementation, flags);
+                        ModelLoader.RegisterGeometryMaterials(root, result.MaterialEntries, result.Textures, implementation, flags);
                     }
                     if (token.IsCancellationRequested)
                         return result;
                     try
                     {
                         result.Materials = root.materials;
-                        result.Root = new StreamNode(null, implementation, Messages.Empty(), root, result.Extensions, result.Extras, result.Materials, result.MaterialEntries, ani, flags);
+                        result.Root = new StreamNode(null, implementation, Messages.Empty(), root, result.Textures, result.Meshes, result.Materials, result.MaterialEntries, animation, flags);
                     }
                     catch (Exception ex)
                     {
@@ -280,7 +278,7 @@ namespace App.Materials
         }
         public static async Task<AnimationData> LoadAnimationAsync(byte[] avatarGltfBinary, bool isCompressed, Transform root, CancellationToken token)
         {
-            MeshBytesHolder holder = new MeshBytesHolder();
+            GltfBytesHolder holder = new GltfBytesHolder();
             holder.Data = avatarGltfBinary;
             if (!Application.isPlaying || holder.Data == null)
                 return null;
@@ -295,19 +293,19 @@ namespace App.Materials
             {
                 AnimationMethod = AnimationMethod.Legacy
             };
-            TimeBudgetPerFrameDeferAgent profiler = root.gameObject.AddComponent<TimeBudgetPerFrameDeferAgent>();
-            Valsafen.GLTFast.GltfImport gltfImport = new Valsafen.GLTFast.GltfImport(null, profiler);
-            bool flag = false;
+            TimeBudgetPerFrameDeferAgent deferAgent = root.gameObject.AddComponent<TimeBudgetPerFrameDeferAgent>();
+            Valsafen.GLTFast.GltfImport gltfImport = new Valsafen.GLTFast.GltfImport(null, deferAgent);
+            bool loaded = false;
             try
             {
-                flag = await gltfImport.LoadGltfBinary(holder.Data, null, settings, token);
+                loaded = await gltfImport.LoadGltfBinary(holder.Data, null, settings, token);
             }
             catch (Exception ex)
             {
                 Debug.LogError(Messages.AnimationGltfImportFailed() + ex.Message + Messages.NewLine() + ex.StackTrace);
                 return null;
             }
-            if (!flag)
+            if (!loaded)
             {
                 Debug.LogError(Messages.AnimationGltfLoadFailed());
                 return null;
@@ -316,8 +314,8 @@ namespace App.Materials
             if (sourceRoot == null)
                 Debug.LogError(Messages.AnimationGltfNoSourceRoot());
             IReadOnlyList<Valsafen.GLTFast.Schema.Skin> skins = sourceRoot.Skins;
-            Transform[] transformArray = await Gltf.InstantiateNodes(gltfImport, root, token);
-            if (transformArray == null)
+            Transform[] nodes = await Gltf.InstantiateNodes(gltfImport, root, token);
+            if (nodes == null)
             {
                 Debug.LogError(Messages.AnimationNodesInstantiateFailed());
                 return null;
@@ -326,32 +324,28 @@ namespace App.Materials
             animationData.bindposes = new List<Matrix4x4[]>();
             animationData.bones = new List<Transform[]>();
             animationData.rootBones = new List<Transform>();
-            animationData.allBones = transformArray;
-            for (int index = 0; index < skins?.Count; ++index)
+            animationData.allBones = nodes;
+            for (int skin = 0; skin < skins?.Count; ++skin)
             {
-                animationData.bindposes.Add(gltfImport.GetBindPoses(index));
-                animationData.bones.Add(new Transform[skins[index].joints.Length]);
-                int index1;
-                for (index1 = 0; index1 < skins[index].joints.Length; ++index1)
-                    animationData.bones[index][index1] = transformArray[(int)skins[index].joints[index1]];
-                List<Transform> rootBones = animationData.rootBones;
-                Transform[] objArray = transformArray;
-                var index2 = skins[index].skeleton;
-                Transform transform = index2 < 0 ? null : objArray[(int)index2];
-                rootBones.Add(transform);
+                animationData.bindposes.Add(gltfImport.GetBindPoses(skin));
+                animationData.bones.Add(new Transform[skins[skin].joints.Length]);
+                for (int joint = 0; joint < skins[skin].joints.Length; ++joint)
+                    animationData.bones[skin][joint] = nodes[(int)skins[skin].joints[joint]];
+                var skeleton = skins[skin].skeleton;
+                animationData.rootBones.Add(skeleton < 0 ? null : nodes[skeleton]);
             }
             return animationData;
         }
         public static bool HasRenderPipeline() => GraphicsSettings.defaultRenderPipeline != null;
         public static HashSet<StreamNode> SubtractSets(HashSet<StreamNode> source, HashSet<StreamNode> excluded)
         {
-            HashSet<StreamNode> gjhashSet = new HashSet<StreamNode>();
-            foreach (StreamNode i1 in source)
+            HashSet<StreamNode> result = new HashSet<StreamNode>();
+            foreach (StreamNode node in source)
             {
-                if (!excluded.Contains(i1))
-                    gjhashSet.Add(i1);
+                if (!excluded.Contains(node))
+                    result.Add(node);
             }
-            return gjhashSet;
+            return result;
         }
         public static async Task CopyStreamAsync(Stream stream, MemoryStream memoryStream, int count, CancellationToken cancellationToken)
         {
@@ -372,18 +366,18 @@ namespace App.Materials
         }
         public static string RandomString(int length)
         {
-            string ar = Messages.RandomStringCharacters();
-            char[] chArray = new char[length];
+            string characters = Messages.RandomStringCharacters();
+            char[] chars = new char[length];
             Random random = new Random();
-            for (int index = 0; index < chArray.Length; ++index)
-                chArray[index] = ar[random.Next(ar.Length)];
-            return new string(chArray);
+            for (int index = 0; index < chars.Length; ++index)
+                chars[index] = characters[random.Next(characters.Length)];
+            return new string(chars);
         }
 
         public static float GetScreenAreaRatio(AbsoluteBoundingBox absBounds, Camera camera)
         {
-            var areaSphere = GetProjectedRadiusRatio(absBounds, camera);
-            var areaCircle = Math.PI * Math.Pow(areaSphere, 2);
+            var radiusRatio = GetProjectedRadiusRatio(absBounds, camera);
+            var areaCircle = Math.PI * Math.Pow(radiusRatio, 2);
             var aspect = (float)Screen.width/(float)Screen.height;
             return (float)(areaCircle/aspect);
         }
@@ -446,10 +440,10 @@ namespace App.Materials
 
         public static HashSet<StreamNode> ToParentSet(List<StreamNode> nodes)
         {
-            HashSet<StreamNode> ghashSet = new HashSet<StreamNode>();
+            HashSet<StreamNode> result = new HashSet<StreamNode>();
             foreach (StreamNode node in nodes)
-                ModelLoader.AddWithParents(node, ghashSet);
-            return ghashSet;
+                ModelLoader.AddWithParents(node, result);
+            return result;
         }
         static void AddWithParents(StreamNode node, HashSet<StreamNode> set)
         {
@@ -460,19 +454,19 @@ namespace App.Materials
         public static List<StreamNode> GetNodesAtDepth(StreamNode start, uint depth, out bool complete)
         {
             complete = true;
-            List<StreamNode> gmList = new List<StreamNode>() { start };
-            for (uint index1 = 0; (long)index1 < (long)depth; ++index1)
+            List<StreamNode> level = new List<StreamNode>() { start };
+            for (uint index = 0; index < depth; ++index)
             {
-                List<StreamNode> gmList2 = new List<StreamNode>();
-                foreach (StreamNode gm2 in gmList)
+                List<StreamNode> nextLevel = new List<StreamNode>();
+                foreach (StreamNode node in level)
                 {
-                    complete = complete & gm2.RenderChildren.Count > 0;
-                    foreach (StreamNode cs in gm2.RenderChildren)
-                        gmList2.Add(cs);
+                    complete = complete & node.RenderChildren.Count > 0;
+                    foreach (StreamNode child in node.RenderChildren)
+                        nextLevel.Add(child);
                 }
-                gmList = gmList2;
+                level = nextLevel;
             }
-            return gmList;
+            return level;
         }
         public static void CollectMeshNodes(StreamNode node, List<StreamNode> result)
         {
@@ -482,15 +476,15 @@ namespace App.Materials
             }
             else
             {
-                foreach (StreamNode cs in node.RenderChildren)
-                    ModelLoader.CollectMeshNodes(cs, result);
+                foreach (StreamNode child in node.RenderChildren)
+                    ModelLoader.CollectMeshNodes(child, result);
             }
         }
         static void AddDescendants(StreamNode node, List<StreamNode> list)
         {
             list.Add(node);
-            foreach (StreamNode cs in node.RenderChildren)
-                ModelLoader.AddDescendants(cs, list);
+            foreach (StreamNode child in node.RenderChildren)
+                ModelLoader.AddDescendants(child, list);
         }
         public static List<StreamNode> GetDescendants(StreamNode node)
         {
@@ -500,10 +494,10 @@ namespace App.Materials
         }
         public static int CountNodes(StreamNode node)
         {
-            int num = 1;
-            foreach (StreamNode cs in node.RenderChildren)
-                num += ModelLoader.CountNodes(cs);
-            return num;
+            int count = 1;
+            foreach (StreamNode child in node.RenderChildren)
+                count += ModelLoader.CountNodes(child);
+            return count;
         }
         public static Vector3Int ParseVersion(string version)
         {
@@ -520,10 +514,10 @@ namespace App.Materials
             }
             return new Vector3Int(x, y, z);
         }
-        public static bool IsVersionNewer(Vector3Int and, Vector3Int than) {
-            if (and.x != than.x) return and.x > than.x;
-            if (and.y != than.y) return and.y > than.y;
-            if (and.z != than.z) return and.z >= than.z;
+        public static bool IsVersionAtLeast(Vector3Int version, Vector3Int minimum) {
+            if (version.x != minimum.x) return version.x > minimum.x;
+            if (version.y != minimum.y) return version.y > minimum.y;
+            if (version.z != minimum.z) return version.z >= minimum.z;
             return true;
         }
         private static readonly StringBuilderPool StringBuilders = new StringBuilderPool(5, 32);
@@ -589,8 +583,8 @@ namespace App.Materials
             public ResourceEntry Header;
             public List<BlockInfo> Assets;
             public Dictionary<string, BlockInfo> AssetsByName;
-            public Dictionary<string, CachedTexture> Extensions;
-            public Dictionary<string, MeshLoader> Extras;
+            public Dictionary<string, CachedTexture> Textures;
+            public Dictionary<string, MeshLoader> Meshes;
             public Dictionary<string, Valsafen.TalvifenMaterial> Materials;
             public Dictionary<string, MaterialBuilder> MaterialEntries;
         }
