@@ -421,23 +421,23 @@ namespace App.Materials
     {
         public StreamNode node;
 
-        public int refCount;
+        public int lod;
 
         public Valsafen.TalvifenMaterial materialAsset;
 
-        public Lease<LoadedMesh> textures;
+        public Lease<LoadedMesh> meshLease;
 
         /// <summary>
         /// Material 引用
         /// </summary>
-        public Lease<Material> materials;
+        public Lease<Material> materialLease;
 
         /// <summary>
         /// 析构函数，检测资源泄漏
         /// </summary>
         ~ModelResource()
         {
-            if (textures != null || materials != null)
+            if (meshLease != null || materialLease != null)
             {
                 Debug.LogWarning("LOD模型集体类泄漏的未释放资源：可能涉及资源泄漏");
             }
@@ -448,27 +448,27 @@ namespace App.Materials
         /// </summary>
         public void Dispose()
         {
-            materials?.Dispose();
-            textures?.Dispose();
-            materials = null;
-            textures = null;
+            materialLease?.Dispose();
+            meshLease?.Dispose();
+            materialLease = null;
+            meshLease = null;
             GC.SuppressFinalize(this);
         }
 
         public TextureSet CreateNodeInfo() => new TextureSet();
     }
 
-    internal class MeshData2
+    internal class DecodedImage
     {
-        public byte[] vertexData;
+        public byte[] pixels;
 
-        public int vertexCount;
+        public int width;
 
-        public int indexCount;
+        public int height;
 
-        public int triangleCount;
+        public int channelCount;
 
-        public MeshData2()
+        public DecodedImage()
         {
         }
     }

@@ -136,7 +136,7 @@ namespace Valsafen
 			{
 				foreach (ModelResource current in m_Meshes)
 				{
-					Graphics.DrawMesh(current.textures.GetValue().Mesh, m_Transform.localToWorldMatrix, current.materials.GetValue(), renderLayer);
+					Graphics.DrawMesh(current.meshLease.GetValue().Mesh, m_Transform.localToWorldMatrix, current.materialLease.GetValue(), renderLayer);
 				}
 			}
 		}

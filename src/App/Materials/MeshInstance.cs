@@ -13,25 +13,25 @@ namespace App.Materials
     {
         private static HashSetPool<BlockInfo> setPool = new HashSetPool<BlockInfo>(5, 1024);
 
-        public StreamNode Model;
-        public int NodeIndex;
+        public StreamNode Node;
+        public int Lod;
         public int TriangleCount;
         public MeshLoader Geometry;
         public TalvifenMaterial Material;
         public MaterialBuilder MaterialAsset;
-        public Matrix4x4[] Transforms;
+        public Matrix4x4[] BindPoses;
         public long ByteSize;
 
         public MeshInstance(
             StreamNode parent, XrgJson.ModelNode json, int index,
             Dictionary<string, CachedTexture> textures,
-            Dictionary<string, MeshLoader> meshesPromise,
+            Dictionary<string, MeshLoader> meshes,
             Dictionary<string, TalvifenMaterial> materials,
             Dictionary<string, MaterialBuilder> materialBuilders,
-            Matrix4x4[] matrixArray)
+            Matrix4x4[] bindPoses)
         {
-            this.Model = parent;
-            this.NodeIndex = index;
+            this.Node = parent;
+            this.Lod = index;
 
             if (json.material != null)
             {
@@ -46,9 +46,9 @@ namespace App.Materials
                 this.MaterialAsset = materialBuilders[geometryName];
             }
             this.TriangleCount = json.triangleCounts[index];
-            this.Geometry = TryGetGeometry(json, index, meshesPromise);
+            this.Geometry = TryGetGeometry(json, index, meshes);
             this.Material = TryGetMaterial(json, index, materials);
-            this.Transforms = matrixArray;
+            this.BindPoses = bindPoses;
 
             this.ByteSize = 0;
 
@@ -80,7 +80,7 @@ namespace App.Materials
         {
             ct.ThrowIfCancellationRequested();
 
-            Geometry.SetBindPoses(Transforms);
+            Geometry.SetBindPoses(BindPoses);
 
             var meshTask = Geometry.AcquireAsync(loader, ct);
 
@@ -148,12 +148,12 @@ namespace App.Materials
 
             var resource = new ModelResource
             {
-                node = this.Model,
-                refCount = this.NodeIndex,
+                node = this.Node,
+                lod = this.Lod,
                 materialAsset = this.Material
             };
-            resource.textures = meshLease;
-            resource.materials = materialLease;
+            resource.meshLease = meshLease;
+            resource.materialLease = materialLease;
 
             // The mesh's own material takes precedence.
             if (meshLease.GetValue().Material != null)
@@ -165,14 +165,14 @@ namespace App.Materials
         }
 
         // Returns null when the geometry is unknown.
-        private static MeshLoader TryGetGeometry(XrgJson.ModelNode json, int index, Dictionary<string, MeshLoader> meshesPromise)
+        private static MeshLoader TryGetGeometry(XrgJson.ModelNode json, int index, Dictionary<string, MeshLoader> meshes)
         {
-            var name = TryGetInternal(json.geometry, index);
+            var name = ElementOrEmpty(json.geometry, index);
 
-            if (!string.IsNullOrWhiteSpace(name) && meshesPromise.TryGetValue(name, out var r))
+            if (!string.IsNullOrWhiteSpace(name) && meshes.TryGetValue(name, out var mesh))
             {
-                r.SetBounds(json.boundingBox);
-                return r;
+                mesh.SetBounds(json.boundingBox);
+                return mesh;
             }
 
             return null;
@@ -180,15 +180,15 @@ namespace App.Materials
 
         private static TalvifenMaterial TryGetMaterial(XrgJson.ModelNode json, int index, Dictionary<string, TalvifenMaterial> materials)
         {
-            var name = TryGetInternal(json.material, index);
+            var name = ElementOrEmpty(json.material, index);
 
             if (!string.IsNullOrWhiteSpace(name))
             {
                 if (materials != null)
                 {
-                    if (materials.TryGetValue(name, out var r))
+                    if (materials.TryGetValue(name, out var material))
                     {
-                        return r;
+                        return material;
                     }
                 }
             }
@@ -197,7 +197,7 @@ namespace App.Materials
         }
 
         // Returns string.empty to index miss.
-        private static string TryGetInternal(string[] strings, int index)
+        private static string ElementOrEmpty(string[] strings, int index)
         {
             if (strings == null || index < 0 || index >= strings.Length)
             {

@@ -55,7 +55,7 @@ namespace App.Materials
 
         protected override async Task<LoadedMesh> CreateResourceAsync(RangeCacheLoader loader, CancellationToken cancellationToken)
         {
-            var retval = new LoadedMesh();
+            var loaded = new LoadedMesh();
             cancellationToken.ThrowIfCancellationRequested();
 
             try
@@ -68,8 +68,8 @@ namespace App.Materials
 
                 this.mesh = MeshUtility.CreateWritableMesh(meshResult, this.bindPoses);
                 GlobalMeshCount.Count++;
-                retval.Mesh = this.mesh;
-                retval.Material = meshResult.Material;
+                loaded.Mesh = this.mesh;
+                loaded.Material = meshResult.Material;
             }
             catch (System.Exception)
             {
@@ -83,7 +83,7 @@ namespace App.Materials
                 cancellationToken.ThrowIfCancellationRequested();
             }
 
-            return retval;
+            return loaded;
         }
 
         protected override void OnLastRelease()

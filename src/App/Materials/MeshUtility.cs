@@ -47,48 +47,48 @@ namespace App.Materials
 
         #region Mesh Types
 
-        public static Mesh CreateMesh(MeshSourceData dataToConvert, Matrix4x4[] bindposes)
+        public static Mesh CreateMesh(MeshSourceData data, Matrix4x4[] bindposes)
         {
-            if (dataToConvert == null)
+            if (data == null)
             {
                 return null;
             }
             
-            var rv = new Mesh();
+            var mesh = new Mesh();
             
             // If the vertex count is above 65535, we need to use the
             // 32 bit indexing supported by newer graphic cards.
             // See: https://answers.unity.com/questions/831139/what-is-limit-of-total-unique-vertex-count-of-a-mes.html
-            if (dataToConvert.Vertices != null && dataToConvert.Vertices.Length > ushort.MaxValue)
+            if (data.Vertices != null && data.Vertices.Length > ushort.MaxValue)
             {
-                rv.indexFormat = IndexFormat.UInt32;
+                mesh.indexFormat = IndexFormat.UInt32;
             }
 
-            rv.vertices = dataToConvert.Vertices;
-            rv.triangles = dataToConvert.Triangles;
-            rv.normals = dataToConvert.Normals;
-            if (dataToConvert.BoneWeights != null)
+            mesh.vertices = data.Vertices;
+            mesh.triangles = data.Triangles;
+            mesh.normals = data.Normals;
+            if (data.BoneWeights != null)
             {
-                rv.boneWeights = dataToConvert.BoneWeights.ToArray();
+                mesh.boneWeights = data.BoneWeights.ToArray();
             }
 
-            rv.bindposes = bindposes;
-            if (dataToConvert.UvChannels != null)
+            mesh.bindposes = bindposes;
+            if (data.UvChannels != null)
             {
-                for (int i = 0; i < dataToConvert.UvChannels.Count; i++)
+                for (int i = 0; i < data.UvChannels.Count; i++)
                 {
-                    rv.SetUVs(i, dataToConvert.UvChannels[i]);
+                    mesh.SetUVs(i, data.UvChannels[i]);
                 }
             }
 
-            if (dataToConvert.VertexColors != null)
+            if (data.VertexColors != null)
             {
-                rv.colors = dataToConvert.VertexColors;
+                mesh.colors = data.VertexColors;
             }
 
-            rv.UploadMeshData(false);
+            mesh.UploadMeshData(false);
 
-            return rv;
+            return mesh;
         }
 
         #endregion

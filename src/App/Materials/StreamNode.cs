@@ -682,14 +682,14 @@ namespace App.Materials
         {
             this.DestroyRenderObject();
             this.boundingBoxOnlyConfig = bboxOnlyConfig;
-            this.SetLod(loadedMesh?.refCount ?? -1);
+            this.SetLod(loadedMesh?.lod ?? -1);
             if (!Application.isPlaying)
             {
                 SetLod(-1);
                 return false;
             }
 
-            if (loadedMesh == null || loadedMesh.textures == null)
+            if (loadedMesh == null || loadedMesh.meshLease == null)
             {
                 SetLod(-1);
                 return false;
@@ -703,11 +703,11 @@ namespace App.Materials
 
             resource = loadedMesh;
             if (flags.normals == NormalsMode.None)
-                loadedMesh.textures.GetValue().Mesh.normals = null;
+                loadedMesh.meshLease.GetValue().Mesh.normals = null;
             else if (flags.normals == NormalsMode.GeneratedVertexNormals)
             {
-                loadedMesh.textures.GetValue().Mesh.normals = null;
-                loadedMesh.textures.GetValue().Mesh.RecalculateNormals();
+                loadedMesh.meshLease.GetValue().Mesh.normals = null;
+                loadedMesh.meshLease.GetValue().Mesh.RecalculateNormals();
             }
 
             RenderObject = new GameObject();
@@ -716,7 +716,7 @@ namespace App.Materials
             if (animationData != null && !(SkinIndex == -1))
             {
                 var componentInChildren = RenderObject.AddComponent<SkinnedMeshRenderer>();
-                componentInChildren.sharedMesh = loadedMesh.textures.GetValue().Mesh;
+                componentInChildren.sharedMesh = loadedMesh.meshLease.GetValue().Mesh;
                 componentInChildren.bones = animationData.bones[SkinIndex];
                 componentInChildren.rootBone = animationData.rootBones[SkinIndex];
                 componentInChildren.updateWhenOffscreen = true;
@@ -726,11 +726,11 @@ namespace App.Materials
             {
                 var componentInChildren = RenderObject.AddComponent<MeshRenderer>();
                 var component = RenderObject.AddComponent<MeshFilter>();
-                component.sharedMesh = loadedMesh.textures.GetValue().Mesh;
+                component.sharedMesh = loadedMesh.meshLease.GetValue().Mesh;
                 renderer = componentInChildren;
             }
 
-            renderer.sharedMaterial = loadedMesh.materials.GetValue();
+            renderer.sharedMaterial = loadedMesh.materialLease.GetValue();
             var transform = GlbParentNode == -1 ? this.Model.GeometryTransform : animationData!.allBones[GlbParentNode];
             RenderObject.transform.SetParent(transform, false);
             if (!flags.lightProbeUsage)
@@ -751,7 +751,7 @@ namespace App.Materials
                 this.occlusionCulling = RenderObject.AddComponent<Valsafen.StreamingOcclusionCullingObject>();
                 if (Model.GeometryTransform is not null && RenderObject is not null)
                 {
-                    var mesh = loadedMesh.textures.GetValue().Mesh;
+                    var mesh = loadedMesh.meshLease.GetValue().Mesh;
 
                     var bakeMeshJobHandle =
                         new PhysicsMeshBakeJob(mesh.GetInstanceID()).Schedule();

@@ -7,7 +7,7 @@ namespace App.Materials
 {
     internal static class TextureDecoder
     {
-        public static Texture2D ToTexture(MeshData2 image, bool isLinear)
+        public static Texture2D ToTexture(DecodedImage image, bool isLinear)
         {
             if (image == null)
             {
@@ -15,7 +15,7 @@ namespace App.Materials
             }
 
             TextureFormat format = TextureFormat.RGBA32;
-            switch (image.triangleCount)
+            switch (image.channelCount)
             {
                 case 1:
                     format = TextureFormat.R8;
@@ -33,8 +33,8 @@ namespace App.Materials
                     return null;
             }
 
-            Texture2D tex = new Texture2D(image.vertexCount, image.indexCount, format, false, isLinear);
-            tex.SetPixelData(image.vertexData, 0);
+            Texture2D tex = new Texture2D(image.width, image.height, format, false, isLinear);
+            tex.SetPixelData(image.pixels, 0);
             tex.Apply(updateMipmaps: false, makeNoLongerReadable: true);
             return tex;
         }
@@ -82,7 +82,7 @@ namespace App.Materials
             }
         }
 
-        public async static Task<MeshData2> ReadImageAsync(byte[] bytes, int channelCount = 3)
+        public async static Task<DecodedImage> ReadImageAsync(byte[] bytes, int channelCount = 3)
         {
             if (bytes == null || bytes.Length == 0)
             {
@@ -92,27 +92,27 @@ namespace App.Materials
             return await TextureDecoder.DecodeJpegAsync(bytes, channelCount);
         }
 
-        public async static Task<MeshData2> DecodeJpegAsync(byte[] bytes, int channelCount)
+        public async static Task<DecodedImage> DecodeJpegAsync(byte[] bytes, int channelCount)
         {
             return await ModelLoader.RunOnBackgroundThread(() =>
             {
                 var image = new NanoJpeg.Image(bytes, false);
-                var raw = new MeshData2();
-                raw.vertexCount = image.Width;
-                raw.indexCount = image.Height;
-                raw.triangleCount = channelCount;
+                var raw = new DecodedImage();
+                raw.width = image.Width;
+                raw.height = image.Height;
+                raw.channelCount = channelCount;
 
                 if (image.ChannelCount == channelCount)
                 {
-                    raw.vertexData = image.Data;
+                    raw.pixels = image.Data;
                 }
                 else if (image.ChannelCount == 3 && channelCount == 1)
                 {
-                    var totalsize = raw.vertexCount * raw.indexCount;
-                    raw.vertexData = new byte[totalsize];
+                    var totalsize = raw.width * raw.height;
+                    raw.pixels = new byte[totalsize];
                     for (int i = 0; i < totalsize; i++)
                     {
-                        raw.vertexData[i] = image.Data[3 * i];
+                        raw.pixels[i] = image.Data[3 * i];
                     }
                 }
                 else
@@ -125,7 +125,7 @@ namespace App.Materials
             }, default);
         }
 
-        public async static Task<MeshData2> MergeAlphaAsync(byte[] bytes, byte[] alphaBytes)
+        public async static Task<DecodedImage> MergeAlphaAsync(byte[] bytes, byte[] alphaBytes)
         {
             if (bytes == null || bytes.Length == 0)
             {
@@ -152,9 +152,9 @@ namespace App.Materials
             }
 
 
-            var raw = new MeshData2();
-            raw.vertexCount = data.Width;
-            raw.indexCount = data.Height;
+            var raw = new DecodedImage();
+            raw.width = data.Width;
+            raw.height = data.Height;
 
             if (alphaData != null && alphaData.Width == data.Width && alphaData.Height == data.Height)
             {
@@ -174,15 +174,15 @@ namespace App.Materials
                         imageData[rgbaPos + 2] = data.Data[pos + 2 * step];
                         imageData[rgbaPos + 3] = alphaData.Data[positionAlpha];
                     }
-                    raw.vertexData = imageData;
-                    raw.triangleCount = 4;
+                    raw.pixels = imageData;
+                    raw.channelCount = 4;
                     return 1;
                 }, default);
             }
             else
             {
-                raw.vertexData = data.Data;
-                raw.triangleCount = data.ChannelCount;
+                raw.pixels = data.Data;
+                raw.channelCount = data.ChannelCount;
             }
 
 
