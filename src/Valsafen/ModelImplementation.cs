@@ -195,9 +195,9 @@ namespace Valsafen
                 CachePrefix = dataSource.ID;
 
                 // 2. 加载模型结构
-                var modelCollection = await ModelLoader.LoadModelAsync(dataSource, this, materialFlags, linkedToken);
+                var loadResult = await ModelLoader.LoadModelAsync(dataSource, this, materialFlags, linkedToken);
 
-                if (linkedToken.IsCancellationRequested || modelCollection.Root == null)
+                if (linkedToken.IsCancellationRequested || loadResult.Root == null)
                 {
                     dataSource.CleanUp();
                     rootNode = null;
@@ -210,30 +210,30 @@ namespace Valsafen
                     return;
                 }
 
-                rootNode = modelCollection.Root;
+                rootNode = loadResult.Root;
                 
                 cachedNodes.Clear();
                 foreach (var node in rootNode.RenderChildren) cachedNodes.Add(node);
                 SetNodeCount((uint)ModelLoader.CountNodes(rootNode));
 
-                var linearTreeNodeCollection = new List<StreamNode>();
-                ModelLoader.CollectMeshNodes(rootNode, linearTreeNodeCollection);
+                var meshNodes = new List<StreamNode>();
+                ModelLoader.CollectMeshNodes(rootNode, meshNodes);
 
-                var linearTreeNodeCollection2 = new List<NodeSnapshot>();
-                foreach (var node in linearTreeNodeCollection)
+                var snapshots = new List<NodeSnapshot>();
+                foreach (var node in meshNodes)
                 {
-                    linearTreeNodeCollection2.Add(new NodeSnapshot(node, node.SelectLod()));
+                    snapshots.Add(new NodeSnapshot(node, node.SelectLod()));
                 }
 
-                List<ModelResource> disposeTextureCollection = null;
+                List<ModelResource> resources = null;
                 try
                 {
-                    disposeTextureCollection = await ModelLoader.CollectModelNodesAsync(linearTreeNodeCollection2, linkedToken);
+                    resources = await ModelLoader.CollectModelNodesAsync(snapshots, linkedToken);
                 }
                 catch (Exception)
                 {
-                    if (disposeTextureCollection != null)
-                        foreach (var v in disposeTextureCollection) v.Dispose();
+                    if (resources != null)
+                        foreach (var v in resources) v.Dispose();
 
                     dataSource?.CleanUp();
                     rootNode?.DestroyRenderObject();
@@ -248,13 +248,13 @@ namespace Valsafen
                     return;
                 }
 
-                if (this.IsDiscarded && disposeTextureCollection != null)
+                if (this.IsDiscarded && resources != null)
                 {
-                    foreach (var v in disposeTextureCollection) v.Dispose();
+                    foreach (var v in resources) v.Dispose();
                     return;
                 }
 
-                foreach (var node in disposeTextureCollection)
+                foreach (var node in resources)
                 {
                     ApplyNodeSettings(node, debugSettings);
                 }
@@ -287,7 +287,7 @@ namespace Valsafen
         {
             cameraChangedFrame = Time.frameCount;
 
-            UpdateOcclusionParam();
+            InvalidateNodes();
 
             CameraChanged?.Invoke(oldReference, newReference);
         }
@@ -310,9 +310,9 @@ namespace Valsafen
         /// <summary>
         /// 使所有节点的状态失效，以便重新计算
         /// </summary>
-        private void UpdateOcclusionParam()
+        private void InvalidateNodes()
         {
-            if (rootNode != null) OnUpdateOcclusionParam(rootNode);
+            if (rootNode != null) InvalidateSubtree(rootNode);
             if (cachedNodes != null)
                 foreach (var node in cachedNodes)
                 {
@@ -323,7 +323,7 @@ namespace Valsafen
         /// <summary>
         /// 递归使子树中的所有节点失效
         /// </summary>
-        private void OnUpdateOcclusionParam(StreamNode node)
+        private void InvalidateSubtree(StreamNode node)
         {
             if (node == null) return;
 
@@ -331,7 +331,7 @@ namespace Valsafen
 
             if (node.RenderChildren != null && node.RenderChildren.Count > 0)
             {
-                foreach (var child in node.RenderChildren) OnUpdateOcclusionParam(child);
+                foreach (var child in node.RenderChildren) InvalidateSubtree(child);
             }
         }
 
@@ -350,9 +350,9 @@ namespace Valsafen
             byte[] data = await DownloadCollider(url);
             if (data == null) return null;
 
-            BoundingBox bou = new BoundingBox(0, 0, 0, 1, 1, 2);
+            BoundingBox bounds = new BoundingBox(0, 0, 0, 1, 1, 2);
 
-            MeshSourceData source = await MeshDecoder.DecodeMeshDataAsync(data, bou, default);
+            MeshSourceData source = await MeshDecoder.DecodeMeshDataAsync(data, bounds, default);
 
             var mesh = new UnityEngine.Mesh();
 

@@ -14,18 +14,18 @@ namespace Valsafen
     {
         public static async Task<RootNode> Parse(Stream stream, bool compressed, CancellationToken ct)
         {
-            var root = await ModelLoader.RunOnBackgroundThread(() =>
+            return await ModelLoader.RunOnBackgroundThread(() =>
             {
-                string strJson;
+                string json;
                 if (compressed)
                 {
-                    using var s = StreamDecompressor.Decompress(stream);
-                    strJson = new StreamReader(s, UTF8Encoding.UTF8).ReadToEnd();
+                    using var gzip = StreamDecompressor.Decompress(stream);
+                    json = new StreamReader(gzip, UTF8Encoding.UTF8).ReadToEnd();
                 }
                 else
                 {
-                    using var sr = new StreamReader(stream, UTF8Encoding.UTF8);
-                    strJson = sr.ReadToEnd();
+                    using var reader = new StreamReader(stream, UTF8Encoding.UTF8);
+                    json = reader.ReadToEnd();
                 }
 
                 // Cancel Async Task
@@ -34,53 +34,51 @@ namespace Valsafen
                     return null;
                 }
 
-                var r = JsonHelper.FromJson<RootNode>(strJson);
+                var root = JsonHelper.FromJson<RootNode>(json);
 
                 // Up to version 0.0.3, surface areas and triangle counts are estimated.
-                if (!ModelLoader.IsVersionAtLeast(ModelLoader.ParseVersion(r.version), new Vector3Int(0, 0, 3)))
+                if (!ModelLoader.IsVersionAtLeast(ModelLoader.ParseVersion(root.version), new Vector3Int(0, 0, 3)))
                 {
                     // Calculation of Total Surface Area, Roots only
-                    r.surfaceArea = r.boundingBox.GetSurfaceArea();
+                    root.surfaceArea = root.boundingBox.GetSurfaceArea();
                     // Distribute to each node
-                    Impress(r);
-                    r.surfaceArea = 0.0;
+                    EstimateTriangleCountsAndAreas(root);
+                    root.surfaceArea = 0.0;
                 }
 
-                if (r.materials != null)
+                if (root.materials != null)
                 {
-                    foreach (var m in r.materials.Values)
+                    foreach (var material in root.materials.Values)
                     {
-                        m.normalMapType = r.normalMapType;
+                        material.normalMapType = root.normalMapType;
                     }
                 }
 
-                return r;
+                return root;
             }, ct);
-
-            return root;
         }
-        private static void Impress(ModelNode d)
+        private static void EstimateTriangleCountsAndAreas(ModelNode node)
         {
             // Default triangle counts per LOD.
-            if (d.geometry != null)
+            if (node.geometry != null)
             {
-                d.triangleCounts = new int[d.geometry.Length];
+                node.triangleCounts = new int[node.geometry.Length];
                 var baseCount = 50000;
-                for (var i = 0; i < d.triangleCounts.Length; ++i)
+                for (var i = 0; i < node.triangleCounts.Length; ++i)
                 {
-                    d.triangleCounts[i] = baseCount;
+                    node.triangleCounts[i] = baseCount;
                     baseCount /= 4;
                 }
             }
 
             // Split the surface area evenly among the children.
-            if (d.children != null)
+            if (node.children != null)
             {
-                var eachSurfaceArea = d.surfaceArea / d.children.Length;
-                foreach (var child in d.children)
+                var eachSurfaceArea = node.surfaceArea / node.children.Length;
+                foreach (var child in node.children)
                 {
                     child.surfaceArea = eachSurfaceArea;
-                    Impress(child);
+                    EstimateTriangleCountsAndAreas(child);
                 }
             }
         }

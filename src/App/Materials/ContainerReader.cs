@@ -27,7 +27,7 @@ namespace App.Materials
                 var entry = new ResourceEntry { Offset = reader.ReadInt64(), Size = reader.ReadInt64() };
                 int keyLength = reader.ReadUInt16();
                 if (keyLength > 0)
-                    entry.Uri = Encoding.UTF8.GetString(reader.ReadBytes(keyLength));
+                    entry.Key = Encoding.UTF8.GetString(reader.ReadBytes(keyLength));
                 return entry;
             }
         }

@@ -171,8 +171,8 @@ namespace App.Materials
                     memoryStream.Position = 0L;
                     result.Header = ContainerReader.ReadHeader(new ReadOnlySpan<byte>(memoryStream.GetBuffer(), 0, (int)memoryStream.Length).ToArray());
                     string expectedKey = ExtractKeyParts(ComputeMd5Hex(implementation.GetStoredHashCode()));
-                    if (result.Header.Uri != null) {
-                        if (!result.Header.Uri.Equals(expectedKey))
+                    if (result.Header.Key != null) {
+                        if (!result.Header.Key.Equals(expectedKey))
                             return result; //解析を殺す
                     }
                     long directoryEnd = result.Header.Offset + result.Header.Size;

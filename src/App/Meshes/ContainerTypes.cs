@@ -116,7 +116,7 @@ namespace App.Meshes
         public long Padding;
         public long Stride;
         public string Name;
-        public string Uri;
+        public string Key;
         public string MimeType;
 
         public long Total => Offset + Size + Padding;

@@ -1,4 +1,4 @@
-// Test helper: writes the model container of the README's "Container format" (GAPS.md D), which ModelLoader reads.
+// Test helper: writes the model container of the README's "Container format", which ModelLoader reads.
 //   var w = new ContainerWriter(json, hashCode);  json: a JSON string, JObject or any object (XrgJson.RootNode shape);
 //                                                  hashCode: the key is KeyOf(hashCode) (null: no key). Set w.Key to
 //                                                  any string for a wrong key, w.CompressJson = true to gzip model.json.
