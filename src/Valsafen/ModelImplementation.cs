@@ -190,7 +190,7 @@ namespace Valsafen
                 var linkedToken = linked.Token;
 
                 // 1. 根据 URL 创建数据加载器
-                dataSource = await DataSourceLoader.FetchRawAsync(url, linkedToken);
+                dataSource = await DataSourceLoader.CreateDataSourceAsync(url, linkedToken);
 
                 CachePrefix = dataSource.ID;
 

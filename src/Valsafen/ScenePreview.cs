@@ -97,7 +97,7 @@ namespace Valsafen
 				normals = NormalsMode.OriginalVertexNormals,
 			};
 
-			m_DataSource = await DataSourceLoader.FetchRawAsync(this.url, cancellationToken);
+			m_DataSource = await DataSourceLoader.CreateDataSourceAsync(this.url, cancellationToken);
 
 			m_MeshReferences = (await ModelLoader.LoadModelAsync(m_DataSource, new ModelImplementation(m_DataSource, this.hashCode, this.url, cancellationToken), materialFlags, cancellationToken)).Root;
 

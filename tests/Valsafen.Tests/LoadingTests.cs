@@ -220,7 +220,7 @@ namespace Valsafen.Tests
 
             List<byte[]> Fetch(List<BlockInfo> blocks) => Player.Run(() =>
             {
-                var loader = new RangeCacheLoader(DataSourceLoader.FetchRawAsync(url, default).Result);
+                var loader = new RangeCacheLoader(DataSourceLoader.CreateDataSourceAsync(url, default).Result);
                 var tasks = blocks.Select(b => loader.GetRangeAsync(b, url)).ToList();
                 var all = loader.ProcessAllAsync(default);
                 Assert.True(Player.FramesUntil(() => all.IsCompleted));
@@ -342,7 +342,7 @@ namespace Valsafen.Tests
             string url = Publish("corrupt.xrgm", new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 });
             Player.Run(() =>
             {
-                var loader = new RangeCacheLoader(DataSourceLoader.FetchRawAsync(url, default).Result);
+                var loader = new RangeCacheLoader(DataSourceLoader.CreateDataSourceAsync(url, default).Result);
                 var lease = new MeshLoader(url, new BlockInfo(0, 8, "", 0, false)).AcquireAsync(loader, default);
                 var all = loader.ProcessAllAsync(default);
                 Assert.True(Player.FramesUntil(() => lease.IsCompleted && all.IsCompleted));

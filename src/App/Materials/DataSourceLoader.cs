@@ -14,7 +14,7 @@ namespace App.Materials
         internal static readonly RangeCache RangeCache = new RangeCache();
         private static readonly UnityWebRequestHttpProvider HttpProvider = new UnityWebRequestHttpProvider();
 
-        public static Task<IDataSource> FetchRawAsync(string url, CancellationToken ct)
+        public static Task<IDataSource> CreateDataSourceAsync(string url, CancellationToken ct)
         {
             ct.ThrowIfCancellationRequested();
             return Task.FromResult<IDataSource>(new HttpRangeDataSource(url, HttpProvider, RangeCache));
