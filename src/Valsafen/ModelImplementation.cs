@@ -190,14 +190,14 @@ namespace Valsafen
                 var linkedToken = linked.Token;
 
                 // 1. 根据 URL 创建数据加载器
-                dataSource = await DataSourceLoader.FetchRawAsync(url, linkedToken);
+                dataSource = await DataSourceLoader.CreateDataSourceAsync(url, linkedToken);
 
                 CachePrefix = dataSource.ID;
 
                 // 2. 加载模型结构
-                var modelCollection = await ModelLoader.LoadModelAsync(dataSource, this, materialFlags, linkedToken);
+                var loadResult = await ModelLoader.LoadModelAsync(dataSource, this, materialFlags, linkedToken);
 
-                if (linkedToken.IsCancellationRequested || modelCollection.Root == null)
+                if (linkedToken.IsCancellationRequested || loadResult.Root == null)
                 {
                     dataSource.CleanUp();
                     rootNode = null;
@@ -210,30 +210,30 @@ namespace Valsafen
                     return;
                 }
 
-                rootNode = modelCollection.Root;
+                rootNode = loadResult.Root;
                 
                 cachedNodes.Clear();
                 foreach (var node in rootNode.RenderChildren) cachedNodes.Add(node);
                 SetNodeCount((uint)ModelLoader.CountNodes(rootNode));
 
-                var linearTreeNodeCollection = new List<StreamNode>();
-                ModelLoader.CollectMeshNodes(rootNode, linearTreeNodeCollection);
+                var meshNodes = new List<StreamNode>();
+                ModelLoader.CollectMeshNodes(rootNode, meshNodes);
 
-                var linearTreeNodeCollection2 = new List<NodeSnapshot>();
-                foreach (var node in linearTreeNodeCollection)
+                var snapshots = new List<NodeSnapshot>();
+                foreach (var node in meshNodes)
                 {
-                    linearTreeNodeCollection2.Add(new NodeSnapshot(node, node.SelectLod()));
+                    snapshots.Add(new NodeSnapshot(node, node.SelectLod()));
                 }
 
-                List<ModelResource> disposeTextureCollection = null;
+                List<ModelResource> resources = null;
                 try
                 {
-                    disposeTextureCollection = await ModelLoader.CollectModelNodesAsync(linearTreeNodeCollection2, linkedToken);
+                    resources = await ModelLoader.CollectModelNodesAsync(snapshots, linkedToken);
                 }
                 catch (Exception)
                 {
-                    if (disposeTextureCollection != null)
-                        foreach (var v in disposeTextureCollection) v.Dispose();
+                    if (resources != null)
+                        foreach (var v in resources) v.Dispose();
 
                     dataSource?.CleanUp();
                     rootNode?.DestroyRenderObject();
@@ -248,13 +248,13 @@ namespace Valsafen
                     return;
                 }
 
-                if (this.IsDiscarded && disposeTextureCollection != null)
+                if (this.IsDiscarded && resources != null)
                 {
-                    foreach (var v in disposeTextureCollection) v.Dispose();
+                    foreach (var v in resources) v.Dispose();
                     return;
                 }
 
-                foreach (var node in disposeTextureCollection)
+                foreach (var node in resources)
                 {
                     ApplyNodeSettings(node, debugSettings);
                 }
@@ -287,7 +287,7 @@ namespace Valsafen
         {
             cameraChangedFrame = Time.frameCount;
 
-            UpdateOcclusionParam();
+            InvalidateNodes();
 
             CameraChanged?.Invoke(oldReference, newReference);
         }
@@ -310,9 +310,9 @@ namespace Valsafen
         /// <summary>
         /// 使所有节点的状态失效，以便重新计算
         /// </summary>
-        private void UpdateOcclusionParam()
+        private void InvalidateNodes()
         {
-            if (rootNode != null) OnUpdateOcclusionParam(rootNode);
+            if (rootNode != null) InvalidateSubtree(rootNode);
             if (cachedNodes != null)
                 foreach (var node in cachedNodes)
                 {
@@ -323,7 +323,7 @@ namespace Valsafen
         /// <summary>
         /// 递归使子树中的所有节点失效
         /// </summary>
-        private void OnUpdateOcclusionParam(StreamNode node)
+        private void InvalidateSubtree(StreamNode node)
         {
             if (node == null) return;
 
@@ -331,7 +331,7 @@ namespace Valsafen
 
             if (node.RenderChildren != null && node.RenderChildren.Count > 0)
             {
-                foreach (var child in node.RenderChildren) OnUpdateOcclusionParam(child);
+                foreach (var child in node.RenderChildren) InvalidateSubtree(child);
             }
         }
 
@@ -350,9 +350,9 @@ namespace Valsafen
             byte[] data = await DownloadCollider(url);
             if (data == null) return null;
 
-            BoundingBox bou = new BoundingBox(0, 0, 0, 1, 1, 2);
+            BoundingBox bounds = new BoundingBox(0, 0, 0, 1, 1, 2);
 
-            MeshSourceData source = await MeshDecoder.DecodeMeshDataAsync(data, bou, default);
+            MeshSourceData source = await MeshDecoder.DecodeMeshDataAsync(data, bounds, default);
 
             var mesh = new UnityEngine.Mesh();
 
@@ -421,23 +421,23 @@ namespace App.Materials
     {
         public StreamNode node;
 
-        public int refCount;
+        public int lod;
 
         public Valsafen.TalvifenMaterial materialAsset;
 
-        public Lease<LoadedMesh> textures;
+        public Lease<LoadedMesh> meshLease;
 
         /// <summary>
         /// Material 引用
         /// </summary>
-        public Lease<Material> materials;
+        public Lease<Material> materialLease;
 
         /// <summary>
         /// 析构函数，检测资源泄漏
         /// </summary>
         ~ModelResource()
         {
-            if (textures != null || materials != null)
+            if (meshLease != null || materialLease != null)
             {
                 Debug.LogWarning("LOD模型集体类泄漏的未释放资源：可能涉及资源泄漏");
             }
@@ -448,27 +448,27 @@ namespace App.Materials
         /// </summary>
         public void Dispose()
         {
-            materials?.Dispose();
-            textures?.Dispose();
-            materials = null;
-            textures = null;
+            materialLease?.Dispose();
+            meshLease?.Dispose();
+            materialLease = null;
+            meshLease = null;
             GC.SuppressFinalize(this);
         }
 
         public TextureSet CreateNodeInfo() => new TextureSet();
     }
 
-    internal class MeshData2
+    internal class DecodedImage
     {
-        public byte[] vertexData;
+        public byte[] pixels;
 
-        public int vertexCount;
+        public int width;
 
-        public int indexCount;
+        public int height;
 
-        public int triangleCount;
+        public int channelCount;
 
-        public MeshData2()
+        public DecodedImage()
         {
         }
     }

@@ -97,7 +97,7 @@ namespace Valsafen
 				normals = NormalsMode.OriginalVertexNormals,
 			};
 
-			m_DataSource = await DataSourceLoader.FetchRawAsync(this.url, cancellationToken);
+			m_DataSource = await DataSourceLoader.CreateDataSourceAsync(this.url, cancellationToken);
 
 			m_MeshReferences = (await ModelLoader.LoadModelAsync(m_DataSource, new ModelImplementation(m_DataSource, this.hashCode, this.url, cancellationToken), materialFlags, cancellationToken)).Root;
 
@@ -136,7 +136,7 @@ namespace Valsafen
 			{
 				foreach (ModelResource current in m_Meshes)
 				{
-					Graphics.DrawMesh(current.textures.GetValue().Mesh, m_Transform.localToWorldMatrix, current.materials.GetValue(), renderLayer);
+					Graphics.DrawMesh(current.meshLease.GetValue().Mesh, m_Transform.localToWorldMatrix, current.materialLease.GetValue(), renderLayer);
 				}
 			}
 		}
