@@ -85,7 +85,7 @@ namespace App.Materials
         {
             int frameCount = Time.frameCount;
             if (priorityFrame != frameCount)
-                this.UpdateComputedPokePriority();
+                this.UpdatePriority();
             return importance;
         }
 
@@ -93,7 +93,7 @@ namespace App.Materials
         {
             int frameCount = Time.frameCount;
             if (priorityFrame != frameCount)
-                UpdateComputedPokePriority();
+                UpdatePriority();
             return distance;
         }
 
@@ -101,11 +101,11 @@ namespace App.Materials
         {
             int frameCount = Time.frameCount;
             if (priorityFrame != frameCount)
-                this.UpdateComputedPokePriority();
+                this.UpdatePriority();
             return distanceToCentre;
         }
 
-        private void UpdateComputedPokePriority()
+        private void UpdatePriority()
         {
             if (invalidated)
             {
@@ -116,13 +116,13 @@ namespace App.Materials
             this.priorityFrame = Time.frameCount;
             if (this.Model == null)
             {
-                this.ClearComputedPokePriority();
+                this.ClearPriority();
             }
             else
             {
                 if (Model.ViewerCamera == null)
                 {
-                        this.ClearComputedPokePriority();
+                        this.ClearPriority();
                 }   
                 else
                 {
@@ -136,14 +136,14 @@ namespace App.Materials
                         surfaceDistance = double.MaxValue;
 
                         double partitioningMaxDistance = this.boundingBoxOnlyConfig.useBboxOnlyPartitions ? this.boundingBoxOnlyConfig.leafDistanceThreshold : 10.0;
-                        double dot;
+                        double effectiveDistance;
                         if (GetLocalBox().Contains(position) || distance < partitioningMaxDistance)
                         {
-                            var eyeDistance = this.GetDistanceTo(position);
-                            if (eyeDistance < double.MaxValue)
+                            var squaredSurfaceDistance = this.GetDistanceTo(position);
+                            if (squaredSurfaceDistance < double.MaxValue)
                             {
                                 hasSurfaceDistance = true;
-                                surfaceDistance = Math.Sqrt(eyeDistance);
+                                surfaceDistance = Math.Sqrt(squaredSurfaceDistance);
                             }
                             else
                             {
@@ -151,20 +151,20 @@ namespace App.Materials
                             }
                         }
 
-                        dot = 0.01 + (hasSurfaceDistance ? surfaceDistance : distance);
-                        importance = this.SurfaceRadius / dot;
+                        effectiveDistance = 0.01 + (hasSurfaceDistance ? surfaceDistance : distance);
+                        importance = this.SurfaceRadius / effectiveDistance;
                     }
                     catch (Exception ex)
                     {
                         Debug.LogError((ErrorMessages.Messages.NodePriorityFailed() + this.Name + ErrorMessages.Messages.ErrorPrefix()) + ex.Message);
-                        ClearComputedPokePriority();
+                        ClearPriority();
                     }    
                 }
             }
         }
 
 
-        private void ClearComputedPokePriority()
+        private void ClearPriority()
         {
             distance = double.MaxValue;
             distanceToCentre = double.MaxValue;
@@ -180,8 +180,7 @@ namespace App.Materials
             var dimensions = GetLocalBox().GetDimensions();
             dimensions.Scale(worldSpaceMatrix.lossyScale);
 
-            var worldSpaceBounds = new Bounds(worldSpaceCenter, dimensions);
-            return worldSpaceBounds;
+            return new Bounds(worldSpaceCenter, dimensions);
         }
 
         private Matrix4x4 WorldSpaceMatrix =>
@@ -195,16 +194,16 @@ namespace App.Materials
 
         public int SelectLod()
         {
-            float num1 = Mathf.Clamp((float)this.Model.Quality, 0.0f, 7f);
-            double num2 = this.GetImportance();
-            double num3 = 0.5 + (7f - num1) * 0.3;
-            double num4 = num3 / 3.0;
+            float quality = Mathf.Clamp((float)this.Model.Quality, 0.0f, 7f);
+            double importance = this.GetImportance();
+            double qualityFactor = 0.5 + (7f - quality) * 0.3;
+            double threshold = qualityFactor / 3.0;
             for (int index = 0; index < this.GeometryCount - 1; ++index)
             {
-                double num5 = (double)Geometries[index + 1].TriangleCount / (double)Geometries[index].TriangleCount;
-                if (num2 >= num4)
+                double triangleRatio = (double)Geometries[index + 1].TriangleCount / Geometries[index].TriangleCount;
+                if (importance >= threshold)
                     return index;
-                num4 *= num5;
+                threshold *= triangleRatio;
             }
 
             return this.GeometryCount - 1;
@@ -228,8 +227,8 @@ namespace App.Materials
             this.overrideFrame = Time.frameCount;
             if (this.RenderChildren != null)
             {
-                foreach (StreamNode contentPlayerNode in this.RenderChildren)
-                    contentPlayerNode.SetOverridden(isOverridden);
+                foreach (StreamNode child in this.RenderChildren)
+                    child.SetOverridden(isOverridden);
             }
         }
 
@@ -336,8 +335,8 @@ namespace App.Materials
             else
             {
                 this.retained = true;
-                for (StreamNode? contentPlayerNode = this; contentPlayerNode != null; contentPlayerNode = contentPlayerNode.Parent)
-                    ++contentPlayerNode.retainCount;
+                for (StreamNode? node = this; node != null; node = node.Parent)
+                    ++node.retainCount;
             }
         }
 
@@ -350,23 +349,23 @@ namespace App.Materials
             else
             {
                 this.retained = false;
-                for (StreamNode? contentPlayerNode = this; contentPlayerNode != null; contentPlayerNode = contentPlayerNode.Parent)
-                    --contentPlayerNode.retainCount;
+                for (StreamNode? node = this; node != null; node = node.Parent)
+                    --node.retainCount;
             }
         }
 
-        public double GetDistanceWithOffset(bool computesRecursively, bool usesMargin = true,
+        public double GetDistanceWithOffset(bool toCentre, bool usesMargin = true,
             double margin = 0.0)
         {
             margin = usesMargin ? margin : 0.0;
             if (this.boundingBoxOnlyConfig.useBboxOnlyPartitions)
-                computesRecursively = false;
+                toCentre = false;
             var frameCount = Time.frameCount;
             if (priorityFrame != frameCount)
-                this.UpdateComputedPokePriority();
+                this.UpdatePriority();
             if (hasSurfaceDistance)
                 return surfaceDistance + margin;
-            return computesRecursively ? distanceToCentre + margin : distance + margin;
+            return toCentre ? distanceToCentre + margin : distance + margin;
         }
 
         public bool ContainsViewer()
@@ -388,9 +387,9 @@ namespace App.Materials
             {
                 if (RenderChildren != null)
                 {
-                    foreach (StreamNode contentPlayerNode in this.RenderChildren)
+                    foreach (StreamNode child in this.RenderChildren)
                     {
-                        if (contentPlayerNode.ContainsViewer())
+                        if (child.ContainsViewer())
                         {
                             containsViewer = true;
                             return;
@@ -471,14 +470,14 @@ namespace App.Materials
                 worldSpaceBounds = new Bounds(worldSpaceBounds.center, size);
             }
 
-            Vector3 zero;
+            Vector3 eyePosition;
             if (!viewPoint.HasValue)
-                zero = this.Model != null && this.Model.ViewerCamera is not null
+                eyePosition = this.Model != null && this.Model.ViewerCamera is not null
                     ? Model.ViewerCamera.transform.position
                     : Vector3.zero;
             else
-                zero = viewPoint.Value;
-            if (viewPoint.HasValue && worldSpaceBounds.Contains(zero))
+                eyePosition = viewPoint.Value;
+            if (viewPoint.HasValue && worldSpaceBounds.Contains(eyePosition))
                 return true;
             return GeometryUtility.TestPlanesAABB(frustumPlanes, worldSpaceBounds);
         }
@@ -489,22 +488,22 @@ namespace App.Materials
 
         public string GetCachePrefix() => this.Model == null ? ErrorMessages.Messages.Empty() : this.Model.CachePrefix;
 
-        public StreamNode(StreamNode? contentPlayerNode, ModelImplementation modelImplementation,
+        public StreamNode(StreamNode? parent, ModelImplementation modelImplementation,
             string name,
-            XrgJson.ModelNode modelNode, Dictionary<string, CachedTexture> meshBufferDict,
-            Dictionary<string, MeshLoader> meshStructDict, Dictionary<string, TalvifenMaterial> materialstructrefsdict,
-            Dictionary<string, MaterialBuilder> texturebufferdict, AnimationData? skinningbindingssetrefs, MaterialFlags chainFlags)
+            XrgJson.ModelNode modelNode, Dictionary<string, CachedTexture> textures,
+            Dictionary<string, MeshLoader> meshLoaders, Dictionary<string, TalvifenMaterial> materials,
+            Dictionary<string, MaterialBuilder> materialBuilders, AnimationData? animationData, MaterialFlags options)
         {
             Model = modelImplementation;
-            this.Parent = contentPlayerNode;
+            this.Parent = parent;
             this.Depth = this.Parent != null ? this.Parent.Depth + 1 : 0;
             this.Name = name;
             SetWorldBox(modelNode.boundingBox);
             SetLocalBox(new BoundingBox(-modelNode.boundingBox.maxX, modelNode.boundingBox.minY,
                 modelNode.boundingBox.minZ, -modelNode.boundingBox.minX, modelNode.boundingBox.maxY,
                 modelNode.boundingBox.maxZ));
-            this.Options = chainFlags;
-            this.animationData = skinningbindingssetrefs;
+            this.Options = options;
+            this.animationData = animationData;
             this.SkinIndex = modelNode.skin;
             this.GlbParentNode = animationData != null ? modelNode.glbParentNode : -1;
             this.SurfaceArea = modelNode.surfaceArea;
@@ -516,30 +515,30 @@ namespace App.Materials
                 Matrix4x4[]? bindPoses = null;
                 if (this.animationData != null && this.SkinIndex >= 0)
                     bindPoses = this.animationData.bindposes[this.SkinIndex];
-                Geometries.Add(new MeshInstance(this, modelNode, index, meshBufferDict, meshStructDict,
-                    materialstructrefsdict, texturebufferdict, bindPoses));
+                Geometries.Add(new MeshInstance(this, modelNode, index, textures, meshLoaders,
+                    materials, materialBuilders, bindPoses));
             }
 
-            var num = modelNode.children != null ? modelNode.children.Length : 0;
+            var childCount = modelNode.children != null ? modelNode.children.Length : 0;
             this.boundingBoxOnly = modelNode.hasBoundingBoxOnly;
-            if (num > 0)
+            if (childCount > 0)
             {
-                var objList1 = new List<StreamNode>();
-                var objList2 = new List<StreamNode>();
-                for (var index = 0; index < num; ++index)
+                var renderChildren = new List<StreamNode>();
+                var bboxOnlyChildren = new List<StreamNode>();
+                for (var index = 0; index < childCount; ++index)
                 {
                     var child = modelNode.children![index];
-                    var name1 = this.BuildChildName(index, this.Name, this.Parent != null);
-                    var node = new StreamNode(this, this.Model, name1, modelNode.children[index],
-                        meshBufferDict, meshStructDict, materialstructrefsdict, texturebufferdict, skinningbindingssetrefs, Options);
+                    var childName = this.BuildChildName(index, this.Name, this.Parent != null);
+                    var childNode = new StreamNode(this, this.Model, childName, child,
+                        textures, meshLoaders, materials, materialBuilders, animationData, Options);
                     if (child.hasBoundingBoxOnly)
-                        objList2.Add(node);
+                        bboxOnlyChildren.Add(childNode);
                     else
-                        objList1.Add(node);
+                        renderChildren.Add(childNode);
                 }
 
-                RenderChildren = objList1.AsReadOnly();
-                boundingBoxOnlyChildren = objList2.Count > 0 ? objList2 : null;
+                RenderChildren = renderChildren.AsReadOnly();
+                boundingBoxOnlyChildren = bboxOnlyChildren.Count > 0 ? bboxOnlyChildren : null;
             }
             else
             {
@@ -548,17 +547,17 @@ namespace App.Materials
             }
         }
 
-        private string BuildChildName(int j, string name,
-            bool forNestedNodes)
+        private string BuildChildName(int index, string parentName,
+            bool hasParent)
         {
-            if (!forNestedNodes)
-                return j.ToString();
-            Span<char> span = stackalloc char[name.Length + 1 + 10];
-            name.AsSpan().CopyTo(span);
-            span[name.Length] = '_';
-            var destination = span.Slice(name.Length + 1);
-            j.TryFormat(destination, out var charsWritten);
-            return new string(span.Slice(0, name.Length + 1 + charsWritten));
+            if (!hasParent)
+                return index.ToString();
+            Span<char> span = stackalloc char[parentName.Length + 1 + 10];
+            parentName.AsSpan().CopyTo(span);
+            span[parentName.Length] = '_';
+            var destination = span.Slice(parentName.Length + 1);
+            index.TryFormat(destination, out var charsWritten);
+            return new string(span.Slice(0, parentName.Length + 1 + charsWritten));
         }
 
         public List<BoundingBox> GetBoundingBoxes()
@@ -611,10 +610,10 @@ namespace App.Materials
 
         public bool HasChildNodes() => RenderChildren != null && RenderChildren.Count > 0 || boundingBoxOnlyChildren != null && boundingBoxOnlyChildren.Count > 0;
 
-        private void DirtyChildModelConstraintBboxes()
+        private void MarkBoundingBoxesDirty()
         {
             boundingBoxesDirty = true;
-            Parent?.DirtyChildModelConstraintBboxes();
+            Parent?.MarkBoundingBoxesDirty();
         }
 
         public double GetDistanceTo(Vector3 point)
@@ -631,7 +630,7 @@ namespace App.Materials
             else
             {
                 return  GetLocalBox().Distance(point) <
-                                        (double)boundingBoxOnlyConfig.leafDistanceThreshold;
+                                        boundingBoxOnlyConfig.leafDistanceThreshold;
             }
         }
         
@@ -676,20 +675,20 @@ namespace App.Materials
             return index >= 0 && index < this.GeometryCount;
         }
 
-        public bool Build(ModelResource loadedMesh, Material material,
+        public bool Build(ModelResource loadedResource, Material material,
             Material overlayMaterial, MaterialFlags flags, bool useOcclusionCulling, int occlusionLayer,
             Valsafen.StreamControllerImplementation.BoundingBoxOnlyConfig bboxOnlyConfig, DebugSettings debugSettings)
         {
             this.DestroyRenderObject();
             this.boundingBoxOnlyConfig = bboxOnlyConfig;
-            this.SetLod(loadedMesh?.refCount ?? -1);
+            this.SetLod(loadedResource?.refCount ?? -1);
             if (!Application.isPlaying)
             {
                 SetLod(-1);
                 return false;
             }
 
-            if (loadedMesh == null || loadedMesh.textures == null)
+            if (loadedResource == null || loadedResource.textures == null)
             {
                 SetLod(-1);
                 return false;
@@ -701,13 +700,13 @@ namespace App.Materials
                 return false;
             }
 
-            resource = loadedMesh;
+            resource = loadedResource;
             if (flags.normals == NormalsMode.None)
-                loadedMesh.textures.GetValue().Mesh.normals = null;
+                loadedResource.textures.GetValue().Mesh.normals = null;
             else if (flags.normals == NormalsMode.GeneratedVertexNormals)
             {
-                loadedMesh.textures.GetValue().Mesh.normals = null;
-                loadedMesh.textures.GetValue().Mesh.RecalculateNormals();
+                loadedResource.textures.GetValue().Mesh.normals = null;
+                loadedResource.textures.GetValue().Mesh.RecalculateNormals();
             }
 
             RenderObject = new GameObject();
@@ -715,43 +714,43 @@ namespace App.Materials
             Renderer? renderer = null;
             if (animationData != null && !(SkinIndex == -1))
             {
-                var componentInChildren = RenderObject.AddComponent<SkinnedMeshRenderer>();
-                componentInChildren.sharedMesh = loadedMesh.textures.GetValue().Mesh;
-                componentInChildren.bones = animationData.bones[SkinIndex];
-                componentInChildren.rootBone = animationData.rootBones[SkinIndex];
-                componentInChildren.updateWhenOffscreen = true;
-                renderer = componentInChildren;
+                var skinnedRenderer = RenderObject.AddComponent<SkinnedMeshRenderer>();
+                skinnedRenderer.sharedMesh = loadedResource.textures.GetValue().Mesh;
+                skinnedRenderer.bones = animationData.bones[SkinIndex];
+                skinnedRenderer.rootBone = animationData.rootBones[SkinIndex];
+                skinnedRenderer.updateWhenOffscreen = true;
+                renderer = skinnedRenderer;
             }
             else
             {
-                var componentInChildren = RenderObject.AddComponent<MeshRenderer>();
-                var component = RenderObject.AddComponent<MeshFilter>();
-                component.sharedMesh = loadedMesh.textures.GetValue().Mesh;
-                renderer = componentInChildren;
+                var meshRenderer = RenderObject.AddComponent<MeshRenderer>();
+                var meshFilter = RenderObject.AddComponent<MeshFilter>();
+                meshFilter.sharedMesh = loadedResource.textures.GetValue().Mesh;
+                renderer = meshRenderer;
             }
 
-            renderer.sharedMaterial = loadedMesh.materials.GetValue();
-            var transform = GlbParentNode == -1 ? this.Model.GeometryTransform : animationData!.allBones[GlbParentNode];
-            RenderObject.transform.SetParent(transform, false);
+            renderer.sharedMaterial = loadedResource.materials.GetValue();
+            var parentTransform = GlbParentNode == -1 ? this.Model.GeometryTransform : animationData!.allBones[GlbParentNode];
+            RenderObject.transform.SetParent(parentTransform, false);
             if (!flags.lightProbeUsage)
                 renderer.lightProbeUsage = UnityEngine.Rendering.LightProbeUsage.Off;
             cachedRenderer = renderer;
             this.rendererEnabled = true;
             overridden = false;
             inFrustum = true;
-            Animation componentInParent = RenderObject.GetComponentInParent<Animation>();
-            if (componentInParent != null)
-                componentInParent.Play();
+            Animation animation = RenderObject.GetComponentInParent<Animation>();
+            if (animation != null)
+                animation.Play();
 
             var isAnimated = !(GlbParentNode == -1);
 
-            if (useOcclusionCulling && !isAnimated && !UsesAlphaMode(loadedMesh.materialAsset) && occlusionLayer != -1)
+            if (useOcclusionCulling && !isAnimated && !UsesAlphaMode(loadedResource.materialAsset) && occlusionLayer != -1)
             {
                 RenderObject.layer = occlusionLayer;
                 this.occlusionCulling = RenderObject.AddComponent<Valsafen.StreamingOcclusionCullingObject>();
                 if (Model.GeometryTransform is not null && RenderObject is not null)
                 {
-                    var mesh = loadedMesh.textures.GetValue().Mesh;
+                    var mesh = loadedResource.textures.GetValue().Mesh;
 
                     var bakeMeshJobHandle =
                         new PhysicsMeshBakeJob(mesh.GetInstanceID()).Schedule();
@@ -780,8 +779,8 @@ namespace App.Materials
         {
             if (RenderChildren != null)
             {
-                foreach (StreamNode contentPlayerNode in this.RenderChildren)
-                    contentPlayerNode.DestroyRenderObject();
+                foreach (StreamNode child in this.RenderChildren)
+                    child.DestroyRenderObject();
             }
 
             if (boundingBoxOnlyChildren != null)
