@@ -97,36 +97,36 @@ namespace Valsafen
             [HideInInspector]
             public HiddenNodeSettings hiddenNodeSettings;
 
-            internal PathCalculator.SearchOptions CreateRequest(Camera camera = null)
+            internal PathCalculator.SearchOptions CreateSearchOptions(Camera camera = null)
             {
                 Plane[] frustumPlanes = null;
-                Vector3? dynamicPosition = null;
+                Vector3? cameraPosition = null;
                 Vector3? viewDirection = null;
                 Matrix4x4? worldToCamera = null;
 
                 if (camera != null)
                 {
                     frustumPlanes = GeometryUtility.CalculateFrustumPlanes(camera);
-                    dynamicPosition = camera.transform.position;
+                    cameraPosition = camera.transform.position;
                     viewDirection = camera.transform.forward;
                     worldToCamera = camera.worldToCameraMatrix;
                 }
 
                 return new PathCalculator.SearchOptions
                 {
-                    MaxWork = TriangleBudget,
-                    DefaultExponent = DistanceFactor,
-                    IgnoreBlockers = DistanceTo == StreamingOcclusionCulling.DistanceType.BoundingBoxCentre,
-                    FallbackCost = MaximumQuality,
-                    ExponentThreshold = CloseUpDistance,
-                    LowExponent = CloseUpDistanceFactor,
+                    TriangleBudget = TriangleBudget,
+                    DistanceFactor = DistanceFactor,
+                    DistanceToCentre = DistanceTo == StreamingOcclusionCulling.DistanceType.BoundingBoxCentre,
+                    MaximumQuality = MaximumQuality,
+                    CloseUpDistance = CloseUpDistance,
+                    CloseUpDistanceFactor = CloseUpDistanceFactor,
                     HiddenSettings = hiddenNodeSettings,
-                    LogBlockedNodes = removeHiddenNodeMesh,
-                    AllowUnlinked = alwaysCountRoots,
-                    CullPlanes = frustumPlanes,
-                    TargetPosition = dynamicPosition,
-                    OriginPosition = viewDirection,
-                    ViewMatrix = worldToCamera
+                    RemoveHiddenNodeMesh = removeHiddenNodeMesh,
+                    AlwaysCountRoots = alwaysCountRoots,
+                    FrustumPlanes = frustumPlanes,
+                    CameraPosition = cameraPosition,
+                    ViewDirection = viewDirection,
+                    WorldToCamera = worldToCamera
                 };
             }
         }
@@ -170,7 +170,7 @@ namespace Valsafen
 
         readonly System.Threading.SemaphoreSlim _lock = new System.Threading.SemaphoreSlim(1, 1);
 
-        internal const int ProviderCapacity = 10;
+        internal const int SchedulerFrameInterval = 10;
         internal FrameScheduler frameScheduler;
 
         internal int lastReleaseFrame = -1;
@@ -183,7 +183,7 @@ namespace Valsafen
             InitOptions = initOptions;
             InitOptions.hiddenNodeSettings = hiddenNodeSettings;
             _bboxOnlyConfig = boundingBoxOnlyConfig;
-            frameScheduler = new FrameScheduler(new UnityFrameProvider(), ProviderCapacity);
+            frameScheduler = new FrameScheduler(new UnityFrameProvider(), SchedulerFrameInterval);
             Bootstrap.Initialize();
         }
 
@@ -194,9 +194,9 @@ namespace Valsafen
 
             if (_activeModels != null)
             {
-                foreach (var v in _activeModels)
+                foreach (var model in _activeModels)
                 {
-                    v.Discard();
+                    model.Discard();
                 }
 
                 _activeModels.Clear();
@@ -252,7 +252,7 @@ namespace Valsafen
                 }
             }
 
-            if (IterateActiveModelsSet(models, viewerCamera, ct)) {
+            if (UpdateActiveModels(models, viewerCamera, ct)) {
                 triggerReset = true;
                 frameScheduler?.Reset();
             }
@@ -274,12 +274,12 @@ namespace Valsafen
                 }
             }
 
-            var pair = GetQueue(viewerCamera, _activeModels, ct);
+            var queuePair = GetNextQueuePair(viewerCamera, _activeModels, ct);
 
             //process the queue
-            if (pair != null)
+            if (queuePair != null)
             {
-                _ = IterationUpdate(pair.Value, viewerCamera, ct); 
+                _ = IterationUpdate(queuePair.Value, viewerCamera, ct); 
             }
         }
 
@@ -386,7 +386,7 @@ namespace Valsafen
             }
         }
 
-        Budget.BudgetQueuePair? GetQueue(Camera viewerCamera, IEnumerable<ModelImplementation> models, CancellationToken ct)
+        Budget.BudgetQueuePair? GetNextQueuePair(Camera viewerCamera, IEnumerable<ModelImplementation> models, CancellationToken ct)
         {
             var roots = new List<StreamNode>();
 
@@ -395,17 +395,17 @@ namespace Valsafen
             _absoluteBoundingBox.Clear();
 
             // Calculate visibility info once for all nodes
-            var settings = InitOptions.CreateRequest(viewerCamera);
+            var searchOptions = InitOptions.CreateSearchOptions(viewerCamera);
 
             // Process hidden nodes on main thread where Unity objects are accessible
-            if (settings.LogBlockedNodes && settings.CullPlanes != null)
+            if (searchOptions.RemoveHiddenNodeMesh && searchOptions.FrustumPlanes != null)
             {
                 foreach (var model in models)
                 {
                     var root = model.GetRootNode();
                     if (root != null)
                     {
-                        ProcessHiddenNodesRecursively(root, settings.CullPlanes, settings.TargetPosition, settings.OriginPosition, settings.ViewMatrix);
+                        ProcessHiddenNodesRecursively(root, searchOptions.FrustumPlanes, searchOptions.CameraPosition, searchOptions.ViewDirection, searchOptions.WorldToCamera);
                     }
                 }
             }
@@ -446,30 +446,30 @@ namespace Valsafen
 
             if (roots.Count <= 0) return null;
 
-            var distanceSortedRoots = PathCalculator.FindPaths(roots, ModelLoader.GetScreenAreaRatio(_absoluteBoundingBox, viewerCamera), settings);
+            var plannedRoots = PathCalculator.FindPaths(roots, ModelLoader.GetScreenAreaRatio(_absoluteBoundingBox, viewerCamera), searchOptions);
             var queue = new List<Budget.BudgetQueuePair>();
-            long estimatedSize = 0;
+            long estimatedTriangleCount = 0;
 
-            var hiddenNodesEnabled = settings.HiddenSettings?.enabled ?? false;
+            var hiddenNodesEnabled = searchOptions.HiddenSettings?.enabled ?? false;
 
-            foreach (var entry in distanceSortedRoots)
+            foreach (var plannedRoot in plannedRoots)
             {
-                var (processedNodes, nodeSize) =
-                    PathCalculator.BuildTree(entry.Node, settings.LogBlockedNodes, settings.AllowUnlinked);
-                estimatedSize += nodeSize;
+                var (currentTree, triangleCount) =
+                    PathCalculator.BuildTree(plannedRoot.Node, searchOptions.RemoveHiddenNodeMesh, searchOptions.AlwaysCountRoots);
+                estimatedTriangleCount += triangleCount;
 
-                Budget.Create(processedNodes, entry, queue, hiddenNodesEnabled,
-                    hiddenNodesEnabled ? settings.HiddenSettings : null,
-                    hiddenNodesEnabled ? settings.CullPlanes : null,
-                    hiddenNodesEnabled ? settings.TargetPosition : null);
+                Budget.Create(currentTree, plannedRoot, queue, hiddenNodesEnabled,
+                    hiddenNodesEnabled ? searchOptions.HiddenSettings : null,
+                    hiddenNodesEnabled ? searchOptions.FrustumPlanes : null,
+                    hiddenNodesEnabled ? searchOptions.CameraPosition : null);
             }
 
-            var exceedsBudget = estimatedSize > settings.MaxWork;
-            if (estimatedSize > settings.MaxWork * (double)InitOptions.budgetSpikeWarningThreshold)
-                Debug.LogWarning($"Triangle count {estimatedSize} exceeds the budget {settings.MaxWork} by more than {InitOptions.budgetSpikeWarningThreshold}x");
+            var exceedsBudget = estimatedTriangleCount > searchOptions.TriangleBudget;
+            if (estimatedTriangleCount > searchOptions.TriangleBudget * (double)InitOptions.budgetSpikeWarningThreshold)
+                Debug.LogWarning($"Triangle count {estimatedTriangleCount} exceeds the budget {searchOptions.TriangleBudget} by more than {InitOptions.budgetSpikeWarningThreshold}x");
 
             // Root nodes that still need their first level are always processed first
-            if (settings.AllowUnlinked)
+            if (searchOptions.AlwaysCountRoots)
             {
                 bool hasPriorityNodes = false;
                 Budget.BudgetQueuePair? priorityPair = null;
@@ -510,24 +510,22 @@ namespace Valsafen
                 return null;
             }
 
-            var selectedQueue = Budget.BuildQueues(queue, exceedsBudget, settings.HiddenSettings);
+            var selectedPair = Budget.BuildQueues(queue, exceedsBudget, searchOptions.HiddenSettings);
 
-            if (selectedQueue.HasValue && exceedsBudget && estimatedSize > settings.MaxWork * 1.2 && selectedQueue.Value.Target > 0)
+            if (selectedPair.HasValue && exceedsBudget && estimatedTriangleCount > searchOptions.TriangleBudget * 1.2 && selectedPair.Value.Target > 0)
             {
                 return null;
             }
 
-            return selectedQueue;
+            return selectedPair;
         }
 
-        bool IterateActiveModelsSet(HashSet<ModelImplementation> models, Camera viewerCamera, CancellationToken ct)
+        bool UpdateActiveModels(HashSet<ModelImplementation> models, Camera viewerCamera, CancellationToken ct)
         {
             var madeChanges = false;
 
             // Add new models
-            var modelsToAdd = models;
-
-            foreach (var model in modelsToAdd)
+            foreach (var model in models)
             {
                 // Ensure new models get latest viewer camera
                 model.ViewerCamera = viewerCamera;
@@ -539,9 +537,7 @@ namespace Valsafen
             }
 
             // Remove old models
-            var modelsToRemove = _activeModels;
-
-            foreach (var model in modelsToRemove)
+            foreach (var model in _activeModels)
             {
                 if (models.Contains(model)) continue;
                 model.Discard();
@@ -609,23 +605,23 @@ namespace Valsafen
                         item.node.Retain();
                     }
 
-                    List<ModelResource> resultContents = null;
+                    List<ModelResource> loadedResources = null;
                     try
                     {
-                        resultContents = await ModelLoader.CollectModelNodesAsync(queuePair.Merged, ct);
+                        loadedResources = await ModelLoader.CollectModelNodesAsync(queuePair.Merged, ct);
 
                         foreach (var item in queuePair.Replaced)
                         {
                             item.node.DestroyRenderObject();
                         }
 
-                        foreach (var content in resultContents)
+                        foreach (var resource in loadedResources)
                         {
-                            var model = content?.node?.Model;
+                            var model = resource?.node?.Model;
 
                             if (model == null || model.IsDiscarded) continue;
 
-                            content.node.Model.ApplyNodeSettings(content, debugSettings);
+                            resource.node.Model.ApplyNodeSettings(resource, debugSettings);
                         }
 
                         foreach (var item in queuePair.Merged)
@@ -638,11 +634,11 @@ namespace Valsafen
                     }
                     catch (Exception)
                     {
-                        if (resultContents != null)
+                        if (loadedResources != null)
                         {
-                            foreach (var content in resultContents)
+                            foreach (var resource in loadedResources)
                             {
-                                content?.Dispose();
+                                resource?.Dispose();
                             }
                         }
 

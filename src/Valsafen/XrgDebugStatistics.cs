@@ -63,7 +63,7 @@ namespace Valsafen
             if (model == null || streamController == null) { return; }
             if (!model.IsInitialized) { return; }
 
-            PathCalculator.SearchOptions initOptions = streamController.InitOptions.CreateRequest(null);
+            PathCalculator.SearchOptions initOptions = streamController.InitOptions.CreateSearchOptions(null);
             partInfos.Clear();
             Process(model.GetRootNode(), partInfos, ref initOptions);
 

@@ -262,11 +262,11 @@ namespace Valsafen.Tests
             var near = Json(new BoundingBox(0, 0, 0, 1, 1, 1), new[] { 500, 50 });
             var far = Json(new BoundingBox(0, 0, 20, 1, 1, 21), new[] { 500, 50 });
             var root = Tree(Model(new Vector3(0, 0, -20)), Json(new BoundingBox(0, 0, 0, 1, 1, 21), new[] { 400, 100 }, near, far));
-            var options = new PathCalculator.SearchOptions { DefaultExponent = 1, FallbackCost = 1e9 };
+            var options = new PathCalculator.SearchOptions { DistanceFactor = 1, MaximumQuality = 1e9 };
 
             SearchState Find(int budget)
             {
-                options.MaxWork = budget;
+                options.TriangleBudget = budget;
                 return PathCalculator.FindPaths(new List<StreamNode> { root }, 2f, options).Single();
             }
 
@@ -291,7 +291,7 @@ namespace Valsafen.Tests
             Assert.Equal(1000, work);
             Assert.Equal(root.RenderChildren, state.Children.Select(c => c.Node));
             Assert.All(state.Children, c => Assert.Equal(-1, c.Lod));
-            Assert.Equal(0, PathCalculator.BuildTree(root, countEmpty: false).Item2);
+            Assert.Equal(0, PathCalculator.BuildTree(root, countRoots: false).Item2);
         }
 
         sealed class RecordingSource : IDataSource

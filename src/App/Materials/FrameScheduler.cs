@@ -3,19 +3,19 @@ using Valsafen;
 namespace App.Materials
 {
     /// <summary>
-    /// Lets work through once every <c>capacity</c> frames, and at once after <see cref="Reset"/>.
+    /// Lets work through once every <c>frameInterval</c> frames, and at once after <see cref="Reset"/>.
     /// </summary>
     internal class FrameScheduler
     {
         private readonly IFrameProvider frameProvider;
-        private readonly int capacity;
+        private readonly int frameInterval;
         private int lastFrame;
         private bool due = true;
 
-        public FrameScheduler(IFrameProvider frameProvider, int capacity)
+        public FrameScheduler(IFrameProvider frameProvider, int frameInterval)
         {
             this.frameProvider = frameProvider;
-            this.capacity = capacity;
+            this.frameInterval = frameInterval;
         }
 
         public void Reset()
@@ -26,7 +26,7 @@ namespace App.Materials
         public bool Refresh()
         {
             var frame = frameProvider.FrameCount;
-            if (!due && frame - lastFrame < capacity) return false;
+            if (!due && frame - lastFrame < frameInterval) return false;
             due = false;
             lastFrame = frame;
             return true;

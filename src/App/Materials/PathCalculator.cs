@@ -48,16 +48,16 @@ namespace App.Materials
             double qualityFactor = node.Model.QualityPriority == 0d ? MinQualityFactor : QualityScale / node.Model.QualityPriority;
             cost *= qualityFactor;
 
-            bool isUnlinkedRoot = node.Parent == null && options.AllowUnlinked;
-            if (node.HasRenderObject() && !node.IsRenderable() && !isUnlinkedRoot)
+            bool isAlwaysCountedRoot = node.Parent == null && options.AlwaysCountRoots;
+            if (node.HasRenderObject() && !node.IsRenderable() && !isAlwaysCountedRoot)
                 return double.MaxValue;
 
             double distance = node.GetDistanceWithOffset(true, true, 0d);
             double exponent;
-            if (options.ExponentThreshold > 0d && distance < options.ExponentThreshold)
-                exponent = options.LowExponent;
+            if (options.CloseUpDistance > 0d && distance < options.CloseUpDistance)
+                exponent = options.CloseUpDistanceFactor;
             else
-                exponent = options.DefaultExponent;
+                exponent = options.DistanceFactor;
 
             distance = Math.Pow(distance, exponent);
             return cost * distance;
@@ -96,7 +96,7 @@ namespace App.Materials
         }
 
         private static void PushChildren(PriorityQueue<SearchState> queue, SearchState state, StreamNode node,
-            SearchOptions options, ref double minDistance, ref int work)
+            SearchOptions options, ref double minDistance, ref int triangleCount)
         {
             foreach (var child in node.RenderChildren)
             {
@@ -110,7 +110,7 @@ namespace App.Materials
                         if (!child.IsRenderable() & recentlyOverridden)
                         {
                             var hiddenState = state.AddChild(child, -1);
-                            PushChildren(queue, hiddenState, child, options, ref minDistance, ref work);
+                            PushChildren(queue, hiddenState, child, options, ref minDistance, ref triangleCount);
                             continue;
                         }
                     }
@@ -118,7 +118,7 @@ namespace App.Materials
                     if (!child.HasRenderObject() && !child.IsInFrustum())
                     {
                         var outsideState = state.AddChild(child, -1);
-                        PushChildren(queue, outsideState, child, options, ref minDistance, ref work);
+                        PushChildren(queue, outsideState, child, options, ref minDistance, ref triangleCount);
                         continue;
                     }
                 }
@@ -126,7 +126,7 @@ namespace App.Materials
                 int lod = FindStartLod(child);
                 if (lod >= 0)
                 {
-                    double distance = child.GetDistanceWithOffset(options.IgnoreBlockers, false, 0d);
+                    double distance = child.GetDistanceWithOffset(options.DistanceToCentre, false, 0d);
                     if (distance < minDistance)
                         minDistance = distance;
 
@@ -135,22 +135,22 @@ namespace App.Materials
                     if (cost < float.MaxValue)
                     {
                         queue.Push(childState, cost);
-                        work += child.GetGeometryWeight(lod);
+                        triangleCount += child.GetGeometryWeight(lod);
                     }
                 }
                 else
                 {
                     var childState = state.AddChild(child, null);
-                    PushChildren(queue, childState, child, options, ref minDistance, ref work);
+                    PushChildren(queue, childState, child, options, ref minDistance, ref triangleCount);
                 }
             }
         }
 
-        public static List<SearchState> FindPaths(List<StreamNode> nodes, float detailFactor, SearchOptions options)
+        public static List<SearchState> FindPaths(List<StreamNode> nodes, float screenAreaRatio, SearchOptions options)
         {
             var roots = new List<SearchState>();
             var queue = new PriorityQueue<SearchState>(64);
-            int work = 0;
+            int triangleCount = 0;
             double minDistance = double.MaxValue;
             double cutoff;
 
@@ -164,14 +164,14 @@ namespace App.Materials
                 if (lod >= 0)
                 {
                     state.Lod = lod;
-                    double distance = node.GetDistanceWithOffset(options.IgnoreBlockers, false, 0d);
+                    double distance = node.GetDistanceWithOffset(options.DistanceToCentre, false, 0d);
                     if (distance < minDistance)
                         minDistance = distance;
 
                     float cost;
                     if (node.GetLod() == -1)
                     {
-                        if (options.AllowUnlinked)
+                        if (options.AlwaysCountRoots)
                             cost = 0.0001f;
                         else
                             cost = (float)Math.Min(0.1f, EvaluateCost(node, lod, options));
@@ -182,25 +182,25 @@ namespace App.Materials
                     }
 
                     queue.Push(state, cost);
-                    work += node.GetGeometryWeight(lod);
+                    triangleCount += node.GetGeometryWeight(lod);
                 }
                 else
                 {
-                    PushChildren(queue, state, node, options, ref minDistance, ref work);
+                    PushChildren(queue, state, node, options, ref minDistance, ref triangleCount);
                 }
             }
 
-            cutoff = detailFactor > fullDetailThreshold ? 0d : minDistance < options.ExponentThreshold ? 0d : options.FallbackCost;
+            cutoff = screenAreaRatio > fullDetailThreshold ? 0d : minDistance < options.CloseUpDistance ? 0d : options.MaximumQuality;
 
-            while (queue.Count > 0 && work < options.MaxWork)
+            while (queue.Count > 0 && triangleCount < options.TriangleBudget)
             {
                 float score = queue.PeekMinScore();
                 var state = queue.PopMin();
                 if (cutoff > 0d && score >= cutoff)
                     continue;
 
-                bool isUnlinkedRoot = state.Node.Parent == null && options.AllowUnlinked;
-                if (options.LogBlockedNodes && state.Node.HasRenderObject() && !state.Node.IsRenderable() && !isUnlinkedRoot)
+                bool isAlwaysCountedRoot = state.Node.Parent == null && options.AlwaysCountRoots;
+                if (options.RemoveHiddenNodeMesh && state.Node.HasRenderObject() && !state.Node.IsRenderable() && !isAlwaysCountedRoot)
                 {
                     Debug.Log(state.Node.Name + ErrorMessages.Messages.BlockedNotRenderable());
                 }
@@ -211,7 +211,7 @@ namespace App.Materials
                     {
                         int currentWeight = state.Node.GetGeometryWeight(state.Lod);
                         int delta = state.Node.GetGeometryWeight(nextLod) - currentWeight;
-                        work += delta;
+                        triangleCount += delta;
                         state.Lod = nextLod;
                         float cost = (float)EvaluateCost(state.Node, state.Lod, options);
                         queue.Push(state, cost);
@@ -232,7 +232,7 @@ namespace App.Materials
                             }
                         }
 
-                        work += childWeight - parentWeight;
+                        triangleCount += childWeight - parentWeight;
                     }
                 }
             }
@@ -240,23 +240,23 @@ namespace App.Materials
             return roots;
         }
 
-        internal static (SearchState, int) BuildTree(StreamNode node, bool requireRenderable = false, bool countEmpty = true)
+        internal static (SearchState, int) BuildTree(StreamNode node, bool requireRenderable = false, bool countRoots = true)
         {
             var state = new SearchState();
             state.Node = node;
-            int work = 0;
-            FillTree(node, state, ref work, requireRenderable, countEmpty);
-            return (state, work);
+            int triangleCount = 0;
+            FillTree(node, state, ref triangleCount, requireRenderable, countRoots);
+            return (state, triangleCount);
         }
 
-        public static void FillTree(StreamNode node, SearchState state, ref int work, bool requireRenderable, bool countEmpty = true)
+        public static void FillTree(StreamNode node, SearchState state, ref int triangleCount, bool requireRenderable, bool countRoots = true)
         {
             bool isRoot = node.Parent == null;
             bool isContainer = isRoot && node.GeometryCount == 0 && node.GetLod() == -1;
 
             if (isContainer)
             {
-                if (!countEmpty && !node.IsRenderable())
+                if (!countRoots && !node.IsRenderable())
                 {
                     state.Lod = -1;
                     state.Children = new List<SearchState>();
@@ -265,7 +265,7 @@ namespace App.Materials
 
                 state.Lod = node.GetLod();
                 state.Children = new List<SearchState>(node.RenderChildren.Count);
-                int childWork = 0;
+                int childTriangleCount = 0;
                 bool hasContent = false;
                 foreach (var child in node.RenderChildren)
                 {
@@ -281,49 +281,49 @@ namespace App.Materials
                     foreach (var child in node.RenderChildren)
                     {
                         var childState = state.AddChild(child, null);
-                        FillTree(child, childState, ref childWork, requireRenderable, false);
+                        FillTree(child, childState, ref childTriangleCount, requireRenderable, false);
                     }
                 }
 
-                if (childWork > 0)
+                if (childTriangleCount > 0)
                 {
-                    work += childWork;
+                    triangleCount += childTriangleCount;
                     return;
                 }
 
-                if (countEmpty)
+                if (countRoots)
                 {
                     int childCount = node.RenderChildren.Count;
                     if (childCount > 10)
                     {
-                        work += 5000;
+                        triangleCount += 5000;
                         return;
                     }
 
                     if (childCount > 0)
                     {
-                        work += Math.Max(1000, childCount * 500);
+                        triangleCount += Math.Max(1000, childCount * 500);
                         return;
                     }
 
-                    work += 100;
+                    triangleCount += 100;
                 }
 
                 return;
             }
 
-            if (isRoot & countEmpty & requireRenderable && !node.IsRenderable() && !isContainer)
+            if (isRoot & countRoots & requireRenderable && !node.IsRenderable() && !isContainer)
             {
                 state.Lod = node.GetLod();
                 int weight = node.GetGeometryWeight(node.GetLod());
                 if (weight > 0)
-                    work += weight;
+                    triangleCount += weight;
 
                 state.Children = new List<SearchState>(node.RenderChildren.Count);
                 foreach (var child in node.RenderChildren)
                 {
                     var childState = state.AddChild(child, null);
-                    FillTree(child, childState, ref work, false, false);
+                    FillTree(child, childState, ref triangleCount, false, false);
                 }
 
                 return;
@@ -336,10 +336,10 @@ namespace App.Materials
                 if (!requireRenderable)
                     counts = true;
                 else
-                    counts = node.IsRenderable() || isRoot & countEmpty;
+                    counts = node.IsRenderable() || isRoot & countRoots;
 
                 if (counts)
-                    work += node.GetGeometryWeight(node.GetLod());
+                    triangleCount += node.GetGeometryWeight(node.GetLod());
             }
             else
             {
@@ -347,26 +347,26 @@ namespace App.Materials
                 foreach (var child in node.RenderChildren)
                 {
                     var childState = state.AddChild(child, null);
-                    FillTree(child, childState, ref work, requireRenderable, countEmpty);
+                    FillTree(child, childState, ref triangleCount, requireRenderable, countRoots);
                 }
             }
         }
 
         public struct SearchOptions
         {
-            public int MaxWork;
-            public double DefaultExponent;
-            public double FallbackCost;
-            public bool IgnoreBlockers;
-            public double ExponentThreshold;
-            public double LowExponent;
+            public int TriangleBudget;
+            public double DistanceFactor;
+            public double MaximumQuality;
+            public bool DistanceToCentre;
+            public double CloseUpDistance;
+            public double CloseUpDistanceFactor;
             public HiddenNodeSettings HiddenSettings;
-            public bool LogBlockedNodes;
-            public bool AllowUnlinked;
-            public Plane[] CullPlanes;
-            public Vector3? TargetPosition;
-            public Vector3? OriginPosition;
-            public Matrix4x4? ViewMatrix;
+            public bool RemoveHiddenNodeMesh;
+            public bool AlwaysCountRoots;
+            public Plane[] FrustumPlanes;
+            public Vector3? CameraPosition;
+            public Vector3? ViewDirection;
+            public Matrix4x4? WorldToCamera;
         }
     }
 }
