@@ -458,7 +458,7 @@ namespace Valsafen
                     PathCalculator.BuildTree(plannedRoot.Node, searchOptions.RemoveHiddenNodeMesh, searchOptions.AlwaysCountRoots);
                 estimatedTriangleCount += triangleCount;
 
-                Budget.Create(currentTree, plannedRoot, queue, hiddenNodesEnabled,
+                Budget.AddPairs(currentTree, plannedRoot, queue, hiddenNodesEnabled,
                     hiddenNodesEnabled ? searchOptions.HiddenSettings : null,
                     hiddenNodesEnabled ? searchOptions.FrustumPlanes : null,
                     hiddenNodesEnabled ? searchOptions.CameraPosition : null);
@@ -475,7 +475,7 @@ namespace Valsafen
                 Budget.BudgetQueuePair? priorityPair = null;
                 foreach (var budgetPair in queue)
                 {
-                    foreach (var item in budgetPair.Merged)
+                    foreach (var item in budgetPair.ToLoad)
                     {
                         if (item.node.Parent == null && item.node.GetLod() == -1)
                         {
@@ -498,9 +498,9 @@ namespace Valsafen
             int positiveTargetNodes = 0;
             foreach (var entry in queue)
             {
-                if (entry.Target < 0)
+                if (entry.TriangleDelta < 0)
                     negativeTargetNodes++;
-                else if (entry.Target > 0)
+                else if (entry.TriangleDelta > 0)
                     positiveTargetNodes++;
             }
 
@@ -510,9 +510,9 @@ namespace Valsafen
                 return null;
             }
 
-            var selectedPair = Budget.BuildQueues(queue, exceedsBudget, searchOptions.HiddenSettings);
+            var selectedPair = Budget.SelectPair(queue, exceedsBudget, searchOptions.HiddenSettings);
 
-            if (selectedPair.HasValue && exceedsBudget && estimatedTriangleCount > searchOptions.TriangleBudget * 1.2 && selectedPair.Value.Target > 0)
+            if (selectedPair.HasValue && exceedsBudget && estimatedTriangleCount > searchOptions.TriangleBudget * 1.2 && selectedPair.Value.TriangleDelta > 0)
             {
                 return null;
             }
@@ -576,10 +576,10 @@ namespace Valsafen
         async Task ProcessDownloads(Budget.BudgetQueuePair queuePair, CancellationToken ct)
         {
             // Nodes that are loaded again are not replaced
-            if (queuePair.Merged.Count > 0 && queuePair.Replaced.Count > 0)
+            if (queuePair.ToLoad.Count > 0 && queuePair.Replaced.Count > 0)
             {
-                var names = new HashSet<string>(queuePair.Merged.Count);
-                foreach (var item in queuePair.Merged)
+                var names = new HashSet<string>(queuePair.ToLoad.Count);
+                foreach (var item in queuePair.ToLoad)
                 {
                     names.Add(item.node.Name);
                 }
@@ -608,7 +608,7 @@ namespace Valsafen
                     List<ModelResource> loadedResources = null;
                     try
                     {
-                        loadedResources = await ModelLoader.CollectModelNodesAsync(queuePair.Merged, ct);
+                        loadedResources = await ModelLoader.CollectModelNodesAsync(queuePair.ToLoad, ct);
 
                         foreach (var item in queuePair.Replaced)
                         {
@@ -624,7 +624,7 @@ namespace Valsafen
                             resource.node.Model.ApplyNodeSettings(resource, debugSettings);
                         }
 
-                        foreach (var item in queuePair.Merged)
+                        foreach (var item in queuePair.ToLoad)
                         {
                             if (item.lod == -1)
                             {

@@ -252,23 +252,23 @@ namespace Valsafen.Tests
             var target = State(root, 0, State(a, 0), State(b, 1), State(c, 0, State(c.RenderChildren[0], 2), State(c.RenderChildren[1], 1)));
             var queue = new List<Budget.BudgetQueuePair>();
 
-            Budget.Create(current, target, queue, false, null, null, null);
+            Budget.AddPairs(current, target, queue, false, null, null, null);
 
             Assert.Equal(new[]
             {
                 ("2_0@2 2_1@1", "2@1", 2 + 8 - 8, 330L),
                 ("1@1", "1_0@1 1_1@0", 8 - 8 - 32, 300L),
                 ("0@0", "0@2", 32 - 2, 3000L),
-            }, queue.Select(p => (Describe(p.Merged), Describe(p.Replaced), p.Target, p.SizeInBytes)));
+            }, queue.Select(p => (Describe(p.ToLoad), Describe(p.Replaced), p.TriangleDelta, p.SizeInBytes)));
             queue.Clear();
-            Budget.Create(current, current, queue, false, null, null, null);
+            Budget.AddPairs(current, current, queue, false, null, null, null);
             Assert.Empty(queue);
 
             // A hidden node is made coarser, never finer.
             c.SetOverridden(true);
-            Budget.Create(State(root, -1, State(c, 0)), State(root, -1, State(c, 2)), queue, false, null, null, null);
-            Budget.Create(State(root, -1, State(c, 2)), State(root, -1, State(c, 0)), queue, false, null, null, null);
-            Assert.Equal(new[] { "2@2 2@0" }, queue.Select(p => Describe(p.Merged) + " " + Describe(p.Replaced)));
+            Budget.AddPairs(State(root, -1, State(c, 0)), State(root, -1, State(c, 2)), queue, false, null, null, null);
+            Budget.AddPairs(State(root, -1, State(c, 2)), State(root, -1, State(c, 0)), queue, false, null, null, null);
+            Assert.Equal(new[] { "2@2 2@0" }, queue.Select(p => Describe(p.ToLoad) + " " + Describe(p.Replaced)));
         }
 
         [Fact]
@@ -280,7 +280,7 @@ namespace Valsafen.Tests
         }
 
         static Budget.BudgetQueuePair Pair(int target, NodeSnapshot merged, params NodeSnapshot[] replaced) =>
-            new Budget.BudgetQueuePair { Merged = new List<NodeSnapshot> { merged }, Replaced = replaced.ToList(), Target = target };
+            new Budget.BudgetQueuePair { ToLoad = new List<NodeSnapshot> { merged }, Replaced = replaced.ToList(), TriangleDelta = target };
 
         [Fact]
         public void BudgetBuildQueues_UnderBudgetAddsDetail_OverBudgetRemovesTheMost()
@@ -294,15 +294,15 @@ namespace Valsafen.Tests
             var queue = new List<Budget.BudgetQueuePair> { small, finer, merge };
             var settings = new HiddenNodeSettings();
 
-            Assert.Equal(30, Budget.BuildQueues(queue, false, null)?.Target);
-            Assert.Equal(-56, Budget.BuildQueues(queue, true, null)?.Target);
-            Assert.Equal(-6, Budget.BuildQueues(new List<Budget.BudgetQueuePair> { small, merge }, false, null)?.Target);
+            Assert.Equal(30, Budget.SelectPair(queue, false, null)?.TriangleDelta);
+            Assert.Equal(-56, Budget.SelectPair(queue, true, null)?.TriangleDelta);
+            Assert.Equal(-6, Budget.SelectPair(new List<Budget.BudgetQueuePair> { small, merge }, false, null)?.TriangleDelta);
             queue.Add(firstLevel);
-            Assert.Equal(2, Budget.BuildQueues(queue, true, settings)?.Target);
+            Assert.Equal(2, Budget.SelectPair(queue, true, settings)?.TriangleDelta);
             settings.allowHighPriorityBudgetOverride = false;
-            Assert.Equal(-56, Budget.BuildQueues(queue, true, settings)?.Target);
-            Assert.Null(Budget.BuildQueues(new List<Budget.BudgetQueuePair> { finer }, true, null));
-            Assert.Null(Budget.BuildQueues(new List<Budget.BudgetQueuePair>(), false, null));
+            Assert.Equal(-56, Budget.SelectPair(queue, true, settings)?.TriangleDelta);
+            Assert.Null(Budget.SelectPair(new List<Budget.BudgetQueuePair> { finer }, true, null));
+            Assert.Null(Budget.SelectPair(new List<Budget.BudgetQueuePair>(), false, null));
         }
 
         sealed class Frames : IFrameProvider

@@ -10,14 +10,14 @@ namespace App.Materials
     internal static class Budget
     {
         /// <summary>
-        /// One load step: load <see cref="Merged"/>, then destroy <see cref="Replaced"/>.
+        /// One load step: load <see cref="ToLoad"/>, then destroy <see cref="Replaced"/>.
         /// </summary>
         public struct BudgetQueuePair
         {
-            public List<NodeSnapshot> Merged;
+            public List<NodeSnapshot> ToLoad;
             public List<NodeSnapshot> Replaced;
             /// <summary>Change of the triangle count.</summary>
-            public int Target;
+            public int TriangleDelta;
             /// <summary>Bytes to fetch.</summary>
             public long SizeInBytes;
         }
@@ -26,7 +26,7 @@ namespace App.Materials
         /// Adds, in distance order, a pair for each place where <paramref name="current"/> and <paramref name="target"/> differ:
         /// a node at another LOD, a rendered node split into its children, or rendered children merged into their parent.
         /// </summary>
-        public static void Create(SearchState current, SearchState target, List<BudgetQueuePair> queue, bool hiddenEnabled,
+        public static void AddPairs(SearchState current, SearchState target, List<BudgetQueuePair> queue, bool hiddenEnabled,
             HiddenNodeSettings settings, Plane[] frustumPlanes, Vector3? viewPoint)
         {
             if (hiddenEnabled) UpdateHidden(current, settings, frustumPlanes, viewPoint);
@@ -104,17 +104,17 @@ namespace App.Materials
             return result;
         }
 
-        private static void Add(List<BudgetQueuePair> queue, List<NodeSnapshot> merged, List<NodeSnapshot> replaced)
+        private static void Add(List<BudgetQueuePair> queue, List<NodeSnapshot> toLoad, List<NodeSnapshot> replaced)
         {
-            var pair = new BudgetQueuePair { Merged = merged, Replaced = replaced };
-            foreach (var item in merged)
+            var pair = new BudgetQueuePair { ToLoad = toLoad, Replaced = replaced };
+            foreach (var item in toLoad)
             {
-                pair.Target += item.node.GetGeometryWeight(item.lod);
+                pair.TriangleDelta += item.node.GetGeometryWeight(item.lod);
                 pair.SizeInBytes += item.node.GetGeometrySize(item.lod);
             }
 
             foreach (var item in replaced)
-                pair.Target -= item.node.GetGeometryWeight(item.lod);
+                pair.TriangleDelta -= item.node.GetGeometryWeight(item.lod);
 
             var distance = GetDistance(pair);
             var index = queue.Count;
@@ -125,7 +125,7 @@ namespace App.Materials
         private static double GetDistance(BudgetQueuePair pair)
         {
             var distance = double.MaxValue;
-            foreach (var item in pair.Merged)
+            foreach (var item in pair.ToLoad)
             {
                 if (item.node.GetDistance() < distance) distance = item.node.GetDistance();
             }
@@ -138,7 +138,7 @@ namespace App.Materials
         /// first when <see cref="HiddenNodeSettings.allowHighPriorityBudgetOverride"/>); else the nearest that adds
         /// detail, or the nearest other one. Null when there is nothing to do.
         /// </summary>
-        public static BudgetQueuePair? BuildQueues(List<BudgetQueuePair> queue, bool exceedsBudget, HiddenNodeSettings settings)
+        public static BudgetQueuePair? SelectPair(List<BudgetQueuePair> queue, bool exceedsBudget, HiddenNodeSettings settings)
         {
             if (queue.Count == 0) return null;
 
@@ -146,7 +146,7 @@ namespace App.Materials
             {
                 foreach (var pair in queue)
                 {
-                    if (pair.Target > 0) return pair;
+                    if (pair.TriangleDelta > 0) return pair;
                 }
 
                 return queue[0];
@@ -156,14 +156,14 @@ namespace App.Materials
             {
                 foreach (var pair in queue)
                 {
-                    if (pair.Replaced.Count == 0 && pair.Merged.Exists(item => item.node.Depth <= 1)) return pair;
+                    if (pair.Replaced.Count == 0 && pair.ToLoad.Exists(item => item.node.Depth <= 1)) return pair;
                 }
             }
 
             BudgetQueuePair? best = null;
             foreach (var pair in queue)
             {
-                if (pair.Target < 0 && (best == null || pair.Target < best.Value.Target)) best = pair;
+                if (pair.TriangleDelta < 0 && (best == null || pair.TriangleDelta < best.Value.TriangleDelta)) best = pair;
             }
 
             return best;
