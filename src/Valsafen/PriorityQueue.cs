@@ -7,38 +7,38 @@ namespace Valsafen
     {
         public PriorityQueue(int capacity = 64)
         {
-            list = new List<HeapEntry>(capacity);
-            dict = new Dictionary<T, int>(capacity);
+            heap = new List<HeapEntry>(capacity);
+            indices = new Dictionary<T, int>(capacity);
         }
 
         public void Push(T item, float priority)
         {
             var node = new HeapEntry(priority, item);
-            list.Add(node);
-            int index = list.Count - 1;
-            dict[item] = index;
+            heap.Add(node);
+            int index = heap.Count - 1;
+            indices[item] = index;
             UpHeap(index);
         }
 
         public T PopMin()
         {
-            if (list.Count == 0)
+            if (heap.Count == 0)
                 return default;
 
-            var minItem = list[0].Item;
-            dict.Remove(minItem);
-            int lastIndex = list.Count - 1;
+            var minItem = heap[0].Item;
+            indices.Remove(minItem);
+            int lastIndex = heap.Count - 1;
 
             if (lastIndex > 0)
             {
-                list[0] = list[lastIndex];
-                dict[list[0].Item] = 0;
-                list.RemoveAt(lastIndex);
+                heap[0] = heap[lastIndex];
+                indices[heap[0].Item] = 0;
+                heap.RemoveAt(lastIndex);
                 DownHeap(0);
             }
             else
             {
-                list.Clear();
+                heap.Clear();
             }
 
             return minItem;
@@ -46,18 +46,18 @@ namespace Valsafen
 
         public float PeekMinScore()
         {
-            if (list.Count == 0)
+            if (heap.Count == 0)
                 return float.NaN;
-            return list[0].Priority;
+            return heap[0].Priority;
         }
 
         public void UpdatePriority(T item, float newPriority)
         {
-            if (!dict.TryGetValue(item, out int index))
+            if (!indices.TryGetValue(item, out int index))
                 throw new ArgumentException("Item not found in queue");
 
-            float oldPriority = list[index].Priority;
-            list[index] = new HeapEntry(newPriority, item);
+            float oldPriority = heap[index].Priority;
+            heap[index] = new HeapEntry(newPriority, item);
 
             if (newPriority < oldPriority)
                 UpHeap(index);
@@ -65,46 +65,46 @@ namespace Valsafen
                 DownHeap(index);
         }
 
-        public int Count => list.Count;
+        public int Count => heap.Count;
 
         private void UpHeap(int i)
         {
-            var node = list[i];
+            var node = heap[i];
             while (i > 0)
             {
                 int parent = (i - 1) / 2;
-                if (list[parent].Priority <= node.Priority)
+                if (heap[parent].Priority <= node.Priority)
                     break;
-                list[i] = list[parent];
+                heap[i] = heap[parent];
                 i = parent;
             }
 
-            list[i] = node;
-            dict[node.Item] = i;
+            heap[i] = node;
+            indices[node.Item] = i;
         }
 
         private void DownHeap(int i)
         {
-            var node = list[i];
-            int n = list.Count;
+            var node = heap[i];
+            int n = heap.Count;
             while (true)
             {
                 int left = 2 * i + 1;
                 int right = left + 1;
-                int smallest = (right < n && list[right].Priority < list[left].Priority) ? right : left;
-                if (smallest >= n || node.Priority <= list[smallest].Priority)
+                int smallest = (right < n && heap[right].Priority < heap[left].Priority) ? right : left;
+                if (smallest >= n || node.Priority <= heap[smallest].Priority)
                     break;
 
-                list[i] = list[smallest];
+                heap[i] = heap[smallest];
                 i = smallest;
             }
 
-            list[i] = node;
-            dict[node.Item] = i;
+            heap[i] = node;
+            indices[node.Item] = i;
         }
 
-        private readonly List<HeapEntry> list;
-        private readonly Dictionary<T, int> dict;
+        private readonly List<HeapEntry> heap;
+        private readonly Dictionary<T, int> indices;
 
         private struct HeapEntry
         {

@@ -23,7 +23,7 @@ namespace Valsafen
 		public int qualityLevel { get; private set; }
 
 		private Transform m_Transform;
-		private StreamNode m_MeshReferences;
+		private StreamNode m_RootNode;
 		private IDataSource m_DataSource;
 		private Material m_Material;
 		private	List<ModelResource> m_Meshes;
@@ -55,35 +55,35 @@ namespace Valsafen
             Init(cancellationToken).ContinueWith(t => Debug.LogException(t.Exception), TaskContinuationOptions.OnlyOnFaulted);
         }
 
-        private List<StreamNode> GetMeshesAtLevel(List<StreamNode> meshes)
+        private List<StreamNode> GetNodesAtLevel(List<StreamNode> nodes)
 		{
-			var meshesAtLevel = new List<StreamNode>();
+			var nodesAtLevel = new List<StreamNode>();
 
-			foreach (var nestedMesh in meshes)
+			foreach (var node in nodes)
 			{
-				if (nestedMesh.RenderChildren.Count > 0)
+				if (node.RenderChildren.Count > 0)
 				{
-					meshesAtLevel.AddRange(nestedMesh.RenderChildren);
+					nodesAtLevel.AddRange(node.RenderChildren);
 				}
 				else
 				{
-					meshesAtLevel.Add(nestedMesh);
+					nodesAtLevel.Add(node);
 				}
 			}
 
-			return meshesAtLevel;
+			return nodesAtLevel;
 		}
 
-        private List<StreamNode> GetMeshesAtLevel(StreamNode initial, int levels)
+        private List<StreamNode> GetNodesAtLevel(StreamNode root, int levels)
         {
-			List<StreamNode> allMeshesAtRequestedLevel = new List<StreamNode>();
-			allMeshesAtRequestedLevel.Add(initial);
+			List<StreamNode> nodesAtLevel = new List<StreamNode>();
+			nodesAtLevel.Add(root);
             for (int i = 0; i < levels; i++)
             {
-				allMeshesAtRequestedLevel = GetMeshesAtLevel(allMeshesAtRequestedLevel);
+				nodesAtLevel = GetNodesAtLevel(nodesAtLevel);
             }
 
-            return allMeshesAtRequestedLevel;
+            return nodesAtLevel;
         }
 
         private async Task Init(CancellationToken cancellationToken)
@@ -99,24 +99,22 @@ namespace Valsafen
 
 			m_DataSource = await DataSourceLoader.FetchRawAsync(this.url, cancellationToken);
 
-			m_MeshReferences = (await ModelLoader.LoadModelAsync(m_DataSource, new ModelImplementation(m_DataSource, this.hashCode, this.url, cancellationToken), materialFlags, cancellationToken)).Root;
+			m_RootNode = (await ModelLoader.LoadModelAsync(m_DataSource, new ModelImplementation(m_DataSource, this.hashCode, this.url, cancellationToken), materialFlags, cancellationToken)).Root;
 
-			var baseMeshes = new List<StreamNode>();
+			var meshNodes = new List<StreamNode>();
 
-			ModelLoader.CollectMeshNodes(m_MeshReferences, baseMeshes);
+			ModelLoader.CollectMeshNodes(m_RootNode, meshNodes);
 
-			List<NodeSnapshot> subMeshes = new List<NodeSnapshot>();
+			List<NodeSnapshot> nodesToLoad = new List<NodeSnapshot>();
 
-			foreach (var baseMesh in baseMeshes)
+			foreach (var meshNode in meshNodes)
 			{
-				subMeshes.Add(new NodeSnapshot(baseMesh, Math.Min(baseMesh.GetMaxLod(), qualityLevel)));
+				nodesToLoad.Add(new NodeSnapshot(meshNode, Math.Min(meshNode.GetMaxLod(), qualityLevel)));
 			}
 
             try
 			{
-				var instantiationTasks = await ModelLoader.CollectModelNodesAsync(subMeshes, cancellationToken);
-
-				m_Meshes = instantiationTasks;
+				m_Meshes = await ModelLoader.CollectModelNodesAsync(nodesToLoad, cancellationToken);
 				if (m_Disposed) m_Meshes.ForEach(mesh => mesh.Dispose());
 			}
 			catch (Exception)
@@ -134,9 +132,9 @@ namespace Valsafen
 
 			if (m_Meshes != null)
 			{
-				foreach (ModelResource current in m_Meshes)
+				foreach (ModelResource resource in m_Meshes)
 				{
-					Graphics.DrawMesh(current.textures.GetValue().Mesh, m_Transform.localToWorldMatrix, current.materials.GetValue(), renderLayer);
+					Graphics.DrawMesh(resource.textures.GetValue().Mesh, m_Transform.localToWorldMatrix, resource.materials.GetValue(), renderLayer);
 				}
 			}
 		}

@@ -12,14 +12,14 @@ namespace Valsafen
     {
         public struct MeshColliderData
         {
-            public Mesh MeshColliderMeshRef;
+            public Mesh ColliderMesh;
             public JobHandle BakeMeshJobHandle;
         }
 
         private BoundingBox localBox;
         private ModelImplementation model;
         private StreamNode node;
-        private double visibilityPoint;
+        private double visibility;
         private int visibilityFrame = -1;
 
         public void Initialize(BoundingBox localBox, ModelImplementation model, MeshColliderData data,
@@ -28,7 +28,7 @@ namespace Valsafen
             this.localBox = localBox;
             this.model = model;
             data.BakeMeshJobHandle.Complete();
-            gameObject.AddComponent<MeshCollider>().sharedMesh = data.MeshColliderMeshRef;
+            gameObject.AddComponent<MeshCollider>().sharedMesh = data.ColliderMesh;
         }
 
         public void SetStreamNode(StreamNode node) => this.node = node;
@@ -37,7 +37,7 @@ namespace Valsafen
         /// Share (0..1) of the sample points of the node's world box (its centre and corners) that a ray from the
         /// viewer camera reaches before any other collider on the model's layer; 1 without a camera.
         /// </summary>
-        public double VisibilityPoint
+        public double Visibility
         {
             get
             {
@@ -45,7 +45,7 @@ namespace Valsafen
                 if (camera == null || node == null)
                     return 1.0;
                 if (visibilityFrame == Time.frameCount)
-                    return visibilityPoint;
+                    return visibility;
                 visibilityFrame = Time.frameCount;
                 var box = localBox.ToWorldBounds(transform);
                 var origin = camera.transform.position;
@@ -59,8 +59,8 @@ namespace Valsafen
                         || hit.collider.gameObject == node.RenderObject)
                         reached++;
                 }
-                visibilityPoint = reached / 9.0;
-                return visibilityPoint;
+                visibility = reached / 9.0;
+                return visibility;
             }
         }
     }

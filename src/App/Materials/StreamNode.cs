@@ -306,7 +306,7 @@ namespace App.Materials
         public double GetVisibility()
         {
             if (this.occlusionCulling is not null)
-                return occlusionCulling.VisibilityPoint;
+                return occlusionCulling.Visibility;
             return this.Parent != null ? this.Parent.GetVisibility() : 1.0;
         }
 
@@ -757,7 +757,7 @@ namespace App.Materials
                     var meshColliderData =
                         new Valsafen.StreamingOcclusionCullingObject.MeshColliderData()
                         {
-                            MeshColliderMeshRef = mesh,
+                            ColliderMesh = mesh,
                             BakeMeshJobHandle = bakeMeshJobHandle
                         };
                     occlusionCulling.Initialize(GetLocalBox(), Model, meshColliderData, bboxOnlyConfig);
