@@ -332,8 +332,8 @@ namespace Valsafen.Tests
             var node = Tree(Far).RenderChildren[1];
 
             // Leaves x 3..4 and 4..5 (y 0..1, z 0..2).
-            Assert.Equal(1 + 4 + 4, node.GetDistanceTo(new Vector3(6, 3, -2)), 4);
-            Assert.Equal(0, node.GetDistanceTo(new Vector3(3.5f, 0.5f, 1)));
+            Assert.Equal(1 + 4 + 4, node.GetSquaredDistanceTo(new Vector3(6, 3, -2)), 4);
+            Assert.Equal(0, node.GetSquaredDistanceTo(new Vector3(3.5f, 0.5f, 1)));
         }
     }
 }

@@ -139,7 +139,7 @@ namespace App.Materials
                         double effectiveDistance;
                         if (GetLocalBox().Contains(position) || distance < partitioningMaxDistance)
                         {
-                            var squaredSurfaceDistance = this.GetDistanceTo(position);
+                            var squaredSurfaceDistance = this.GetSquaredDistanceTo(position);
                             if (squaredSurfaceDistance < double.MaxValue)
                             {
                                 hasSurfaceDistance = true;
@@ -616,7 +616,7 @@ namespace App.Materials
             Parent?.MarkBoundingBoxesDirty();
         }
 
-        public double GetDistanceTo(Vector3 point)
+        public double GetSquaredDistanceTo(Vector3 point)
         {
             return BoundingBoxExtensions.GetSquaredDistanceToNearestLeaf(this, point);
         }
