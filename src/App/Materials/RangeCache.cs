@@ -13,9 +13,9 @@ namespace App.Materials
     {
         private volatile bool disposed;
         private long _totalDataSizeBytes;
-        private bool isTaskRunning;
+        private bool isFlushLoopRunning;
         private readonly CancellationTokenSource cts = new CancellationTokenSource();
-        private readonly ConcurrentDictionary<string, CacheEntry> _statsRegistry = new ConcurrentDictionary<string, CacheEntry>();
+        private readonly ConcurrentDictionary<string, HostStats> _statsRegistry = new ConcurrentDictionary<string, HostStats>();
 
         internal static readonly int FlushIntervalSeconds = 60;
         internal static readonly long MaxCacheBytes = 104857600;
@@ -53,7 +53,7 @@ namespace App.Materials
                     cts.Cancel();
                     _statsRegistry.Clear();
                     _totalDataSizeBytes = 0;
-                    isTaskRunning = false;
+                    isFlushLoopRunning = false;
                     cts.Dispose();
                 }
                 catch (Exception e)
@@ -82,8 +82,8 @@ namespace App.Materials
             {
                 return true;
             }
-            var isStatsExists = _statsRegistry.TryGetValue(host, out var stats);
-            return !isStatsExists || (stats.Size + length) <= MaxCacheBytes;
+            var hasStats = _statsRegistry.TryGetValue(host, out var stats);
+            return !hasStats || (stats.Size + length) <= MaxCacheBytes;
         }
 
         internal async Task RunPeriodicFlushAsync()
@@ -193,21 +193,21 @@ namespace App.Materials
             {
                 return;
             }
-            var startRange = webRequestInfo.XRGWebRequestInfo.StartPosition;
+            var start = webRequestInfo.XRGWebRequestInfo.StartPosition;
             var length = webRequestInfo.XRGWebRequestInfo.EndPosition - webRequestInfo.XRGWebRequestInfo.StartPosition + 1;
             if (length < 2)
             {
                 return;
             }
-            var stats = _statsRegistry.GetOrAdd(host, (_) => new CacheEntry());
-            var item =  new Segment
+            var stats = _statsRegistry.GetOrAdd(host, (_) => new HostStats());
+            var segment =  new Segment
             {
                 Bytes = length,
                 Timestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
-                StartOffset = startRange,
-                EndOffset = startRange + length
+                StartOffset = start,
+                EndOffset = start + length
             };
-            stats.Segments.Add(item);
+            stats.Segments.Add(segment);
             stats.Size = stats.Size + length;
             Interlocked.Add(ref _totalDataSizeBytes, length);
             if (stats.Segments.Count > MaxSegmentsPerEntry)
@@ -219,35 +219,35 @@ namespace App.Materials
                _ = UploadEntryAsync(host);
             }
 
-            if (!isTaskRunning)
+            if (!isFlushLoopRunning)
             {
                 // This task will run indefinitely unless the application stops or invokes Dispose.
-                isTaskRunning = true;
+                isFlushLoopRunning = true;
                 _ = RunPeriodicFlushAsync();
             }
         }
 
-        private void Merge(CacheEntry stats)
+        private void Merge(HostStats stats)
         {
-            var delta = stats.Segments.Count - MaxSegmentsPerEntry + 1;
-            var itemsToBeMerged = stats.Segments.GetRange(0, delta);
+            var mergeCount = stats.Segments.Count - MaxSegmentsPerEntry + 1;
+            var mergedSegments = stats.Segments.GetRange(0, mergeCount);
             long totalSize = 0; long totalTimestamp = 0; long minRange = long.MaxValue; long maxRange = long.MinValue;
-            foreach (var item in itemsToBeMerged)
+            foreach (var segment in mergedSegments)
             {
-                totalSize += item.Bytes;
-                totalTimestamp += item.Timestamp;
-                minRange = Math.Min(minRange, item.StartOffset);
-                maxRange = Math.Max(maxRange, item.EndOffset);
+                totalSize += segment.Bytes;
+                totalTimestamp += segment.Timestamp;
+                minRange = Math.Min(minRange, segment.StartOffset);
+                maxRange = Math.Max(maxRange, segment.EndOffset);
             }
-            var newItem = new Segment
+            var mergedSegment = new Segment
             {
                 Bytes = totalSize,
-                Timestamp = totalTimestamp / delta,
+                Timestamp = totalTimestamp / mergeCount,
                 StartOffset = minRange,
                 EndOffset = maxRange
             };
-            stats.Segments.RemoveRange(0, delta);
-            stats.Segments.Insert(0, newItem);
+            stats.Segments.RemoveRange(0, mergeCount);
+            stats.Segments.Insert(0, mergedSegment);
         }
 
         internal string ExtractHost(string url)
@@ -264,7 +264,7 @@ namespace App.Materials
             }
         }
 
-        private class CacheEntry
+        private class HostStats
         {
             private long size;
             private bool isUploading;

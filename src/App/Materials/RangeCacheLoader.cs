@@ -9,7 +9,7 @@ namespace App.Materials
 {
     internal class RangeCacheLoader : IEquatable<RangeCacheLoader>
     {
-        private readonly IDataSource _ds;
+        private readonly IDataSource _dataSource;
 
         private readonly List<PendingRequest> _requests;
         private readonly List<PendingRequest> _cachedRequests;
@@ -17,9 +17,9 @@ namespace App.Materials
         private static readonly List<List<PendingRequest>> _batches = new List<List<PendingRequest>>();
         private static readonly Dictionary<string, List<PendingRequest>> _diskBatches = new Dictionary<string, List<PendingRequest>>();
 
-        public RangeCacheLoader(IDataSource ds)
+        public RangeCacheLoader(IDataSource dataSource)
         {
-            _ds = ds;
+            _dataSource = dataSource;
             _requests = new List<PendingRequest>();
             _cachedRequests = new List<PendingRequest>();
             _tasks = new List<Task>();
@@ -89,30 +89,30 @@ namespace App.Materials
             }
         }
 
-        private List<List<PendingRequest>> GetBatches(List<PendingRequest> sortedRequests)
+        private List<List<PendingRequest>> GetBatches(List<PendingRequest> requests)
         {
-            if(sortedRequests.Count == 0)
+            if(requests.Count == 0)
                 return _batches;
 
             _batches.Clear();
 
-            sortedRequests.Sort((a, b) => a.Range.Start.CompareTo(b.Range.Start));
+            requests.Sort((a, b) => a.Range.Start.CompareTo(b.Range.Start));
             var batch = new List<PendingRequest>();
-            batch.Add(sortedRequests[0]);
-            var batchStart = sortedRequests[0].Range.Start + sortedRequests[0].Range.Length;
+            batch.Add(requests[0]);
+            var previousEnd = requests[0].Range.Start + requests[0].Range.Length;
 
-            for(var i = 1; i < sortedRequests.Count; ++i)
+            for(var i = 1; i < requests.Count; ++i)
             {
-                var request = sortedRequests[i];
+                var request = requests[i];
 
-                if(request.Range.Start - batchStart > MaxGapBytes)
+                if(request.Range.Start - previousEnd > MaxGapBytes)
                 {
                     _batches.Add(batch);
                     batch = new List<PendingRequest>();
                 }
 
                 batch.Add(request);
-                batchStart = request.Range.Start + request.Range.Length;
+                previousEnd = request.Range.Start + request.Range.Length;
             }
 
             _batches.Add(batch);
@@ -126,14 +126,14 @@ namespace App.Materials
 
             foreach(var request in requests)
             {
-                var file = Valsafen.DownloadingCache.GetDiskFileName(request.Key);
+                var diskFile = Valsafen.DownloadingCache.GetDiskFileName(request.Key);
 
-                if(file is not null)
+                if(diskFile is not null)
                 {
-                    if(!_diskBatches.TryGetValue(file, out var list))
+                    if(!_diskBatches.TryGetValue(diskFile, out var list))
                     {
                         list = new List<PendingRequest>();
-                        _diskBatches[file] = list;
+                        _diskBatches[diskFile] = list;
                     }
 
                     list.Add(request);
@@ -156,7 +156,7 @@ namespace App.Materials
                         request.Completion.SetException(new Exception("External: Failed to download " + request.Key));
                     else
                     {
-                        Valsafen.DownloadingCache.MemoryInsert(request.Key, requestContent, _ds.EnableDiskCache);
+                        Valsafen.DownloadingCache.MemoryInsert(request.Key, requestContent, _dataSource.EnableDiskCache);
                         request.Completion.SetResult(requestContent);
                     }
                 }
@@ -169,7 +169,7 @@ namespace App.Materials
             }
         }
 
-        private bool NeedsBatching(List<PendingRequest> batch)
+        private bool MustDownloadSeparately(List<PendingRequest> batch)
         {
             if(batch.Count <= 1)
                 return true;
@@ -188,31 +188,31 @@ namespace App.Materials
         {
             try
             {
-                if(batch.Count == 1 || NeedsBatching(batch))
+                if(batch.Count == 1 || MustDownloadSeparately(batch))
                 {
                     foreach(var request in batch)
                     {
-                        var requestContent = await _ds.DownloadRange(request.Range.Start, request.Range.Length, ct);
-                        Valsafen.DownloadingCache.MemoryInsert(request.Key, requestContent, _ds.EnableDiskCache);
+                        var requestContent = await _dataSource.DownloadRange(request.Range.Start, request.Range.Length, ct);
+                        Valsafen.DownloadingCache.MemoryInsert(request.Key, requestContent, _dataSource.EnableDiskCache);
                         request.Completion.SetResult(requestContent);
                     }
                 }
                 else
                 {
                     var batchStart = batch[0].Range.Start;
-                    var batchEndInclusive = (batch[^1].Range.Start + batch[^1].Range.Length);
-                    var batchLength = batchEndInclusive - batchStart;
+                    var batchEnd = (batch[^1].Range.Start + batch[^1].Range.Length);
+                    var batchLength = batchEnd - batchStart;
 
-                    var requestContent = await _ds.DownloadRange(batchStart, batchLength, ct);
+                    var batchContent = await _dataSource.DownloadRange(batchStart, batchLength, ct);
 
                     foreach(var request in batch)
                     {
                         var offset = (int)(request.Range.Start - batchStart);
 
                         var requestData = new byte[request.Range.Length];
-                        Buffer.BlockCopy(requestContent, offset, requestData, 0, (int)request.Range.Length);
+                        Buffer.BlockCopy(batchContent, offset, requestData, 0, (int)request.Range.Length);
 
-                        Valsafen.DownloadingCache.MemoryInsert(request.Key, requestData, _ds.EnableDiskCache);
+                        Valsafen.DownloadingCache.MemoryInsert(request.Key, requestData, _dataSource.EnableDiskCache);
                         request.Completion.SetResult(requestData);
                     }
                 }
@@ -233,7 +233,7 @@ namespace App.Materials
             if(Valsafen.DownloadingCache.MemoryContains(key))
                 return Task.FromResult(Valsafen.DownloadingCache.MemoryRetrieve(key));
 
-            if(_ds.EnableDiskCache && Valsafen.DownloadingCache.DiskContains(key))
+            if(_dataSource.EnableDiskCache && Valsafen.DownloadingCache.DiskContains(key))
             {
                 var cachedRequest = new PendingRequest { Completion = new TaskCompletionSource<byte[]>(), Key = key };
                 _cachedRequests.Add(cachedRequest);
@@ -298,7 +298,7 @@ namespace App.Materials
             if(ReferenceEquals(this, other))
                 return true;
 
-            return Equals(_ds, other._ds) && Equals(_requests, other._requests) && Equals(_cachedRequests, other._cachedRequests) && Equals(_tasks, other._tasks);
+            return Equals(_dataSource, other._dataSource) && Equals(_requests, other._requests) && Equals(_cachedRequests, other._cachedRequests) && Equals(_tasks, other._tasks);
         }
 
         public override bool Equals(object obj)
@@ -317,7 +317,7 @@ namespace App.Materials
 
         public override int GetHashCode()
         {
-            return HashCode.Combine(_ds, _requests, _cachedRequests, _tasks);
+            return HashCode.Combine(_dataSource, _requests, _cachedRequests, _tasks);
         }
 
         public static bool operator ==(RangeCacheLoader left, RangeCacheLoader right)
