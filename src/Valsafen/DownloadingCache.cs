@@ -40,7 +40,7 @@ namespace Valsafen
                 config.MaxDiskCacheSize = 512 * 1024 * 1024;
             }
             DownloadingCacheDiskCache diskCache = new DownloadingCacheDiskCache(System.IO.Path.Combine(UnityEngine.Application.persistentDataPath, "Caches", "DLCache") + System.IO.Path.DirectorySeparatorChar, dateTimeProvider, config);
-            MemoryCache memoryCache = new MemoryCache(config, diskCache.OnChunkReceived);
+            MemoryCache memoryCache = new MemoryCache(config, diskCache.OnEvictedFromMemory);
             DefaultCoordinator = new CacheCoordinator(config, diskCache, memoryCache);
             Bind(DefaultCoordinator);
         }

@@ -18,7 +18,7 @@ namespace Valsafen
     public class DownloadingCacheDiskCache : IDisposable
     {
         private volatile bool _isCleaningInProgress = false;
-        private readonly SemaphoreSlim _cacheReadWriteSemaphore = new(1, 1);
+        private readonly SemaphoreSlim _diskBufferLock = new(1, 1);
 
         private const int BufferSize = 20 * 1024 * 1024; // 20MB
 
@@ -27,7 +27,7 @@ namespace Valsafen
         private readonly IDateTimeProvider _dateTime;
         private readonly DiskCacheIndex _indexFile;
         private volatile bool _initialized;
-        private bool _isCacheInitialized;
+        private bool _isMetaWriteStarted;
         private bool _isDiskCacheEnabled;
         private readonly SemaphoreSlim _diskCacheCleanupSemaphore = new(1, 1);
 
@@ -41,7 +41,7 @@ namespace Valsafen
         private readonly ConcurrentDictionary<string, int> _diskFileRef = new(); // disk file name, count
         private readonly ConcurrentQueue<string> _diskFileNameQueue = new(); // disk file name queue
 
-        object lock_ = new object();
+        object _lock = new object();
 
         [Serializable]
         internal class ChunkInfo
@@ -52,7 +52,7 @@ namespace Valsafen
 
         // These lists are used for generating the disk cache file
         private readonly List<byte> _diskBuffer = new(); // when count exceeds buffer, write to disk
-        private readonly List<ChunkInfo> _cacheRecordList = new(); // when count exceeds buffer, write to disk
+        private readonly List<ChunkInfo> _diskBufferRecords = new(); // when count exceeds buffer, write to disk
 
         // Used to generate the file name
         private readonly SHA1CryptoServiceProvider _sha =
@@ -135,7 +135,7 @@ namespace Valsafen
             foreach (var filePath in Directory.EnumerateFiles(_cacheFolder))
             {
                 var fileName = Path.GetFileName(filePath);
-                if (!string.IsNullOrEmpty(fileName) && _indexFile.IsOtherFile(fileName) && !_diskFileMap.ContainsKey(fileName))
+                if (!string.IsNullOrEmpty(fileName) && _indexFile.IsNotIndexFile(fileName) && !_diskFileMap.ContainsKey(fileName))
                     removeFilePaths.Add(filePath);
             }
 
@@ -156,7 +156,7 @@ namespace Valsafen
             if (!_isDiskCacheEnabled)
                 return;
 
-            lock (lock_)
+            lock (_lock)
             {
                 foreach (var filePath in Directory.EnumerateFiles(_cacheFolder))
                 {
@@ -175,46 +175,46 @@ namespace Valsafen
                 _diskFileNameQueue.Clear();
                 _diskCacheSize = 0;
 
-                lock (_cacheReadWriteSemaphore)
+                lock (_diskBufferLock)
                 {
                     _diskBuffer.Clear();
-                    _cacheRecordList.Clear();
+                    _diskBufferRecords.Clear();
                 }
             }
         }
 
-        internal virtual void OnChunkReceived(CacheCoordinator.CacheEntry e)
+        internal virtual void OnEvictedFromMemory(CacheCoordinator.CacheEntry entry)
         {
-            if (!e.IsPinned || !_isDiskCacheEnabled) // only write file which is downloaded successfully
+            if (!entry.IsPinned || !_isDiskCacheEnabled) // only write file which is downloaded successfully
                 return;
 
-            var encodedFileName = GetEncodedFileName(e.Key);
+            var encodedFileName = GetEncodedFileName(entry.Key);
             if (_diskCacheIndex.ContainsKey(encodedFileName)) // the cache has existed
                 return;
 
-            var cachedCacheRecord = new ChunkInfo
-                { fileName = e.Key, length = e.Data.Length };
+            var chunkRecord = new ChunkInfo
+                { fileName = entry.Key, length = entry.Data.Length };
 
             // merge the current request data with the cached request data and keep the maximum buffer size is _cacheConfig.MaxDiskChunkSize
             var needWriteBytes = false;
 
             byte[]? writeBytes = null;
             ChunkInfo[]? writeCacheRecords = null;
-            lock (_cacheReadWriteSemaphore)
+            lock (_diskBufferLock)
             {
-                if (!_cacheRecordList.Any(item => item.fileName == cachedCacheRecord.fileName))
+                if (!_diskBufferRecords.Any(item => item.fileName == chunkRecord.fileName))
                 {
-                    _cacheRecordList.Add(cachedCacheRecord);
-                    _diskBuffer.AddRange(e.Data);
+                    _diskBufferRecords.Add(chunkRecord);
+                    _diskBuffer.AddRange(entry.Data);
                     if (_diskBuffer.Count >= _cacheConfig.MaxDiskChunkSize)
                     {
                         needWriteBytes = true;
 
                         writeBytes = _diskBuffer.ToArray();
-                        writeCacheRecords = _cacheRecordList.ToArray();
+                        writeCacheRecords = _diskBufferRecords.ToArray();
 
                         _diskBuffer.Clear();
-                        _cacheRecordList.Clear();
+                        _diskBufferRecords.Clear();
                     }
                 }
             }
@@ -333,7 +333,7 @@ namespace Valsafen
                 throw;
             }
 
-            lock (lock_)
+            lock (_lock)
             {
                 foreach (var cacheRecord in cacheRecords)
                 {
@@ -358,7 +358,7 @@ namespace Valsafen
 
         private void LoadCacheFromDisk()
         {
-            lock (lock_)
+            lock (_lock)
             {
                 try
                 {
@@ -452,9 +452,9 @@ namespace Valsafen
 
         public virtual void CheckAndWriteMeta()
         {
-            if (_isCacheInitialized)
+            if (_isMetaWriteStarted)
                 return;
-            _isCacheInitialized = true;
+            _isMetaWriteStarted = true;
 
             if (!_isDiskCacheEnabled)
                 return;
@@ -464,7 +464,7 @@ namespace Valsafen
 
         public virtual bool DiskContains(string fileName)
         {
-            lock (lock_)
+            lock (_lock)
             {
                 if (!_isDiskCacheEnabled)
                     return false;
@@ -475,7 +475,7 @@ namespace Valsafen
         }
         public virtual string GetDiskFileName(string fileName)
         {
-            lock (lock_)
+            lock (_lock)
             {
                 var encodedFileName = GetEncodedFileName(fileName);
                 if (_diskCacheIndex.TryGetValue(encodedFileName, out var value))

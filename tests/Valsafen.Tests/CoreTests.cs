@@ -348,7 +348,7 @@ namespace Valsafen.Tests
         {
             var config = new DownloadingCacheConfig();
             var disk = new GoneChunkDisk(config);
-            DownloadingCache.Bind(new CacheCoordinator(config, disk, new MemoryCache(config, disk.OnChunkReceived)));
+            DownloadingCache.Bind(new CacheCoordinator(config, disk, new MemoryCache(config, disk.OnEvictedFromMemory)));
             try
             {
                 var loader = new RangeCacheLoader(new OfflineSource());

@@ -179,7 +179,7 @@ namespace Valsafen.Tests
         {
             var config = new DownloadingCacheConfig();
             var disk = new DownloadingCacheDiskCache(Path.Combine(folder, "cache") + Path.DirectorySeparatorChar, new SystemDateTimeProvider(), config);
-            var coordinator = new CacheCoordinator(config, disk, new MemoryCache(config, disk.OnChunkReceived));
+            var coordinator = new CacheCoordinator(config, disk, new MemoryCache(config, disk.OnEvictedFromMemory));
             disk.InitDiskCache(1, diskEnabled, 16);
             config.MaxMemoryCacheSize = memoryBytes;
             config.MaxDiskChunkSize = chunkBytes;
@@ -288,7 +288,7 @@ namespace Valsafen.Tests
             var config = new DownloadingCacheConfig { MaxDiskChunkSize = 1 };
             var disk = new DownloadingCacheDiskCache(cacheFolder, new SystemDateTimeProvider(), config);
             disk.InitDiskCache(1, true, 4096);
-            void Write(string key) => disk.OnChunkReceived(new CacheCoordinator.CacheEntry { Key = key, Data = new byte[10], IsPinned = true });
+            void Write(string key) => disk.OnEvictedFromMemory(new CacheCoordinator.CacheEntry { Key = key, Data = new byte[10], IsPinned = true });
 
             Write("a");
             Assert.True(SpinWait.SpinUntil(() => disk.DiskContains("a"), 10000));

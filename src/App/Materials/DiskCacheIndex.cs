@@ -12,7 +12,7 @@ namespace App.Materials
 {
     internal class DiskCacheIndex
     {
-        internal DateTime GetLastSyncTime => lastSyncTime;
+        internal DateTime LastSyncTime => lastSyncTime;
         internal bool IsSaveNeeded => isSaveNeeded;
         private readonly string basePath;
         private readonly Valsafen.IDateTimeProvider dateTimeProvider;
@@ -37,7 +37,7 @@ namespace App.Materials
 
         internal bool IsStale() => (dateTimeProvider.Now - lastSyncTime).TotalSeconds > SaveIntervalSeconds;
 
-        internal bool IsOtherFile(string fileName) => fileName != ComputeHashName(FileMapsFileName) && fileName != ComputeHashName(ChunkDictFileName);
+        internal bool IsNotIndexFile(string fileName) => fileName != ComputeHashName(FileMapsFileName) && fileName != ComputeHashName(ChunkDictFileName);
 
         internal async Task SaveAsync(ConcurrentDictionary<string, List<ChunkInfo>> chunkMap, ConcurrentDictionary<string, string> pathMap)
         {
@@ -80,10 +80,10 @@ namespace App.Materials
                     await using (BinaryWriter chunkDictWriter = new BinaryWriter(chunkDictStream))
                     {
                         chunkDictWriter.Write(pathMap.Count);
-                        foreach (var param in pathMap)
+                        foreach (var pair in pathMap)
                         {
-                            chunkDictWriter.Write(param.Key);
-                            chunkDictWriter.Write(param.Value);
+                            chunkDictWriter.Write(pair.Key);
+                            chunkDictWriter.Write(pair.Value);
                         }
                     }
                 }
