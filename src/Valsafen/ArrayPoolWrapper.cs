@@ -27,7 +27,7 @@ namespace Valsafen
 		/// <summary>
 		/// Has the array already been returned to the pool?
 		/// </summary>
-		private bool _hasData;
+		private bool _isReturned;
 
 		public T[] Array => _array;
 
@@ -49,16 +49,16 @@ namespace Valsafen
 			_pool = pool ?? throw new ArgumentNullException(nameof(pool));
 			_minimumLength = minimumLength;
 			_array = pool.Rent(minimumLength);
-			_hasData = false;
+			_isReturned = false;
 		}
 
 		public void Dispose()
 		{
-			if (!_hasData && _array != null)
+			if (!_isReturned && _array != null)
 			{
 				_pool.Return(_array, true);
 				_array = null;
-				_hasData = true;
+				_isReturned = true;
 			}
 		}
 

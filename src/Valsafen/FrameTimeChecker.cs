@@ -14,21 +14,21 @@ namespace Valsafen
         {
             get
             {
-                if (myStopwatch == null || !myStopwatch.IsRunning)
+                if (stopwatch == null || !stopwatch.IsRunning)
                     return 0;
 
                 if (frame_on_last_update != frame_provider.FrameCount)
                     Update();
 
-                return (int)myStopwatch.ElapsedMilliseconds;
+                return (int)stopwatch.ElapsedMilliseconds;
             }
         }
 
         public void Update()
         {
-            if (!myStopwatch.IsRunning)
+            if (!stopwatch.IsRunning)
             {
-                myStopwatch.Start();
+                stopwatch.Start();
                 frame_on_last_update = frame_provider.FrameCount;
                 return;
             }
@@ -37,11 +37,11 @@ namespace Valsafen
                 return;
 
             frame_on_last_update = frame_provider.FrameCount;
-            myStopwatch.Restart();
+            stopwatch.Restart();
         }
 
         private readonly IFrameProvider frame_provider;
-        private readonly Stopwatch myStopwatch = new();
+        private readonly Stopwatch stopwatch = new();
         private int frame_on_last_update = -1;
     }
 }

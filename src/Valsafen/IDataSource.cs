@@ -8,27 +8,27 @@ namespace Valsafen
     public class HashSetPool<T>
     {
         private readonly ConcurrentBag<HashSet<T>> _pool;
-        private readonly int _defaultStringBuilderSize;
+        private readonly int _defaultCapacity;
 
-        public HashSetPool(int initialCapacity, int defaultStringBuilderSize)
+        public HashSetPool(int initialCapacity, int defaultCapacity)
         {
-            _defaultStringBuilderSize = defaultStringBuilderSize;
+            _defaultCapacity = defaultCapacity;
             _pool = new ConcurrentBag<HashSet<T>>();
 
             for (int i = 0; i < initialCapacity; ++i)
             {
-                _pool.Add(new HashSet<T>(_defaultStringBuilderSize));
+                _pool.Add(new HashSet<T>(_defaultCapacity));
             }
         }
 
         public HashSet<T> Rent()
         {
-            if (_pool.TryTake(out var sb))
+            if (_pool.TryTake(out var set))
             {
-                return sb;
+                return set;
             }
 
-            return new HashSet<T>(_defaultStringBuilderSize);
+            return new HashSet<T>(_defaultCapacity);
         }
 
         public void Return(HashSet<T> hashSet)

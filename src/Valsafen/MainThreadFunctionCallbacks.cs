@@ -12,19 +12,19 @@ namespace Valsafen
         {
             if (obj is null)
                 return;
-            object_destroy.Enqueue(obj);
+            objects_to_destroy.Enqueue(obj);
         }
 
         public void HandleQueuedMainThreadObjectDestroyCalls()
         {
-            while (object_destroy.Count > 0)
+            while (objects_to_destroy.Count > 0)
             {
-                if (object_destroy.TryDequeue(out var result))
+                if (objects_to_destroy.TryDequeue(out var obj))
                 {
                     try
                     {
-                        if (!(result is null))
-                            UnityEngine.Object.DestroyImmediate(result);
+                        if (!(obj is null))
+                            UnityEngine.Object.DestroyImmediate(obj);
                     }
                     catch
                     {
@@ -37,11 +37,11 @@ namespace Valsafen
         {
             while (function_calls.Count > 0)
             {
-                if (function_calls.TryDequeue(out var result))
+                if (function_calls.TryDequeue(out var action))
                 {
                     try
                     {
-                        result();
+                        action();
                     }
                     catch (Exception e)
                     {
@@ -54,6 +54,6 @@ namespace Valsafen
         private readonly System.Collections.Concurrent.ConcurrentQueue<Action> function_calls = new();
 
         private readonly System.Collections.Concurrent.ConcurrentQueue<UnityEngine.Object>
-            object_destroy = new();
+            objects_to_destroy = new();
     }
 }

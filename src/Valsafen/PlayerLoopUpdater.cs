@@ -17,20 +17,20 @@ namespace Valsafen
             {
                 FrameTimeChecker = new FrameTimeChecker(new UnityFrameProvider());
 
-                var myLoopSystem = new PlayerLoopSystem
+                var loopSystem = new PlayerLoopSystem
                 {
                     type = FrameTimeChecker.GetType(),
                     updateDelegate = () => FrameTimeChecker?.Update()
                 };
 
-                AddPlayerLoopSystem(myLoopSystem);
+                AddPlayerLoopSystem(loopSystem);
             }
 
             if (MainThreadFunctionCallbacks == null)
             {
                 MainThreadFunctionCallbacks = new MainThreadFunctionCallbacks();
 
-                var myLoopSystem = new PlayerLoopSystem
+                var loopSystem = new PlayerLoopSystem
                 {
                     type = MainThreadFunctionCallbacks.GetType(),
                     updateDelegate = () =>
@@ -40,16 +40,16 @@ namespace Valsafen
                     }
                 };
 
-                AddPlayerLoopSystem(myLoopSystem);
+                AddPlayerLoopSystem(loopSystem);
                 // during playmode, the player loop system update mechanism isn't enough, since the "Quitting" button
                 // doesn't run the player loop update. So we add this extra function here
-                var ang = new Func<bool>(() =>
+                var runQueuedCallsOnQuit = new Func<bool>(() =>
                 {
                     MainThreadFunctionCallbacks?.RunQueuedActions();
                     MainThreadFunctionCallbacks?.HandleQueuedMainThreadObjectDestroyCalls();
                     return true;
                 });
-                UnityEngine.Application.wantsToQuit += ang;
+                UnityEngine.Application.wantsToQuit += runQueuedCallsOnQuit;
             }
         }
 

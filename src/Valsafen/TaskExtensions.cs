@@ -20,26 +20,26 @@ namespace Valsafen
         /// <returns>A task</returns>
         public static async Task WithCancellation(this Task task, CancellationToken cancellationToken)
         {
-            var exceptionSource = new TaskCompletionSource<bool>();
-            var cancellationTaskRegistration = cancellationToken.Register(static c => ((TaskCompletionSource<bool>)c!).TrySetResult(true), exceptionSource);
+            var cancellationSignal = new TaskCompletionSource<bool>();
+            var cancellationTaskRegistration = cancellationToken.Register(static c => ((TaskCompletionSource<bool>)c!).TrySetResult(true), cancellationSignal);
 
-            Exception? registrationException = null;
+            Exception? caughtException = null;
             try
             {
-                if (task != await Task.WhenAny(task, exceptionSource.Task))
+                if (task != await Task.WhenAny(task, cancellationSignal.Task))
                 {
                     throw new OperationCanceledException(cancellationToken);
                 }
             }
             catch (Exception ex)
             {
-                registrationException = ex;
+                caughtException = ex;
             }
 
             await cancellationTaskRegistration.DisposeAsync();
-            if (registrationException is not null)
+            if (caughtException is not null)
             {
-                ExceptionDispatchInfo.Capture(registrationException).Throw();
+                ExceptionDispatchInfo.Capture(caughtException).Throw();
             }
 
             await task;

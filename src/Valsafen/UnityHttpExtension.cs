@@ -58,7 +58,7 @@ namespace Valsafen
         public async Task<WebRequestResponse> SendRequestAsync(WebRequestInfo requestInfo, CancellationToken ct)
         {
             var response = new WebRequestResponse();
-            var bAborted = false;
+            var aborted = false;
             Exception exception = null;
                 
             var url = requestInfo.Url;
@@ -77,7 +77,7 @@ namespace Valsafen
                     {
                         if (request != null && request.responseCode != -1)
                         {
-                            bAborted = true;
+                            aborted = true;
                             request?.Abort();
                         }
                     }
@@ -87,7 +87,7 @@ namespace Valsafen
                 });
 
                 // Request Call
-                if (!bAborted && !ct.IsCancellationRequested)
+                if (!aborted && !ct.IsCancellationRequested)
                 {
                     try
                     {
@@ -100,7 +100,7 @@ namespace Valsafen
                 }
 
                 // Exception handling
-                if (!bAborted && exception != null)
+                if (!aborted && exception != null)
                     return new WebRequestResponse
                     {
                         success = false,
@@ -110,7 +110,7 @@ namespace Valsafen
                 #region Request end handling
                 
                 response.statusCode = (HttpStatusCode)request.responseCode;
-                if (bAborted) return response;
+                if (aborted) return response;
 
                 if (ct.IsCancellationRequested) return response;
                 

@@ -6,35 +6,35 @@ using UnityEngine;
 
 namespace App.Materials
 {
-    internal class ScoredSet<T0>
+    internal class ScoredSet<T>
     {
-        public void Add(T0 item, float priority) => Entries.Add(new Entry(priority, item, added++));
+        public void Add(T item, float priority) => Entries.Add(new Entry(priority, item, addedCount++));
 
-        public T0 GetMaxItem() => Entries.Max.Item2;
+        public T GetMaxItem() => Entries.Max.Item2;
 
-        public T0 GetMinItem() => Entries.Min.Item2;
+        public T GetMinItem() => Entries.Min.Item2;
 
         public float GetMaxScore() => Entries.Max.Item1;
 
         public float GetMinScore() => Entries.Min.Item1;
 
-        public T0 PopMax()
+        public T PopMax()
         {
             var max = Entries.Max;
             Entries.Remove(max);
             return max.Item2;
         }
 
-        public T0 PopMin()
+        public T PopMin()
         {
             var min = Entries.Min;
             Entries.Remove(min);
             return min.Item2;
         }
 
-        public HashSet<T0> ToHashSet()
+        public HashSet<T> ToHashSet()
         {
-            var result = new HashSet<T0>();
+            var result = new HashSet<T>();
             foreach (var item in Entries)
             {
                 result.Add(item.Item2);
@@ -45,22 +45,22 @@ namespace App.Materials
 
         public int GetCount() => Entries.Count;
 
-        internal SortedSet<Tuple<float, T0>> Entries = new(new ScoreComparer());
+        internal SortedSet<Tuple<float, T>> Entries = new(new ScoreComparer());
 
-        private long added;
+        private long addedCount;
 
         // An entry remembers when it was added, so that entries of equal score stay apart
-        private class Entry : Tuple<float, T0>
+        private class Entry : Tuple<float, T>
         {
             internal readonly long Order;
 
-            internal Entry(float priority, T0 item, long order) : base(priority, item) => Order = order;
+            internal Entry(float priority, T item, long order) : base(priority, item) => Order = order;
         }
 
         // Create a comparer for the SortedSet that sorts by the first item, then by the order of adding
-        private class ScoreComparer : Comparer<Tuple<float, T0>>
+        private class ScoreComparer : Comparer<Tuple<float, T>>
         {
-            public override int Compare(Tuple<float, T0> lhs, Tuple<float, T0> rhs)
+            public override int Compare(Tuple<float, T> lhs, Tuple<float, T> rhs)
             {
                 var byScore = lhs.Item1.CompareTo(rhs.Item1);
                 return byScore != 0 ? byScore : ((Entry)lhs).Order.CompareTo(((Entry)rhs).Order);
@@ -74,31 +74,31 @@ namespace App.Materials
     // Whenever an event of incing the refcount happens, the 'about to be initialized count' should be incremented.
     // This count is a security feature built in to counter some race conditions and deeper failures.
     // If that count is non-zero, we should assume there might be a refcount event coming, and should wait for it before initializing new handle.
-    internal abstract class LeasePool<T0> where T0 : class
+    internal abstract class LeasePool<T> where T : class
     {
         protected virtual void OnLastRelease()
         {
         }
 
-        public async Task<Lease<T0>> AcquireAsync(RangeCacheLoader loader, CancellationToken token)
+        public async Task<Lease<T>> AcquireAsync(RangeCacheLoader loader, CancellationToken token)
         {
             ModelLoader.EnsureMainThread();
 
             token.ThrowIfCancellationRequested();
 
-            if (result_task == null || result_task.IsFaulted || result_task.IsCanceled)
+            if (resource_task == null || resource_task.IsFaulted || resource_task.IsCanceled)
             {
                 cancellationTokenSource = new CancellationTokenSource();
-                result_task = CreateResourceAsync(loader, cancellationTokenSource.Token);
+                resource_task = CreateResourceAsync(loader, cancellationTokenSource.Token);
             }
 
-            if (!result_task.IsCompleted)
+            if (!resource_task.IsCompleted)
             {
                 about_to_create_handle_count += 1;
 
                 try
                 {
-                    await Task.WhenAny(result_task, DelayCompletedTaskWhenCancellationHasBeenRequested(token));
+                    await Task.WhenAny(resource_task, DelayCompletedTaskWhenCancellationHasBeenRequested(token));
                 }
                 catch (Exception)
                 {
@@ -108,7 +108,7 @@ namespace App.Materials
 
                 // if the token means we should cancel
                 // we check if we should really cancel by checking if we are the first to request that action
-                if (token.IsCancellationRequested && about_to_create_handle_count == 1 && count == 0)
+                if (token.IsCancellationRequested && about_to_create_handle_count == 1 && lease_count == 0)
                 {
                     // cancel async logic, cause nobody actually wants it anymore
                     cancellationTokenSource.Cancel();
@@ -116,8 +116,8 @@ namespace App.Materials
                     // wait till the async logic has finished.
                     try
                     {
-                        await result_task;
-                        if (result_task.IsCompletedSuccessfully)
+                        await resource_task;
+                        if (resource_task.IsCompletedSuccessfully)
                             OnLastRelease();
                     }
                     catch (Exception)
@@ -126,16 +126,16 @@ namespace App.Materials
 
                     // we know nobody will hold a handle right now, and nobody is requesting one.
                     about_to_create_handle_count = 0;
-                    count = 0;
+                    lease_count = 0;
                     cancellationTokenSource = null;
-                    result_task = null;
+                    resource_task = null;
                     token.ThrowIfCancellationRequested();
                 }
                 else if (token.IsCancellationRequested)
                 {
                     // In this case we need to cancel, but are not the last one who wants to cancel.
                     // Because of that, we must keep all the other handles intact.
-                    if (about_to_create_handle_count > 1 || count > 0)
+                    if (about_to_create_handle_count > 1 || lease_count > 0)
                     {
                         about_to_create_handle_count -= 1;
                         token.ThrowIfCancellationRequested();
@@ -147,14 +147,14 @@ namespace App.Materials
                 about_to_create_handle_count -= 1;
             }
 
-            if (result_task != null && result_task.IsCompletedSuccessfully)
+            if (resource_task != null && resource_task.IsCompletedSuccessfully)
             {
-                count += 1;
-                return new Lease<T0>(this, result_task.Result);
+                lease_count += 1;
+                return new Lease<T>(this, resource_task.Result);
             }
             else
             {
-                UnityEngine.Debug.LogWarning("ReferenceCountedAndTimeDelayedAction GetHandleInternal error " + result_task?.Exception);
+                UnityEngine.Debug.LogWarning("ReferenceCountedAndTimeDelayedAction GetHandleInternal error " + resource_task?.Exception);
             }
 
             return null;
@@ -164,34 +164,34 @@ namespace App.Materials
         {
             ModelLoader.EnsureMainThread();
 
-            if (result_task == null || !result_task.IsCompleted)
+            if (resource_task == null || !resource_task.IsCompleted)
             {
                 UnityEngine.Debug.LogWarning("ReferenceCountedAndTimeDelayedAction release error a");
                 return;
             }
 
-            if (count <= 0)
+            if (lease_count <= 0)
             {
                 UnityEngine.Debug.LogWarning("ReferenceCountedAndTimeDelayedAction release error b");
             }
 
-            count -= 1;
-            if (count < 0)
+            lease_count -= 1;
+            if (lease_count < 0)
             {
                 UnityEngine.Debug.LogError("ReferenceCountedAndTimeDelayedAction release error 2");
-                count = 0;
+                lease_count = 0;
             }
 
-            if (count == 0 && about_to_create_handle_count == 0)
+            if (lease_count == 0 && about_to_create_handle_count == 0)
             {
-                if (result_task.IsCompletedSuccessfully)
+                if (resource_task.IsCompletedSuccessfully)
                     OnLastRelease();
-                result_task = null;
+                resource_task = null;
                 cancellationTokenSource = null;
             }
         }
 
-        protected abstract Task<T0> CreateResourceAsync(RangeCacheLoader loader, CancellationToken token);
+        protected abstract Task<T> CreateResourceAsync(RangeCacheLoader loader, CancellationToken token);
 
         private static Task DelayCompletedTaskWhenCancellationHasBeenRequested(CancellationToken token)
         {
@@ -210,51 +210,51 @@ namespace App.Materials
         // those events might happen at a later time.
         // If this count is nonzero, we should assume there will be a refcount event coming, and we should wait for it before initializing new handle.
         private int about_to_create_handle_count = 0;
-        private int count = 0;
+        private int lease_count = 0;
 
         private CancellationTokenSource cancellationTokenSource;
-        private Task<T0> result_task;
+        private Task<T> resource_task;
     }
 
     // A handle resulting from a LeasePool instance, to keep a file or other resource loaded
     // in a type safe manner. Must be disposed after it is no longer used.
     // Will call the pool's Release when it is disposed.
-    internal class Lease<T0> : IDisposable where T0 : class
+    internal class Lease<T> : IDisposable where T : class
     {
         public Lease()
         {
             handle_object = null;
-            delayed_action = null;
+            owner_pool = null;
         }
 
-        T0 handle_object;
+        T handle_object;
 
-        public T0 GetValue() => handle_object;
+        public T GetValue() => handle_object;
 
         public bool HasValue() => handle_object != null;
 
-        public Lease(LeasePool<T0> custom_delayed_action, T0 h_object)
+        public Lease(LeasePool<T> pool, T value)
         {
-            handle_object = h_object ?? throw new ArgumentNullException(nameof(h_object));
-            delayed_action = custom_delayed_action ?? throw new ArgumentNullException(nameof(custom_delayed_action));
+            handle_object = value ?? throw new ArgumentNullException(nameof(value));
+            owner_pool = pool ?? throw new ArgumentNullException(nameof(pool));
         }
 
         ~Lease()
         {
-            if (delayed_action != null)
-                UnityEngine.Debug.LogWarning("Handle was not released via Dispose but only trough the C# destructor of " + typeof(T0).Name);
+            if (owner_pool != null)
+                UnityEngine.Debug.LogWarning("Handle was not released via Dispose but only trough the C# destructor of " + typeof(T).Name);
         }
 
         public void Dispose()
         {
             handle_object = null;
 
-            if (delayed_action != null)
-                delayed_action.Release();
-            delayed_action = null;
+            if (owner_pool != null)
+                owner_pool.Release();
+            owner_pool = null;
             GC.SuppressFinalize(this);
         }
 
-        private LeasePool<T0> delayed_action;
+        private LeasePool<T> owner_pool;
     }
 }
