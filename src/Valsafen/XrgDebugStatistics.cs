@@ -9,30 +9,30 @@ namespace Valsafen
     {
         internal class StatisticEntry
         {
-            public int LodIndex;
-            public int LevelIndex;
-            public float Score2;
+            public int Depth;
+            public int Lod;
+            public float Score;
             public BoundingBox Bounds;
             public int Weight;
         }
         
-        static void Process(StreamNode node, List<StatisticEntry> partInfos, ref PathCalculator.SearchOptions initOptions)
+        static void Process(StreamNode node, List<StatisticEntry> entries, ref PathCalculator.SearchOptions searchOptions)
         {
             if (node.HasRenderObject())
             {
-                StatisticEntry partInfo = new StatisticEntry();
-                partInfo.Bounds = node.GetLocalBox();
-                partInfo.LodIndex = node.Depth;
-                partInfo.LevelIndex = node.GetLod();
-                partInfo.Weight = node.GetGeometryWeight(partInfo.LevelIndex);
-                partInfo.Score2 = (float)PathCalculator.EvaluateCost(node, partInfo.LevelIndex, initOptions);
-                partInfos.Add(partInfo);
+                StatisticEntry entry = new StatisticEntry();
+                entry.Bounds = node.GetLocalBox();
+                entry.Depth = node.Depth;
+                entry.Lod = node.GetLod();
+                entry.Weight = node.GetGeometryWeight(entry.Lod);
+                entry.Score = (float)PathCalculator.EvaluateCost(node, entry.Lod, searchOptions);
+                entries.Add(entry);
             }
             else
             {
                 foreach (var child in node.RenderChildren)
                 {
-                    Process(child, partInfos, ref initOptions);
+                    Process(child, entries, ref searchOptions);
                 }
             }
         }
@@ -52,7 +52,7 @@ namespace Valsafen
         public bool drawStatistics = true;
         public Vector2 uiPos = new Vector2(10, 10);
         
-        List<StatisticEntry> partInfos = new List<StatisticEntry>();
+        List<StatisticEntry> entries = new List<StatisticEntry>();
         float bestScore;
         float worstScore;
 
@@ -63,60 +63,60 @@ namespace Valsafen
             if (model == null || streamController == null) { return; }
             if (!model.IsInitialized) { return; }
 
-            PathCalculator.SearchOptions initOptions = streamController.InitOptions.CreateRequest(null);
-            partInfos.Clear();
-            Process(model.GetRootNode(), partInfos, ref initOptions);
+            PathCalculator.SearchOptions searchOptions = streamController.InitOptions.CreateRequest(null);
+            entries.Clear();
+            Process(model.GetRootNode(), entries, ref searchOptions);
 
-            List<int> levelStatistics = new List<int>();
-            List<int> geoChildStatistics = new List<int>();
+            List<int> lodCounts = new List<int>();
+            List<int> depthCounts = new List<int>();
             int trianglesToBeRendered = 0;
 
             bestScore = float.MaxValue;
             worstScore = float.MinValue;
             
-            foreach (var partInfo in partInfos)
+            foreach (var entry in entries)
             {
-                if (partInfo.Score2 != -1 && partInfo.Score2 < bestScore)
+                if (entry.Score != -1 && entry.Score < bestScore)
                 {
-                    bestScore = partInfo.Score2;
+                    bestScore = entry.Score;
                 }
-                if (partInfo.Score2 != -1 && partInfo.Score2 > worstScore)
+                if (entry.Score != -1 && entry.Score > worstScore)
                 {
-                    worstScore = partInfo.Score2;
-                }
-
-                while (partInfo.LodIndex >= geoChildStatistics.Count)
-                {
-                    geoChildStatistics.Add(0);
-                }
-                geoChildStatistics[partInfo.LodIndex]++;
-
-                while (partInfo.LevelIndex >= levelStatistics.Count)
-                {
-                    levelStatistics.Add(0);
-                }
-                if (partInfo.LevelIndex >= 0)
-                {
-                    levelStatistics[partInfo.LevelIndex]++;
+                    worstScore = entry.Score;
                 }
 
-                trianglesToBeRendered += partInfo.Weight;
+                while (entry.Depth >= depthCounts.Count)
+                {
+                    depthCounts.Add(0);
+                }
+                depthCounts[entry.Depth]++;
+
+                while (entry.Lod >= lodCounts.Count)
+                {
+                    lodCounts.Add(0);
+                }
+                if (entry.Lod >= 0)
+                {
+                    lodCounts[entry.Lod]++;
+                }
+
+                trianglesToBeRendered += entry.Weight;
             }
 
-            string GeoChildrenstr = "XRG children :: ";
-            for (int i = 0; i < geoChildStatistics.Count; ++i)
+            string depthText = "XRG children :: ";
+            for (int i = 0; i < depthCounts.Count; ++i)
             {
-                GeoChildrenstr += string.Format(", {0}:{1}", i, geoChildStatistics[i]);
+                depthText += string.Format(", {0}:{1}", i, depthCounts[i]);
             }
 
-            string Levelsstr = "XRG LoDs :: ";
-            for (int i = 0; i < levelStatistics.Count; ++i)
+            string lodText = "XRG LoDs :: ";
+            for (int i = 0; i < lodCounts.Count; ++i)
             {
-                Levelsstr += string.Format(", {0}:{1}", i, levelStatistics[i]);
+                lodText += string.Format(", {0}:{1}", i, lodCounts[i]);
             }
 
             statisticString =
-                string.Format("XRG Parts in Model: {0}", partInfos.Count) +
+                string.Format("XRG Parts in Model: {0}", entries.Count) +
                 string.Format("\nInming XRGs: {0}", model.GetNodeCount()) +
                 string.Format("\nInming XRG content entries: {0}", model.GetCachedNodeCount()) +
                 "\nTriangles to be Rendered: " + trianglesToBeRendered.ToString("0,000") +
@@ -124,8 +124,8 @@ namespace Valsafen
                 "\nBest Score: " + bestScore.ToString("0,000") +
                 "\nWorst Score: " + worstScore.ToString("0,000") +
                 "\n---------------------" +
-                "\n" + GeoChildrenstr +
-                "\n" + Levelsstr;
+                "\n" + depthText +
+                "\n" + lodText;
 
             if(textElementToUpdate != null)
             {
