@@ -131,15 +131,15 @@ namespace Valsafen
 
         private void CleanUpDanglingFiles()
         {
-            var removeFilePaths = new List<string>();
+            var danglingFilePaths = new List<string>();
             foreach (var filePath in Directory.EnumerateFiles(_cacheFolder))
             {
                 var fileName = Path.GetFileName(filePath);
                 if (!string.IsNullOrEmpty(fileName) && _indexFile.IsNotIndexFile(fileName) && !_diskFileMap.ContainsKey(fileName))
-                    removeFilePaths.Add(filePath);
+                    danglingFilePaths.Add(filePath);
             }
 
-            foreach (var filePath in removeFilePaths)
+            foreach (var filePath in danglingFilePaths)
             {
                 try
                 {
@@ -247,9 +247,7 @@ namespace Valsafen
             var cachedFilePath = GetLocalFilePath(diskFileName);
             var results = new Dictionary<string, byte[]>();
 
-            bool fileExists = File.Exists(cachedFilePath);
-
-            if (!fileExists)
+            if (!File.Exists(cachedFilePath))
             {
                 return results; // not existed in local disk
             }

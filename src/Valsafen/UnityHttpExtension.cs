@@ -61,8 +61,7 @@ namespace Valsafen
             var aborted = false;
             Exception exception = null;
                 
-            var url = requestInfo.Url;
-            using (var request = new UnityWebRequest(url, ErrorMessages.Messages.GetMethod(), new DownloadHandlerBuffer(), null))
+            using (var request = new UnityWebRequest(requestInfo.Url, ErrorMessages.Messages.GetMethod(), new DownloadHandlerBuffer(), null))
             {
                 if (requestInfo.Headers != null)
                     foreach (var header in requestInfo.Headers)

@@ -111,11 +111,11 @@ namespace App.Materials
                 {
                     break;
                 }
-                await UploadEntryAsync(kvp.Key);
+                await UploadHostStatsAsync(kvp.Key);
             }
         }
 
-        private async Task<bool> UploadEntryAsync(string host)
+        private async Task<bool> UploadHostStatsAsync(string host)
         {
             if (disposed || cts.Token.IsCancellationRequested)
             {
@@ -216,7 +216,7 @@ namespace App.Materials
             }
             if (stats.Size > MaxCacheBytes)
             {
-               _ = UploadEntryAsync(host);
+               _ = UploadHostStatsAsync(host);
             }
 
             if (!isFlushLoopRunning)
@@ -254,8 +254,7 @@ namespace App.Materials
         {
             try
             {
-                var uri = new Uri(url);
-                return uri.Host;
+                return new Uri(url).Host;
             }
             catch (UriFormatException e)
             {
