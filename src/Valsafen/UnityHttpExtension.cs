@@ -58,11 +58,10 @@ namespace Valsafen
         public async Task<WebRequestResponse> SendRequestAsync(WebRequestInfo requestInfo, CancellationToken ct)
         {
             var response = new WebRequestResponse();
-            var bAborted = false;
+            var aborted = false;
             Exception exception = null;
                 
-            var url = requestInfo.Url;
-            using (var request = new UnityWebRequest(url, ErrorMessages.Messages.GetMethod(), new DownloadHandlerBuffer(), null))
+            using (var request = new UnityWebRequest(requestInfo.Url, ErrorMessages.Messages.GetMethod(), new DownloadHandlerBuffer(), null))
             {
                 if (requestInfo.Headers != null)
                     foreach (var header in requestInfo.Headers)
@@ -77,7 +76,7 @@ namespace Valsafen
                     {
                         if (request != null && request.responseCode != -1)
                         {
-                            bAborted = true;
+                            aborted = true;
                             request?.Abort();
                         }
                     }
@@ -87,7 +86,7 @@ namespace Valsafen
                 });
 
                 // Request Call
-                if (!bAborted && !ct.IsCancellationRequested)
+                if (!aborted && !ct.IsCancellationRequested)
                 {
                     try
                     {
@@ -100,7 +99,7 @@ namespace Valsafen
                 }
 
                 // Exception handling
-                if (!bAborted && exception != null)
+                if (!aborted && exception != null)
                     return new WebRequestResponse
                     {
                         success = false,
@@ -110,7 +109,7 @@ namespace Valsafen
                 #region Request end handling
                 
                 response.statusCode = (HttpStatusCode)request.responseCode;
-                if (bAborted) return response;
+                if (aborted) return response;
 
                 if (ct.IsCancellationRequested) return response;
                 
