@@ -159,7 +159,7 @@ namespace Valsafen
 		/// </summary>
 		public readonly float GetMedianEdgeLength()
 		{
-			return App.Materials.ModelLoader.ClampValue(maxX - minX, maxY - minY, maxZ - minZ);
+			return App.Materials.ModelLoader.Median(maxX - minX, maxY - minY, maxZ - minZ);
 		}
 
 		/// <summary>

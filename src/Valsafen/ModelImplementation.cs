@@ -228,7 +228,7 @@ namespace Valsafen
                 List<ModelResource> resources = null;
                 try
                 {
-                    resources = await ModelLoader.CollectModelNodesAsync(snapshots, linkedToken);
+                    resources = await ModelLoader.LoadNodeResourcesAsync(snapshots, linkedToken);
                 }
                 catch (Exception)
                 {

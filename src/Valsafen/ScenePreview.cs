@@ -114,7 +114,7 @@ namespace Valsafen
 
             try
 			{
-				m_Meshes = await ModelLoader.CollectModelNodesAsync(nodesToLoad, cancellationToken);
+				m_Meshes = await ModelLoader.LoadNodeResourcesAsync(nodesToLoad, cancellationToken);
 				if (m_Disposed) m_Meshes.ForEach(mesh => mesh.Dispose());
 			}
 			catch (Exception)

@@ -608,7 +608,7 @@ namespace Valsafen
                     List<ModelResource> loadedResources = null;
                     try
                     {
-                        loadedResources = await ModelLoader.CollectModelNodesAsync(queuePair.ToLoad, ct);
+                        loadedResources = await ModelLoader.LoadNodeResourcesAsync(queuePair.ToLoad, ct);
 
                         foreach (var item in queuePair.Replaced)
                         {

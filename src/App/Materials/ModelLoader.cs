@@ -18,10 +18,10 @@ namespace App.Materials
 {
     static class ModelLoader
     {
-        public static async Task<List<ModelResource>> CollectModelNodesAsync(List<NodeSnapshot> items, CancellationToken cts)
+        public static async Task<List<ModelResource>> LoadNodeResourcesAsync(List<NodeSnapshot> items, CancellationToken ct)
         {
             if (items.Count == 0) return new List<ModelResource>();
-            cts.ThrowIfCancellationRequested();
+            ct.ThrowIfCancellationRequested();
             var rangeLoader = new RangeCacheLoader(items[0].node.Model.GetDataSource());
             List<Task<ModelResource>> loadTasks = new List<Task<ModelResource>>();
             List<ModelResource> loaded = new List<ModelResource>();
@@ -31,16 +31,16 @@ namespace App.Materials
                     if (!snapshot.node.IsValidGeometryIndex(snapshot.lod))
                         Debug.LogWarning(Messages.InvalidGeometryIndex());
                     else
-                        loadTasks.Add(snapshot.node.Geometries[snapshot.lod].LoadAsync(rangeLoader, cts));
+                        loadTasks.Add(snapshot.node.Geometries[snapshot.lod].LoadAsync(rangeLoader, ct));
                 }
             }
             try
             {
-                await rangeLoader.ProcessAllAsync(cts);
+                await rangeLoader.ProcessAllAsync(ct);
             }
             catch (Exception e)
             {
-                if (!cts.IsCancellationRequested)
+                if (!ct.IsCancellationRequested)
                     Debug.LogException(e);
             }
             bool allLoaded = true;
@@ -55,11 +55,11 @@ namespace App.Materials
                     allLoaded = false;
                 }
             }
-            if (!allLoaded || cts.IsCancellationRequested)
+            if (!allLoaded || ct.IsCancellationRequested)
             {
                 foreach (ModelResource resource in loaded)
                     resource.Dispose();
-                cts.ThrowIfCancellationRequested();
+                ct.ThrowIfCancellationRequested();
                 throw new Exception(Messages.NodeMeshesLoadFailed());
             }
             List<ModelResource> resources = new List<ModelResource>();
@@ -276,10 +276,10 @@ namespace App.Materials
                 return result;
             }
         }
-        public static async Task<AnimationData> LoadAnimationAsync(byte[] avatarGltfBinary, bool isCompressed, Transform root, CancellationToken token)
+        public static async Task<AnimationData> LoadAnimationAsync(byte[] gltfBinary, bool isCompressed, Transform root, CancellationToken token)
         {
             GltfBytesHolder holder = new GltfBytesHolder();
-            holder.Data = avatarGltfBinary;
+            holder.Data = gltfBinary;
             if (!Application.isPlaying || holder.Data == null)
                 return null;
             if (isCompressed)
@@ -393,9 +393,9 @@ namespace App.Materials
             var b = Math.Sqrt(Math.Pow(dist, 2) - Math.Pow(absBounds.Radius, 2));
             return a/b*0.5f;
         }
-        public static float ClampValue(float val, float min, float max)
+        public static float Median(float a, float b, float c)
         {
-            return min < max ? Mathf.Min(Mathf.Max(val, min), max) : Mathf.Max(Mathf.Min(val, min), max);
+            return b < c ? Mathf.Min(Mathf.Max(a, b), c) : Mathf.Max(Mathf.Min(a, b), c);
         }
         public static float RemapRange(float input, float inStart, float inEnd, float outStart, float outEnd)
         {
@@ -438,18 +438,18 @@ namespace App.Materials
             return (null, -1);
         }
 
-        public static HashSet<StreamNode> ToParentSet(List<StreamNode> nodes)
+        public static HashSet<StreamNode> ToSetWithAncestors(List<StreamNode> nodes)
         {
             HashSet<StreamNode> result = new HashSet<StreamNode>();
             foreach (StreamNode node in nodes)
-                ModelLoader.AddWithParents(node, result);
+                ModelLoader.AddWithAncestors(node, result);
             return result;
         }
-        static void AddWithParents(StreamNode node, HashSet<StreamNode> set)
+        static void AddWithAncestors(StreamNode node, HashSet<StreamNode> set)
         {
             set.Add(node);
             if (node.Parent != null && !set.Contains(node.Parent))
-                ModelLoader.AddWithParents(node.Parent, set);
+                ModelLoader.AddWithAncestors(node.Parent, set);
         }
         public static List<StreamNode> GetNodesAtDepth(StreamNode start, uint depth, out bool complete)
         {
