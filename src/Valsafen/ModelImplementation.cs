@@ -153,12 +153,12 @@ namespace Valsafen
             SetStoredHashCode(hashCode ?? "");
         }
 
-        internal ModelImplementation(IDataSource dataSource, string id, string cachePrefix, CancellationToken ownerCancellationToken)
+        internal ModelImplementation(IDataSource dataSource, string hashCode, string cachePrefix, CancellationToken ownerCancellationToken)
         {
             this.dataSource = dataSource;
             CachePrefix = cachePrefix;
             this.ownerCancellationToken = ownerCancellationToken;
-            SetStoredHashCode(id ?? "");
+            SetStoredHashCode(hashCode ?? "");
         }
 
         /// <summary>
@@ -233,7 +233,7 @@ namespace Valsafen
                 catch (Exception)
                 {
                     if (resources != null)
-                        foreach (var v in resources) v.Dispose();
+                        foreach (var resource in resources) resource.Dispose();
 
                     dataSource?.CleanUp();
                     rootNode?.DestroyRenderObject();
@@ -250,13 +250,13 @@ namespace Valsafen
 
                 if (this.IsDiscarded && resources != null)
                 {
-                    foreach (var v in resources) v.Dispose();
+                    foreach (var resource in resources) resource.Dispose();
                     return;
                 }
 
-                foreach (var node in resources)
+                foreach (var resource in resources)
                 {
-                    ApplyNodeSettings(node, debugSettings);
+                    ApplyNodeSettings(resource, debugSettings);
                 }
 
                 IsInitialized = true;
@@ -356,7 +356,7 @@ namespace Valsafen
 
             var mesh = new UnityEngine.Mesh();
 
-            if (source.Vertices != null && source.Vertices.Length > 65535)
+            if (source.Vertices != null && source.Vertices.Length > ushort.MaxValue)
             {
                 mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
             }

@@ -23,57 +23,57 @@ namespace App.Materials
         public long ByteSize;
 
         public MeshInstance(
-            StreamNode parent, XrgJson.ModelNode json, int index,
+            StreamNode node, XrgJson.ModelNode json, int lod,
             Dictionary<string, CachedTexture> textures,
             Dictionary<string, MeshLoader> meshes,
             Dictionary<string, TalvifenMaterial> materials,
             Dictionary<string, MaterialBuilder> materialBuilders,
             Matrix4x4[] bindPoses)
         {
-            this.Node = parent;
-            this.Lod = index;
+            this.Node = node;
+            this.Lod = lod;
 
             if (json.material != null)
             {
-                this.MaterialAsset = materialBuilders[json.material[index]];
+                this.MaterialAsset = materialBuilders[json.material[lod]];
             }
             else
             {
-                var geometryName = json.geometry[index];
+                var geometryName = json.geometry[lod];
                 geometryName = geometryName.Replace(Messages.MeshSuffix(), Messages.Empty());
                 geometryName = geometryName.Replace(Messages.GeometrySuffix(), Messages.MaterialSuffix());
 
                 this.MaterialAsset = materialBuilders[geometryName];
             }
-            this.TriangleCount = json.triangleCounts[index];
-            this.Geometry = TryGetGeometry(json, index, meshes);
-            this.Material = TryGetMaterial(json, index, materials);
+            this.TriangleCount = json.triangleCounts[lod];
+            this.Geometry = TryGetGeometry(json, lod, meshes);
+            this.Material = TryGetMaterial(json, lod, materials);
             this.BindPoses = bindPoses;
 
             this.ByteSize = 0;
 
-            var mapped = setPool.Rent();
+            var countedBlocks = setPool.Rent();
 
             try
             {
-                ByteSize += GetBytesIfNotDuplicate(mapped, Geometry?.GetBlockInfo());
+                ByteSize += GetBytesIfNotDuplicate(countedBlocks, Geometry?.GetBlockInfo());
             }
             finally
             {
-                setPool.Return(mapped);
+                setPool.Return(countedBlocks);
             }
         }
 
-        private long GetBytesIfNotDuplicate(HashSet<BlockInfo> mapped, BlockInfo? value)
+        private long GetBytesIfNotDuplicate(HashSet<BlockInfo> countedBlocks, BlockInfo? block)
         {
             // No block, no bytes.
-            if (value == null) { return 0; }
+            if (block == null) { return 0; }
 
-            var v = value.Value;
-            if (!mapped.Add(v)) { return 0; }
+            var blockInfo = block.Value;
+            if (!countedBlocks.Add(blockInfo)) { return 0; }
 
             // Each block is counted only once.
-            return v.Length;
+            return blockInfo.Length;
         }
 
         public async Task<ModelResource> LoadAsync(RangeCacheLoader loader, CancellationToken ct)

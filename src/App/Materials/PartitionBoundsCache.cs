@@ -45,7 +45,7 @@ namespace App.Materials
 		/// <summary>
 		/// Whether the node is represented by its bounding box only
 		/// </summary>
-		public bool IsLeafNode(StreamNode node)
+		public bool IsBoundingBoxOnly(StreamNode node)
 		{
 			return node?.IsBoundingBoxOnly() ?? false;
 		}
