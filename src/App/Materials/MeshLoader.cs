@@ -18,7 +18,7 @@ namespace App.Materials
     internal class MeshLoader : LeasePool<LoadedMesh>
     {
         private readonly BlockInfo blockInfo;
-        private readonly string uri;
+        private readonly string cachePrefix;
         private BoundingBox bounds;
         private Matrix4x4[] bindPoses;
         private Mesh mesh;
@@ -28,14 +28,14 @@ namespace App.Materials
             return this.blockInfo;
         }
 
-        internal string GetUri()
+        internal string GetCachePrefix()
         {
-            return this.uri;
+            return this.cachePrefix;
         }
 
-        internal MeshLoader(string uri, BlockInfo blockInfo)
+        internal MeshLoader(string cachePrefix, BlockInfo blockInfo)
         {
-            this.uri = uri;
+            this.cachePrefix = cachePrefix;
             this.blockInfo = blockInfo;
         }
 
@@ -60,7 +60,7 @@ namespace App.Materials
 
             try
             {
-                var bytes = await loader.GetRangeAsync(this.GetBlockInfo(), this.GetUri(), cancellationToken);
+                var bytes = await loader.GetRangeAsync(this.GetBlockInfo(), this.GetCachePrefix(), cancellationToken);
                 cancellationToken.ThrowIfCancellationRequested();
 
                 var meshResult = await MeshDecoder.DecodeMeshDataAsync(bytes, this.bounds, cancellationToken);
