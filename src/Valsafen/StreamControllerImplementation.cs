@@ -576,7 +576,7 @@ namespace Valsafen
         async Task ProcessDownloads(Budget.BudgetQueuePair queuePair, CancellationToken ct)
         {
             // Nodes that are loaded again are not replaced
-            if (queuePair.ToLoad.Count > 0 && queuePair.Replaced.Count > 0)
+            if (queuePair.ToLoad.Count > 0 && queuePair.ToDestroy.Count > 0)
             {
                 var names = new HashSet<string>(queuePair.ToLoad.Count);
                 foreach (var item in queuePair.ToLoad)
@@ -584,12 +584,12 @@ namespace Valsafen
                     names.Add(item.node.Name);
                 }
 
-                for (var i = queuePair.Replaced.Count - 1; i >= 0; i--)
+                for (var i = queuePair.ToDestroy.Count - 1; i >= 0; i--)
                 {
-                    var replaced = queuePair.Replaced[i];
+                    var replaced = queuePair.ToDestroy[i];
                     if (names.Contains(replaced.node.Name))
                     {
-                        queuePair.Replaced.RemoveAt(i);
+                        queuePair.ToDestroy.RemoveAt(i);
                     }
                 }
             }
@@ -600,7 +600,7 @@ namespace Valsafen
                 {
                     CurrentDownloadSize += queuePair.SizeInBytes;
 
-                    foreach (var item in queuePair.Replaced)
+                    foreach (var item in queuePair.ToDestroy)
                     {
                         item.node.Retain();
                     }
@@ -610,7 +610,7 @@ namespace Valsafen
                     {
                         loadedResources = await ModelLoader.CollectModelNodesAsync(queuePair.ToLoad, ct);
 
-                        foreach (var item in queuePair.Replaced)
+                        foreach (var item in queuePair.ToDestroy)
                         {
                             item.node.DestroyRenderObject();
                         }
@@ -652,7 +652,7 @@ namespace Valsafen
             }
             finally
             {
-                foreach (var item in queuePair.Replaced)
+                foreach (var item in queuePair.ToDestroy)
                 {
                     try
                     {

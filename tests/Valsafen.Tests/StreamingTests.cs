@@ -259,7 +259,7 @@ namespace Valsafen.Tests
                 ("2_0@2 2_1@1", "2@1", 2 + 8 - 8, 330L),
                 ("1@1", "1_0@1 1_1@0", 8 - 8 - 32, 300L),
                 ("0@0", "0@2", 32 - 2, 3000L),
-            }, queue.Select(p => (Describe(p.ToLoad), Describe(p.Replaced), p.TriangleDelta, p.SizeInBytes)));
+            }, queue.Select(p => (Describe(p.ToLoad), Describe(p.ToDestroy), p.TriangleDelta, p.SizeInBytes)));
             queue.Clear();
             Budget.AddPairs(current, current, queue, false, null, null, null);
             Assert.Empty(queue);
@@ -268,7 +268,7 @@ namespace Valsafen.Tests
             c.SetOverridden(true);
             Budget.AddPairs(State(root, -1, State(c, 0)), State(root, -1, State(c, 2)), queue, false, null, null, null);
             Budget.AddPairs(State(root, -1, State(c, 2)), State(root, -1, State(c, 0)), queue, false, null, null, null);
-            Assert.Equal(new[] { "2@2 2@0" }, queue.Select(p => Describe(p.ToLoad) + " " + Describe(p.Replaced)));
+            Assert.Equal(new[] { "2@2 2@0" }, queue.Select(p => Describe(p.ToLoad) + " " + Describe(p.ToDestroy)));
         }
 
         [Fact]
@@ -280,7 +280,7 @@ namespace Valsafen.Tests
         }
 
         static Budget.BudgetQueuePair Pair(int target, NodeSnapshot merged, params NodeSnapshot[] replaced) =>
-            new Budget.BudgetQueuePair { ToLoad = new List<NodeSnapshot> { merged }, Replaced = replaced.ToList(), TriangleDelta = target };
+            new Budget.BudgetQueuePair { ToLoad = new List<NodeSnapshot> { merged }, ToDestroy = replaced.ToList(), TriangleDelta = target };
 
         [Fact]
         public void BudgetBuildQueues_UnderBudgetAddsDetail_OverBudgetRemovesTheMost()

@@ -10,12 +10,12 @@ namespace App.Materials
     internal static class Budget
     {
         /// <summary>
-        /// One load step: load <see cref="ToLoad"/>, then destroy <see cref="Replaced"/>.
+        /// One load step: load <see cref="ToLoad"/>, then destroy <see cref="ToDestroy"/>.
         /// </summary>
         public struct BudgetQueuePair
         {
             public List<NodeSnapshot> ToLoad;
-            public List<NodeSnapshot> Replaced;
+            public List<NodeSnapshot> ToDestroy;
             /// <summary>Change of the triangle count.</summary>
             public int TriangleDelta;
             /// <summary>Bytes to fetch.</summary>
@@ -104,16 +104,16 @@ namespace App.Materials
             return result;
         }
 
-        private static void Add(List<BudgetQueuePair> queue, List<NodeSnapshot> toLoad, List<NodeSnapshot> replaced)
+        private static void Add(List<BudgetQueuePair> queue, List<NodeSnapshot> toLoad, List<NodeSnapshot> toDestroy)
         {
-            var pair = new BudgetQueuePair { ToLoad = toLoad, Replaced = replaced };
+            var pair = new BudgetQueuePair { ToLoad = toLoad, ToDestroy = toDestroy };
             foreach (var item in toLoad)
             {
                 pair.TriangleDelta += item.node.GetGeometryWeight(item.lod);
                 pair.SizeInBytes += item.node.GetGeometrySize(item.lod);
             }
 
-            foreach (var item in replaced)
+            foreach (var item in toDestroy)
                 pair.TriangleDelta -= item.node.GetGeometryWeight(item.lod);
 
             var distance = GetDistance(pair);
@@ -156,7 +156,7 @@ namespace App.Materials
             {
                 foreach (var pair in queue)
                 {
-                    if (pair.Replaced.Count == 0 && pair.ToLoad.Exists(item => item.node.Depth <= 1)) return pair;
+                    if (pair.ToDestroy.Count == 0 && pair.ToLoad.Exists(item => item.node.Depth <= 1)) return pair;
                 }
             }
 
