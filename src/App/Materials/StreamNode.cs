@@ -236,7 +236,7 @@ namespace App.Materials
             Plane[] viewFrustumPlanes,
             Vector3? viewPoint,
             Vector3? viewDirection,
-            Matrix4x4? projectionMatrix = null)
+            Matrix4x4? worldToCamera = null)
         {
             var frameCount = Time.frameCount;
             if (this.frustumTestFrame == frameCount)
@@ -255,10 +255,10 @@ namespace App.Materials
                 return;
             }
 
-            if (projectionMatrix.HasValue)
+            if (worldToCamera.HasValue)
             {
-                var clipMatrix = projectionMatrix.Value;
-                var viewSpaceCenter = clipMatrix.MultiplyPoint3x4(boundingBox.center);
+                var worldToCameraMatrix = worldToCamera.Value;
+                var viewSpaceCenter = worldToCameraMatrix.MultiplyPoint3x4(boundingBox.center);
                 if (viewSpaceCenter.z > 0f)
                 {
                     var min = boundingBox.min;
@@ -274,7 +274,7 @@ namespace App.Materials
                             (i & 4) == 0 ? min.z : max.z
                         );
 
-                        var viewSpaceCorner = clipMatrix.MultiplyPoint3x4(corner);
+                        var viewSpaceCorner = worldToCameraMatrix.MultiplyPoint3x4(corner);
                         minViewDepth = Mathf.Min(minViewDepth, viewSpaceCorner.z);
                     }
 
@@ -291,8 +291,8 @@ namespace App.Materials
                     Vector3.Dot(boundingBox.center - viewPoint.Value, viewDirection.Value);
                 if (vectorToBoxCenterDotViewDirection < 0f)
                 {
-                    float boxDiameter = boundingBox.extents.magnitude;
-                    if (-vectorToBoxCenterDotViewDirection > boxDiameter)
+                    float boxRadius = boundingBox.extents.magnitude;
+                    if (-vectorToBoxCenterDotViewDirection > boxRadius)
                     {
                         this.inFrustum = false;
                         return;
