@@ -493,19 +493,19 @@ namespace Valsafen
                 }
             }
 
-            // Count negative and positive targets
-            int negativeTargetNodes = 0;
-            int positiveTargetNodes = 0;
+            // Count the pairs that remove and that add triangles
+            int reducingPairs = 0;
+            int addingPairs = 0;
             foreach (var entry in queue)
             {
                 if (entry.TriangleDelta < 0)
-                    negativeTargetNodes++;
+                    reducingPairs++;
                 else if (entry.TriangleDelta > 0)
-                    positiveTargetNodes++;
+                    addingPairs++;
             }
 
             // Over budget with nothing to reduce: don't add more detail
-            if (exceedsBudget && negativeTargetNodes == 0 && positiveTargetNodes > 0)
+            if (exceedsBudget && reducingPairs == 0 && addingPairs > 0)
             {
                 return null;
             }
