@@ -153,7 +153,7 @@ namespace App.Meshes
             int vertexCountEstimate = 0;
 
             int bitOffset = (int)dataOffset * BYTE_SIZE;
-            int indiceOffset = -1;
+            int highestIndex = -1;
             int endBitOffset = (int)(dataOffset + length) * BYTE_SIZE;
 
             BoundingBox b = bounds;
@@ -295,17 +295,17 @@ namespace App.Meshes
 
                 int vertexCount = Read(ref bitOffset, 16, data);
                 int indexCount = Read(ref bitOffset, 16, data);
-                bool vertexHasColors = false;
+                bool colorsHaveAlpha = false;
                 if (version >= 5)
                 {
                     hasColors = Read(ref bitOffset, BYTE_SIZE, data) > 0;
                     if (hasColors)
                     {
-                        vertexHasColors = Read(ref bitOffset, BYTE_SIZE, data) >= 4;
+                        colorsHaveAlpha = Read(ref bitOffset, BYTE_SIZE, data) >= 4;
                         var red = ReadNormalized(ref bitOffset, BYTE_SIZE, data);
                         var green = ReadNormalized(ref bitOffset, BYTE_SIZE, data);
                         var blue = ReadNormalized(ref bitOffset, BYTE_SIZE, data);
-                        var alpha = vertexHasColors ? ReadNormalized(ref bitOffset, BYTE_SIZE, data) : 1.0f;
+                        var alpha = colorsHaveAlpha ? ReadNormalized(ref bitOffset, BYTE_SIZE, data) : 1.0f;
                         vertexColors.Add(new Color(red, green, blue, alpha));
                     }
                 }
@@ -346,24 +346,24 @@ namespace App.Meshes
 
                     for (int j = 0; j < numUVLayers; ++j)
                     {
-                        int nextOffsX = Read(ref bitOffset, BYTE_SIZE, data) - 127;
-                        if (nextOffsX == 128)
+                        int uvDeltaX = Read(ref bitOffset, BYTE_SIZE, data) - 127;
+                        if (uvDeltaX == 128)
                         {
                             offsX[j] = Read(ref bitOffset, version < 1 ? 16 : 24, data);
                         }
                         else
                         {
-                            offsX[j] = offsX[j] + nextOffsX;
+                            offsX[j] = offsX[j] + uvDeltaX;
                         }
 
-                        int nextOffsY = Read(ref bitOffset, BYTE_SIZE, data) - 127;
-                        if (nextOffsY == 128)
+                        int uvDeltaY = Read(ref bitOffset, BYTE_SIZE, data) - 127;
+                        if (uvDeltaY == 128)
                         {
                             offsY[j] = Read(ref bitOffset, version < 1 ? 16 : 24, data);
                         }
                         else
                         {
-                            offsY[j] = offsY[j] + nextOffsY;
+                            offsY[j] = offsY[j] + uvDeltaY;
                         }
                     }
 
@@ -376,7 +376,7 @@ namespace App.Meshes
                         var red = ReadNormalized(ref bitOffset, BYTE_SIZE, data);
                         var green = ReadNormalized(ref bitOffset, BYTE_SIZE, data);
                         var blue = ReadNormalized(ref bitOffset, BYTE_SIZE, data);
-                        var alpha = vertexHasColors ? ReadNormalized(ref bitOffset, BYTE_SIZE, data) : 1.0f;
+                        var alpha = colorsHaveAlpha ? ReadNormalized(ref bitOffset, BYTE_SIZE, data) : 1.0f;
                         vertexColors.Add(new Color(red, green, blue, alpha));
                     }
 
@@ -404,8 +404,8 @@ namespace App.Meshes
                 {
                     if (Read(ref bitOffset, 1, data) == 0)
                     {
-                        indiceOffset += 1;
-                        indexes.Add(indiceOffset);
+                        highestIndex += 1;
+                        indexes.Add(highestIndex);
                     }
                     else
                     {
@@ -424,15 +424,15 @@ namespace App.Meshes
                         }
                         else
                         {
-                            int dif = Read(ref bitOffset, 5, data);
-                            if (dif >= 31)
+                            int distance = Read(ref bitOffset, 5, data);
+                            if (distance >= 31)
                             {
-                                int adt = Read(ref bitOffset, 16, data);
-                                indexes.Add(indiceOffset - adt);
+                                int longDistance = Read(ref bitOffset, 16, data);
+                                indexes.Add(highestIndex - longDistance);
                             }
                             else
                             {
-                                indexes.Add(indiceOffset - dif);
+                                indexes.Add(highestIndex - distance);
                             }
                         }
                     }
