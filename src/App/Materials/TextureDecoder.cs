@@ -132,7 +132,7 @@ namespace App.Materials
                 return null;
             }
 
-            var dataTask = ModelLoader.RunOnBackgroundThread(() => new NanoJpeg.Image(bytes, true), default);
+            var colorTask = ModelLoader.RunOnBackgroundThread(() => new NanoJpeg.Image(bytes, true), default);
 
             Task<NanoJpeg.Image> alphaTask = null;
 
@@ -141,38 +141,38 @@ namespace App.Materials
                 alphaTask = ModelLoader.RunOnBackgroundThread(() => new NanoJpeg.Image(alphaBytes, true), default);
             }
 
-            var data = await dataTask;
+            var colorImage = await colorTask;
 
 
-            NanoJpeg.Image alphaData = null;
+            NanoJpeg.Image alphaImage = null;
 
             if (alphaTask != null)
             {
-                alphaData = await alphaTask;
+                alphaImage = await alphaTask;
             }
 
 
             var raw = new DecodedImage();
-            raw.width = data.Width;
-            raw.height = data.Height;
+            raw.width = colorImage.Width;
+            raw.height = colorImage.Height;
 
-            if (alphaData != null && alphaData.Width == data.Width && alphaData.Height == data.Height)
+            if (alphaImage != null && alphaImage.Width == colorImage.Width && alphaImage.Height == colorImage.Height)
             {
                 // RGBA = 4 channel
                 await ModelLoader.RunOnBackgroundThread(() =>
                 {
-                    var pixelCount = data.Width * data.Height;
+                    var pixelCount = colorImage.Width * colorImage.Height;
                     var imageData = new byte[pixelCount * 4];
-                    var step = data.ChannelCount >= 3 ? 1 : 0; // a grayscale base gives all three colours
+                    var step = colorImage.ChannelCount >= 3 ? 1 : 0; // a grayscale base gives all three colours
                     for (int i = 0; i < pixelCount; i++)
                     {
-                        var pos = i * data.ChannelCount;
-                        var positionAlpha = i * alphaData.ChannelCount;
+                        var colorPos = i * colorImage.ChannelCount;
+                        var alphaPos = i * alphaImage.ChannelCount;
                         var rgbaPos = 4 * i;
-                        imageData[rgbaPos] = data.Data[pos];
-                        imageData[rgbaPos + 1] = data.Data[pos + step];
-                        imageData[rgbaPos + 2] = data.Data[pos + 2 * step];
-                        imageData[rgbaPos + 3] = alphaData.Data[positionAlpha];
+                        imageData[rgbaPos] = colorImage.Data[colorPos];
+                        imageData[rgbaPos + 1] = colorImage.Data[colorPos + step];
+                        imageData[rgbaPos + 2] = colorImage.Data[colorPos + 2 * step];
+                        imageData[rgbaPos + 3] = alphaImage.Data[alphaPos];
                     }
                     raw.pixels = imageData;
                     raw.channelCount = 4;
@@ -181,8 +181,8 @@ namespace App.Materials
             }
             else
             {
-                raw.pixels = data.Data;
-                raw.channelCount = data.ChannelCount;
+                raw.pixels = colorImage.Data;
+                raw.channelCount = colorImage.ChannelCount;
             }
 
 
