@@ -223,8 +223,7 @@ namespace Valsafen
                 else if (compressionLevel != WritableMeshCreationCompressionLevel.None)
                 {
                     // Compute an AABB from the source vertices.
-                    Bounds vertexBounds = ComputeBounds(sourceData.Vertices);
-                    mesh.bounds = vertexBounds;
+                    mesh.bounds = ComputeBounds(sourceData.Vertices);
                 }
                 else
                 {
