@@ -113,7 +113,7 @@ namespace ErrorMessages
         public static string MeshRequestEmpty() => "Mesh request returned no data; expected bytes: ";
         public static string MeshRequestLengthMismatchFormat() => "Mesh request {0}-{1}: expected {2} bytes, received {3}";
         public static string DisposeTimeout() => "WebRequestContext: flushing the statistics timed out on dispose.";
-        public static string DisposeException() => "WebRequestContext: dispose failed: {0}";
+        public static string DisposeFailedFormat() => "WebRequestContext: dispose failed: {0}";
         public static string DisposedObjectName() => "WebRequestContext";
         public static string HttpsPrefix() => "https://";
         public static string ThroughputsPath() => "/throughputs";

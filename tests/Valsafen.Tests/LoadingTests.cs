@@ -307,16 +307,16 @@ namespace Valsafen.Tests
             string url = "http://127.0.0.1/m.xrg";
             WebRequestInfo Request(long start, long end) =>
                 new WebRequestInfo { XRGWebRequestInfo = new XRGWebRequestInfo { isXRGRequest = true, StartPosition = start, EndPosition = end } };
-            for (int i = 0; i <= RangeCache.MaxSegmentsPerEntry; i++)
+            for (int i = 0; i <= RangeCache.MaxSegmentsPerHost; i++)
                 cache.RecordRangeResponse(url, Request(10 * i, 10 * i + 9));
             cache.RecordRangeResponse(url, Request(5, 5));
 
-            Assert.Equal(10L * (RangeCache.MaxSegmentsPerEntry + 1), cache.CachedSize);
+            Assert.Equal(10L * (RangeCache.MaxSegmentsPerHost + 1), cache.CachedSize);
             Assert.False(cache.HasCapacityFor(url, RangeCache.MaxCacheBytes));
             Assert.True(cache.HasCapacityFor("http://other.example/m.xrg", RangeCache.MaxCacheBytes));
             var entry = ((IDictionary)typeof(RangeCache).GetField("_statsRegistry", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(cache))["127.0.0.1"];
             var segments = (IList)entry.GetType().GetProperty("Segments").GetValue(entry);
-            Assert.Equal(RangeCache.MaxSegmentsPerEntry, segments.Count);
+            Assert.Equal(RangeCache.MaxSegmentsPerHost, segments.Count);
             long Field(string name) => (long)segments[0].GetType().GetField(name).GetValue(segments[0]);
             Assert.Equal(new[] { 0L, 20L, 20L }, new[] { Field("StartOffset"), Field("EndOffset"), Field("Bytes") });
 

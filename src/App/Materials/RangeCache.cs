@@ -19,7 +19,7 @@ namespace App.Materials
 
         internal static readonly int FlushIntervalSeconds = 60;
         internal static readonly long MaxCacheBytes = 104857600;
-        internal static readonly int MaxSegmentsPerEntry = 1000;
+        internal static readonly int MaxSegmentsPerHost = 1000;
 
         internal RangeCache()
         {
@@ -58,7 +58,7 @@ namespace App.Materials
                 }
                 catch (Exception e)
                 {
-                    Debug.LogError(string.Format(ErrorMessages.Messages.DisposeException(), e));
+                    Debug.LogError(string.Format(ErrorMessages.Messages.DisposeFailedFormat(), e));
                 }
             }
             disposed = true;
@@ -210,7 +210,7 @@ namespace App.Materials
             stats.Segments.Add(segment);
             stats.Size = stats.Size + length;
             Interlocked.Add(ref _totalDataSizeBytes, length);
-            if (stats.Segments.Count > MaxSegmentsPerEntry)
+            if (stats.Segments.Count > MaxSegmentsPerHost)
             {
                 Merge(stats);
             }
@@ -229,22 +229,22 @@ namespace App.Materials
 
         private void Merge(HostStats stats)
         {
-            var mergeCount = stats.Segments.Count - MaxSegmentsPerEntry + 1;
+            var mergeCount = stats.Segments.Count - MaxSegmentsPerHost + 1;
             var mergedSegments = stats.Segments.GetRange(0, mergeCount);
-            long totalSize = 0; long totalTimestamp = 0; long minRange = long.MaxValue; long maxRange = long.MinValue;
+            long totalSize = 0; long totalTimestamp = 0; long minStart = long.MaxValue; long maxEnd = long.MinValue;
             foreach (var segment in mergedSegments)
             {
                 totalSize += segment.Bytes;
                 totalTimestamp += segment.Timestamp;
-                minRange = Math.Min(minRange, segment.StartOffset);
-                maxRange = Math.Max(maxRange, segment.EndOffset);
+                minStart = Math.Min(minStart, segment.StartOffset);
+                maxEnd = Math.Max(maxEnd, segment.EndOffset);
             }
             var mergedSegment = new Segment
             {
                 Bytes = totalSize,
                 Timestamp = totalTimestamp / mergeCount,
-                StartOffset = minRange,
-                EndOffset = maxRange
+                StartOffset = minStart,
+                EndOffset = maxEnd
             };
             stats.Segments.RemoveRange(0, mergeCount);
             stats.Segments.Insert(0, mergedSegment);
