@@ -345,7 +345,7 @@ namespace Valsafen
 
                 if (_diskCacheSize > _cacheConfig.MaxDiskCacheSize) // need to clean up
                 {
-                    RunAsync(RemoveRedundantData);
+                    RunAsync(EvictLeastRecentlyUsedFiles);
                 }
                 else if (_indexFile.IsStale()) // only save incremental cache index file
                 {
@@ -375,7 +375,7 @@ namespace Valsafen
             }
         }
 
-        async Task RemoveRedundantData()
+        async Task EvictLeastRecentlyUsedFiles()
         {
             if (_isCleaningInProgress)
                 return;

@@ -21,7 +21,7 @@ namespace Valsafen
         public static async Task WithCancellation(this Task task, CancellationToken cancellationToken)
         {
             var cancellationSignal = new TaskCompletionSource<bool>();
-            var cancellationTaskRegistration = cancellationToken.Register(static c => ((TaskCompletionSource<bool>)c!).TrySetResult(true), cancellationSignal);
+            var cancellationRegistration = cancellationToken.Register(static c => ((TaskCompletionSource<bool>)c!).TrySetResult(true), cancellationSignal);
 
             Exception? caughtException = null;
             try
@@ -36,7 +36,7 @@ namespace Valsafen
                 caughtException = ex;
             }
 
-            await cancellationTaskRegistration.DisposeAsync();
+            await cancellationRegistration.DisposeAsync();
             if (caughtException is not null)
             {
                 ExceptionDispatchInfo.Capture(caughtException).Throw();

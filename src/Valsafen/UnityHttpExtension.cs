@@ -149,7 +149,7 @@ namespace Valsafen
             long requestContentLength = requestInfo.EndPosition - requestInfo.StartPosition + 1;
             if (attachment == null)
             {
-                UnityEngine.Debug.LogError(ErrorMessages.Messages.MeshRequestEmpty() + (requestContentLength).ToString());
+                UnityEngine.Debug.LogError(ErrorMessages.Messages.MeshRequestEmpty() + requestContentLength.ToString());
                 return;
             }
 

@@ -41,9 +41,9 @@ namespace App.Materials
                 if(ReferenceEquals(null, other))
                     return 1;
 
-                var requestComparison = Range.CompareTo(other.Range);
-                if(requestComparison != 0)
-                    return requestComparison;
+                var rangeComparison = Range.CompareTo(other.Range);
+                if(rangeComparison != 0)
+                    return rangeComparison;
 
                 return string.Compare(Key, other.Key, StringComparison.Ordinal);
             }
