@@ -244,7 +244,7 @@ namespace Valsafen.Tests
         static string Describe(List<NodeSnapshot> items) => string.Join(" ", items.Select(i => i.node.Name + "@" + i.lod));
 
         [Fact]
-        public void BudgetCreate_PairsForAnotherLodSplitAndMerge_InDistanceOrder()
+        public void BudgetAddPairs_PairsForAnotherLodSplitAndMerge_InDistanceOrder()
         {
             var root = Tree(new Vector3(7, 0.5f, -1));
             StreamNode a = root.RenderChildren[0], b = root.RenderChildren[1], c = root.RenderChildren[2];
@@ -279,11 +279,11 @@ namespace Valsafen.Tests
             Assert.Equal(-1, node.GetLod());
         }
 
-        static Budget.BudgetQueuePair Pair(int target, NodeSnapshot merged, params NodeSnapshot[] replaced) =>
-            new Budget.BudgetQueuePair { ToLoad = new List<NodeSnapshot> { merged }, Replaced = replaced.ToList(), TriangleDelta = target };
+        static Budget.BudgetQueuePair Pair(int triangleDelta, NodeSnapshot toLoad, params NodeSnapshot[] replaced) =>
+            new Budget.BudgetQueuePair { ToLoad = new List<NodeSnapshot> { toLoad }, Replaced = replaced.ToList(), TriangleDelta = triangleDelta };
 
         [Fact]
-        public void BudgetBuildQueues_UnderBudgetAddsDetail_OverBudgetRemovesTheMost()
+        public void BudgetSelectPair_UnderBudgetAddsDetail_OverBudgetRemovesTheMost()
         {
             var root = Tree(Far);
             StreamNode a = root.RenderChildren[0], b = root.RenderChildren[1], c = root.RenderChildren[2];
@@ -327,7 +327,7 @@ namespace Valsafen.Tests
         }
 
         [Fact]
-        public void GetDistanceTo_IsTheSquaredDistanceToTheNearestLeafBox()
+        public void GetSquaredDistanceTo_IsTheSquaredDistanceToTheNearestLeafBox()
         {
             var node = Tree(Far).RenderChildren[1];
 
