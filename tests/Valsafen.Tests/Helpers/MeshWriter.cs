@@ -54,7 +54,7 @@ namespace Valsafen.Tests
             }
 
             var w = new BitWriter();
-            var fb = FileBounds(positions);
+            var bounds = FileBounds(positions);
             int posBits = version < 3 ? 11 : 16, uvBits = version < 6 ? 11 : 16, uvAbsBits = version < 1 ? 16 : 24;
             int layers = uvs != null ? 1 : 0;
             float uOff = 0, vOff = 0;
@@ -64,7 +64,7 @@ namespace Valsafen.Tests
                 foreach (var uv in uvs) { uOff = Math.Min(uOff, uv.x); vOff = Math.Min(vOff, uv.y); }
             }
             if (version >= 0)
-                foreach (var f in new[] { fb.minX, fb.maxX, fb.minY, fb.maxY, fb.minZ, fb.maxZ }) w.Float(f);
+                foreach (var f in new[] { bounds.minX, bounds.maxX, bounds.minY, bounds.maxY, bounds.minZ, bounds.maxZ }) w.Float(f);
             if (version >= 6)
             {
                 w.Bits(layers, 16);
@@ -75,7 +75,7 @@ namespace Valsafen.Tests
             if (version < 4)
                 foreach (var b in new byte[] { 255, 255, 255, 255, 0, 1, 0, 0, 0, 0, 1, 0, 255, 0, 1, 255, 0, 1, 255, 0, 1, 0 }) w.Bits(b, 8);
 
-            float[] lo = { fb.minX, fb.minY, fb.minZ }, hi = { fb.maxX, fb.maxY, fb.maxZ };
+            float[] lo = { bounds.minX, bounds.minY, bounds.minZ }, hi = { bounds.maxX, bounds.maxY, bounds.maxZ };
             int Quant(int id, int axis)
             {
                 var p = positions[order[id]];
@@ -164,8 +164,8 @@ namespace Valsafen.Tests
                 for (int i = 0; i < bw.Length; i++) bw[i] = weights[order[i]];
                 int maxBone = 0;
                 foreach (var x in bw) maxBone = Math.Max(maxBone, Math.Max(Math.Max(x.boneIndex0, x.boneIndex1), Math.Max(x.boneIndex2, x.boneIndex3)));
-                int ib = maxBone < 256 ? 1 : 2;
-                Box(head, 10, RunLength(bw, ib, x => new long[] { x.boneIndex0, x.boneIndex1, x.boneIndex2, x.boneIndex3 }));
+                int boneIndexSize = maxBone < 256 ? 1 : 2;
+                Box(head, 10, RunLength(bw, boneIndexSize, x => new long[] { x.boneIndex0, x.boneIndex1, x.boneIndex2, x.boneIndex3 }));
                 Box(head, 11, RunLength(bw, 2, x => new long[] { W(x.weight0), W(x.weight1), W(x.weight2), W(x.weight3) }));
             }
             return head.ToArray();
