@@ -26,7 +26,7 @@ namespace Valsafen
 		private StreamNode m_RootNode;
 		private IDataSource m_DataSource;
 		private Material m_Material;
-		private	List<ModelResource> m_Meshes;
+		private	List<ModelResource> m_Resources;
 		private bool m_Disposed;
 		private static readonly System.Random s_Random = new System.Random();
 
@@ -88,9 +88,9 @@ namespace Valsafen
 
         private async Task Init(CancellationToken cancellationToken)
 		{
-			m_Meshes?.ForEach(mesh => mesh.Dispose());
+			m_Resources?.ForEach(resource => resource.Dispose());
 
-			this.m_Meshes = new List<ModelResource>();
+			this.m_Resources = new List<ModelResource>();
 
 			var materialFlags = new MaterialFlags()
 			{
@@ -114,12 +114,12 @@ namespace Valsafen
 
             try
 			{
-				m_Meshes = await ModelLoader.LoadNodeResourcesAsync(nodesToLoad, cancellationToken);
-				if (m_Disposed) m_Meshes.ForEach(mesh => mesh.Dispose());
+				m_Resources = await ModelLoader.LoadNodeResourcesAsync(nodesToLoad, cancellationToken);
+				if (m_Disposed) m_Resources.ForEach(resource => resource.Dispose());
 			}
 			catch (Exception)
 			{
-				m_Meshes?.ForEach(mesh => mesh.Dispose());
+				m_Resources?.ForEach(resource => resource.Dispose());
 				throw;
 			}
 		}
@@ -130,9 +130,9 @@ namespace Valsafen
 			if (renderLayer == -1)
 				renderLayer = 31;
 
-			if (m_Meshes != null)
+			if (m_Resources != null)
 			{
-				foreach (ModelResource resource in m_Meshes)
+				foreach (ModelResource resource in m_Resources)
 				{
 					Graphics.DrawMesh(resource.meshLease.GetValue().Mesh, m_Transform.localToWorldMatrix, resource.materialLease.GetValue(), renderLayer);
 				}
@@ -158,7 +158,7 @@ namespace Valsafen
 
 			m_Disposed = true;
 			Destroy(m_Material);
-			m_Meshes?.ForEach(mesh => mesh.Dispose());
+			m_Resources?.ForEach(resource => resource.Dispose());
 		}
 	}
 }
